@@ -1,0 +1,13 @@
+namespace Contracts.Domain.Enums;
+
+/// <summary>
+/// Identifies which configuration file within the workspace Configs folder.
+/// </summary>
+public enum ConfigType
+{
+    /// <summary>Frontend tool config - defines how frontend changes are validated.</summary>
+    FrontEnd,
+
+    /// <summary>Backend tool config - defines how backend changes are validated.</summary>
+    BackEnd
+}

@@ -1,0 +1,16 @@
+namespace Contracts.Domain.Enums;
+
+public enum OrganizationContextSectionType
+{
+    /// <summary>
+    /// Shares its first five names with the checklist item type, but the two enums are separate
+    /// types.
+    /// </summary>
+    About,
+    GetWork,
+    DoWork,
+    GetPaid,
+    PeopleAndRoles,
+    BusinessConcepts,
+    Systems
+}

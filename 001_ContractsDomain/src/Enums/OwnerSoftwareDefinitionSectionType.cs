@@ -1,0 +1,12 @@
+namespace Contracts.Domain.Enums;
+
+public enum OwnerSoftwareDefinitionSectionType
+{
+    /// <summary>
+    /// Overview is zero and is the default section.
+    /// </summary>
+    Overview,
+    Workflows,
+    UserTypes,
+    Definitions
+}

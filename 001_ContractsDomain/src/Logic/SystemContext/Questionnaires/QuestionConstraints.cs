@@ -1,0 +1,14 @@
+namespace Contracts.Domain.Logic.SystemContext.Questionnaires;
+
+/// <summary>
+/// Every limit is nullable, and null means that limit is not applied.
+/// </summary>
+public class QuestionConstraints
+{
+    public int? MinLength { get; set; }
+    public int? MaxLength { get; set; }
+    public double? MinValue { get; set; }
+    public double? MaxValue { get; set; }
+    public int? MinSelections { get; set; }
+    public int? MaxSelections { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Contracts.Dto;
+
+public class GetThreadRequestDto
+{
+    public string? ThreadId { get; set; }
+}
