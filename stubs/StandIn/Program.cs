@@ -2,4 +2,5 @@
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls("http://127.0.0.1:5180");
 var app = builder.Build();
+app.MapGitHost();
 app.Run();
