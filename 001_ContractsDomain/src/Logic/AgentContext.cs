@@ -9,7 +9,7 @@ namespace Contracts.Domain.Logic;
 public class AgentContext
 {
     public DirectoryNode? DirectoryNode { get; set; }
-    public SystemContext? SystemContext { get; set; }
+    public Database.SystemContext? SystemContext { get; set; }
     public string? ModelOverride { get; set; }
     public string? ReasoningEffort { get; set; }
     public string? Verbosity { get; set; }

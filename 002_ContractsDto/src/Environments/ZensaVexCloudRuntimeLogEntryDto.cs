@@ -9,6 +9,6 @@ public class ZensaVexCloudRuntimeLogEntryDto
 {
     public DateTime TimestampUtc { get; set; }
     public string Cursor { get; set; } = string.Empty;
-    public LogLevel Level { get; set; } = LogLevel.Log;
+    public LogLevel Level { get; set; } = LogLevel.Info;
     public string Message { get; set; } = string.Empty;
 }

@@ -11,7 +11,7 @@ namespace Contracts.Domain.Logic.TaskPlanning;
 /// </summary>
 public class DevelopmentTaskImplementationContext
 {
-    public SemanticArchitectureModel SemanticModel { get; set; }
+    public ArchitectureModel SemanticModel { get; set; }
     public List<BaseMessage> ConversationHistory { get; set; } = new();
     public ImplementationPhase CurrentPhase { get; set; }
 }

@@ -1,0 +1,8 @@
+namespace Contracts.Domain.Database;
+
+/// <summary>
+/// An external system the organization relies on.
+/// </summary>
+public class OrganizationSystem
+{
+}

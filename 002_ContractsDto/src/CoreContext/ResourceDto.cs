@@ -1,0 +1,8 @@
+namespace Contracts.Dto.CoreContext;
+
+/// <summary>
+/// A resource of the system context.
+/// </summary>
+public class ResourceDto
+{
+}

@@ -1,0 +1,8 @@
+namespace Contracts.Dto.CoreContext;
+
+/// <summary>
+/// A term defined in the system context.
+/// </summary>
+public class TermDefinitionDto
+{
+}

@@ -1,0 +1,7 @@
+namespace Contracts.Dto;
+
+public class FileEntryDto
+{
+    public string? FileName { get; set; }
+    public string? FilePath { get; set; }
+}

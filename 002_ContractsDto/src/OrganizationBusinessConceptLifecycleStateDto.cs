@@ -1,0 +1,8 @@
+namespace Contracts.Dto;
+
+/// <summary>
+/// A lifecycle state of a business concept.
+/// </summary>
+public class OrganizationBusinessConceptLifecycleStateDto
+{
+}

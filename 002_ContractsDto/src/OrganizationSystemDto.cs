@@ -1,0 +1,8 @@
+namespace Contracts.Dto;
+
+/// <summary>
+/// An external system the organization relies on.
+/// </summary>
+public class OrganizationSystemDto
+{
+}
