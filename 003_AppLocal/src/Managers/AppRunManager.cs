@@ -284,9 +284,9 @@ namespace App.Local.Managers
                 try
                 {
                     secrets = await _cloudServiceAccessor.InvokeCloudMethodAsync<TaskSecretsForLocalRunDto>(
-                        controllerName: "ProjectManager",
+                        serviceName: "ProjectManager",
                         methodName: "GetSecretsForLocalRunAsync",
-                        argument: new GetTaskSecretsForLocalRunRequestDto
+                        payload: new GetTaskSecretsForLocalRunRequestDto
                         {
                             ProjectId = pid,
                             TaskId = request.TaskId ?? Guid.Empty
@@ -309,9 +309,9 @@ namespace App.Local.Managers
                 try
                 {
                     var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>(
-                        controllerName: "ProjectManager",
+                        serviceName: "ProjectManager",
                         methodName: "GetProjectFull",
-                        argument: new ProjectIdDto
+                        payload: new ProjectIdDto
                         {
                             ProjectId = projId
                         },

@@ -115,8 +115,8 @@ namespace App.Local.Managers
                                 ProjectId = request.ProjectId,
                                 TaskId = request.TaskId
                             },
-                            useGlobalUser: false,
-                            injectAgentOrUser: false);
+                            false,
+                            false);
                         // A failed or throwing cloud call makes the whole result unsuccessful,
                         // even though the git revert above has already happened and is not undone.
                         // The message still says the changes were reverted.

@@ -51,8 +51,7 @@ namespace App.Local.Managers
 				"ProjectManager", 
 				"GetProjectProvisioningInfoAsync", 
 				new ProjectIdDto { ProjectId = request.ProjectId },
-				encodeResult: false,
-				oldHttpVersion: false);
+				encodeResult: false);
 
 			var preflightStep = new EnvironmentOperationStepDto
 			{
@@ -333,7 +332,7 @@ namespace App.Local.Managers
 				activeProject.Environments.Remove(activeEnvironment);
 				try
 				{
-					await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", activeProject, encodeResult: false, oldHttpVersion: false);
+					await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", activeProject, encodeResult: false);
 				}
 				catch (Exception ex)
 				{
