@@ -1,5 +1,45 @@
 // Stand-in for every outside server App.Local calls; each server is one file beside this one.
-var builder = WebApplication.CreateBuilder(args);
-builder.WebHost.UseUrls("http://127.0.0.1:5180");
-var app = builder.Build();
-app.Run();
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace StandIn;
+
+public static class StandInProgram
+{
+    /// <summary>The same JSON settings as App.Local: web defaults (camelCase) and enums as strings.</summary>
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() }
+    };
+
+    public static void Main(string[] args) => Build(args).Run();
+
+    /// <summary>Builds the stand-in on http://127.0.0.1:5180 (or --urls) without starting it.</summary>
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+        {
+            builder.WebHost.UseUrls("http://127.0.0.1:5180");
+        }
+        builder.Services.AddSingleton<Cloud>();
+        var app = builder.Build();
+
+        // One Map line per stand-in file; each branch adds its lines under its own marker.
+        app.MapSignIn();
+        app.MapCloud();
+        // ==== azure ====
+
+        // ==== projects ====
+
+        // ==== tasks ====
+
+        // ==== coding ====
+
+        // ==== envs ====
+
+        // ==== codeintel ====
+
+        return app;
+    }
+}
