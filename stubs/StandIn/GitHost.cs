@@ -1,6 +1,7 @@
 // Stands in for the git host (Gitea): the repository REST calls App.Local makes
 // (POST /api/v1/orgs/{org}/repos, GET and DELETE /api/v1/repos/{owner}/{repo}) and git's smart HTTP
 // for {host}/{owner}/{repo}.git, served by `git http-backend` from bare repositories on disk.
+// Its host is http://127.0.0.1:5180/git (App.Local's GiteaHostUrl setting).
 using System.Diagnostics;
 using System.Text;
 
@@ -24,7 +25,8 @@ public static class GitHost
         Root = app.Configuration["GitHostRoot"] ?? Path.Combine(Path.GetTempPath(), "standin-git", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
 
-        app.MapPost("/api/v1/orgs/{org}/repos", (string org, CreateRepoOption body, HttpRequest req) =>
+        var git = app.MapGroup("/git");
+        git.MapPost("/api/v1/orgs/{org}/repos", (string org, CreateRepoOption body, HttpRequest req) =>
         {
             if (User(req) is null) return Results.Unauthorized();
             var path = RepoPath(org, body.Name);
@@ -35,13 +37,13 @@ public static class GitHost
             File.WriteAllText(Path.Combine(path, "description"), body.Description ?? "");
             return Results.Created($"/api/v1/repos/{org}/{body.Name}", RepoJson(req, org, body.Name));
         });
-        app.MapGet("/api/v1/repos/{owner}/{repo}", (string owner, string repo, HttpRequest req) =>
+        git.MapGet("/api/v1/repos/{owner}/{repo}", (string owner, string repo, HttpRequest req) =>
             User(req) is null ? Results.Unauthorized()
             : Directory.Exists(RepoPath(owner, repo)) ? Results.Ok(RepoJson(req, owner, repo)) : Results.NotFound());
-        app.MapDelete("/api/v1/repos/{owner}/{repo}", (string owner, string repo, HttpRequest req) =>
+        git.MapDelete("/api/v1/repos/{owner}/{repo}", (string owner, string repo, HttpRequest req) =>
             User(req) is null ? Results.Unauthorized() : DeleteRepo(owner, repo) ? Results.NoContent() : Results.NotFound());
 
-        app.MapMethods("/{owner}/{repo}.git/{**rest}", ["GET", "POST"], async (string owner, string repo, string? rest, HttpContext ctx) =>
+        git.MapMethods("/{owner}/{repo}.git/{**rest}", ["GET", "POST"], async (string owner, string repo, string? rest, HttpContext ctx) =>
         {
             var user = User(ctx.Request);
             if (user is null)
@@ -68,7 +70,7 @@ public static class GitHost
         full_name = $"{owner}/{repo}",
         owner = new { login = owner, username = owner },
         description = File.ReadAllText(Path.Combine(RepoPath(owner, repo), "description")),
-        clone_url = $"{req.Scheme}://{req.Host}/{owner}/{repo}.git",
+        clone_url = $"{req.Scheme}://{req.Host}/git/{owner}/{repo}.git",
         default_branch = "main",
         @private = true
     };
