@@ -32,4 +32,5 @@ public class BatchedRepoFsOperationResultDto
     public bool Success { get; set; }
     public string Summary { get; set; } = string.Empty;
     public string? Error { get; set; }
+    public List<string> RegeneratedFiles { get; set; } = new();
 }
