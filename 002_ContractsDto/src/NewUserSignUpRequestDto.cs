@@ -11,6 +11,6 @@ public class NewUserSignUpRequestDto
 
 public class CreateUserResponseDto
 {
-    public UserDto User { get; set; } = new();
+    public UserDto? User { get; set; }
     public string GiteaPassword { get; set; } = string.Empty;
 }

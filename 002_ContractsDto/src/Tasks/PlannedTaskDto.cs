@@ -14,5 +14,5 @@ public class PlannedTaskDto
     public Guid? AssignedToUserId { get; set; }
     public bool CanResumeOrImplement { get; set; }
     public List<ThreadSummaryDto> ImplementationThreads { get; set; } = new();
-    public List<ConfigDiffDto>? ConfigDiffs { get; set; } = new();
+    public List<ConfigDiffDto> ConfigDiffs { get; set; } = new();
 }
