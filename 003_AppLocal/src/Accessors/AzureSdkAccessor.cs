@@ -128,7 +128,7 @@ public class AzureSdkAccessor
             // For OpenID Connect (ID token), use the organizations authority, but for
             // management access with a Service Principal, prefer tenant-specific endpoints.
             var authority = string.IsNullOrWhiteSpace(tenantId) ? "organizations" : tenantId;
-            var tokenEndpoint = $"https://login.microsoftonline.com/{authority}/oauth2/v2.0/token";
+            var tokenEndpoint = $"{_config.AzureLoginBaseUrl.TrimEnd('/')}/{authority}/oauth2/v2.0/token";
 
             var httpClient = _httpClientFactory.CreateClient();
             var formFields = new Dictionary<string, string>
@@ -321,7 +321,7 @@ public class AzureSdkAccessor
 
             // This always uses the tenant-specific authority, never "organizations", so the issued
             // token belongs to this tenant.
-            var tokenEndpoint = $"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/token";
+            var tokenEndpoint = $"{_config.AzureLoginBaseUrl.TrimEnd('/')}/{tenantId}/oauth2/v2.0/token";
 
             var httpClient = _httpClientFactory.CreateClient();
             var formFields = new Dictionary<string, string>
@@ -423,7 +423,7 @@ public class AzureSdkAccessor
                 return (string.Empty, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthConfigMissing));
             }
 
-            var tokenEndpoint = $"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/token";
+            var tokenEndpoint = $"{_config.AzureLoginBaseUrl.TrimEnd('/')}/{tenantId}/oauth2/v2.0/token";
 
             var httpClient = _httpClientFactory.CreateClient();
             var formFields = new Dictionary<string, string>
@@ -501,7 +501,7 @@ public class AzureSdkAccessor
 
             // Lists the caller's effective permissions on the whole subscription scope, using the
             // ARM Microsoft.Authorization permissions API.
-            var url = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Authorization/permissions?api-version=2015-07-01";
+            var url = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Authorization/permissions?api-version=2015-07-01";
 
             using var armClient = CreateArmHttpClient();
             // One 60 s budget covers up to 5 attempts, including backoff of about 2, 4, 8 and 16
@@ -664,7 +664,7 @@ public class AzureSdkAccessor
             using var armClient = CreateArmHttpClient();
 
             // App Service (web apps, app service plans)
-            var webUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Web/locations/{Uri.EscapeDataString("Central US")}/usages?api-version=2022-03-01";
+            var webUrl = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Web/locations/{Uri.EscapeDataString("Central US")}/usages?api-version=2022-03-01";
             using var webCts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             HttpResponseMessage webResp;
             try
@@ -683,7 +683,7 @@ public class AzureSdkAccessor
             var webContent = await webResp.Content.ReadAsStringAsync();
 
             // Compute (cores)
-            var computeUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.Compute/locations/{Uri.EscapeDataString("Central US")}/usages?api-version=2022-03-01";
+            var computeUrl = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Compute/locations/{Uri.EscapeDataString("Central US")}/usages?api-version=2022-03-01";
             using var computeCts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             HttpResponseMessage computeResp;
             try
@@ -803,7 +803,7 @@ public class AzureSdkAccessor
         try
         {
             using var armClient = CreateArmHttpClient();
-            var url = "https://management.azure.com/tenants?api-version=2022-12-01";
+            var url = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/tenants?api-version=2022-12-01";
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             HttpResponseMessage response;
@@ -1434,7 +1434,7 @@ public class AzureSdkAccessor
         // Use the core config/appsettings ARM endpoints.
         var resourceGroupEscaped = Uri.EscapeDataString(resourceGroupName);
         var appServiceEscaped = Uri.EscapeDataString(appServiceName);
-        var appSettingsResourceUrl = $"https://management.azure.com/subscriptions/{subscriptionId}/resourceGroups/{resourceGroupEscaped}/providers/Microsoft.Web/sites/{appServiceEscaped}/config/appsettings";
+        var appSettingsResourceUrl = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/resourceGroups/{resourceGroupEscaped}/providers/Microsoft.Web/sites/{appServiceEscaped}/config/appsettings";
 
         var appSettingsListUrl = $"{appSettingsResourceUrl}/list?api-version=2022-03-01";
 

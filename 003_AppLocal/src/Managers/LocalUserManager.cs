@@ -76,7 +76,7 @@ public class LocalUserManager : IManagerService
     {
         return languagePreference switch
         {
-            LanguagePreference.ZhCN => "zh-CN",
+            LanguagePreference.Chinese => "zh-CN",
             LanguagePreference.English => "en",
             LanguagePreference.Spanish => "es",
             _ => null
@@ -87,7 +87,7 @@ public class LocalUserManager : IManagerService
     {
         return languagePreference switch
         {
-            LanguagePreference.ZhCN => "zh-CN",
+            LanguagePreference.Chinese => "zh-CN",
             LanguagePreference.English => "en-US",
             LanguagePreference.Spanish => "es-ES",
             _ => null
@@ -130,7 +130,7 @@ public class LocalUserManager : IManagerService
             query["mkt"] = market;
         }
 
-        var url = $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?{query}";
+        var url = $"{_config.AzureLoginBaseUrl.TrimEnd('/')}/common/oauth2/v2.0/authorize?{query}";
         return Task.FromResult(new GetAzureAuthUrlResponseDto
         {
             Url = url
@@ -176,7 +176,7 @@ public class LocalUserManager : IManagerService
         // A blank tenant id falls back to the common authority, behaving like
         // GetAzureAuthUrlAsync.
         var authority = string.IsNullOrWhiteSpace(tenantId) ? "common" : tenantId;
-        var url = $"https://login.microsoftonline.com/{authority}/oauth2/v2.0/authorize?{query}";
+        var url = $"{_config.AzureLoginBaseUrl.TrimEnd('/')}/{authority}/oauth2/v2.0/authorize?{query}";
         return Task.FromResult(new GetAzureAuthUrlResponseDto
         {
             Url = url
