@@ -46,10 +46,10 @@ public static class Program
         services.AddHttpContextAccessor();
         services.AddHttpClient();
         services.AddHttpClient("Arm");
-        services.AddSingleton(new ArmClientOptions
+        services.AddSingleton(App.Local.Accessors.ArmPlainHttpEndpoint.Allow(new ArmClientOptions
         {
             Environment = new ArmEnvironment(new Uri(config.AzureResourceManagerUrl), config.AzureResourceManagerUrl.TrimEnd('/') + "/")
-        });
+        }));
 
         // Every public class of the Managers, Engines and Accessors namespaces, one per request.
         var scanned = typeof(Program).Assembly.GetTypes().Where(t =>

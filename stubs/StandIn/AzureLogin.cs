@@ -70,9 +70,9 @@ public static class AzureLogin
 {
     private static readonly string[] Generic = ["common", "organizations"];
 
-    public static AzureDirectory MapAzureLogin(this WebApplication app)
+    public static void MapAzureLogin(this WebApplication app)
     {
-        var directory = new AzureDirectory();
+        var directory = app.Services.GetRequiredService<AzureDirectory>();
 
         app.MapGet("/azure-login/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) =>
         {
@@ -154,8 +154,6 @@ public static class AzureLogin
                 });
             }
         });
-
-        return directory;
     }
 
     private static IResult Error(string error, string description) =>

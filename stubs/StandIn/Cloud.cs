@@ -103,8 +103,44 @@ public class Cloud
     }
 
     // ==== azure ====
+    /// <summary>Workspaces by id; sign-up gives each new user one, with its own git organisation.</summary>
+    public Dictionary<Guid, WorkspaceDto> Workspaces { get; } = new();
+
+    /// <summary>The owner (user id) of each workspace.</summary>
+    public Dictionary<Guid, Guid> WorkspaceOwners { get; } = new();
+
+    /// <summary>Git host passwords by git user name, issued at sign-up.</summary>
+    public Dictionary<string, string> GitPasswords { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     private void Azure()
     {
+        On<NewUserSignUpRequestDto>("UserManager", "CreateUserAsync", (request, _) =>
+        {
+            if (string.IsNullOrWhiteSpace(request.Email) || !request.Email.Contains('@'))
+                throw new ArgumentException("A valid email is required.");
+            if (Users.Values.Any(u => string.Equals(u.Email, request.Email, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException($"A user with email {request.Email} already exists.");
+            var user = AddUser(request.Email.Trim(), string.IsNullOrWhiteSpace(request.Name) ? request.Email.Trim() : request.Name.Trim());
+            var gitName = new string(user.Email.Split('@')[0].ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+            gitName = (gitName.Length == 0 ? "user" : gitName) + "-" + user.Id.ToString("N")[..6];
+            user.GiteaUsername = gitName;
+            var password = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(18));
+            GitPasswords[gitName] = password;
+            var workspace = new WorkspaceDto { WorkspaceId = Guid.NewGuid(), WorkspaceName = $"{user.Name}'s workspace", GiteaOrgName = gitName + "-org", IsUserOwner = true };
+            Workspaces[workspace.WorkspaceId] = workspace;
+            WorkspaceOwners[workspace.WorkspaceId] = user.Id;
+            return new CreateUserResponseDto { User = user, GiteaPassword = password };
+        });
+
+        On<UpdateMicrosoftAccountInfoRequestDto>("UserManager", "UpdateMicrosoftAccountInfoAsync", (request, userId) =>
+        {
+            if (userId == null || !Guid.TryParse(request.UserId, out var id) || id != userId)
+                throw new UnauthorizedAccessException("Only the signed-in user can update their Microsoft account.");
+            if (!Users.TryGetValue(id, out var user))
+                return new OperationResultDto { Success = false, Message = "User not found." };
+            user.MicrosoftId = request.MicrosoftId;
+            return new OperationResultDto { Success = true };
+        });
     }
 
     // ==== projects ====

@@ -23,12 +23,16 @@ public static class StandInProgram
             builder.WebHost.UseUrls("http://127.0.0.1:5180");
         }
         builder.Services.AddSingleton<Cloud>();
+        builder.Services.AddSingleton<AzureDirectory>();
         var app = builder.Build();
 
         // One Map line per stand-in file; each branch adds its lines under its own marker.
         app.MapSignIn();
         app.MapCloud();
         // ==== azure ====
+        app.MapAzureLogin();
+        app.MapResourceManager();
+        app.MapSupabase();
 
         // ==== projects ====
 

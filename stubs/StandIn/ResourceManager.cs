@@ -5,8 +5,9 @@ namespace StandIn;
 
 public static class ResourceManager
 {
-    public static void MapResourceManager(this WebApplication app, AzureDirectory directory)
+    public static void MapResourceManager(this WebApplication app)
     {
+        var directory = app.Services.GetRequiredService<AzureDirectory>();
         app.MapGet("/tenants", (HttpContext context) =>
         {
             if (directory.Authenticate(context) is not { } grant) return Unauthorized();
