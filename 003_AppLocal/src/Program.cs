@@ -33,7 +33,7 @@ public static class Program
         config.DesktopStarterKitPath = ResolvePath(config.DesktopStarterKitPath);
         LocalAppConfiguration.Current = config;
 
-        Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+        Log.Logger = new LoggerConfiguration().MinimumLevel.Override("Microsoft.AspNetCore", Serilog.Events.LogEventLevel.Warning).WriteTo.Console().CreateLogger();
         builder.Logging.ClearProviders();
         builder.Logging.AddSerilog(Log.Logger);
 

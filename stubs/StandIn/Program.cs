@@ -22,6 +22,7 @@ public static class StandInProgram
         {
             builder.WebHost.UseUrls("http://127.0.0.1:5180");
         }
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddSingleton<Cloud>();
         var app = builder.Build();
 
