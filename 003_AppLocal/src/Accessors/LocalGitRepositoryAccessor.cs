@@ -2,6 +2,7 @@ using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.LocalGit;
 using LibGit2Sharp;
+using LibGit2Sharp.Handlers;
 
 namespace App.Local.Accessors;
 
