@@ -52,7 +52,7 @@ public class AzureResourceEngine
         // The Microsoft.Web provider must be registered on the subscription before the static site
         // is created, so this waits until registration completes.
         await _azureSdkAccessor.EnsureMicrosoftWebResourceProviderRegisteredAsync(
-            subscriptionId, waitUntilRegistered: true, tenantId: tenantId);
+            subscriptionId, waitForCompletion: true, tenantId: tenantId);
 
         // Any fallback behaviour belongs to the accessor; its DTO is passed through unchanged.
         var swa = await _azureSdkAccessor.CreateStaticWebAppWithFallbackAsync(
@@ -72,7 +72,7 @@ public class AzureResourceEngine
         // Same ordering as the other create calls: register the Microsoft.Web provider first and
         // wait for it to finish.
         await _azureSdkAccessor.EnsureMicrosoftWebResourceProviderRegisteredAsync(
-            subscriptionId, waitUntilRegistered: true, tenantId: tenantId);
+            subscriptionId, waitForCompletion: true, tenantId: tenantId);
 
         // The location is fixed here, so every plan created through this method lands in Central
         // US whatever the resource group's region.
@@ -94,7 +94,7 @@ public class AzureResourceEngine
         // Registration runs against the request's subscription and tenant before the site is
         // created.
         await _azureSdkAccessor.EnsureMicrosoftWebResourceProviderRegisteredAsync(
-            request.SubscriptionId, waitUntilRegistered: true, tenantId: request.TenantId);
+            request.SubscriptionId, waitForCompletion: true, tenantId: request.TenantId);
 
         var output = await _azureSdkAccessor.CreateLinuxWebAppAsync(
             request.SubscriptionId, request.ResourceGroupName, request.AppServiceName,

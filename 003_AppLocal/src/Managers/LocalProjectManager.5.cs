@@ -22,7 +22,7 @@ public partial class LocalProjectManager : IManagerService
     /// provisioning, Supabase provisioning, cloud finalize, Supabase finalize, final save. Any
     /// failure yields one FailWith result and ends the stream, so later stages never run.
     /// </summary>
-    public async IAsyncEnumerable<EnvironmentOperationProgressDto> CreateEnvironmentAsync(CreateEnvironmentRequest request)
+    public async IAsyncEnumerable<EnvironmentOperationProgressDto> CreateEnvironmentAsync(CreateEnvironmentRequestDto request)
     {
         var localizer = await _localizerFactory.CreateAsync();
         var progress = new EnvironmentOperationProgressDto
@@ -51,7 +51,7 @@ public partial class LocalProjectManager : IManagerService
             yield break;
         }
 
-        var isZensaVexDeployment = existingProject.DeploymentProvider == DeploymentProviderType.ZensaVex;
+        var isZensaVexDeployment = existingProject.DeploymentProvider == DeploymentProviderType.ZensaVexCloud;
 
         EnvironmentOperationStepDto? preflightStep = new EnvironmentOperationStepDto
         {
@@ -327,4 +327,64 @@ public partial class LocalProjectManager : IManagerService
         // This is reached only when every stage and the final save have succeeded.
         yield return progress.Finalize();
     }
+
+    /// <summary>
+    /// Copies the project's LLM settings (config values whose name starts with "Llm") onto the
+    /// environment, replacing the environment's own value so every environment uses the project's.
+    /// </summary>
+    private static void PopulateLlmValuesForEnvironment(ProjectFullDto project, ProjectEnvironmentDto environment)
+    {
+        environment.ConfigValues ??= [];
+        foreach (var llm in (project.ConfigValues ?? []).Where(c => c.Name.StartsWith("Llm", StringComparison.OrdinalIgnoreCase)))
+        {
+            environment.ConfigValues.RemoveAll(c => string.Equals(c.Name, llm.Name, StringComparison.OrdinalIgnoreCase) && c.Type == llm.Type);
+            environment.ConfigValues.Add(new ConfigValueDto(llm.Name, llm.Type, llm.IsSecret ? string.Empty : llm.Value, llm.IsSecret, llm.SecretId, llm.Description));
+        }
+    }
+
+    /// <summary>
+    /// The environment's values: the project's own ones it lacks, the app metadata and the API URL.
+    /// </summary>
+    private static void ComposeEnvironmentValues(ProjectFullDto project, ProjectEnvironmentDto environment)
+    {
+        MergeProjectConfigValues(project, environment);
+        ApplyAppMetadataConfigValues(project, environment);
+        ApplyApiUrlConfigValue(environment);
+    }
+
+    /// <summary>
+    /// Fills the link values the environment declares with its resources' addresses: the Supabase
+    /// URL from the project ref, the front end URL from the Static Web App or the cloud domain.
+    /// </summary>
+    private static void PopulateConnectionLinkValuesForEnvironment(ProjectEnvironmentDto environment)
+    {
+        var supabaseUrl = string.IsNullOrWhiteSpace(environment.SupabaseProjectRef) ? string.Empty : $"https://{environment.SupabaseProjectRef}.supabase.co";
+        var frontEndUrl = !string.IsNullOrWhiteSpace(environment.AzureStaticWebAppUrl)
+            ? UrlUtility.EnsureHttpsUrl(environment.AzureStaticWebAppUrl)
+            : string.IsNullOrWhiteSpace(environment.ZensaVexCloudDomainName) ? string.Empty : UrlUtility.EnsureHttpsUrl(environment.ZensaVexCloudDomainName);
+        foreach (var value in environment.ConfigValues ?? [])
+        {
+            var link = value.Name.ToUpperInvariant() switch
+            {
+                "SUPABASEURL" or "VITE_SUPABASE_URL" => supabaseUrl,
+                "FRONTENDURL" or "VITE_APP_URL" => frontEndUrl,
+                _ => null
+            };
+            if (!string.IsNullOrWhiteSpace(link))
+                value.Value = link;
+        }
+    }
+
+    /// <summary>
+    /// The single item UpdateEnvironmentResourceSkuAsync answers: completed, with the outcome and
+    /// its message (as the error when it failed).
+    /// </summary>
+    private static EnvironmentOperationProgressDto SkuUpdateResult(bool success, string? message, bool azureReauthRequired) => new()
+    {
+        Completed = true,
+        Success = success,
+        AzureReauthRequired = azureReauthRequired,
+        ErrorMessage = success ? null : message,
+        Steps = string.IsNullOrWhiteSpace(message) ? [] : [new EnvironmentOperationStepDto { StepName = message, IsCompleted = success, ErrorMessage = success ? null : message }]
+    };
 }

@@ -344,7 +344,7 @@ namespace App.Local.Managers
 
 			EnvironmentOperationProgressDto? cleanupProgress = null;
 			// ── Resource group deletion (Azure only) ─────────────────────
-			if (activeProject.DeploymentProvider.GetValueOrDefault() == DeploymentProviderType.AzureAppServicePlan)
+			if (activeProject.DeploymentProvider.GetValueOrDefault() == DeploymentProviderType.Azure)
 			{
 				cleanupProgress = await _environmentCleanupEngine.CleanupAzureResourceGroupIfUnusedAsync(activeProject, provisioningInfo);
 			}

@@ -74,7 +74,7 @@ public partial class LocalProjectManager
 
         yield return progress;
 
-        if (HasStepFailure(startDeployEnvironmentStep))
+        if (HasStepError(startDeployEnvironmentStep))
         {
             yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment));
             yield break;
@@ -139,9 +139,9 @@ public partial class LocalProjectManager
                 if (needsInstallResult)
                 {
                     var installResult = await NodeProcessAccessor.RunNpmInstallAsync(reactAppPath, CancellationToken.None);
-                    if (!installResult.Success)
+                    if (!installResult.ok)
                     {
-                        throw new Exception(installResult.StdErr);
+                        throw new Exception(installResult.stderr);
                     }
                 }
 
@@ -160,11 +160,11 @@ public partial class LocalProjectManager
                 var buildResult = await NodeProcessAccessor.RunNpmCommandAsync(
                     reactAppPath,
                     $"run {npmScript} -- {outputArg}", CancellationToken.None, null, localizer);
-                if (!buildResult.Success)
+                if (!buildResult.ok)
                 {
                     // Both streams are kept because npm build tools may print the useful failure
                     // text to either; empty ones are dropped so the message has no blank lines.
-                    throw new Exception(string.Join("\n", new[] { buildResult.StdOut, buildResult.StdErr }.Where(s => !string.IsNullOrWhiteSpace(s))));
+                    throw new Exception(string.Join("\n", new[] { buildResult.stdout, buildResult.stderr }.Where(s => !string.IsNullOrWhiteSpace(s))));
                 }
 
                 startDeployEnvironmentStep.IsCompleted = true;
@@ -176,7 +176,7 @@ public partial class LocalProjectManager
 
             yield return progress;
 
-            if (HasStepFailure(startDeployEnvironmentStep))
+            if (HasStepError(startDeployEnvironmentStep))
             {
                 yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage ?? localizer.T(LocalStringKey.Project_FailedToBuildDesktopArtifact));
                 yield break;
@@ -323,5 +323,16 @@ public partial class LocalProjectManager
             // item of the stream.
             yield return progress;
         }
+    }
+
+    /// <summary>
+    /// Ends the shared deployment progress as failed with the message and returns it.
+    /// </summary>
+    private static EnvironmentOperationProgressDto FailEnvironmentDeployment(EnvironmentOperationProgressDto progress, string message)
+    {
+        progress.Completed = true;
+        progress.Success = false;
+        progress.ErrorMessage = message;
+        return progress;
     }
 }

@@ -274,7 +274,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
         }
 
         // 2) Append environment record and Persist to ProjectEnvironments
-        if (project.Environments.All(e => e.Name != context.Request.EnvironmentName))
+        if (project.Environments.All(e => !e.Name.Equals(context.Request.EnvironmentName, StringComparison.OrdinalIgnoreCase)))
         {
             // The record is added to the list before it is saved, so it remains in memory even if
             // the save below fails.
