@@ -85,6 +85,8 @@ public enum LocalStringKey
     [English("Unknown App Service plan size '{0}'.")] Azure_UnknownAppServicePlanBucket,
     [English("Deleting the Azure App Service plan failed: {0}")] Cleanup_DeleteAzureAppServicePlanFailed,
     [English("Delete the Azure App Service plan")] Cleanup_DeleteAzureAppServicePlanStep,
+    [English("Deleting the Azure resource group failed: {0}")] Cleanup_DeleteAzureResourceGroupFailed,
+    [English("Delete the Azure resource group")] Cleanup_DeleteAzureResourceGroupStep,
     [English("Deleting the Azure Static Web App failed: {0}")] Cleanup_DeleteAzureStaticWebAppFailed,
     [English("Delete the Azure Static Web App")] Cleanup_DeleteAzureStaticWebAppStep,
     [English("Deleting the Azure Web App failed: {0}")] Cleanup_DeleteAzureWebAppFailed,
