@@ -3,9 +3,7 @@ using Azure.ResourceManager.AppService;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.Environments;
-using Contracts.Dto.Git;
 using Contracts.Dto.Projects;
-using Contracts.Dto.Workspaces;
 using LibGit2Sharp;
 using LibGit2Sharp.Handlers;
 using Microsoft.AspNetCore.Http;
@@ -24,7 +22,7 @@ using System.Security.Cryptography;
 using System.Xml.Linq;
 using Contracts.Domain;
 using Microsoft.AspNetCore.Http.Features;
-using App.Local.AzureApi;
+using App.Local.Engines.EnvironmentProvisioning;
 using App.Local.Utilities.I18n;
 using Azure;
 
