@@ -42,6 +42,7 @@ public static class StandInProgram
         // ==== coding ====
 
         // ==== envs ====
+        app.MapResourceManagerEnvs();
 
         // ==== codeintel ====
 

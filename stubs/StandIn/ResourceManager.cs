@@ -96,9 +96,9 @@ public static class ResourceManagerEnvs
     private static IResult ArmError(int status, string code, string message) =>
         Results.Json(new { error = new { code, message } }, statusCode: status);
 
-    public static void MapResourceManagerEnvs(this WebApplication app, AzureDirectory directory)
+    public static void MapResourceManagerEnvs(this WebApplication app)
     {
-        _directory = directory;
+        _directory = app.Services.GetRequiredService<AzureDirectory>();
         app.MapGet("/subscriptions/{sub}/providers/Microsoft.Authorization/permissions", (HttpContext http, string sub) =>
         {
             if (Denied(http, sub) is { } denied) return denied;

@@ -9,5 +9,11 @@ public enum ConfigType
     FrontEnd,
 
     /// <summary>Backend tool config - defines how backend changes are validated.</summary>
-    BackEnd
+    BackEnd,
+
+    /// <summary>A project or environment value: backend app setting, frontend env variable, environment setting, or enum.</summary>
+    AppSetting,
+    EnvVar,
+    EnvironmentSetting,
+    Enum
 }
