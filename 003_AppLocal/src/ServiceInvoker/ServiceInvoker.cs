@@ -59,7 +59,7 @@ public static class ServiceInvokerEndpoints
             MethodName = method.Name,
             TraceId = context.TraceIdentifier,
             RequestHeaders = context.Request.Headers.Where(h => h.Key != "Authorization").ToDictionary(h => h.Key, h => h.Value.ToString()),
-            ResponseTypeName = method.ReturnType.Name,
+            ResponseTypeName = (method.ReturnType.IsGenericType ? method.ReturnType.GetGenericArguments()[0] : method.ReturnType).Name,
             Service = "App.Local"
         };
 
