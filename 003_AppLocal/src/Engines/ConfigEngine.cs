@@ -56,7 +56,7 @@ public class ConfigEngine
 
     private static void Edit(string projectRoot, ConfigValue meta, Action<JsonObject, string> editJson, Action<List<string>> editEnv)
     {
-        if (meta.Type == ConfigType.BackEnd)
+        if (meta.Type is ConfigType.AppSetting or ConfigType.BackEnd)
         {
             var services = Path.Combine(projectRoot, "Services");
             if (!Directory.Exists(services)) return;
