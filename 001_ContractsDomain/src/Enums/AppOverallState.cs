@@ -10,6 +10,6 @@ public enum AppOverallState
     Starting,
     Running,
     Partial,
-    NeedsFix,
+    Error,
     Stopping
 }

@@ -1,10 +1,10 @@
 namespace Contracts.Domain.Enums;
 
 /// <summary>
-/// ResumeTask is zero and is the default when no kind is set.
+/// StartTask is zero and is the default when no kind is set.
 /// </summary>
 public enum GitCheckoutBlockedCtaKind
 {
-    ResumeTask,
+    StartTask,
     ContinueReview
 }

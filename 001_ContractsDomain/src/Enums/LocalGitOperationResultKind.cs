@@ -11,5 +11,6 @@ public enum LocalGitOperationResultKind
     /// </summary>
     Success,
     Conflict,
-    HandledFailure
+    HandledFailure,
+    UncommittedChangesPresent
 }

@@ -6,11 +6,11 @@ namespace Contracts.Domain.Enums;
 public enum SubsystemState
 {
     /// <summary>
-    /// Idle is zero, so an unset subsystem reads as idle.
+    /// Off is zero, so an unset subsystem reads as off.
     /// </summary>
-    Idle,
+    Off,
     Starting,
     Running,
     Error,
-    Stopped
+    Stopping
 }

@@ -3,10 +3,10 @@ namespace Contracts.Domain.Enums;
 public enum TaskStatus
 {
     /// <summary>
-    /// InReview and NeedsChanges come after Complete, so numeric order does not follow the workflow
+    /// InReview and Reopened come after Complete, so numeric order does not follow the workflow
     /// order.
     /// </summary>
-    Planned,
+    ToStart,
     InProgress,
     MergeBlocked,
     Complete,
@@ -14,5 +14,5 @@ public enum TaskStatus
     InReview,
 
     //state where bug fixer finds back issues
-    NeedsChanges
+    Reopened
 }

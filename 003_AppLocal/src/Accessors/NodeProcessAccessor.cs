@@ -763,7 +763,7 @@ public class NodeProcessAccessor
                 Success = false,
                 Diagnostics = new List<TypeScriptDiagnostic>
                 {
-                    new() { Category = ErrorSeverity.error.ToString(), Message = toolsReady.Details }
+                    new() { Category = ErrorSeverity.Error.ToString(), Message = toolsReady.Details }
                 }
             };
         }
@@ -776,7 +776,7 @@ public class NodeProcessAccessor
                 Success = false,
                 Diagnostics = new List<TypeScriptDiagnostic>
                 {
-                    new() { Category = ErrorSeverity.error.ToString(), Message = string.Format(localizer.T(LocalStringKey.Node_FrontendDirectoryNotFound), reactAppDir) }
+                    new() { Category = ErrorSeverity.Error.ToString(), Message = string.Format(localizer.T(LocalStringKey.Node_FrontendDirectoryNotFound), reactAppDir) }
                 }
             };
         }
@@ -794,7 +794,7 @@ public class NodeProcessAccessor
                     {
                         new()
                         {
-                            Category = ErrorSeverity.error.ToString(),
+                            Category = ErrorSeverity.Error.ToString(),
                             Message = string.Format(localizer.T(LocalStringKey.Node_NpmInstallFailedReason), installReason)
                         }
                     },
@@ -815,7 +815,7 @@ public class NodeProcessAccessor
                 {
                     new()
                     {
-                        Category = ErrorSeverity.error.ToString(),
+                        Category = ErrorSeverity.Error.ToString(),
                         Message = string.IsNullOrWhiteSpace(result.error)
                             ? localizer.T(LocalStringKey.Node_TypecheckFailedSeeOutput)
                             : result.error

@@ -279,7 +279,7 @@ namespace App.Local.Managers
             // Secrets are fetched only when both ProjectId and TaskId are non-empty. Any failure
             // leaves secrets null, and the loops then run without extra environment variables.
             if (request.ProjectId is { } pid && pid != Guid.Empty &&
-                request.TaskId != Guid.Empty)
+                request.TaskId is { } tid && tid != Guid.Empty)
             {
                 try
                 {
@@ -289,7 +289,7 @@ namespace App.Local.Managers
                         argument: new GetTaskSecretsForLocalRunRequestDto
                         {
                             ProjectId = pid,
-                            TaskId = request.TaskId ?? Guid.Empty
+                            TaskId = tid
                         },
                         false,
                         true,
@@ -888,9 +888,9 @@ namespace App.Local.Managers
                                             var reactAppDir = Path.Combine(projectRoot, "react-app");
                                             var (proc, job) = NodeProcessAccessor.StartElectronAsync(
                                                 reactAppDir: reactAppDir,
-                                                viteUrl: started.Url,
-                                                loc: loc,
-                                                ct: ct);
+                                                electronStartUrl: started.Url,
+                                                localizer: loc,
+                                                cancellationToken: ct);
 
                                             _electronProcessId = proc.Id;
                                             _electronJob = job; // dispose at full stop

@@ -167,7 +167,7 @@ public class LocalTaskManager : IManagerService
                 new CreateThreadRequestDto
                 {
                     ProjectId = request.ProjectId,
-                    AgentType = AgentType.BuildingTasks,
+                    AgentType = AgentType.CodingAgent,
                     TaskId = request.TaskId
                 });
 
@@ -340,6 +340,13 @@ public class LocalTaskManager : IManagerService
                 ArchitectureModelFileTree = architectureFileTree
             };
         }
+
+        // The trees are built again now that the task branch is checked out and overlaid.
+        fullDirectory = _directoryEngine.ParseDirectory(projectRoot, projectRoot);
+        changedFileMap = _gitAccessor.GetChangedFileMap(projectRoot);
+        physicalFileTree = _architectureEngine.MarkChangeFiles(_architectureEngine.GetDtoFromDirectory(fullDirectory), changedFileMap);
+        architectureFileTree = _architectureEngine.MarkChangeFiles(_architectureEngine.GetProjectFileTreeFromArchitectureModel(
+            _architectureEngine.GetArchitectureModelFromDirectory(fullDirectory, _global), projectRoot), changedFileMap);
 
         // Step 3: only after local success, persist cloud state for NEW work
         if (isNewBranch)
@@ -629,14 +636,13 @@ public class LocalTaskManager : IManagerService
                 });
 
             var configCompletionResult = configCompletion;
-            // A null response makes the condition false, so a missing cloud reply is treated as
-            // success on both the config-only path and the merge path.
-            if (!configCompletionResult?.Success ?? false)
+            // A missing cloud reply counts as a failed completion.
+            if (configCompletionResult?.Success != true)
             {
                 return new TaskCompletionResultDto
                 {
                     Success = false,
-                    Message = configCompletionResult.Message,
+                    Message = configCompletionResult?.Message ?? string.Empty,
                     BackendBuild = backendBuild,
                     FrontendBuild = frontendBuild,
                     CommitSha = null,
@@ -740,7 +746,7 @@ public class LocalTaskManager : IManagerService
                 Message = string.Format(t.T(LocalStringKey.Task_CannotCompleteTaskWithReason), string.Join(" ", errorParts)),
                 BackendBuild = backendBuild,
                 FrontendBuild = frontendBuild,
-                CommitSha = null
+                CommitSha = commitSha
             };
         }
 
