@@ -19,8 +19,8 @@ public class ArchitectureEngine
     public FileTreeDirectoryDto GetDtoFromDirectory(DirectoryNode directory) => new()
     {
         Name = directory.Name ?? string.Empty,
-        Subdirectories = directory.Subdirectories.Select(GetDtoFromDirectory).ToList(),
-        Files = directory.Files.Select(f => ToFile(f.RelativePath ?? f.Name ?? string.Empty)).ToList()
+        Children = directory.Subdirectories.Select(GetDtoFromDirectory).ToList(),
+        ChangedFiles = directory.Files.Select(f => ToFile(f.RelativePath ?? f.Name ?? string.Empty)).ToList()
     };
 
     /// <summary>
@@ -38,9 +38,9 @@ public class ArchitectureEngine
 
         void Mark(FileTreeDirectoryDto dir)
         {
-            foreach (var file in dir.Files)
+            foreach (var file in dir.ChangedFiles)
                 file.DiffState = changes.TryGetValue(Normalize(file.FilePath), out var diff) ? diff : DiffType.None;
-            foreach (var sub in dir.Subdirectories)
+            foreach (var sub in dir.Children)
                 Mark(sub);
         }
     }
@@ -136,11 +136,14 @@ public class ArchitectureEngine
         {
             var files = paths.OrderBy(p => p, StringComparer.OrdinalIgnoreCase).Select(ToFile).ToList();
             if (files.Count > 0)
-                parent.Subdirectories.Add(new FileTreeDirectoryDto { Name = name, Files = files });
+                parent.Children.Add(new FileTreeDirectoryDto { Name = name, ParentDirectory = parent, ChangedFiles = files });
         }
 
-        if (groupName != null && parent.Subdirectories.Count > 0)
-            root.Subdirectories.Add(parent);
+        if (groupName != null && parent.Children.Count > 0)
+        {
+            parent.ParentDirectory = root;
+            root.Children.Add(parent);
+        }
     }
 
     private static FileTreeFileDto ToFile(string relativePath) => new()
