@@ -113,8 +113,117 @@ public class Cloud
     }
 
     // ==== tasks ====
+    /// <summary>Tasks the cloud planned, by id (a test adds them with <see cref="AddTask"/>), with their project.</summary>
+    public Dictionary<Guid, (Guid ProjectId, Contracts.Dto.Tasks.PlannedTaskDto Task)> PlannedTasks { get; } = new();
+    /// <summary>Agent threads by id with the messages appended to them.</summary>
+    public Dictionary<Guid, List<object>> Threads { get; } = new();
+    /// <summary>Per-project environment values for local runs, set by a test's own call.</summary>
+    public Dictionary<Guid, Contracts.Dto.Tasks.TaskSecretsForLocalRunDto> LocalRunSecrets { get; } = new();
+    /// <summary>Projects whose active task-planning thread was cleared.</summary>
+    public HashSet<Guid> ClearedPlanningThreads { get; } = new();
+
+    public Contracts.Dto.Tasks.PlannedTaskDto AddTask(Guid projectId, string name, Guid? assignedToUserId, List<ConfigDiffDto>? configDiffs = null)
+    {
+        var task = new Contracts.Dto.Tasks.PlannedTaskDto
+        {
+            Id = Guid.NewGuid(), Name = name, AssignedToUserId = assignedToUserId, Status = Contracts.Domain.Enums.TaskStatus.ToStart,
+            ConfigDiffs = configDiffs ?? new()
+        };
+        PlannedTasks[task.Id] = (projectId, task);
+        return task;
+    }
+
+    /// <summary>The task of this project; a completed task is no longer served.</summary>
+    private Contracts.Dto.Tasks.PlannedTaskDto? FindTask(Guid projectId, Guid taskId) =>
+        PlannedTasks.TryGetValue(taskId, out var t) && t.ProjectId == projectId && t.Task.Status != Contracts.Domain.Enums.TaskStatus.Complete ? t.Task : null;
+
     private void Tasks()
     {
+        On<TaskRequestDto>("TaskManager", "GetTask", (r, _) => FindTask(r.ProjectId, r.TaskId));
+        On<AddThreadToTaskRequestDto>("TaskManager", "AddThreadToTask", (r, _) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null || !Threads.ContainsKey(r.ThreadId)) return new OperationResultDto { Success = false, Message = "Task or thread not found." };
+            task.ImplementationThreads.Add(new Contracts.Dto.Chat.ThreadSummaryDto { ThreadId = r.ThreadId, LastUpdated = DateTime.UtcNow });
+            return new OperationResultDto { Success = true };
+        });
+        On<Contracts.Dto.Tasks.MarkTaskInProgressRequestDto>("TaskManager", "MarkTaskInProgress", (r, _) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null) return new OperationResultDto { Success = false, Message = "Task not found." };
+            task.BranchName = r.BranchName;
+            task.Status = Contracts.Domain.Enums.TaskStatus.InProgress;
+            return new OperationResultDto { Success = true };
+        });
+        On<Contracts.Dto.Tasks.CompleteTaskRequestDto>("TaskManager", "CompleteTask", (r, userId) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null) return new Contracts.Dto.Tasks.CompleteTaskResponseDto { Success = false, Message = "Task not found." };
+            if (task.AssignedToUserId != userId) return new Contracts.Dto.Tasks.CompleteTaskResponseDto { Success = false, Message = "Only the assigned user can complete the task." };
+            var error = r.RepositoryChangesReadyForMerge ? MergeIntoMain(r.ProjectId, task.BranchName!, userId) : null;
+            if (error != null)
+            {
+                task.Status = Contracts.Domain.Enums.TaskStatus.MergeBlocked;
+                return new Contracts.Dto.Tasks.CompleteTaskResponseDto { Success = false, Message = error };
+            }
+            task.Status = Contracts.Domain.Enums.TaskStatus.Complete;
+            return new Contracts.Dto.Tasks.CompleteTaskResponseDto { Success = true, RepositoryChangesMerged = r.RepositoryChangesReadyForMerge };
+        });
+        On<Contracts.Dto.Chat.Runner.CreateThreadRequestDto>("ThreadRunnerManager", "CreateThread", (r, _) =>
+        {
+            var id = Guid.NewGuid();
+            Threads[id] = new List<object>();
+            return new Contracts.Dto.Chat.Runner.CreateThreadResponseDto { Success = true, ThreadId = id.ToString() };
+        });
+        On<Contracts.Dto.Chat.Runner.GetThreadSnapshotRequestDto>("ThreadRunnerManager", "GetThreadSnapshot", (r, _) =>
+            Guid.TryParse(r.ThreadId, out var id) && Threads.TryGetValue(id, out var messages)
+                ? new Contracts.Dto.Chat.Runner.ThreadSnapshotDto { ThreadId = r.ThreadId, Messages = messages.ToList() }
+                : null);
+        On<Contracts.Dto.Chat.AddSystemMessageToThreadRequestDto>("ThreadRunnerManager", "AppendSystemMessage", (r, _) =>
+        {
+            if (!Guid.TryParse(r.ThreadId, out var id) || !Threads.TryGetValue(id, out var messages))
+                return new Contracts.Dto.Chat.AddSystemMessageToThreadResponseDto { Success = false, ErrorMessage = "Thread not found." };
+            messages.Add(new Dictionary<string, string> { ["Type"] = "SystemMessageDto", ["Content"] = r.Content });
+            return new Contracts.Dto.Chat.AddSystemMessageToThreadResponseDto { Success = true };
+        });
+        On<ProjectIdDto>("ProjectManager", "ClearActiveTaskPlanningThreadAsync", (r, _) =>
+        {
+            ClearedPlanningThreads.Add(r.ProjectId);
+            return new OperationResultDto { Success = true };
+        });
+        On<Contracts.Dto.Tasks.GetTaskSecretsForLocalRunRequestDto>("ProjectManager", "GetSecretsForLocalRunAsync", (r, _) =>
+            LocalRunSecrets.TryGetValue(r.ProjectId, out var secrets) ? secrets : new Contracts.Dto.Tasks.TaskSecretsForLocalRunDto { BackEndEnvVars = new(), FrontEndEnvVars = new() });
+    }
+
+    /// <summary>
+    /// Merges the task branch into main in the project's bare repository on the git host (a merge
+    /// commit made without a work tree); answers the error, or null when merged.
+    /// </summary>
+    private string? MergeIntoMain(Guid projectId, string branch, Guid? userId)
+    {
+        // The project's repository is read through the cloud's own GetProjectFull handler.
+        var project = _handlers.TryGetValue("ProjectManager/GetProjectFull", out var getProject)
+            ? getProject(JsonSerializer.Serialize(new ProjectIdDto { ProjectId = projectId }, StandInProgram.Json), userId) as ProjectFullDto
+            : null;
+        if (project == null) return "Project not found.";
+        var repo = GitHost.RepoPath(project.GiteaRepoOwner, project.GiteaRepoName);
+        var (treeOk, tree) = RunGit(repo, "merge-tree", "--write-tree", "refs/heads/main", $"refs/heads/{branch}");
+        if (!treeOk) return $"Merge conflict between {branch} and main: {tree}";
+        var (commitOk, commit) = RunGit(repo, "-c", "user.name=Cloud", "-c", "user.email=cloud@standin.local",
+            "commit-tree", tree.Split('\n')[0], "-p", "refs/heads/main", "-p", $"refs/heads/{branch}", "-m", $"Merge {branch} into main");
+        if (!commitOk) return commit;
+        var (refOk, refOut) = RunGit(repo, "update-ref", "refs/heads/main", commit);
+        return refOk ? null : refOut;
+    }
+
+    private static (bool Ok, string Output) RunGit(string repo, params string[] args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = repo };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode == 0, output.Trim());
     }
 
     // ==== coding ====
