@@ -1,21 +1,12 @@
-using App.Local.Configuration;
 using App.Local.Engines;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
-using App.Local.Utilities.Languages;
 using App.ServiceInvoker.Interfaces;
-using Azure.Core;
 using Contracts.Domain;
 using Contracts.Domain.Database;
 using Contracts.Domain.Enums;
-using Contracts.Domain.Http;
-using Contracts.Domain.Semantic;
-using Contracts.Domain.Tools;
 using Contracts.Dto;
-using Contracts.Dto.Agents.Router;
-using Contracts.Dto.Architect;
 using Contracts.Dto.RepoFs;
-using LibGit2Sharp;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -37,31 +28,13 @@ namespace App.Local.Managers;
 public partial class CodingManager : IManagerService
 {
     /// <summary>
-    /// Recursively writes one directory node and its children into <paramref name="state"/>: immediate
-    /// subdirectories first (sorted by name), then immediate files (sorted by name). Each entry is
-    /// prefixed with <c>indentLevel * 2</c> spaces; subdirectories end with <c>/</c>, files do not.
-    /// </summary>
-    private static void WriteDirectoryNode(DirectoryNode node, int indentLevel, ref TreeFormatState state) {
-        var pad = new string(' ', indentLevel * 2);
-        // Names are sorted case-insensitively, so the order stays the same across platforms; names
-        // differing only in case have no fixed order among themselves.
-        foreach (var sub in node.Subdirectories.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase)) {
-            state.sb.Append(pad).Append(sub.Name).AppendLine("/");
-            WriteDirectoryNode(sub, indentLevel + 1, ref state);
-        }
-        foreach (var file in node.Files.OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)) {
-            state.sb.Append(pad).AppendLine(file.Name);
-        }
-    }
-
-    /// <summary>
     /// Normalises a path to forward slashes and strips any leading <c>/</c>.
     /// </summary>
-    internal static string NormalisePath(string path) => (path ?? string.Empty).Replace('\\', '/').TrimStart('/');
+    internal static string Norm(string? path) => (path ?? string.Empty).Replace('\\', '/').TrimStart('/');
 
     /// <summary>
     /// Returns <see langword="true"/> when <paramref name="normalizedFile"/> equals or sits underneath
-    /// the prefix <paramref name="normalizedDir"/> (both already normalised with <see cref="NormalisePath"/>).
+    /// the prefix <paramref name="normalizedDir"/> (both already normalised with <see cref="Norm"/>).
     /// A trailing slash on the prefix is tolerated.
     /// </summary>
     internal static bool PathStartsWithPrefix(string normalizedFile, string normalizedDir) {
@@ -83,41 +56,19 @@ public partial class CodingManager : IManagerService
     /// directory prefixes the caller supplied. Priority order: frontend zones first, then backend
     /// tiers, then contracts, then <c>"Other"</c> for any path that hit no zone at all.
     /// </summary>
-    private static string ClassifyPath(string normalizedFile, ref FormattingSettings settings) {
+    private static string ClassifyFileIntoBucket(string normalizedFile, List<string> managerPrefixes, List<string> enginePrefixes, List<string> accessorPrefixes,
+        List<string> utilityPrefixes, List<string> contractPrefixes, string viewPrefix, string componentPrefix, string storePrefix) {
         // The order of the checks decides the bucket for overlapping prefixes: the first match
         // wins, so a view folder nested inside a manager prefix still counts as Views.
-        if (PathStartsWithPrefix(normalizedFile, settings.viewPrefix)) return "Views";
-        if (PathStartsWithPrefix(normalizedFile, settings.componentPrefix)) return "Components";
-        if (PathStartsWithPrefix(normalizedFile, settings.storePrefix)) return "Stores";
-        if (settings.managerPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Managers";
-        if (settings.enginePrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Engines";
-        if (settings.accessorPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Accessors";
-        if (settings.utilityPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Utilities";
-        if (settings.contractPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Contracts";
+        if (PathStartsWithPrefix(normalizedFile, viewPrefix)) return "Views";
+        if (PathStartsWithPrefix(normalizedFile, componentPrefix)) return "Components";
+        if (PathStartsWithPrefix(normalizedFile, storePrefix)) return "Stores";
+        if (managerPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Managers";
+        if (enginePrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Engines";
+        if (accessorPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Accessors";
+        if (utilityPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Utilities";
+        if (contractPrefixes.Any(p => PathStartsWithPrefix(normalizedFile, p))) return "Contracts";
         return "Other";
-    }
-
-    /// <summary>
-    /// Adds a section named <paramref name="sectionName"/> to the root's <c>Subdirectories</c> — one
-    /// nested subdirectory per populated bucket, in the supplied <paramref name="ordered"/> sequence,
-    /// with files sorted by path. Buckets with zero files are skipped; if every bucket is empty the
-    /// whole section is skipped too.
-    /// </summary>
-    private static void BuildFileTreeZoneSection(string sectionName, Dictionary<string, List<FileTreeFileDto>> sectionBucketMap, string[] ordered, ref FormattingSettings settings) {
-        var sectionDir = new FileTreeDirectoryDto { Name = sectionName };
-        foreach (var bucket in ordered) {
-            // Buckets absent from ordered are never emitted, even if they hold files.
-            if (sectionBucketMap.TryGetValue(bucket, out var files) && files.Count > 0) {
-                sectionDir.Subdirectories.Add(new FileTreeDirectoryDto {
-                    Name = bucket,
-                    Files = files.OrderBy(f => f.FilePath, StringComparer.OrdinalIgnoreCase).ToList()
-                });
-            }
-        }
-        // A section is added to the root only when at least one of its buckets had files.
-        if (sectionDir.Subdirectories.Count > 0) {
-            settings.root.Subdirectories.Add(sectionDir);
-        }
     }
 
     /// <summary>
@@ -127,11 +78,11 @@ public partial class CodingManager : IManagerService
     internal static string NormalizeRelativePath(string rel) => PathUtility.NormalizePath(rel).TrimStart('/');
 
     /// <summary>
-    /// Validates and resolves <paramref name="relativePath"/> against the request-scoped project
-    /// root. Throws <see cref="InvalidOperationException"/> when the path is missing, rooted, or
+    /// Validates and resolves <paramref name="relativePath"/> against <paramref name="projectRoot"/>.
+    /// Throws <see cref="InvalidOperationException"/> when the path is missing, rooted, or
     /// escapes the repository.
     /// </summary>
-    private string ResolveAndValidatePath(string relativePath, ref BatchedRepoFsWorkingState s) {
+    private string ResolveProjectPath(string projectRoot, string relativePath) {
         if (string.IsNullOrWhiteSpace(relativePath)) {
             throw new InvalidOperationException("Path is required.");
         }
@@ -141,12 +92,13 @@ public partial class CodingManager : IManagerService
             throw new InvalidOperationException("Absolute paths are not allowed.");
         }
 
+        var projectRootFull = Path.GetFullPath(projectRoot);
         // GetFullPath collapses ".." segments before the containment check, so "a/../../x" is
         // caught here rather than slipping past a raw string comparison.
-        var combined = Path.GetFullPath(Path.Combine(s.projectRootFull, rel));
+        var combined = Path.GetFullPath(Path.Combine(projectRootFull, rel));
         // Trimming then re-adding one separator gives the prefix exactly one trailing separator
         // whether or not projectRootFull was stored with one.
-        var rootPrefix = s.projectRootFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var rootPrefix = projectRootFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // Appending a separator to both sides lets the root itself pass (an empty path resolves to
         // the root) while a sibling such as "/repo2" fails against the prefix "/repo/".
         if (!(combined + Path.DirectorySeparatorChar).StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) {
@@ -159,158 +111,103 @@ public partial class CodingManager : IManagerService
     /// <summary>
     /// Throws when <paramref name="relativePath"/> points at a generated TypeScript file.
     /// </summary>
-    private void RejectGeneratedTs(string relativePath, ref BatchedRepoFsWorkingState s) {
+    private void EnsureNotGeneratedFilePath(string relativePath) {
         if (IsGeneratedTsFile(relativePath)) {
-            throw new InvalidOperationException(GetGeneratedFileMessage(s.t, relativePath));
+            throw new InvalidOperationException(GetGeneratedFileMessage(_localizerFactory.Create(), relativePath));
         }
     }
 
     /// <summary>
-    /// Per-request state shared by the batched repository file-system helpers.
+    /// The generated-file message for the first of the operation's file paths that points at a
+    /// generated TypeScript file; null when none does.
     /// </summary>
-    private sealed class BatchedRepoFsWorkingState {
-        /// <summary>Absolute path to the resolved project root.</summary>
-        public string projectRootFull;
+    private string? GetGeneratedPathWarning(BatchedRepoFsToolArgsDto args) {
+        var generated = new[] { args.FilePath, args.SourceFilePath, args.TargetFilePath }
+            .FirstOrDefault(p => !string.IsNullOrWhiteSpace(p) && IsGeneratedTsFile(NormalizeBackendAliasPath(p)));
+        return generated == null ? null : GetGeneratedFileMessage(_localizerFactory.Create(), generated);
+    }
 
-        /// <summary>The current <see cref="CodingManager"/> instance.</summary>
-        public CodingManager self;
+    /// <summary>Normalises a client path of a batched operation (see <see cref="NormalizeRelativePath"/>).</summary>
+    private string NormalizeBackendAliasPath(string? path) => NormalizeRelativePath(path ?? string.Empty);
 
-        /// <summary>Per-request localizer.</summary>
-        public ILocalizer t;
+    /// <summary>Planned existence of the file <paramref name="fullPath"/>, falling back to the disk.</summary>
+    private static bool FileExists(Dictionary<string, bool> plannedDirExists, Dictionary<string, bool> plannedFileExists, string fullPath) =>
+        plannedFileExists.TryGetValue(fullPath, out var v) ? v : BatchedRepoFsFileExistsOnDisk(fullPath);
 
-        /// <summary>Planned directory existence keyed by absolute path.</summary>
-        public Dictionary<string, bool> plannedDirExists;
+    /// <summary>Planned existence of the directory <paramref name="fullPath"/>, falling back to the disk.</summary>
+    private static bool DirectoryExists(Dictionary<string, bool> plannedDirExists, Dictionary<string, bool> plannedFileExists, string fullPath) =>
+        plannedDirExists.TryGetValue(fullPath, out var v) ? v : BatchedRepoFsDirExistsOnDisk(fullPath);
 
-        /// <summary>Planned file existence keyed by absolute path.</summary>
-        public Dictionary<string, bool> plannedFileExists;
+    /// <summary>Marks <paramref name="fullPath"/> as existing/absent in the file overlay for this request.</summary>
+    private static void SetFileStateExists(Dictionary<string, bool> plannedFileExists, string fullPath, bool exists) =>
+        plannedFileExists[fullPath] = exists;
 
-        /// <summary>True after the code-generation workspace has been loaded for this request.</summary>
-        public bool codegenWorkspaceReady;
+    /// <summary>Marks <paramref name="fullPath"/> as existing/absent in the directory overlay for this request.</summary>
+    private static void SetDirStateExists(Dictionary<string, bool> plannedDirExists, string fullPath, bool exists) =>
+        plannedDirExists[fullPath] = exists;
 
-        /// <summary>Effective per-request project root.</summary>
-        public string projectRoot;
+    /// <summary>Records a file op for the trailing regeneration pass.</summary>
+    private static void QueueRegenForApiPath(List<(int OperationIndex, BatchedRepoFsOperation Operation, string RelativePath, HashSet<string> ParentFolders)> regenRequests,
+        int index, BatchedRepoFsOperation op, string relativeFilePath) {
+        regenRequests.Add((index, op, relativeFilePath, new HashSet<string>(StringComparer.OrdinalIgnoreCase)));
+    }
 
-        /// <summary>Ordered list of (operationIndex, operation type, path, set of manager class names) for regeneration after all ops.</summary>
-        public List<(int Index, BatchedRepoFsOperation Op, string RelativeFilePath, HashSet<string> ManagerClassNames)> regenRequests;
-
-        /// <summary>LIFO stack of closures applied to roll back partially-applied operations on failure.</summary>
-        public Stack<Func<Task>> undoStack;
-
-        /// <summary>Response object the helpers append per-operation results to.</summary>
-        public BatchedRepoFsResponseDto response;
-
-        /// <summary>
-        /// Resolves <paramref name="relativePath"/> against <see cref="projectRootFull"/>, throwing on
-        /// missing or rooted paths and on escapes.
-        /// </summary>
-        internal string ResolvePath(string relativePath) {
-            if (string.IsNullOrWhiteSpace(relativePath)) {
-                throw new InvalidOperationException("Path is required.");
-            }
-
-            var rel = NormalizeRepoRelativePath(relativePath);
-            if (Path.IsPathRooted(rel)) {
-                throw new InvalidOperationException("Absolute paths are not allowed.");
-            }
-
-            // Same containment rule as ResolveAndValidatePath: ".." is resolved first, then the
-            // result must equal the root or sit beneath it.
-            var combined = Path.GetFullPath(Path.Combine(projectRootFull, rel));
-            var rootPrefix = projectRootFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            // The extra separator on combined admits the root itself and rejects sibling folders
-            // that only share a name prefix with the root.
-            if (!(combined + Path.DirectorySeparatorChar).StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) {
-                throw new InvalidOperationException("Path escapes the repository root.");
-            }
-
-            return combined;
-        }
-
-        /// <summary>Throws when <paramref name="relativePath"/> points at a generated TypeScript file.</summary>
-        internal void RejectGenerated(string relativePath) {
-            if (self.IsGeneratedTsFile(relativePath)) {
-                throw new InvalidOperationException(self.GetGeneratedFileMessage(t, relativePath));
+    /// <summary>
+    /// Records a file op for the trailing regeneration pass, together with the manager class names
+    /// declared in <paramref name="relativeFilePath"/> when it belongs to a manager service.
+    /// </summary>
+    private async Task RegenQueueOrFatal(List<(int OperationIndex, BatchedRepoFsOperation Operation, string RelativePath, HashSet<string> ParentFolders)> regenRequests,
+        string projectName, int index, BatchedRepoFsOperation op, string relativeFilePath) {
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Class names are collected only for manager-service files; all other files are queued
+        // with an empty set, so the workspace is never loaded for them.
+        if (TryGetManagerService(relativeFilePath) != null) {
+            await InitializeCodegenWorkspaceAsync(projectName);
+            // The path is combined with RootDir, which InitializeCodegenWorkspaceAsync has just
+            // set to the project root.
+            foreach (var n in await GetManagerClassNamesForFileAsync(Path.Combine(_global.RootDir, relativeFilePath))) {
+                names.Add(n);
             }
         }
+        regenRequests.Add((index, op, relativeFilePath, names));
+    }
 
-        /// <summary>Planned existence of the file <paramref name="fullPath"/>, falling back to the disk.</summary>
-        internal bool PlannedFileExists(string fullPath) =>
-            plannedFileExists.TryGetValue(fullPath, out var v) ? v : BatchedRepoFsFileExistsOnDisk(fullPath);
-
-        /// <summary>Planned existence of the directory <paramref name="fullPath"/>, falling back to the disk.</summary>
-        internal bool PlannedDirExists(string fullPath) =>
-            plannedDirExists.TryGetValue(fullPath, out var v) ? v : BatchedRepoFsDirExistsOnDisk(fullPath);
-
-        /// <summary>Marks <paramref name="fullPath"/> as existing/absent in the file overlay for this request.</summary>
-        internal void SetFilePlanned(string fullPath, bool exists) =>
-            plannedFileExists[fullPath] = exists;
-
-        /// <summary>Marks <paramref name="fullPath"/> as existing/absent in the directory overlay for this request.</summary>
-        internal void SetDirPlanned(string fullPath, bool exists) =>
-            plannedDirExists[fullPath] = exists;
-
-        /// <summary>
-        /// Loads the Roslyn workspace for <see cref="projectRoot"/> once per request.
-        /// </summary>
-        internal async Task EnsureCodegenWorkspaceAsync() {
-            // The flag makes repeat calls within one request cheap; it is set only after every
-            // step succeeds, so a throw leaves it false and the next call retries.
-            if (codegenWorkspaceReady) {
-                return;
+    /// <summary>
+    /// Replays the rollback stack (LIFO) and stamps the response into a failed state with the
+    /// triggering exception's message.
+    /// </summary>
+    private async Task FatalRollbackAsync(Stack<Func<Task>> undoStack, Exception rootError, BatchedRepoFsResponseDto response) {
+        // Undo actions run newest-first so each one sees the state the step after it left
+        // behind.
+        while (undoStack.Count > 0) {
+            var undo = undoStack.Pop();
+            // A failing undo is logged and skipped so that the remaining undos still run; the
+            // stack is always fully drained.
+            try {
+                await undo();
+            } catch (Exception undoEx) {
+                _logger.LogWarning(undoEx, "BatchedRepoFs rollback operation failed.");
             }
-            // This overwrites shared RootDir on the manager instance, not just request state, so
-            // the solution path below is computed for this request's root.
-            self._global.RootDir = projectRoot;
-            await self._roslyn.EnsureWorkspaceForRoot(self._global.GetSolutionFullPath());
-            self.AddOptionalLocalProjectIfExists(self._global);
-            codegenWorkspaceReady = true;
         }
+        response.Success = false;
+        // Only the root error's message reaches the response; undo failures appear only in the
+        // log.
+        response.Error = rootError.Message;
+    }
 
-        /// <summary>Records a file op for the trailing regeneration pass.</summary>
-        internal void AddRegenRequest(int index, BatchedRepoFsOperation op, string relativeFilePath) {
-            regenRequests.Add((index, op, relativeFilePath, new HashSet<string>(StringComparer.OrdinalIgnoreCase)));
+    /// <summary>Undo of an added directory: removes it only while it is still empty.</summary>
+    private static async Task DeleteDirectoryIfEmptyAsync(string fullPath) {
+        await Task.Yield();
+        if (Directory.Exists(fullPath) && !Directory.EnumerateFileSystemEntries(fullPath).Any()) {
+            Directory.Delete(fullPath);
         }
+    }
 
-        /// <summary>
-        /// Records a file op for the trailing regeneration pass, together with the manager class names
-        /// declared in <paramref name="relativeFilePath"/> when it belongs to a manager service.
-        /// </summary>
-        internal async Task AddRegenRequestWithManagersAsync(int index, BatchedRepoFsOperation op, string relativeFilePath) {
-            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Class names are collected only for manager-service files; all other files are queued
-            // with an empty set, so the workspace is never loaded for them.
-            if (self.TryGetManagerService(relativeFilePath) != null) {
-                await EnsureCodegenWorkspaceAsync();
-                // The path is combined with RootDir, which EnsureCodegenWorkspaceAsync has just
-                // set to projectRoot.
-                foreach (var n in await self.GetManagerClassNamesForFileAsync(Path.Combine(self._global.RootDir, relativeFilePath))) {
-                    names.Add(n);
-                }
-            }
-            regenRequests.Add((index, op, relativeFilePath, names));
-        }
-
-        /// <summary>
-        /// Replays the rollback stack (LIFO) and stamps the response into a failed state with the
-        /// triggering exception's message.
-        /// </summary>
-        internal async Task RollbackAsync(Exception rootError) {
-            // Undo actions run newest-first so each one sees the state the step after it left
-            // behind.
-            while (undoStack.Count > 0) {
-                var undo = undoStack.Pop();
-                // A failing undo is logged and skipped so that the remaining undos still run; the
-                // stack is always fully drained.
-                try {
-                    await undo();
-                } catch (Exception undoEx) {
-                    self._logger.LogWarning(undoEx, "BatchedRepoFs rollback operation failed.");
-                }
-            }
-            response.Success = false;
-            // Only the root error's message reaches the response; undo failures appear only in the
-            // log.
-            response.Error = rootError.Message;
+    /// <summary>Undo of an added file: removes it when present.</summary>
+    private static async Task DeleteFileIfExistsAsync(string fullPath) {
+        await Task.Yield();
+        if (File.Exists(fullPath)) {
+            File.Delete(fullPath);
         }
     }
 
@@ -318,11 +215,11 @@ public partial class CodingManager : IManagerService
     /// Maps a <see cref="BatchedRepoFsOperation"/> onto its verb (<c>Add</c>, <c>Edit</c>,
     /// <c>Delete</c>, <c>Move</c> or <c>Rename</c>); any other operation maps to <c>Edit</c>.
     /// </summary>
-    internal static string BatchedRepoFsOperationToVerb(BatchedRepoFsOperation op) => op switch {
-        BatchedRepoFsOperation.CreateFile => "Add",
-        BatchedRepoFsOperation.CreateDirectory => "Add",
-        BatchedRepoFsOperation.SetFileContents => "Edit",
-        BatchedRepoFsOperation.ReplaceInFile => "Edit",
+    private static string ActionTagForOperation(BatchedRepoFsOperation op) => op switch {
+        BatchedRepoFsOperation.AddFile => "Add",
+        BatchedRepoFsOperation.AddDirectory => "Add",
+        BatchedRepoFsOperation.EditFile => "Edit",
+        BatchedRepoFsOperation.ReplaceFile => "Edit",
         BatchedRepoFsOperation.DeleteFile => "Delete",
         BatchedRepoFsOperation.DeleteDirectory => "Delete",
         BatchedRepoFsOperation.MoveFile => "Move",
@@ -331,12 +228,6 @@ public partial class CodingManager : IManagerService
         BatchedRepoFsOperation.RenameDirectory => "Rename",
         _ => "Edit"
     };
-
-    /// <summary>
-    /// Normalises a relative client path with <see cref="PathUtility.NormalizePath"/> and strips any
-    /// leading <c>/</c>.
-    /// </summary>
-    internal static string NormalizeRepoRelativePath(string rel) => PathUtility.NormalizePath(rel).TrimStart('/');
 
     /// <summary>True when <paramref name="fullPath"/> points at an existing directory on disk.</summary>
     internal static bool BatchedRepoFsDirExistsOnDisk(string fullPath) => System.IO.Directory.Exists(fullPath);
@@ -355,13 +246,13 @@ public partial class CodingManager : IManagerService
     /// Returns <paramref name="p"/> normalised with no leading <c>/</c> and lower-cased
     /// for case-insensitive folder-prefix matching.
     /// </summary>
-    internal static string NormalizeRepoPathSegment(string p) => NormalizeRepoRelativePath(p ?? string.Empty).ToLowerInvariant();
+    internal static string NormalizeRepoPathSegment(string p) => NormalizeRelativePath(p ?? string.Empty).ToLowerInvariant();
 
     /// <summary>
     /// True when the already-lowercased <paramref name="lowerPath"/> equals or sits underneath the
     /// already-lowercased <paramref name="lowerFolder"/> prefix.
     /// </summary>
-    internal static bool RepoPathUnderLocalFolder(string lowerPath, string lowerFolder) {
+    private static bool IsPathUnderFolder(string lowerPath, string lowerFolder) {
         // Slashes are trimmed from both ends of the folder, so "/src/" and "src" match the same
         // way; lowerPath itself is not trimmed.
         lowerFolder = lowerFolder.Trim('/');
@@ -383,7 +274,7 @@ public partial class CodingManager : IManagerService
     /// resolves under <paramref name="projectRoot"/> without escaping, and returns both the absolute
     /// path and the forward-slash repository key.
     /// </summary>
-    internal static (string FullPath, string RepoKey) NormalizeFilePathForServer(string projectRoot, string relativeFilePath) {
+    private static (string FullPath, string RepoKey) ResolveTsFilePath(string projectRoot, string relativeFilePath) {
         var trimmed = (relativeFilePath ?? string.Empty).Trim();
         trimmed = trimmed.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
         var prefix = "." + Path.DirectorySeparatorChar;
@@ -414,7 +305,7 @@ public partial class CodingManager : IManagerService
     /// <paramref name="startingAt"/>, followed by a space. Lines are joined with LF and a trailing
     /// CR is dropped. Null or empty input is returned as an empty string or as-is.
     /// </summary>
-    internal static string PrefixLinesWithSourceLineNumbers(string text, int startingAt) {
+    private static string PrefixLineNumbers(string text, int startingAt) {
         if (string.IsNullOrEmpty(text)) {
             // A null input comes back as an empty string, and an empty input comes back as itself.
             return text ?? string.Empty;
@@ -456,7 +347,7 @@ public partial class CodingManager : IManagerService
     /// Converts an analyzer-supplied absolute file path into the repo-relative string relative to
     /// the project root, falling back to the file name when the relative path cannot be computed.
     /// </summary>
-    private static string NormalizeRosRelativePath(string? abs, ref SymbolContextState s) {
+    private string ToProjectRelativePath(string? abs) {
         if (string.IsNullOrWhiteSpace(abs)) {
             return string.Empty;
         }
@@ -464,21 +355,13 @@ public partial class CodingManager : IManagerService
         try {
             // GetRelativePath returns the absolute path unchanged when the two paths share no root
             // (for example on another drive), so the result may not be relative.
-            var rel = Path.GetRelativePath(s.projectRoot, abs);
+            var rel = Path.GetRelativePath(_global.RootDir, abs);
             return PathUtility.NormalizePath(rel);
         } catch {
             // A bare file name is returned as a best-effort label whenever relative-path
             // computation throws.
             return Path.GetFileName(abs);
         }
-    }
-
-    /// <summary>
-    /// State passed to <see cref="NormalizeRosRelativePath"/>.
-    /// </summary>
-    private struct SymbolContextState {
-        /// <summary>Absolute project root that relative paths are computed against.</summary>
-        public string projectRoot;
     }
 
     /// <summary>
@@ -500,7 +383,7 @@ public partial class CodingManager : IManagerService
     /// Maps a repo-relative file path onto a sort tier: 0 frontend, 1 managers, 2 engines,
     /// 3 accessors, 4 other backend, 5 contracts, 999 anything else.
     /// </summary>
-    internal static int GetFolderTierKey(string? filePath) {
+    private static int GetFileOrder(string? filePath) {
         if (string.IsNullOrWhiteSpace(filePath)) {
             return 999;
         }
@@ -540,9 +423,9 @@ public partial class CodingManager : IManagerService
     }
 
     /// <summary>
-    /// Returns the human-readable label for a tier from <see cref="GetFolderTierKey"/>.
+    /// Returns the human-readable label for a tier from <see cref="GetFileOrder"/>.
     /// </summary>
-    internal static string GetFolderGroupName(int tier) => tier switch {
+    private static string GetDisplayName(int tier) => tier switch {
         0 => "Frontend",
         1 => "Managers",
         2 => "Engines",
@@ -556,7 +439,7 @@ public partial class CodingManager : IManagerService
     /// Returns the methods of <paramref name="ifaceSymbol"/> that match <paramref name="selectorText"/>;
     /// an empty list when the selector is blank.
     /// </summary>
-    internal static List<IMethodSymbol> FindMethodMatches(INamedTypeSymbol ifaceSymbol, string selectorText) {
+    private static List<IMethodSymbol> FindInterfaceMethodCandidates(INamedTypeSymbol ifaceSymbol, string selectorText) {
         // A blank selector returns an empty list before the interface's members are ever read.
         if (string.IsNullOrWhiteSpace(selectorText)) {
             return new List<IMethodSymbol>();

@@ -7,7 +7,6 @@ using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
 using Contracts.Domain;
 using Contracts.Dto;
-using Contracts.Dto.ProjectEditor;
 using Contracts.Dto.SemanticNavigation;
 using Contracts.Dto.Tasks;
 using Ignore;

@@ -156,7 +156,7 @@ public partial class CodingManager : IManagerService
         var diffs = _gitAccessor.GetUnifiedDiffsForFiles(projectRoot, request.FilePaths);
 
         // Config diffs for the task are attached separately from the git diffs.
-        diffs.ConfigDiffs = await TryGetTaskConfigDiffsAsync(request.ProjectId, request.TaskId);
+        diffs.ConfigDiffs = await GetTaskConfigDiffs(request.ProjectId, request.TaskId);
 
         return await Task.FromResult(diffs);
     }
@@ -289,10 +289,10 @@ public partial class CodingManager : IManagerService
             {
                 if (op == null) throw new InvalidOperationException("Operation is null.");
                 // Only file path fields are checked here. Directory paths reach the project only
-                // through ResolveAbsoluteProjectPath in their cases.
-                if (!string.IsNullOrWhiteSpace(args.FilePath)) ValidateInsideProject(args.FilePath, projectRootFull, t);
-                if (!string.IsNullOrWhiteSpace(args.SourceFilePath)) ValidateInsideProject(args.SourceFilePath, projectRootFull, t);
-                if (!string.IsNullOrWhiteSpace(args.TargetFilePath)) ValidateInsideProject(args.TargetFilePath, projectRootFull, t);
+                // through ResolveProjectPath in their cases.
+                if (!string.IsNullOrWhiteSpace(args.FilePath)) ResolveProjectPath(projectRootFull, args.FilePath);
+                if (!string.IsNullOrWhiteSpace(args.SourceFilePath)) ResolveProjectPath(projectRootFull, args.SourceFilePath);
+                if (!string.IsNullOrWhiteSpace(args.TargetFilePath)) ResolveProjectPath(projectRootFull, args.TargetFilePath);
 
                 string? title = null;
                 string pathDisp = null;
@@ -304,8 +304,8 @@ public partial class CodingManager : IManagerService
                     case BatchedRepoFsOperation.AddFile:
                         {
                             if (string.IsNullOrWhiteSpace(args.FilePath)) throw new InvalidOperationException("AddFile requires filePath.");
-                            var relPath = NormalizeRelPath(args.FilePath);
-                            var absPath = ResolveAbsoluteProjectPath(relPath, projectRootFull, t);
+                            var relPath = NormalizeRelativePath(args.FilePath);
+                            var absPath = ResolveProjectPath(projectRootFull, relPath);
                             if (System.IO.File.Exists(absPath)) throw new InvalidOperationException("File already exists.");
                             title = Path.GetFileName(relPath);
                             pathDisp = relPath;
@@ -314,11 +314,11 @@ public partial class CodingManager : IManagerService
                             break;
                         }
                     case BatchedRepoFsOperation.EditFile:
-                    case BatchedRepoFsOperation.Replace:
+                    case BatchedRepoFsOperation.ReplaceFile:
                         {
                             if (string.IsNullOrWhiteSpace(args.FilePath)) throw new InvalidOperationException("Edit/Replace requires filePath.");
-                            var relPath = NormalizeRelPath(args.FilePath);
-                            var absPath = ResolveAbsoluteProjectPath(relPath, projectRootFull, t);
+                            var relPath = NormalizeRelativePath(args.FilePath);
+                            var absPath = ResolveProjectPath(projectRootFull, relPath);
                             if (!System.IO.File.Exists(absPath)) throw new InvalidOperationException("File does not exist.");
                             originalContent = System.IO.File.ReadAllText(absPath);
                             // NewContent takes priority. The unified diff is applied only when
@@ -340,8 +340,8 @@ public partial class CodingManager : IManagerService
                     case BatchedRepoFsOperation.DeleteFile:
                         {
                             if (string.IsNullOrWhiteSpace(args.FilePath)) throw new InvalidOperationException("DeleteFile requires filePath.");
-                            var relPath = NormalizeRelPath(args.FilePath);
-                            var absPath = ResolveAbsoluteProjectPath(relPath, projectRootFull, t);
+                            var relPath = NormalizeRelativePath(args.FilePath);
+                            var absPath = ResolveProjectPath(projectRootFull, relPath);
                             if (!System.IO.File.Exists(absPath)) throw new InvalidOperationException("File does not exist.");
                             title = Path.GetFileName(relPath);
                             pathDisp = relPath;
@@ -355,10 +355,10 @@ public partial class CodingManager : IManagerService
                             {
                                 throw new InvalidOperationException("Move/Rename file requires sourceFilePath and targetFilePath.");
                             }
-                            var relSource = NormalizeRelPath(args.SourceFilePath);
-                            var relTarget = NormalizeRelPath(args.TargetFilePath);
-                            var absSource = ResolveAbsoluteProjectPath(relSource, projectRootFull, t);
-                            var absTarget = ResolveAbsoluteProjectPath(relTarget, projectRootFull, t);
+                            var relSource = NormalizeRelativePath(args.SourceFilePath);
+                            var relTarget = NormalizeRelativePath(args.TargetFilePath);
+                            var absSource = ResolveProjectPath(projectRootFull, relSource);
+                            var absTarget = ResolveProjectPath(projectRootFull, relTarget);
                             if (!System.IO.File.Exists(absSource)) throw new InvalidOperationException("Source file does not exist.");
                             if (System.IO.File.Exists(absTarget)) throw new InvalidOperationException("Target file already exists.");
                             title = Path.GetFileName(relSource);
@@ -368,8 +368,8 @@ public partial class CodingManager : IManagerService
                     case BatchedRepoFsOperation.AddDirectory:
                         {
                             if (string.IsNullOrWhiteSpace(args.DirectoryPath)) throw new InvalidOperationException("AddDirectory requires directoryPath.");
-                            var relPath = NormalizeRelPath(args.DirectoryPath);
-                            var absPath = ResolveAbsoluteProjectPath(relPath, projectRootFull, t);
+                            var relPath = NormalizeRelativePath(args.DirectoryPath);
+                            var absPath = ResolveProjectPath(projectRootFull, relPath);
                             if (System.IO.Directory.Exists(absPath)) throw new InvalidOperationException("Directory already exists.");
                             // The trailing slash is trimmed so that a path like "a/b/" gives the
                             // title "b" instead of an empty name.
@@ -382,8 +382,8 @@ public partial class CodingManager : IManagerService
                             if (string.IsNullOrWhiteSpace(args.DirectoryPath)) throw new InvalidOperationException("DeleteDirectory requires directoryPath.");
                             // ConfirmDelete must be exactly true. Null or false both fail.
                             if (args.ConfirmDelete != true) throw new InvalidOperationException("DeleteDirectory requires confirmDelete=true.");
-                            var relPath = NormalizeRelPath(args.DirectoryPath);
-                            var absPath = ResolveAbsoluteProjectPath(relPath, projectRootFull, t);
+                            var relPath = NormalizeRelativePath(args.DirectoryPath);
+                            var absPath = ResolveProjectPath(projectRootFull, relPath);
                             if (!System.IO.Directory.Exists(absPath)) throw new InvalidOperationException("Directory does not exist.");
                             // Any entry, file or subdirectory, makes the directory count as
                             // non-empty and the operation fails.
@@ -397,10 +397,10 @@ public partial class CodingManager : IManagerService
                         {
                             if (string.IsNullOrWhiteSpace(args.SourceDirectoryPath) || string.IsNullOrWhiteSpace(args.TargetDirectoryPath))
                                 throw new InvalidOperationException("Move/Rename directory requires sourceDirectoryPath and targetDirectoryPath.");
-                            var relSource = NormalizeRelPath(args.SourceDirectoryPath);
-                            var relTarget = NormalizeRelPath(args.TargetDirectoryPath);
-                            var absSource = ResolveAbsoluteProjectPath(relSource, projectRootFull, t);
-                            var absTarget = ResolveAbsoluteProjectPath(relTarget, projectRootFull, t);
+                            var relSource = NormalizeRelativePath(args.SourceDirectoryPath);
+                            var relTarget = NormalizeRelativePath(args.TargetDirectoryPath);
+                            var absSource = ResolveProjectPath(projectRootFull, relSource);
+                            var absTarget = ResolveProjectPath(projectRootFull, relTarget);
                             if (!System.IO.Directory.Exists(absSource)) throw new InvalidOperationException("Source directory does not exist.");
                             if (System.IO.Directory.Exists(absTarget)) throw new InvalidOperationException("Target directory already exists.");
                             title = Path.GetFileName(relSource.TrimEnd('/'));

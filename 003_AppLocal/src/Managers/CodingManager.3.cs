@@ -1,12 +1,8 @@
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
-using Contracts.Dto.BatchedRpc;
 using Contracts.Dto.RepoFs;
-using App.Local.Factories;
-using App.Local.Repositories;
 using App.ServiceInvoker.Attributes;
-using App.Local.Models.TypescriptGeneratedFile; 
 using App.Local.Models;
 using System.IO;
 using App.Local.Managers;
@@ -93,7 +89,7 @@ namespace App.Local.Managers
                     var generatedWarning = GetGeneratedPathWarning(args);
                     if (!string.IsNullOrWhiteSpace(generatedWarning))
                     {
-                        EnsureNotGeneratedFilePath(generatedWarning);
+                        throw new InvalidOperationException(generatedWarning);
                     }
                     switch (op.Operation)
                     {
@@ -471,11 +467,10 @@ namespace App.Local.Managers
                                 var full = ResolveProjectPath(projectRoot, rel);
                                 var backup = Path.Combine(tempRoot, $"file-{i}-{Guid.NewGuid():N}");
 
-                                // Unlike the other cases, DeleteFile goes through
-                                // RegenQueueOrFatal instead of adding to regenRequests, so its
-                                // regeneration is not part of the per-index results gathered
-                                // below.
-                                await RegenQueueOrFatal(i, op.Operation, rel);
+                                // DeleteFile goes through RegenQueueOrFatal, which records the
+                                // manager classes of the file while it still exists, so the
+                                // generated files of a deleted manager are removed below.
+                                await RegenQueueOrFatal(regenRequests, request.ProjectName, i, op.Operation, rel);
 
                                 // The move into tempRoot doubles as the backup; the file is
                                 // permanently gone only once tempRoot is cleaned up.
@@ -578,7 +573,7 @@ namespace App.Local.Managers
             {
                 // On failure, Success stays false, and the results added so far remain in the
                 // response.
-                await FatalRollbackAsync(undoStack, ex);
+                await FatalRollbackAsync(undoStack, ex, response);
             }
             finally
             {

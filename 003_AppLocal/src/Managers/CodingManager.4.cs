@@ -1,12 +1,9 @@
 using Contracts.Domain;
 using Contracts.Domain.Logic;
-using Contracts.Domain.Logic.Codegen;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using App.Local.Accessors;
 using App.Local.Engines;
-using App.Local.Extensions;
-using App.Local.Services;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
@@ -59,7 +56,7 @@ public partial class CodingManager : IManagerService
 
             result.ChangedFiles.AddRange(codegenResult.ChangedFiles);
 
-            var message = string.Format(t.T(LocalStringKey.Directory_Moved), request.SourceRelativeFilePath, request.TargetRelativeFilePath);
+            var message = string.Format(t.T(LocalStringKey.File_Renamed), request.SourceRelativeFilePath, request.TargetRelativeFilePath);
             if (codegenResult.ChangedFiles.Any())
             {
                 message += " " + string.Format(t.T(LocalStringKey.Coding_RegeneratedFiles), string.Join(", ", codegenResult.ChangedFiles));

@@ -9,47 +9,15 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Web;
-using App.Local.Builders;
 using App.Local.Engines;
-using App.Local.ExternalApis.AI;
-using App.Local.ExternalApis.AI.Clients;
-using App.Local.ExternalApis.AI.Models;
-using App.Local.Iterators;
-using App.Local.Managers.Contracts;
-using App.Local.Modifiers;
-using App.Local.Responses;
 using App.Local.Utilities;
-using App.Messaging.Compare;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
 using Azure.ResourceManager;
-using Azure.ResourceManager.AppService;
-using Azure.ResourceManager.AppService.Models;
-using Contracts.Domain.Collections.System;
 using Contracts.Domain.Enums;
-using Contracts.Domain.Logic.Binary;
-using Contracts.Domain.Logic.C_Sharp;
-using Contracts.Domain.Logic.C_Sharp.Elements;
-using Contracts.Domain.Logic.C_Sharp.Members;
-using Contracts.Domain.Logic.C_Sharp.ObjectOriented;
-using Contracts.Domain.Logic.C_Sharp.Parameters;
-using Contracts.Domain.Logic.C_Sharp.Statements;
 using Contracts.Domain.Logic.CodeSystemContext;
-using Contracts.Domain.Providers;
-using Contracts.Domain.Providers.TaldeTra.Intake;
-using Contracts.Domain.Providers.TaldeTra.Payloads;
-using Contracts.Domain.Providers.Microsoft.Intake;
-using Contracts.Domain.Providers.Microsoft.Payloads;
 using Contracts.Dto;
-using Contracts.Dto.AI;
-using Contracts.Dto.Binary;
-using Contracts.Dto.Cs;
-using Contracts.Dto.TaldeTra;
-using Contracts.Dto.Local;
 using Contracts.Dto.SemanticNavigation;
-using Contracts.Dto.ServerTemplating;
-using Contracts.Dto.Tenant;
-using Contracts.Dto.TreeSitter;
 using Ignore;
 using LibGit2Sharp;
 using Microsoft.AspNetCore.Http;
@@ -67,8 +35,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-
-using Constants = Contracts.Dto.Local.Constants;
 
 namespace App.Local.Managers;
 
@@ -116,7 +82,7 @@ public partial class CodingManager : IManagerService
             // With several names, each name is resolved on its own; a name with no match adds a
             // "Class not found." section instead of failing the whole request. This output is not
             // truncated.
-            if (request.Operation == SemanticClassReadOperationType.GetClassOverview && classNames.Count > 1)
+            if (request.Operation == SemanticClassReadOperationType.GetOverview && classNames.Count > 1)
             {
                 var multiSb = new StringBuilder();
                 foreach (var requestedName in classNames)
@@ -175,7 +141,7 @@ public partial class CodingManager : IManagerService
                     string out2;
                     switch (request.Operation)
                     {
-                        case SemanticClassReadOperationType.GetClassOverview:
+                        case SemanticClassReadOperationType.GetOverview:
                             out2 = SemanticNavigationEngine.BuildClassOverviewText(sourceText, fileRel, classDecl, classSymbol);
                             break;
                         case SemanticClassReadOperationType.GetMethods:
@@ -215,7 +181,7 @@ public partial class CodingManager : IManagerService
 
             var blocks = new List<SemanticCodeBlockDto>();
 
-            if (request.Operation == SemanticClassReadOperationType.GetClassOverview)
+            if (request.Operation == SemanticClassReadOperationType.GetOverview)
             {
                 var overviewSections = new List<string>();
                 foreach (var (partDoc, partDecl) in typeParts)

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Contracts.Domain.Models.SemanticNavigation;
 using Contracts.Dto.SemanticNavigation;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -9,7 +8,6 @@ using App.Local.Engines;
 using App.Local.Utilities;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using static App.Local.Memory;
 
 namespace App.Local.Managers;
 

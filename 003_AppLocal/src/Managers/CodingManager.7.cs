@@ -14,13 +14,9 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.MSBuild;
 using Microsoft.CodeAnalysis.Text;
 using App.ServiceInvoker.Attributes;
-using App.ServiceInvoker.Attributes.Service;
-using App.ServiceInvoker.Data.Enumerations;
 using App.ServiceInvoker.Interfaces;
 using App.Local.Engines;
 using App.Local.Utilities;
-using Contracts.Dto.Coding;
-using Contracts.Dto.Common;
 using Contracts.Dto.SemanticNavigation;
 
 namespace App.Local.Managers

@@ -6,18 +6,12 @@ using Microsoft.CodeAnalysis.FindSymbols;
 using Microsoft.CodeAnalysis.Text;
 using App.Local.Accessors;
 using App.Local.Engines;
-using App.Local.Engines.Analysis;
-using App.Local.Managers.Models;
-using App.Local.Parsers;
-using App.Local.Parsers.Models;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using Contracts.Domain.Constants;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
-using Contracts.Dto.CSharpCompilerAccessor;
 using Contracts.Dto.SemanticNavigation;
 using Newtonsoft.Json;
 using System.Text;
@@ -130,6 +124,39 @@ namespace App.Local.Managers
                 var decls = new List<(string FilePath, int Line, string Text)>();
                 var declarationBlocks = new List<SemanticCodeBlockDto>();
                 var declarationKeys = new HashSet<(string FilePath, int Start, int Length)>();
+
+                // Each source declaration of the symbol is recorded once (by file and span), as a
+                // line in decls and as a Declaration block.
+                async Task AddDeclarationsForSymbolAsync(ISymbol symbol)
+                {
+                    foreach (var location in symbol.Locations.Where(l => l.IsInSource))
+                    {
+                        var d = solution.GetDocument(location.SourceTree);
+                        if (d?.FilePath == null || decls.Count >= 120) continue;
+                        if (!declarationKeys.Add((d.FilePath, location.SourceSpan.Start, location.SourceSpan.Length))) continue;
+
+                        var text = await d.GetTextAsync().ConfigureAwait(false);
+                        var line = text.Lines.GetLineFromPosition(location.SourceSpan.Start);
+                        var rel = NormalizeRelativePath(d.FilePath);
+                        decls.Add((rel, line.LineNumber + 1, line.ToString().Trim()));
+                        declarationBlocks.Add(new SemanticCodeBlockDto
+                        {
+                            Kind = "Declaration",
+                            Symbol = symbol.ToDisplayString(),
+                            FilePath = rel,
+                            StartLine = line.LineNumber + 1,
+                            EndLine = line.LineNumber + 1,
+                            Text = SemanticNavigationEngine.FormatLineRangeWithLineNumbers(text, line.LineNumber + 1, line.LineNumber + 1)
+                        });
+                    }
+                }
+
+                // Compilations come from the snapshot of the accessor's cache, compiling a project
+                // only when the snapshot has none for it.
+                async Task<Compilation?> GetCompilationAsync(Project project) =>
+                    compilationCache.TryGetValue(project.Id, out var cached) && cached != null
+                        ? cached
+                        : await project.GetCompilationAsync().ConfigureAwait(false);
 
                 foreach (var ts in targetSymbols)
                 {

@@ -8,13 +8,10 @@ using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Domain.Logic.CSharp;
 using Contracts.Dto;
-using Contracts.Dto.Packages;
 using Contracts.Dto.Tasks;
-using Services.Contracts.Dto;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using static Contracts.Dto.LocalGitProjectsResult;
 using App.Local.Utilities.I18n;
 
 namespace App.Local.Managers
@@ -197,7 +194,7 @@ namespace App.Local.Managers
                 };
             }
 
-            if (request.Ecosystem == PackageEcosystem.NuGet)
+            if (request.Ecosystem == PackageEcosystem.Nuget)
             {
                 var basePath = ProjectPathHelper.GetProjectRoot(request.ProjectName);
                 var targetCsproj = ResolveTargetCsprojPath(basePath, request.TargetProject);
@@ -581,10 +578,10 @@ namespace App.Local.Managers
                 return 0;
             }
 
-            // The count starts at one for non-empty text, so "a\nb" gives 2 and "a\n" also gives
-            // 2, because the empty tail after the last newline is counted. Only '\n' is searched,
-            // so CRLF text counts the same as LF text.
-            var lines = 1;
+            // The count starts at one for non-empty text, so "a\nb" gives 2; a final newline ends
+            // the last line, so "a\n" gives 1, as File.ReadLines counts in the sliced read. Only
+            // '\n' is searched, so CRLF text counts the same as LF text.
+            var lines = content.EndsWith('\n') ? 0 : 1;
             var index = 0;
             while ((index = content.IndexOf('\n', index)) != -1)
             {

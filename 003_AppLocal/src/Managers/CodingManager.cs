@@ -20,7 +20,6 @@ using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using Contracts.Dto;
 using Contracts.Dto.Chat.Runner;
-using Contracts.Dto.Shared;
 using Contracts.Dto.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Net.Http.Headers;
@@ -119,7 +118,7 @@ namespace App.Local.Managers
             CreateThreadResponseDto threadResponse = await _cloudServiceAccessor.InvokeCloudMethodAsync<CreateThreadResponseDto>("ThreadRunnerManager", "CreateThread", new CreateThreadRequestDto
             {
                 ProjectId = request.ProjectId,
-                AgentType = AgentType.Coding,
+                AgentType = AgentType.CodingAgent,
                 TaskId = request.TaskId
             });
 
@@ -132,9 +131,9 @@ namespace App.Local.Managers
                 IsOutOfTokens = threadResponse?.IsOutOfTokens ?? false
             };
 
-            // The task link is attempted only when a task id was given. Its result is not
-            // inspected, so the response reflects only thread creation.
-            if (request.TaskId.HasValue)
+            // The task link is attempted only when a task id was given and a thread was created.
+            // Its result is not inspected, so the response reflects only thread creation.
+            if (request.TaskId.HasValue && Guid.TryParse(response.ThreadId, out var threadId))
             {
                 OperationResultDto addThreadResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                     "TaskManager",
@@ -142,7 +141,7 @@ namespace App.Local.Managers
                     new AddThreadToTaskRequestDto
                     {
                         ProjectId = request.ProjectId,
-                        ThreadId = Guid.Parse(response.ThreadId),
+                        ThreadId = threadId,
                         TaskId = request.TaskId.Value
                     }
                 );
@@ -199,7 +198,7 @@ namespace App.Local.Managers
                         switch (diff.Operation)
                         {
                             case ConfigDiffOperation.Add:
-                            case ConfigDiffOperation.Modify:
+                            case ConfigDiffOperation.Update:
                                 configMap[key] = new ConfigItemDto
                                 {
                                     Name = diff.Value.Name,
@@ -210,7 +209,7 @@ namespace App.Local.Managers
                                     Description = diff.Value.Description
                                 };
                                 break;
-                            case ConfigDiffOperation.Remove:
+                            case ConfigDiffOperation.Delete:
                                 configMap.Remove(key);
                                 break;
                         }
@@ -257,7 +256,7 @@ namespace App.Local.Managers
             // 2. Perform the ACTUAL file modification.
             //    This writes the new `appsettings.*.json` and other files, which creates
             //    the "current state" of the branch that we want to diff against.
-            if (request.Operation == ConfigDiffOperation.Remove)
+            if (request.Operation == ConfigDiffOperation.Delete)
             {
                 // Clearing valueToStore makes a recorded Remove diff carry no value.
                 _configEngine.DeleteConfigKeyFromFiles(projectRootPath, configMetadata);
@@ -292,7 +291,7 @@ namespace App.Local.Managers
                     Description = configDescription,
                     Type = request.Type,
                     ConfigValue = request.IsSecret ? null : valueToStore,
-                    SecretValue = request.IsSecret && request.Operation != ConfigDiffOperation.Remove ? secretValue : null,
+                    SecretValue = request.IsSecret && request.Operation != ConfigDiffOperation.Delete ? secretValue : null,
                     IsSecret = request.IsSecret,
                 };
 
@@ -473,15 +472,15 @@ namespace App.Local.Managers
                 if (node == null) return;
                 string indent = new string(' ', depth * 4);
 
-                foreach (var sub in node.SubDirectories.OrderBy(d => d.RelativePath))
+                foreach (var sub in node.Subdirectories.OrderBy(d => d.RelativePath))
                 {
                     sb.AppendLine($"{indent}{sub.Name}/");
                     RenderTree(sub, depth + 1);
                 }
 
-                foreach (var file in node.ContainingFiles.OrderBy(f => f.Filename))
+                foreach (var file in node.Files.OrderBy(f => f.Name))
                 {
-                    sb.AppendLine($"{indent}{file.Filename}");
+                    sb.AppendLine($"{indent}{file.Name}");
                 }
             }
 
@@ -593,7 +592,7 @@ namespace App.Local.Managers
             diffs.FileDiffs = diffs.FileDiffs
                 .Where(d => !IsGeneratedConfigFileDiff(d.RelativePath))
                 .ToList();
-            diffs.ConfigDiffs = await TryGetTaskConfigDiffsAsync(request.ProjectId, request.TaskId);
+            diffs.ConfigDiffs = await GetTaskConfigDiffs(request.ProjectId, request.TaskId);
 
             return await Task.FromResult(diffs);
         }
@@ -619,7 +618,7 @@ namespace App.Local.Managers
                     .ToList()
             };
 
-            response.ConfigDiffs = await TryGetTaskConfigDiffsAsync(request.ProjectId, request.TaskId);
+            response.ConfigDiffs = await GetTaskConfigDiffs(request.ProjectId, request.TaskId);
             return await Task.FromResult(response);
         }
     }
