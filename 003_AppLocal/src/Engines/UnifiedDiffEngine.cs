@@ -89,8 +89,8 @@ public class UnifiedDiffEngine
         foreach (var hunk in hunks)
         {
             // Unified diff line numbers are 1-based, and a start of 0 (new file) is clamped to
-            // index 0.
-            int expectedStartIndex = Math.Max(hunk.OriginalStart - 1, 0);
+            // index 0. A hunk with no original lines ("-N,0") inserts after line N.
+            int expectedStartIndex = hunk.OriginalLength == 0 ? hunk.OriginalStart : Math.Max(hunk.OriginalStart - 1, 0);
             var (startIndex, locateNote) = LocateHunkStart(originalLines, hunk, expectedStartIndex, currentIndex);
             if (startIndex < currentIndex)
             {
@@ -144,7 +144,7 @@ public class UnifiedDiffEngine
                         producedNew++;
                         break;
 
-                    case DiffOperation.Delete:
+                    case DiffOperation.Removed:
                         if (cursor >= originalLines.Count)
                         {
                             throw new InvalidOperationException(string.Format(t.T(LocalStringKey.UnifiedDiff_DeleteLineBeyondFile), filePath, cursor + 1));
@@ -165,7 +165,7 @@ public class UnifiedDiffEngine
                         consumedOriginal++;
                         break;
 
-                    case DiffOperation.Add:
+                    case DiffOperation.Added:
                         output.Add(line.Content);
                         producedNew++;
                         break;
@@ -178,9 +178,8 @@ public class UnifiedDiffEngine
             // Soft validations: honor counts only if they are consistent; otherwise, rely on content sequence
             if (hunk.OriginalLength != consumedOriginal)
             {
-                // Header counts act only as a sanity check. Since ParseLength clamps lengths to at
-                // least 1, OriginalLength is never 0 here, so a pure-add hunk under a ",0" header
-                // still reaches neither error.
+                // Header counts act only as a sanity check. A pure-add hunk under a ",0" header
+                // consumes nothing and reaches neither error.
                 if (hunk.OriginalLength == 0 && consumedOriginal == 0)
                 {
                     // nothing mismatched per se
@@ -227,7 +226,7 @@ public class UnifiedDiffEngine
     private static (int index, string? note) LocateHunkStart(List<string> originalLines, DiffHunk hunk, int expectedIndex, int currentIndex)
     {
         var neededSequence = hunk.Lines
-            .Where(l => l.Operation != DiffOperation.Add)
+            .Where(l => l.Operation != DiffOperation.Added)
             .Select(l => l.Content)
             .ToList();
 
@@ -421,10 +420,10 @@ public class UnifiedDiffEngine
                         hunk.Lines.Add(new DiffLine(DiffOperation.Context, content));
                         break;
                     case '-':
-                        hunk.Lines.Add(new DiffLine(DiffOperation.Delete, content));
+                        hunk.Lines.Add(new DiffLine(DiffOperation.Removed, content));
                         break;
                     case '+':
-                        hunk.Lines.Add(new DiffLine(DiffOperation.Add, content));
+                        hunk.Lines.Add(new DiffLine(DiffOperation.Added, content));
                         break;
                     default:
                         throw new InvalidOperationException(string.Format(t.T(LocalStringKey.UnifiedDiff_UnexpectedLinePrefix), prefix, filePath));
@@ -469,7 +468,7 @@ public class UnifiedDiffEngine
             {
                 // The marker refers to the line just before it. It affects the new file only after
                 // a + line, and after a - line it describes the old file and is ignored.
-                if (lastOperation == DiffOperation.Add)
+                if (lastOperation == DiffOperation.Added)
                 {
                     newFileEndsWithNewline = false;
                 }
@@ -483,11 +482,11 @@ public class UnifiedDiffEngine
                 switch (raw[0])
                 {
                     case '+':
-                        lastOperation = DiffOperation.Add;
+                        lastOperation = DiffOperation.Added;
                         sawAdditionOrDeletion = true;
                         break;
                     case '-':
-                        lastOperation = DiffOperation.Delete;
+                        lastOperation = DiffOperation.Removed;
                         break;
                     case ' ':
                         lastOperation = DiffOperation.Context;
@@ -590,19 +589,19 @@ public class UnifiedDiffEngine
     }
 
     /// <summary>
-    /// A missing or zero length becomes 1. For example "@@ -0,0 +1,3 @@" gives OriginalLength 1,
-    /// not 0.
+    /// A missing length becomes 1; a zero length stays 0. For example "@@ -0,0 +1,3 @@" gives
+    /// OriginalLength 0.
     /// </summary>
     private static int ParseLength(string value)
     {
         if (string.IsNullOrEmpty(value))
             return 1;
         if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed))
-            return Math.Max(1, parsed);
+            return Math.Max(0, parsed);
         if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var longParsed))
         {
             if (longParsed <= 0)
-                return 1;
+                return 0;
             if (longParsed > int.MaxValue)
                 return int.MaxValue;
             return (int)longParsed;
