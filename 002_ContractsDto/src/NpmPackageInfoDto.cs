@@ -5,4 +5,8 @@ namespace Contracts.Dto;
 /// </summary>
 public class NpmPackageInfoDto
 {
+    public string Name { get; set; } = string.Empty;
+    public string? Version { get; set; }
+    public string? Description { get; set; }
+    public List<string> Versions { get; set; } = [];
 }

@@ -5,4 +5,8 @@ namespace Contracts.Dto;
 /// </summary>
 public class NugetPackageInfoDto
 {
+    public string Id { get; set; } = string.Empty;
+    public string Version { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public List<string> Versions { get; set; } = [];
 }

@@ -18,6 +18,7 @@ public class LocalAppConfiguration
     public string NpmRegistryUrl { get; set; } = "http://127.0.0.1:5180";
     public string NpmSearchUrl { get; set; } = "http://127.0.0.1:5180";
     public string NugetSearchUrl { get; set; } = "http://127.0.0.1:5180";
+    public string ShadcnRegistryUrl { get; set; } = "http://127.0.0.1:5180/shadcn/r";
 
     // Local folders.
     public string ProjectsRootPath { get; set; } = "";

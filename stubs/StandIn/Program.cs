@@ -40,6 +40,8 @@ public static class StandInProgram
         // ==== envs ====
 
         // ==== codeintel ====
+        app.MapPackageSearch();
+        app.MapShadcnRegistry();
 
         return app;
     }

@@ -28,14 +28,54 @@ namespace App.Local.Engines
 
         public SemanticNavigationEngine(RoslynAccessor roslyn) => _roslyn = roslyn;
 
+        /// <summary>The solution the current WithSolutionAsync action runs on; FindMethodCandidatesAsync looks documents up in it.</summary>
+        private static readonly AsyncLocal<Microsoft.CodeAnalysis.Solution> CurrentSolution = new();
+
         public Task<T> WithSolutionAsync<T>(Func<Microsoft.CodeAnalysis.Solution, Task<T>> action)
-            => _roslyn.WithSolutionAsync(action);
+            => _roslyn.WithSolutionAsync(solution => { CurrentSolution.Value = solution; return action(solution); });
 
         public Task<T> WithSolutionAsync<T>(string solutionPath, Func<Microsoft.CodeAnalysis.Solution, Task<T>> action)
-            => _roslyn.WithSolutionAsync(solutionPath, action);
+            => _roslyn.WithSolutionAsync(solutionPath, solution => { CurrentSolution.Value = solution; return action(solution); });
 
-        public System.Collections.Generic.IReadOnlyDictionary<Microsoft.CodeAnalysis.ProjectId, Microsoft.CodeAnalysis.Compilation> GetCompilationCacheSnapshot()
-            => _roslyn.GetCompilationCacheSnapshot();
+        public CompilationCache GetCompilationCacheSnapshot()
+            => new CompilationCache(_roslyn.GetCompilationCacheSnapshot());
+
+        /// <summary>
+        /// A per-request copy of the accessor's compilations; a project missing from it is compiled
+        /// once on first use.
+        /// </summary>
+        public sealed class CompilationCache
+        {
+            private readonly Dictionary<Microsoft.CodeAnalysis.ProjectId, Microsoft.CodeAnalysis.Compilation> _items;
+
+            public CompilationCache(IReadOnlyDictionary<Microsoft.CodeAnalysis.ProjectId, Microsoft.CodeAnalysis.Compilation> items)
+                => _items = items.ToDictionary(i => i.Key, i => i.Value);
+
+            public async Task<Microsoft.CodeAnalysis.Compilation> GetOrAdd(Microsoft.CodeAnalysis.Project project)
+            {
+                if (!_items.TryGetValue(project.Id, out var compilation))
+                {
+                    _items[project.Id] = compilation = await project.GetCompilationAsync().ConfigureAwait(false);
+                }
+
+                return compilation;
+            }
+        }
+
+        /// <summary>
+        /// Methods named methodName declared in the type (all parts), in the solution of the running
+        /// WithSolutionAsync action; a non-blank methodSignature keeps only the overloads it matches.
+        /// </summary>
+        public static async Task<List<(Microsoft.CodeAnalysis.Document Document, MethodDeclarationSyntax Declaration, Microsoft.CodeAnalysis.IMethodSymbol Symbol)>> FindMethodCandidatesAsync(
+            Microsoft.CodeAnalysis.INamedTypeSymbol typeSymbol,
+            string methodName,
+            string methodSignature)
+        {
+            var matches = await FindMethodDeclarationsAsync(CurrentSolution.Value, typeSymbol, methodName).ConfigureAwait(false);
+            return string.IsNullOrWhiteSpace(methodSignature)
+                ? matches
+                : matches.Where(m => IsMethodSignatureMatch(m.Symbol, methodSignature)).ToList();
+        }
 
         /// <summary>
         /// Numbers each line of raw text starting at startingAt. For example, "a\r\nb\n" with

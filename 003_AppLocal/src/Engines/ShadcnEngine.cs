@@ -10,10 +10,13 @@ namespace App.Local.Engines
     public class ShadcnEngine
     {
         private readonly NodeProcessAccessor _nodeProcessAccessor;
+        private readonly Dictionary<string, string> _cliEnvironment;
 
-        public ShadcnEngine(NodeProcessAccessor nodeProcessAccessor)
+        public ShadcnEngine(NodeProcessAccessor nodeProcessAccessor, LocalAppConfiguration config)
         {
             _nodeProcessAccessor = nodeProcessAccessor;
+            // REGISTRY_URL is the CLI's own setting for the base URL of the @shadcn registry.
+            _cliEnvironment = new Dictionary<string, string> { ["REGISTRY_URL"] = config.ShadcnRegistryUrl };
         }
 
         /// <summary>
@@ -56,17 +59,17 @@ namespace App.Local.Engines
 
             command.Append($" -l {limit} -o {offset}");
 
-            var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken);
+            var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken, _cliEnvironment);
 
-            // Null process output becomes an empty string, so Output is never null on this path.
+            // A failed run also reports the CLI's error output.
             return new ShadcnToolResultDto
             {
-                Success = result.Success,
+                Success = result.ok,
                 Operation = "Search",
-                Message = result.Success
+                Message = result.ok
                     ? "Searched ShadCN registries."
                     : "Failed to search ShadCN registries.",
-                Output = (result.Output ?? string.Empty).Trim()
+                Output = (result.ok ? result.stdout : result.stdout + "\n" + result.stderr).Trim()
             };
         }
 
@@ -93,17 +96,17 @@ namespace App.Local.Engines
             command.Append("shadcn view ");
             command.Append(string.Join(" ", viewedItems.Select(QuoteArgument)));
 
-            var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken);
+            var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken, _cliEnvironment);
 
             return new ShadcnToolResultDto
             {
-                Success = result.Success,
+                Success = result.ok,
                 Operation = "View",
-                Message = result.Success
+                Message = result.ok
                     ? "Viewed ShadCN item(s): " + string.Join(", ", viewedItems)
                     : "Failed to view ShadCN item(s).",
                 ViewedItems = viewedItems,
-                Output = (result.Output ?? string.Empty).Trim()
+                Output = (result.ok ? result.stdout : result.stdout + "\n" + result.stderr).Trim()
             };
         }
 
@@ -134,19 +137,19 @@ namespace App.Local.Engines
                 command.Append(" --overwrite");
             }
 
-            var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken);
+            var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken, _cliEnvironment);
 
             // ComponentNames echoes the normalized list, not the raw request, so duplicates and
             // blanks do not appear in the result.
             return new ShadcnToolResultDto
             {
-                Success = result.Success,
+                Success = result.ok,
                 Operation = "Add",
-                Message = result.Success
+                Message = result.ok
                     ? "Added ShadCN component(s): " + string.Join(", ", componentNames)
                     : "Failed to add ShadCN component(s).",
                 ComponentNames = componentNames,
-                Output = (result.Output ?? string.Empty).Trim()
+                Output = (result.ok ? result.stdout : result.stdout + "\n" + result.stderr).Trim()
             };
         }
 
