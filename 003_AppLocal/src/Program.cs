@@ -68,6 +68,7 @@ public static class Program
             services.AddSingleton(appRunManager);
         }
         services.AddScoped<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
+        services.AddSingleton<App.Local.Accessors.RoslynAccessor>(); // holds the loaded solution for the session
 
         var app = builder.Build();
         app.MapServiceInvoker(typeof(Program).Assembly);
