@@ -45,6 +45,8 @@ public static class StandInProgram
         // ==== envs ====
 
         // ==== codeintel ====
+        app.MapPackageSearch();
+        app.MapShadcnRegistry();
 
         return app;
     }
