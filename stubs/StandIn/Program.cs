@@ -43,6 +43,7 @@ public static class StandInProgram
         // ==== coding ====
 
         // ==== envs ====
+        app.MapResourceManagerEnvs();
 
         // ==== codeintel ====
         app.MapPackageSearch();
