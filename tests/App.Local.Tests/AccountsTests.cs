@@ -124,6 +124,22 @@ public class AccountsTests(AppFixture fixture)
     }
 
     [Fact]
+    public async Task ExchangeAzureOAuthCallback_SignedInForOneTenant_ListsOnlyThatTenant()
+    {
+        var token = await fixture.SignInAsync(NewEmail());
+        var tenantId = fixture.StandIn.Services.GetRequiredService<AzureDirectory>().Accounts.Single().TenantIds.Last();
+        var url = (await fixture.CallAsync<GetAzureAuthUrlResponseDto>(Manager, "GetAzureAuthUrlForTenantAsync",
+            new GetAzureAuthUrlForTenantRequestDto { TenantId = tenantId }, token)).Url;
+
+        var result = await fixture.CallAsync<AuthenticateAzureResponseDto>(Manager, "ExchangeAzureOAuthCallbackAsync",
+            new AzureOAuthCallbackRequestDto { CallbackUrl = await FollowSignInAsync(url) }, token);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(tenantId, result.TenantSubscriptions.Single().Tenant.TenantId);
+        Assert.Single(result.Subscriptions);
+    }
+
+    [Fact]
     public async Task ExchangeAzureOAuthCallback_ReusedOrUnknownState_IsRejected()
     {
         var token = await fixture.SignInAsync(NewEmail());
