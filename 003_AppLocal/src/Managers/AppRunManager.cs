@@ -392,9 +392,7 @@ namespace App.Local.Managers
                     IsOn = false,
                     TimestampUtc = DateTime.UtcNow,
                     Backend = new SubsystemSummaryDto { State = SubsystemState.Off },
-                    Frontend = new SubsystemSummaryDto { State = SubsystemState.Off },
-                    RequiresDevCertificateTrustWarning = true,
-                    Checklist = null
+                    Frontend = new SubsystemSummaryDto { State = SubsystemState.Off }
                 };
                 yield break;
             }
