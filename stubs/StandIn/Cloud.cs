@@ -144,8 +144,93 @@ public class Cloud
     }
 
     // ==== projects ====
+    /// <summary>Projects by id; their repositories live on the git host (GitHost.cs).</summary>
+    public Dictionary<Guid, ProjectFullDto> ProjectStore { get; } = new();
+    /// <summary>Versions each project had, the last one active.</summary>
+    public Dictionary<Guid, List<Contracts.Dto.Projects.VersionDto>> Versions { get; } = new();
+    public Dictionary<Guid, Contracts.Dto.CoreContext.SystemContextDto> SystemContexts { get; } = new();
+
     private void Projects()
     {
+        On<WorkspaceIdDto>("WorkspaceManager", "GetWorkspaceByIdAsync", (r, userId) =>
+            Workspaces.TryGetValue(r.WorkspaceId, out var w) && WorkspaceOwners[w.WorkspaceId] == userId ? w : null);
+        On<UserIdDto>("UserManager", "GetUserByIdAsync", (r, _) => Guid.TryParse(r.UserId, out var id) ? Users.GetValueOrDefault(id) : null);
+        On<GetUserInfoRequestDto>("UserManager", "GetUserInfoAsync", (_, userId) =>
+            userId is { } id && Users.TryGetValue(id, out var u) ? new UserInfoDto { Id = u.Id, Name = u.Name, Email = u.Email, GiteaUserName = u.GiteaUsername } : null);
+
+        On<CreateProjectRequestDto>("ProjectManager", "CreateNewProject", (r, userId) =>
+        {
+            if (!Workspaces.TryGetValue(r.WorkspaceId, out var w) || WorkspaceOwners[w.WorkspaceId] != userId)
+                return new CreateProjectResponseDto { Success = false, Message = "Workspace not found." };
+            if (ProjectStore.Values.Any(p => p.WorkspaceId == r.WorkspaceId && string.Equals(p.Name, r.Name, StringComparison.OrdinalIgnoreCase)))
+                return new CreateProjectResponseDto { Success = false, Message = $"A project named {r.Name} already exists." };
+            var project = new ProjectFullDto
+            {
+                Id = Guid.NewGuid(), WorkspaceId = r.WorkspaceId, Name = r.Name, UserFriendlyName = r.UserFriendlyName, Description = r.Description,
+                GiteaRepoName = r.RepoName, GiteaRepoOwner = r.GiteaRepoOwner, UseVersionFlow = r.UseVersionFlow,
+                Flavor = r.IsDesktopElectronProject ? Contracts.Dto.Projects.ProjectFlavorDto.Desktop : Contracts.Dto.Projects.ProjectFlavorDto.Web
+            };
+            ProjectStore[project.Id] = project;
+            return new CreateProjectResponseDto { Success = true, Project = new ProjectDto
+            {
+                Id = project.Id, WorkspaceId = project.WorkspaceId, Name = project.Name, UserFriendlyName = project.UserFriendlyName,
+                Description = project.Description, Flavor = project.Flavor, UseVersionFlow = r.UseVersionFlow, UpdatedDateUtc = DateTime.UtcNow
+            } };
+        });
+        On<ProjectIdDto>("ProjectManager", "GetProjectFull", (r, _) => ProjectStore.GetValueOrDefault(r.ProjectId));
+        On<ProjectIdDto>("ProjectManager", "GetProjectProvisioningInfoAsync", (r, _) =>
+        {
+            if (!ProjectStore.TryGetValue(r.ProjectId, out var p)) return null;
+            var w = Workspaces[p.WorkspaceId];
+            return new ProjectProvisioningInfoDto
+            {
+                ProjectId = p.Id, ProjectName = p.Name, UserFriendlyName = p.UserFriendlyName, ProjectDescription = p.Description,
+                WorkspaceId = w.WorkspaceId, WorkspaceName = w.WorkspaceName, GiteaOrgName = p.GiteaRepoOwner, GiteaRepoName = p.GiteaRepoName
+            };
+        });
+        On<ProjectIdDto>("ProjectManager", "GetProjectOverviewByIdAsync", (r, _) =>
+            ProjectStore.TryGetValue(r.ProjectId, out var p)
+                ? new ProjectOverviewDto
+                {
+                    Id = p.Id, WorkspaceId = p.WorkspaceId, Name = p.Name, UserFriendlyName = p.UserFriendlyName, Description = p.Description,
+                    UsesShadcnUi = p.UsesShadcnUi, Flavor = p.Flavor, UseVersionFlow = p.UseVersionFlow ?? false
+                }
+                : null);
+        On<ProjectFullDto>("ProjectManager", "UpdateProjectInfo", (r, _) =>
+        {
+            if (!ProjectStore.ContainsKey(r.Id)) return new OperationResultDto { Success = false, Message = "Project not found." };
+            ProjectStore[r.Id] = r;
+            return new OperationResultDto { Success = true };
+        });
+        On<DeleteProjectRequestDto>("ProjectManager", "DeleteProject", (r, _) =>
+        {
+            if (!ProjectStore.Remove(r.ProjectId, out var p)) return new DeleteProjectResultDto { Success = false, Message = "Project not found." };
+            Versions.Remove(p.Id);
+            SystemContexts.Remove(p.Id);
+            var repoDeleted = GitHost.DeleteRepo(p.GiteaRepoOwner, p.GiteaRepoName);
+            return new DeleteProjectResultDto
+            {
+                Success = repoDeleted, GiteaRepoDeleted = repoDeleted, Message = "Project deleted.",
+                GiteaRepoError = repoDeleted ? null : $"Repository {p.GiteaRepoOwner}/{p.GiteaRepoName} not found."
+            };
+        });
+        On<Contracts.Dto.Versions.CreateVersionRequestDto>("ProjectVersionManager", "CreateVersionAsync", (r, _) =>
+        {
+            if (!ProjectStore.TryGetValue(r.ProjectId, out var p)) return null;
+            var versions = Versions.TryGetValue(p.Id, out var list) ? list : Versions[p.Id] = new();
+            var version = new Contracts.Dto.Projects.VersionDto { Id = Guid.NewGuid(), VersionNumber = versions.Count + 1, CreatedAtUtc = DateTime.UtcNow };
+            version.Branch = $"version-{version.VersionNumber}";
+            versions.Add(version);
+            p.ActiveVersion = version;
+            return version;
+        });
+        On<GetSystemContextRequestDto>("SystemContextManager", "GetSystemContext", (r, _) =>
+            !ProjectStore.ContainsKey(r.ProjectId) ? null
+            : SystemContexts.TryGetValue(r.ProjectId, out var c) ? c : SystemContexts[r.ProjectId] = new Contracts.Dto.CoreContext.SystemContextDto());
+        On<Contracts.Dto.Tasks.GetTaskByBranchNameRequestDto>("TaskManager", "GetTaskByBranchName", (r, _) => new Contracts.Dto.Tasks.GetTaskByBranchNameResponseDto
+        {
+            Task = PlannedTasks.Values.Where(t => t.ProjectId == r.ProjectId && t.Task.BranchName == r.BranchName).Select(t => t.Task).FirstOrDefault()
+        });
     }
 
     // ==== tasks ====

@@ -24,11 +24,27 @@ public static class GitHost
     {
         Root = app.Configuration["GitHostRoot"] ?? Path.Combine(Path.GetTempPath(), "standin-git", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
+        var cloud = app.Services.GetRequiredService<StandIn.Cloud>();
+        // Basic auth with a git user and the password the cloud issued at sign-up; the user reaches the
+        // repositories of the organisations of the workspaces they own.
+        string? User(HttpRequest req, string owner)
+        {
+            var auth = req.Headers.Authorization.ToString();
+            if (!auth.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return null;
+            var pair = Encoding.UTF8.GetString(Convert.FromBase64String(auth[6..].Trim())).Split(':', 2);
+            lock (cloud.Lock)
+            {
+                var user = cloud.Users.Values.FirstOrDefault(u => string.Equals(u.GiteaUsername, pair[0], StringComparison.OrdinalIgnoreCase));
+                var ok = user != null && pair.Length == 2 && cloud.GitPasswords.TryGetValue(pair[0], out var password) && password == pair[1] &&
+                         cloud.Workspaces.Values.Any(w => string.Equals(w.GiteaOrgName, owner, StringComparison.OrdinalIgnoreCase) && cloud.WorkspaceOwners[w.WorkspaceId] == user.Id);
+                return ok ? pair[0] : null;
+            }
+        }
 
         var git = app.MapGroup("/git");
         git.MapPost("/api/v1/orgs/{org}/repos", (string org, CreateRepoOption body, HttpRequest req) =>
         {
-            if (User(req) is null) return Results.Unauthorized();
+            if (User(req, org) is null) return Results.Unauthorized();
             var path = RepoPath(org, body.Name);
             if (string.IsNullOrWhiteSpace(body.Name)) return Results.UnprocessableEntity(new { message = "name is required" });
             if (Directory.Exists(path)) return Results.Conflict(new { message = "The repository with the same name already exists." });
@@ -38,14 +54,14 @@ public static class GitHost
             return Results.Created($"/api/v1/repos/{org}/{body.Name}", RepoJson(req, org, body.Name));
         });
         git.MapGet("/api/v1/repos/{owner}/{repo}", (string owner, string repo, HttpRequest req) =>
-            User(req) is null ? Results.Unauthorized()
+            User(req, owner) is null ? Results.NotFound()
             : Directory.Exists(RepoPath(owner, repo)) ? Results.Ok(RepoJson(req, owner, repo)) : Results.NotFound());
         git.MapDelete("/api/v1/repos/{owner}/{repo}", (string owner, string repo, HttpRequest req) =>
-            User(req) is null ? Results.Unauthorized() : DeleteRepo(owner, repo) ? Results.NoContent() : Results.NotFound());
+            User(req, owner) is null ? Results.NotFound() : DeleteRepo(owner, repo) ? Results.NoContent() : Results.NotFound());
 
         git.MapMethods("/{owner}/{repo}.git/{**rest}", ["GET", "POST"], async (string owner, string repo, string? rest, HttpContext ctx) =>
         {
-            var user = User(ctx.Request);
+            var user = User(ctx.Request, owner);
             if (user is null)
             {
                 ctx.Response.Headers.WWWAuthenticate = "Basic realm=\"git\"";
@@ -74,18 +90,6 @@ public static class GitHost
         default_branch = "main",
         @private = true
     };
-
-    /// <summary>The user of a basic-auth header (token auth is taken as given too); null when absent.</summary>
-    static string? User(HttpRequest req)
-    {
-        var auth = req.Headers.Authorization.ToString();
-        if (auth.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
-        {
-            var pair = Encoding.UTF8.GetString(Convert.FromBase64String(auth[6..].Trim())).Split(':', 2);
-            return pair.Length == 2 && pair[0].Length > 0 && pair[1].Length > 0 ? pair[0] : null;
-        }
-        return auth.StartsWith("token ", StringComparison.OrdinalIgnoreCase) ? "token" : null;
-    }
 
     static void Git(string dir, params string[] args)
     {

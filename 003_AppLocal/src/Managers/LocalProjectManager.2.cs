@@ -480,162 +480,6 @@ public partial class LocalProjectManager : IManagerService
         return SkuUpdateResult(true, t.T(LocalStringKey.Project_TierUpdatedInAzure), false);
     }
 
-    /// <summary>
-    /// Full-lifecycle environment provisioning (Supabase then Azure resources).
-    /// Yields rich progress events; cloud performs long-running work and streams updates via SignalR.
-    /// </summary>
-    [RequireAuthenticated]
-    public async IAsyncEnumerable<EnvironmentOperationProgressDto> CreateEnvironmentAsync(CreateEnvironmentRequestDto request)
-    {
-        var t = await _localizerFactory.CreateAsync();
-
-        var payload = new CreateEnvironmentRequestDto
-        {
-            ProjectId = request.ProjectId,
-            EnvironmentName = request.EnvironmentName,
-            Branch = request.Branch,
-            ConfigValues = request.ConfigValues ?? [],
-            Region = request.Region,
-            AppServicePlanSku = request.AppServicePlanSku,
-            Location = request.Location,
-            StaticWebAppSku = request.StaticWebAppSku,
-            EnvironmentVariables = request.EnvironmentVariables,
-            ExistingAppServicePlanName = request.ExistingAppServicePlanName,
-            ExistingAppServiceName = request.ExistingAppServiceName,
-            ExistingStaticWebAppName = request.ExistingStaticWebAppName,
-            IsDesktopElectronProject = request.IsDesktopElectronProject,
-            ZensaVexTier = request.ZensaVexTier,
-            ZensaVexBillingCycle = request.ZensaVexBillingCycle
-        };
-
-        // Send cloud request that returns a progress token.
-        var start = await _cloudServiceAccessor.InvokeCloudMethodAsync<CreateEnvironmentStartDto>(
-            serviceName: "ProjectManager",
-            methodName: "CreateEnvironment",
-            payload: payload,
-            handleResponse: false
-        );
-
-        // No token returned – synchronous failure or immediate local error.
-        if (start.Token is null)
-        {
-            var errorText = start.ErrorMessage ?? t.T(LocalStringKey.Environments_FailedToStart);
-            yield return new EnvironmentOperationProgressDto { Stage = "Error", Success = false, Message = errorText };
-            yield break;
-        }
-
-        // The subscription is disposed when enumeration ends, and that includes the case where the
-        // consumer stops iterating early. A missing socket client throws instead of yielding an
-        // error event.
-        using var subscription = _appConfiguration.CloudWsClient?.Subscribe(start.Token.Value) ?? throw new Exception(t.T(LocalStringKey.Environments_CloudWebSocketNotInitialized));
-
-        EnvironmentOperationProgressDto? done = null;
-        // Each pass waits at most 1.5 seconds for an event, so the heartbeat and the 25-minute cap
-        // get checked even when no events arrive.
-        var deadline = DateTime.UtcNow + TimeSpan.FromMinutes(25); // overall cap
-        while (DateTime.UtcNow < deadline && done is null)
-        {
-            var next = await Task.WhenAny(subscription.NextAsync(), Task.Delay(1500));
-            if (next is Task<EnvironmentOperationProgressDto?> evTask)
-            {
-                // A null event with a still-active subscription just loops again. Only an inactive
-                // subscription ends the stream as connection lost.
-                var ev = await evTask; // may be null & !success if the completion task was faulted/timeouted
-                if (ev is not null)
-                {
-                    yield return ev;
-                    // The stream ends on the first unsuccessful event or at progress 100. Such an
-                    // event is yielded before stopping.
-                    if (!ev.Success || ev.Progress >= 100)
-                    {
-                        done = ev;
-                    }
-                }
-                else if (!subscription.IsActive)
-                {
-                    yield return new EnvironmentOperationProgressDto { Stage = "Error", Success = false, Message = t.T(LocalStringKey.CloudStream_ConnectionLostPleaseRetry) };
-                    yield break;
-                }
-            }
-            else
-            {
-                // When the poll delay wins, the stream fails if no heartbeat has arrived in over
-                // 90 seconds. For example, a last heartbeat 91 seconds ago ends it.
-                const int kHeartBeatTimeoutMs = 90_000;
-                // heartbeat timeout
-                if ((DateTime.UtcNow - subscription.LastHeartbeatUtc).TotalMilliseconds > kHeartBeatTimeoutMs)
-                {
-                    yield return new EnvironmentOperationProgressDto { Stage = "Error", Success = false, Message = t.T(LocalStringKey.Common_CloudConnectionTimedOutPleaseRetry) };
-                    yield break;
-                }
-            }
-        }
-
-        if (done is null)
-        {
-            // Reaching the 25-minute cap does not cancel anything in the cloud. The caller gets a
-            // warning that the operation may still be running there.
-            yield return new EnvironmentOperationProgressDto { Stage = "Warning", Success = false, Message = t.T(LocalStringKey.Environments_StillRunningInCloud) };
-        }
-    }
-
-    [RequireAuthenticated]
-    public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeleteEnvironmentAsync(DeleteEnvironmentRequestDto request)
-    {
-        var t = await _localizerFactory.CreateAsync();
-
-        var start = await _cloudServiceAccessor.InvokeCloudMethodAsync<CreateEnvironmentStartDto>(
-            serviceName: "ProjectManager",
-            methodName: "DeleteEnvironment",
-            payload: request,
-            handleResponse: false
-        );
-
-        if (start.Token is null)
-        {
-            yield return new EnvironmentOperationProgressDto { Stage = "Error", Success = false, Message = start.ErrorMessage ?? t.T(LocalStringKey.Environments_FailedToStart) };
-            yield break;
-        }
-
-        // Same streaming protocol as CreateEnvironmentAsync: the token from the start call selects
-        // the socket subscription.
-        using var subscription = _appConfiguration.CloudWsClient?.Subscribe(start.Token.Value) ?? throw new Exception(t.T(LocalStringKey.Environments_CloudWebSocketNotInitialized));
-        EnvironmentOperationProgressDto? done = null;
-        var deadline = DateTime.UtcNow + TimeSpan.FromMinutes(25);
-        while (DateTime.UtcNow < deadline && done is null)
-        {
-            var next = await Task.WhenAny(subscription.NextAsync(), Task.Delay(1500));
-            if (next is Task<EnvironmentOperationProgressDto?> evTask)
-            {
-                var ev = await evTask;
-                if (ev is not null)
-                {
-                    yield return ev;
-                    if (!ev.Success || ev.Progress >= 100) done = ev;
-                }
-                else if (!subscription.IsActive)
-                {
-                    yield return new EnvironmentOperationProgressDto { Stage = "Error", Success = false, Message = t.T(LocalStringKey.CloudStream_ConnectionLostPleaseRetry) };
-                    yield break;
-                }
-            }
-            else
-            {
-                const int kHeartBeatTimeoutMs = 90_000;
-                if ((DateTime.UtcNow - subscription.LastHeartbeatUtc).TotalMilliseconds > kHeartBeatTimeoutMs)
-                {
-                    yield return new EnvironmentOperationProgressDto { Stage = "Error", Success = false, Message = t.T(LocalStringKey.Common_CloudConnectionTimedOutPleaseRetry) };
-                    yield break;
-                }
-            }
-        }
-
-        if (done is null)
-        {
-            yield return new EnvironmentOperationProgressDto { Stage = "Warning", Success = false, Message = t.T(LocalStringKey.Environments_StillRunningInCloud) };
-        }
-    }
-
     [RequireAuthenticated]
     public async Task<DeleteProjectResultDto> DeleteProjectAsync(DeleteProjectRequestDto dto)
     {
@@ -644,7 +488,7 @@ public partial class LocalProjectManager : IManagerService
         var result = new DeleteProjectResultDto();
 
         // Resolve project (source-of-truth project model via ProjectManager).
-        var project = await GetProjectByIdAsync(dto.ProjectId);
+        var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>("ProjectManager", "GetProjectFull", new ProjectIdDto { ProjectId = dto.ProjectId });
         // A project that cannot be found counts as already deleted, so repeating a delete succeeds
         // with every part marked done.
         if (project is null)
@@ -743,7 +587,8 @@ public partial class LocalProjectManager : IManagerService
         catch (Exception ex)
         {
             Log.Error(ex, "[DeleteProjectException] Error during path troubleshooting/deletion found for {LocalRepoPath}", project.Name);
-            result.LocalFilesDeleted = true;
+            result.LocalFilesDeleted = false;
+            result.LocalFilesError = ex.Message;
         }
 
         // Statuses cover only the environments still left on the project. If every environment was

@@ -1,18 +1,12 @@
-using App.Local.Accessors.Interfaces;
-using App.Local.Engines.Interfaces;
-using App.Local.Mappers.Dtos;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Interfaces;
 using Contracts.Dto;
-using Contracts.Dto.Deploy;
 using Contracts.Dto.LocalGit;
 using Contracts.Dto.Projects;
 using Contracts.Dto.Tasks;
-using Contracts.Dto.CloudFiles;
 using Contracts.Domain;
 using Contracts.Domain.Enums;
-using Scripts;
 
 namespace App.Local.Managers;
 
