@@ -46,6 +46,8 @@ public static class StandInProgram
         app.MapResourceManagerEnvs();
 
         // ==== codeintel ====
+        app.MapPackageSearch();
+        app.MapShadcnRegistry();
 
         return app;
     }
