@@ -3,6 +3,7 @@
 // store. Its sign-in is SignIn.cs.
 using System.Text.Json;
 using Contracts.Dto;
+using Contracts.Dto.Environments;
 
 namespace StandIn;
 
@@ -268,7 +269,143 @@ public class Cloud
     }
 
     // ==== envs ====
+    /// <summary>Secrets the cloud keeps for projects and their environments, by id.</summary>
+    public Dictionary<Guid, (Guid ProjectId, string Name, string Value)> Secrets { get; } = new();
+
+    /// <summary>Workspaces with a valid payment method; only a test's own call adds one.</summary>
+    public HashSet<Guid> PaidWorkspaces { get; } = new();
+
+    /// <summary>Deployment runs by id: the environment, the release branch and the commit it deploys.</summary>
+    public Dictionary<string, (Guid ProjectId, string Environment, string Branch, string Sha)> DeployRuns { get; } = new();
+
+    private static readonly Dictionary<Contracts.Domain.Enums.ZensaVexCloudTier, string> SizeSlugs = new()
+    {
+        [Contracts.Domain.Enums.ZensaVexCloudTier.Tiny] = "s-1vcpu-1gb", [Contracts.Domain.Enums.ZensaVexCloudTier.Basic] = "s-1vcpu-2gb",
+        [Contracts.Domain.Enums.ZensaVexCloudTier.Standard] = "s-2vcpu-4gb", [Contracts.Domain.Enums.ZensaVexCloudTier.Premium] = "s-4vcpu-8gb"
+    };
+
+    /// <summary>The project as the cloud's own GetProjectFull handler serves it; changes are kept with <see cref="SaveProject"/>.</summary>
+    private ProjectFullDto? GetProject(Guid projectId, Guid? userId) =>
+        _handlers.TryGetValue("ProjectManager/GetProjectFull", out var get)
+            ? get(JsonSerializer.Serialize(new ProjectIdDto { ProjectId = projectId }, StandInProgram.Json), userId) as ProjectFullDto
+            : null;
+
+    private void SaveProject(ProjectFullDto project, Guid? userId) =>
+        _handlers["ProjectManager/UpdateProjectInfo"](JsonSerializer.Serialize(project, StandInProgram.Json), userId);
+
+    private static ProjectEnvironmentDto? EnvironmentOf(ProjectFullDto? project, string name) =>
+        project?.Environments.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    private Guid StoreSecret(Guid projectId, string name, string value)
+    {
+        var id = Secrets.FirstOrDefault(s => s.Value.ProjectId == projectId && s.Value.Name == name).Key;
+        id = id == Guid.Empty ? Guid.NewGuid() : id;
+        Secrets[id] = (projectId, name, value);
+        return id;
+    }
+
     private void Envs()
     {
+        On<StoreProjectSecretRequestDto>("ProjectManager", "StoreProjectSecret", (r, userId) =>
+            GetProject(r.ProjectId, userId) is null || string.IsNullOrEmpty(r.SecretValue)
+                ? new StoreProjectSecretResponseDto { Success = false }
+                : new StoreProjectSecretResponseDto { Success = true, SecretId = StoreSecret(r.ProjectId, r.Name, r.SecretValue) });
+
+        On<SetEnvironmentSecretValueRequestDto>("ProjectManager", "SetEnvironmentSecretValueAsync", (r, userId) =>
+            EnvironmentOf(GetProject(r.ProjectId, userId), r.EnvironmentName) is not { } env
+                ? new SecretOperationResultDto { Success = false, Message = $"Environment '{r.EnvironmentName}' was not found." }
+                : new SecretOperationResultDto { Success = true, SecretId = StoreSecret(r.ProjectId, $"{env.Name}/{r.Type}/{r.ConfigKey}", r.SecretValue) });
+
+        On<ProjectIdDto>("WorkspaceManager", "GetWorkspacePaymentMethodStatusForProjectAsync", (r, userId) =>
+        {
+            if (GetProject(r.ProjectId, userId) is not { } project)
+                return new WorkspacePaymentMethodStatusResponseDto { Success = false, Message = "Project not found." };
+            var paid = PaidWorkspaces.Contains(project.WorkspaceId);
+            return new WorkspacePaymentMethodStatusResponseDto
+            {
+                Success = true,
+                WorkspaceId = project.WorkspaceId,
+                HasValidPaymentMethod = paid,
+                Message = paid ? string.Empty : "The workspace has no valid payment method; add one in billing to use the hosted cloud."
+            };
+        });
+
+        On<ProvisionZensaVexCloudEnvironmentRequestDto>("ZensaVexCloudManager", "ProvisionZensaVexCloudEnvironmentAsync", (r, userId) =>
+        {
+            var project = GetProject(r.ProjectId, userId);
+            if (EnvironmentOf(project, r.EnvironmentName) is not { } env)
+                return new ProvisionZensaVexCloudEnvironmentResponseDto { Success = false, Message = $"Environment '{r.EnvironmentName}' was not found." };
+            if (!PaidWorkspaces.Contains(project!.WorkspaceId))
+                return new ProvisionZensaVexCloudEnvironmentResponseDto { Success = false, Message = "The workspace has no valid payment method." };
+            if (string.IsNullOrEmpty(env.ZensaVexCloudMachineId))
+            {
+                env.ZensaVexCloudMachineId = Random.Shared.NextInt64(100_000_000, 999_999_999).ToString();
+                env.ZensaVexCloudMachineIpV4 = $"10.{Random.Shared.Next(256)}.{Random.Shared.Next(256)}.{Random.Shared.Next(1, 255)}";
+                env.ZensaVexCloudRegion = "nyc3";
+                env.ZensaVexCloudSizeSlug = SizeSlugs[Contracts.Domain.Enums.ZensaVexCloudTier.Tiny];
+                env.ZensaVexCloudFirewallId = Guid.NewGuid().ToString();
+                env.ZensaVexCloudSshKeyId = Random.Shared.NextInt64(1_000_000, 9_999_999);
+                env.ZensaVexCloudSshKeyFingerprintSecretId = StoreSecret(project.Id, $"{env.Name}/ssh-fingerprint", Convert.ToHexString(Guid.NewGuid().ToByteArray()));
+                env.ZensaVexCloudSshPrivateKeySecretId = StoreSecret(project.Id, $"{env.Name}/ssh-private-key", Convert.ToBase64String(Guid.NewGuid().ToByteArray()));
+                env.ZensaVexCloudDomainName = $"{project.Name}-{env.Name}".ToLowerInvariant().Replace(' ', '-') + ".apps.zensavex.test";
+                SaveProject(project, userId);
+            }
+            return new ProvisionZensaVexCloudEnvironmentResponseDto { Success = true, FrontendDomain = env.ZensaVexCloudDomainName };
+        });
+
+        On<DestroyZensaVexCloudEnvironmentRequestDto>("ZensaVexCloudManager", "DestroyZensaVexCloudEnvironmentAsync", (r, userId) =>
+        {
+            var project = GetProject(r.ProjectId, userId);
+            if (EnvironmentOf(project, r.EnvironmentName) is not { } env)
+                return new OperationResultDto { Success = false, Message = $"Environment '{r.EnvironmentName}' was not found." };
+            Secrets.Remove(env.ZensaVexCloudSshKeyFingerprintSecretId);
+            Secrets.Remove(env.ZensaVexCloudSshPrivateKeySecretId);
+            env.ZensaVexCloudMachineId = env.ZensaVexCloudMachineIpV4 = env.ZensaVexCloudRegion = env.ZensaVexCloudSizeSlug = string.Empty;
+            env.ZensaVexCloudFirewallId = env.ZensaVexCloudDomainName = string.Empty;
+            env.ZensaVexCloudSshKeyId = 0;
+            env.ZensaVexCloudSshKeyFingerprintSecretId = env.ZensaVexCloudSshPrivateKeySecretId = Guid.Empty;
+            SaveProject(project!, userId);
+            return new OperationResultDto { Success = true };
+        });
+
+        On<ResizeZensaVexCloudEnvironmentRequestDto>("ZensaVexCloudManager", "ResizeZensaVexCloudEnvironmentAsync", (r, userId) =>
+        {
+            var project = GetProject(r.ProjectId, userId);
+            if (EnvironmentOf(project, r.EnvironmentName) is not { } env || string.IsNullOrEmpty(env.ZensaVexCloudMachineId))
+                return new OperationResultDto { Success = false, Message = $"Environment '{r.EnvironmentName}' has no hosted-cloud machine." };
+            env.ZensaVexCloudSizeSlug = SizeSlugs[r.TargetTier];
+            SaveProject(project!, userId);
+            return new OperationResultDto { Success = true, Message = $"Resized to {r.TargetTier}." };
+        });
+
+        // A deploy points release/<environment> at the head of main in the project's git host repository;
+        // its run then reports success and records the deployed commit on the environment.
+        On<DeployEnvironmentServerRequestDto>("ProjectManager", "StartDeployEnvironmentAsync", (r, userId) =>
+        {
+            var project = GetProject(r.ProjectId, userId);
+            if (EnvironmentOf(project, r.EnvironmentName) is not { } env)
+                return new StartDeployEnvironmentResponseDto { Success = false, Message = $"Environment '{r.EnvironmentName}' was not found." };
+            var repo = GitHost.RepoPath(project!.GiteaRepoOwner, project.GiteaRepoName);
+            var branch = "release/" + new string(env.Name.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray());
+            var (ok, sha) = Directory.Exists(repo) ? RunGit(repo, "rev-parse", "--verify", "main^{commit}") : (false, "");
+            if (!ok || !RunGit(repo, "branch", "-f", branch, sha).Ok)
+                return new StartDeployEnvironmentResponseDto { Success = false, Message = "The repository has no main branch to deploy." };
+            var runId = Guid.NewGuid().ToString("N");
+            DeployRuns[runId] = (project.Id, env.Name, branch, sha);
+            return new StartDeployEnvironmentResponseDto { Success = true, BranchName = branch, RunId = runId };
+        });
+
+        On<GetDeploymentStatusRequestDto>("ProjectManager", "GetDeploymentStatusAsync", (r, userId) =>
+        {
+            if (!DeployRuns.TryGetValue(r.RunId, out var run) || run.ProjectId != r.ProjectId || run.Branch != r.BranchName)
+                return new GetDeploymentStatusResponseDto { Completed = true, Success = false, Message = "Deployment run not found." };
+            var project = GetProject(run.ProjectId, userId);
+            if (EnvironmentOf(project, run.Environment) is { } env && env.CommitSha != run.Sha)
+            {
+                env.CommitSha = run.Sha;
+                SaveProject(project!, userId);
+            }
+            return new GetDeploymentStatusResponseDto { Completed = true, Success = true, Message = $"Deployed {run.Sha[..7]} from {run.Branch}." };
+        });
     }
 }
