@@ -89,8 +89,8 @@ public class LocalSupabaseApiAccessor
                 {
                     case "anon": keys.AnonKey = value; break;
                     case "service_role": keys.ServiceRoleKey = value; break;
-                    case "publishable": keys.PublishableKey ??= value; break;
-                    case "secret": keys.SecretKey ??= value; break;
+                    case "publishable": if (string.IsNullOrEmpty(keys.PublishableKey)) keys.PublishableKey = value; break;
+                    case "secret": if (string.IsNullOrEmpty(keys.SecretKey)) keys.SecretKey = value; break;
                 }
             }
         }
