@@ -59,6 +59,9 @@ public class TasksTests(AppFixture fixture)
     private async Task<(PlannedTaskDto Task, WorkTaskWithFileTreesResultDto Work)> StartTaskAsync(string name, Guid? assignee = null, List<ConfigDiffDto>? configDiffs = null)
     {
         var p = await ProjectAsync();
+        // npm install renames the kit's lock file after the project; a user saves that with a task,
+        // these tests drop it so that each task starts clean.
+        Git(p.Root, "checkout -- react-app/package-lock.json");
         PlannedTaskDto task;
         lock (fixture.Cloud.Lock) task = fixture.Cloud.AddTask(p.ProjectId, name, assignee ?? p.UserId, configDiffs);
         var work = await fixture.CallAsync<WorkTaskWithFileTreesResultDto>("LocalTaskManager", "WorkTaskAsync",
