@@ -272,6 +272,9 @@ public class Cloud
     /// <summary>Secrets the cloud keeps for projects and their environments, by id.</summary>
     public Dictionary<Guid, (Guid ProjectId, string Name, string Value)> Secrets { get; } = new();
 
+    /// <summary>The Supabase organization and Azure subscription connected to each workspace (set by a test, as the cloud's settings would).</summary>
+    public Dictionary<Guid, (string SupabaseOrganizationId, string AzureSubscriptionId, string AzureTenantId)> WorkspaceConnections { get; } = new();
+
     /// <summary>Workspaces with a valid payment method; only a test's own call adds one.</summary>
     public HashSet<Guid> PaidWorkspaces { get; } = new();
 
@@ -306,6 +309,18 @@ public class Cloud
 
     private void Envs()
     {
+        // Provisioning info carries the workspace's connections.
+        if (_handlers.TryGetValue("ProjectManager/GetProjectProvisioningInfoAsync", out var provisioningInfo))
+        {
+            _handlers["ProjectManager/GetProjectProvisioningInfoAsync"] = (json, userId) =>
+            {
+                var info = provisioningInfo(json, userId) as ProjectProvisioningInfoDto;
+                if (info != null && WorkspaceConnections.TryGetValue(info.WorkspaceId, out var c))
+                    (info.SupabaseOrganizationId, info.AzureSubscriptionId, info.AzureTenantId) = c;
+                return info;
+            };
+        }
+
         On<StoreProjectSecretRequestDto>("ProjectManager", "StoreProjectSecret", (r, userId) =>
             GetProject(r.ProjectId, userId) is null || string.IsNullOrEmpty(r.SecretValue)
                 ? new StoreProjectSecretResponseDto { Success = false }
