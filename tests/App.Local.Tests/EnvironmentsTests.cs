@@ -1,0 +1,312 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using App.Local.Accessors;
+using App.Local.Utilities;
+using App.Local.Utilities.I18n;
+using App.ServiceInvoker;
+using Contracts.Domain.Enums;
+using Contracts.Dto;
+using Contracts.Dto.Environments;
+using StandIn;
+
+namespace App.Local.Tests;
+
+/// <summary>The environment jobs of LocalProjectManager against the stand-in cloud, Resource Manager and Supabase.</summary>
+[Collection("App")]
+public class EnvironmentsTests(AppFixture fixture)
+{
+    private const string Manager = "LocalProjectManager";
+    private static readonly Localizer English = new(LanguagePreference.English);
+    private static readonly SemaphoreSlim SharedLock = new(1, 1);
+    private static (Setup Setup, List<EnvironmentOperationProgressDto> Items)? _shared;
+
+    private record Setup(string Token, Guid ProjectId, Guid WorkspaceId, string Pat, string ProjectName);
+
+    /// <summary>A signed-in user with a workspace connected to a Supabase organization and an Azure subscription, and a project on it.</summary>
+    private async Task<Setup> SetUpAsync(DeploymentProviderType provider, string? supabaseOrganizationId = null)
+    {
+        var email = $"e{Guid.NewGuid():N}@example.com";
+        var token = await fixture.SignInAsync(email);
+        var pat = "sbp_" + Guid.NewGuid().ToString("N");
+        await fixture.CallAsync<OperationResultDto>("LocalUserManager", "SaveSupabaseTokenConfig", new SaveSupabaseTokenConfigRequestDto { Token = pat }, token);
+        var org = await fixture.CallAsync<CreateSupabaseOrganizationResponseDto>("LocalUserManager", "CreateSupabaseOrganizationAsync", new CreateSupabaseOrganizationRequestDto { Name = "Acme" }, token);
+        var directory = fixture.StandIn.Services.GetRequiredService<AzureDirectory>();
+        var refreshToken = AzureDirectory.NewToken();
+        string tenant, subscription;
+        lock (directory.Lock)
+        {
+            var account = directory.Accounts[0];
+            directory.RefreshTokens[refreshToken] = account;
+            tenant = account.HomeTenantId;
+            subscription = directory.Subscriptions.Values.First(s => s.TenantId == tenant).SubscriptionId;
+        }
+        var name = "shop" + Guid.NewGuid().ToString("N")[..6];
+        var project = new ProjectFullDto
+        {
+            Id = Guid.NewGuid(), WorkspaceId = Guid.NewGuid(), Name = name, GiteaRepoOwner = name + "-org", GiteaRepoName = name, DeploymentProvider = provider,
+            ConfigValues = [new ConfigValueDto("SupabasePublishableKey", ConfigType.EnvironmentSetting, ""), new ConfigValueDto("SupabaseSecretKey", ConfigType.EnvironmentSetting, "", true)]
+        };
+        lock (fixture.Cloud.Lock)
+        {
+            var userId = fixture.Cloud.Users.Values.Single(u => u.Email == email).Id;
+            SecureLocalStorage.SetStringValue(userId.ToString(), $"AzureRefreshToken:{tenant}", refreshToken);
+            fixture.Cloud.Workspaces[project.WorkspaceId] = new WorkspaceDto { WorkspaceId = project.WorkspaceId, WorkspaceName = "Acme", GiteaOrgName = project.GiteaRepoOwner };
+            fixture.Cloud.WorkspaceOwners[project.WorkspaceId] = userId;
+            fixture.Cloud.WorkspaceConnections[project.WorkspaceId] = (supabaseOrganizationId ?? org.Id!, subscription, tenant);
+            fixture.Cloud.ProjectStore[project.Id] = project;
+        }
+        return new Setup(token, project.Id, project.WorkspaceId, pat, name);
+    }
+
+    private async Task<List<EnvironmentOperationProgressDto>> StreamAsync(string method, object body, string token)
+    {
+        var response = await fixture.PostAsync(Manager, method, body, token);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonSerializer.Deserialize<EnvironmentOperationProgressDto>(l, JsonDefaults.Options)!).ToList();
+    }
+
+    private Task<List<EnvironmentOperationProgressDto>> CreateAsync(Setup s, string environment) =>
+        StreamAsync("CreateEnvironmentAsync", new CreateEnvironmentRequestDto { ProjectId = s.ProjectId, EnvironmentName = environment, DatabasePassword = "Pw-" + Guid.NewGuid() }, s.Token);
+
+    private ProjectFullDto Project(Guid id)
+    {
+        lock (fixture.Cloud.Lock) return fixture.Cloud.ProjectStore[id];
+    }
+
+    private string? SecretValue(Guid id)
+    {
+        lock (fixture.Cloud.Lock) return fixture.Cloud.Secrets.TryGetValue(id, out var s) ? s.Value : null;
+    }
+
+    private async Task<List<string>> SupabaseProjectRefsAsync(string pat)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, fixture.StandIn.Urls.First().TrimEnd('/') + "/supabase/v1/projects");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", pat);
+        var list = JsonDocument.Parse(await (await fixture.Http.SendAsync(request)).Content.ReadAsStringAsync());
+        return list.RootElement.EnumerateArray().Select(p => p.GetProperty("id").GetString()!).ToList();
+    }
+
+    /// <summary>One Azure environment "Dev", created once and shared by the tests that only read or resize it.</summary>
+    private async Task<(Setup Setup, List<EnvironmentOperationProgressDto> Items)> SharedAzureAsync()
+    {
+        await SharedLock.WaitAsync();
+        try
+        {
+            if (_shared is null)
+            {
+                var s = await SetUpAsync(DeploymentProviderType.Azure);
+                _shared = (s, await CreateAsync(s, "Dev"));
+            }
+            return _shared.Value;
+        }
+        finally
+        {
+            SharedLock.Release();
+        }
+    }
+
+    [Fact]
+    public async Task CreateEnvironment_Azure_CreatesResourcesSupabaseProjectAndSecrets()
+    {
+        var (s, items) = await SharedAzureAsync();
+
+        var last = items.Last();
+        Assert.True(last.Completed && last.Success, last.ErrorMessage);
+        var env = Assert.Single(Project(s.ProjectId).Environments);
+        Assert.Equal(($"{s.ProjectName}-Dev-asp", $"{s.ProjectName}-Dev-webapp", $"{s.ProjectName}-Dev-swa"), (env.AzureAppServicePlanName, env.AzureAppServiceName, env.AzureStaticWebAppName));
+        Assert.Equal($"https://{s.ProjectName.ToLowerInvariant()}-dev-webapp.azurewebsites.net", env.AzureAppServiceUrl);
+        lock (ResourceManagerEnvs.Arm.Lock)
+        {
+            var site = ResourceManagerEnvs.Arm.Resources.Single(r => r.Key.EndsWith($"/sites/{env.AzureAppServiceName}".ToLowerInvariant()));
+            Assert.Equal("1", ResourceManagerEnvs.Arm.AppSettings[site.Key]["WEBSITE_RUN_FROM_PACKAGE"]);
+            Assert.Equal($"https://{env.AzureStaticWebAppUrl}", site.Value["properties"]!["siteConfig"]!["cors"]!["allowedOrigins"]![0]!.GetValue<string>());
+        }
+        Assert.StartsWith("<publishData>", SecretValue(env.AzureAppServicePublishProfileId));
+        Assert.False(string.IsNullOrEmpty(SecretValue(env.AzureStaticWebAppDeploymentTokenId)));
+        Assert.Contains(env.SupabaseProjectRef, await SupabaseProjectRefsAsync(s.Pat));
+        Assert.Equal($"db.{env.SupabaseProjectRef}.supabase.co", env.SupabaseHost);
+        var secretKey = env.ConfigValues.Single(c => c.Name == "SupabaseSecretKey");
+        Assert.Equal("", secretKey.Value);
+        Assert.StartsWith("sb_secret_", SecretValue(secretKey.SecretId!.Value));
+        Assert.StartsWith("sb_publishable_", env.ConfigValues.Single(c => c.Name == "SupabasePublishableKey").Value);
+    }
+
+    [Fact]
+    public async Task CreateEnvironment_NameDifferingOnlyInCase_ReusesTheEnvironment()
+    {
+        var (s, _) = await SharedAzureAsync();
+
+        var again = await CreateAsync(s, "dev");
+
+        Assert.True(again.Last().Success, again.Last().ErrorMessage);
+        Assert.Equal("Dev", Assert.Single(Project(s.ProjectId).Environments).Name);
+    }
+
+    [Fact]
+    public async Task CreateEnvironment_InvalidName_FailsBeforeAnyCall()
+    {
+        var (s, _) = await SharedAzureAsync();
+
+        var items = await CreateAsync(s, "dev_2");
+
+        var only = Assert.Single(items);
+        Assert.Equal((true, false, English.T(LocalStringKey.Project_EnvironmentNameInvalid)), (only.Completed, only.Success, only.ErrorMessage));
+    }
+
+    [Fact]
+    public async Task CreateEnvironment_HostedCloud_PaymentCheckStaysInForceUntilAPaymentMethodIsSet()
+    {
+        var s = await SetUpAsync(DeploymentProviderType.ZensaVexCloud);
+
+        var unpaid = await CreateAsync(s, "Live");
+        lock (fixture.Cloud.Lock) fixture.Cloud.PaidWorkspaces.Add(s.WorkspaceId);
+        var paid = await CreateAsync(s, "Live");
+
+        Assert.Equal((true, false), (unpaid.Last().Completed, unpaid.Last().Success));
+        Assert.Contains("no valid payment method", unpaid.Last().ErrorMessage);
+        Assert.True(paid.Last().Completed && paid.Last().Success, paid.Last().ErrorMessage);
+        var env = Assert.Single(Project(s.ProjectId).Environments);
+        Assert.EndsWith(".apps.zensavex.test", env.ZensaVexCloudDomainName);
+        Assert.Contains(env.SupabaseProjectRef, await SupabaseProjectRefsAsync(s.Pat));
+
+        var resized = await fixture.CallAsync<EnvironmentOperationProgressDto>(Manager, "UpdateEnvironmentResourceSkuAsync",
+            new UpdateEnvironmentResourceSkuRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Live", ResourceKey = "zensavexCloudApp", Sku = "Standard" }, s.Token);
+
+        Assert.True(resized.Success, resized.ErrorMessage);
+        Assert.Equal("s-2vcpu-4gb", Project(s.ProjectId).Environments[0].ZensaVexCloudSizeSlug);
+    }
+
+    [Fact]
+    public async Task CreateEnvironment_FailedStep_KeepsTheEnvironmentRecord()
+    {
+        var s = await SetUpAsync(DeploymentProviderType.Azure, supabaseOrganizationId: "no-such-organization");
+
+        var items = await CreateAsync(s, "Test");
+
+        Assert.Equal((true, false), (items.Last().Completed, items.Last().Success));
+        var env = Assert.Single(Project(s.ProjectId).Environments);
+        Assert.Equal("Test", env.Name);
+        Assert.NotEmpty(env.AzureAppServiceName);
+        Assert.Empty(env.SupabaseProjectRef);
+    }
+
+    [Fact]
+    public async Task DeleteEnvironment_RemovesResourcesTheRecordAndTheUnusedResourceGroup()
+    {
+        var s = await SetUpAsync(DeploymentProviderType.Azure);
+        Assert.True((await CreateAsync(s, "Stage")).Last().Success);
+        var supabaseRef = Project(s.ProjectId).Environments[0].SupabaseProjectRef;
+
+        var items = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Stage" }, s.Token);
+
+        Assert.All(items, i => Assert.Null(i.ErrorMessage));
+        Assert.Equal(English.T(LocalStringKey.Project_StepEnvironmentDeletionComplete), items.Last().Steps.Last().StepName);
+        var project = Project(s.ProjectId);
+        Assert.Empty(project.Environments);
+        Assert.Empty(project.AzureResourceGroupName);
+        lock (ResourceManagerEnvs.Arm.Lock) Assert.DoesNotContain(ResourceManagerEnvs.Arm.Resources.Keys, k => k.Contains($"/resourcegroups/{s.ProjectName}-rg"));
+        Assert.DoesNotContain(supabaseRef, await SupabaseProjectRefsAsync(s.Pat));
+    }
+
+    [Fact]
+    public async Task DeployEnvironment_PointsTheReleaseBranchAtMainAndFollowsTheRun()
+    {
+        var s = await SetUpAsync(DeploymentProviderType.Azure);
+        var bare = GitHost.RepoPath(s.ProjectName + "-org", s.ProjectName);
+        var work = Path.Combine(fixture.TempRoot, "deploy-" + s.ProjectName);
+        Git(fixture.TempRoot, "init", "--bare", "-b", "main", bare);
+        Git(fixture.TempRoot, "init", "-b", "main", work);
+        Git(work, "-c", "user.name=T", "-c", "user.email=t@example.com", "commit", "--allow-empty", "-m", "first");
+        Git(work, "push", bare, "main");
+        lock (fixture.Cloud.Lock) Project(s.ProjectId).Environments.Add(new ProjectEnvironmentDto { Name = "Dev" });
+
+        var items = await StreamAsync("DeployEnvironmentLocalAsync", new DeployEnvironmentLocalRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Dev" }, s.Token);
+
+        Assert.All(items.Last().Steps, step => Assert.True(step.IsCompleted, step.ErrorMessage));
+        Assert.Equal(2, items.Last().Steps.Count);
+        var main = Git(bare, "rev-parse", "main");
+        Assert.Equal(main, Git(bare, "rev-parse", "release/dev"));
+        Assert.Equal(main, Project(s.ProjectId).Environments[0].CommitSha);
+    }
+
+    [Fact]
+    public async Task GetFullEnvironmentConfig_CopiesTheEnvironmentMatchedExactly()
+    {
+        var (s, _) = await SharedAzureAsync();
+        var env = Project(s.ProjectId).Environments[0];
+
+        var info = await fixture.CallAsync<FullEnvironmentInfoDto>(Manager, "GetFullEnvironmentConfigAsync", new GetEnvironmentConfigRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Dev" }, s.Token);
+        var wrongCase = await fixture.PostAsync(Manager, "GetFullEnvironmentConfigAsync", new GetEnvironmentConfigRequestDto { ProjectId = s.ProjectId, EnvironmentName = "dev" }, s.Token);
+
+        Assert.Equal((s.ProjectName, env.SupabaseProjectRef, env.AzureAppServicePlanSku, env.AzureStaticWebAppUrl), (info.ProjectName, info.SupabaseProjectRef, info.AzureAppServicePlanSku, info.AzureStaticWebAppUrl));
+        Assert.Equal(env.ConfigValues.Select(c => (c.Name, c.Value, c.SecretId)), info.ConfigValues.Select(c => (c.Name, c.Value, c.SecretId)));
+        Assert.Equal(HttpStatusCode.InternalServerError, wrongCase.StatusCode);
+    }
+
+    [Fact]
+    public async Task GetEnvironmentDeployOutput_AnswersTheEnvironmentReleaseFolder()
+    {
+        var (s, _) = await SharedAzureAsync();
+        var request = new GetEnvironmentDeployOutputRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Dev Build" };
+        var none = await fixture.CallAsync<GetEnvironmentDeployOutputResponseDto>(Manager, "GetEnvironmentDeployOutputAsync", request, s.Token);
+        var release = Path.Combine(ProjectPathHelper.GetProjectRoot(s.ProjectName), "react-app", "release");
+        var unpacked = Directory.CreateDirectory(Path.Combine(release, NameNormalizer.ToSafeName("Dev Build"), "win-unpacked")).FullName;
+
+        var found = await fixture.CallAsync<GetEnvironmentDeployOutputResponseDto>(Manager, "GetEnvironmentDeployOutputAsync", request, s.Token);
+
+        Assert.Null(none.LocalArtifactOutputPath);
+        Assert.Equal(unpacked, found.LocalArtifactOutputPath);
+    }
+
+    [Fact]
+    public async Task UpdateEnvironmentResourceSku_ChangesAzureTiersThePolicyAllows()
+    {
+        var (s, _) = await SharedAzureAsync();
+        UpdateEnvironmentResourceSkuRequestDto Request(string key, string sku) => new() { ProjectId = s.ProjectId, EnvironmentName = "Dev", ResourceKey = key, Sku = sku };
+
+        var swa = await fixture.CallAsync<EnvironmentOperationProgressDto>(Manager, "UpdateEnvironmentResourceSkuAsync", Request("static", "Standard"), s.Token);
+        var plan = await fixture.CallAsync<EnvironmentOperationProgressDto>(Manager, "UpdateEnvironmentResourceSkuAsync", Request("appserver", "Basic B2"), s.Token);
+        var refused = await fixture.PostAsync(Manager, "UpdateEnvironmentResourceSkuAsync", Request("static", "Premium"), s.Token);
+
+        Assert.True(swa.Success && plan.Success, swa.ErrorMessage ?? plan.ErrorMessage);
+        var env = Project(s.ProjectId).Environments[0];
+        Assert.Equal(("Standard", "B2"), (env.AzureStaticWebAppSku, env.AzureAppServicePlanSku));
+        Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+        Assert.Equal(string.Format(English.T(LocalStringKey.Project_UnsupportedSkuTransition), "static", "Standard", "Premium"),
+            JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task ConfigureSupabaseAuthForCustomDomain_ChecksProjectThenEnvironmentThenDomain()
+    {
+        var (s, _) = await SharedAzureAsync();
+        Task<ConfigureSupabaseAuthForCustomDomainResponseDto> Call(Guid project, string env, string domain) =>
+            fixture.CallAsync<ConfigureSupabaseAuthForCustomDomainResponseDto>(Manager, "ConfigureSupabaseAuthForEnvironmentCustomDomainAsync",
+                new ConfigureSupabaseAuthForCustomDomainRequestDto { ProjectId = project, EnvironmentName = env, CustomDomain = domain }, s.Token);
+
+        var noProject = await Call(Guid.Empty, "", "");
+        var noEnvironment = await Call(s.ProjectId, "", "");
+        var noDomain = await Call(s.ProjectId, "dev", "");
+        var configured = await Call(s.ProjectId, "dev", "shop.example.com");
+
+        Assert.Equal(English.T(LocalStringKey.Project_ProjectIdRequired), noProject.Message);
+        Assert.Equal(English.T(LocalStringKey.Project_EnvironmentNameRequired), noEnvironment.Message);
+        Assert.Equal(English.T(LocalStringKey.Environments_CustomDomain_DomainRequired), noDomain.Message);
+        Assert.True(configured.Success, configured.Message);
+    }
+
+    private static string Git(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) start.ArgumentList.Add(a);
+        using var git = Process.Start(start)!;
+        var output = git.StandardOutput.ReadToEnd().Trim();
+        var error = git.StandardError.ReadToEnd();
+        git.WaitForExit();
+        Assert.True(git.ExitCode == 0, error);
+        return output;
+    }
+}
