@@ -223,6 +223,8 @@ public static class ResourceManagerEnvs
 
     private static IResult PutWebResource(string sub, string type, string name, string id, string key, JsonObject? existing, JsonObject body)
     {
+        if (!System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z0-9][A-Za-z0-9-]{0,58}[A-Za-z0-9]$"))
+            return ArmError(400, "InvalidResourceName", $"The resource name '{name}' is invalid: use 2-60 letters, digits and hyphens.");
         var location = Location(body);
         var sku = body["sku"] as JsonObject;
         var json = new JsonObject { ["id"] = id, ["name"] = name, ["location"] = location };

@@ -116,7 +116,7 @@ public class EnvironmentsTests(AppFixture fixture)
         var last = items.Last();
         Assert.True(last.Completed && last.Success, last.ErrorMessage);
         var env = Assert.Single(Project(s.ProjectId).Environments);
-        Assert.Equal(($"{s.ProjectName}-Dev-asp", $"{s.ProjectName}-Dev-webapp", $"{s.ProjectName}-Dev-swa"), (env.AzureAppServicePlanName, env.AzureAppServiceName, env.AzureStaticWebAppName));
+        Assert.Equal(($"{s.ProjectName}-dev-asp", $"{s.ProjectName}-dev-webapp", $"{s.ProjectName}-dev-swa"), (env.AzureAppServicePlanName, env.AzureAppServiceName, env.AzureStaticWebAppName));
         Assert.Equal($"https://{s.ProjectName.ToLowerInvariant()}-dev-webapp.azurewebsites.net", env.AzureAppServiceUrl);
         lock (ResourceManagerEnvs.Arm.Lock)
         {
@@ -184,12 +184,12 @@ public class EnvironmentsTests(AppFixture fixture)
     {
         var s = await SetUpAsync(DeploymentProviderType.Azure, supabaseOrganizationId: "no-such-organization");
 
-        var items = await CreateAsync(s, "Test");
+        var items = await CreateAsync(s, "Test 2");
 
         Assert.Equal((true, false), (items.Last().Completed, items.Last().Success));
         var env = Assert.Single(Project(s.ProjectId).Environments);
-        Assert.Equal("Test", env.Name);
-        Assert.NotEmpty(env.AzureAppServiceName);
+        Assert.Equal("Test 2", env.Name);
+        Assert.Equal($"{s.ProjectName}-test-2-webapp", env.AzureAppServiceName);
         Assert.Empty(env.SupabaseProjectRef);
     }
 

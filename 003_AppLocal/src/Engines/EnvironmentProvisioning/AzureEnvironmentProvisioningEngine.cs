@@ -316,7 +316,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
                 var plan = await _azureResourceEngine.CreateLinuxAppServicePlanAsync(
                     provisioningInfo!.AzureSubscriptionId,
                     project.AzureResourceGroupName!,
-                    $"{safeProjectBase}-{progress.EnvironmentName}-asp",
+                    $"{safeProjectBase}-{NameNormalizer.ToSafeName(progress.EnvironmentName)}-asp",
                     provisioningInfo.AzureTenantId);
                 environment.AzureAppServicePlanName = plan.Name;
                 environment.AzureAppServicePlanSku = plan.SkuName;
@@ -368,7 +368,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
                 var swa = await _azureResourceEngine.CreateStaticWebAppAsync(
                     provisioningInfo!.AzureSubscriptionId,
                     project.AzureResourceGroupName!,
-                    $"{safeProjectBase}-{progress.EnvironmentName}-swa",
+                    $"{safeProjectBase}-{NameNormalizer.ToSafeName(progress.EnvironmentName)}-swa",
                     "Central US",
                     provisioningInfo.AzureTenantId);
 
@@ -420,7 +420,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
             {
                 var webapp = await _azureResourceEngine.CreateLinuxWebAppAsync(new AzureWebAppRequest
                 {
-                    AppServiceName = $"{safeProjectBase}-{progress.EnvironmentName}-webapp",
+                    AppServiceName = $"{safeProjectBase}-{NameNormalizer.ToSafeName(progress.EnvironmentName)}-webapp",
                     AppServicePlanId = environment.AzureAppServicePlanId!,
                     SubscriptionId = provisioningInfo!.AzureSubscriptionId,
                     ResourceGroupName = project.AzureResourceGroupName!,
