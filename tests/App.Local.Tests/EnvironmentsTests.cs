@@ -194,6 +194,27 @@ public class EnvironmentsTests(AppFixture fixture)
     }
 
     [Fact]
+    public async Task CreateEnvironment_ReadOnlySubscription_StopsAtPreflightWithoutARecord()
+    {
+        var s = await SetUpAsync(DeploymentProviderType.Azure);
+        var directory = fixture.StandIn.Services.GetRequiredService<AzureDirectory>();
+        string readOnly;
+        lock (fixture.Cloud.Lock)
+        {
+            var (org, _, tenant) = fixture.Cloud.WorkspaceConnections[s.WorkspaceId];
+            lock (directory.Lock) readOnly = directory.AddSubscription(tenant, "Read only").SubscriptionId;
+            lock (ResourceManagerEnvs.Arm.Lock) ResourceManagerEnvs.Arm.ReadOnlySubscriptions.Add(readOnly);
+            fixture.Cloud.WorkspaceConnections[s.WorkspaceId] = (org, readOnly, tenant);
+        }
+
+        var items = await CreateAsync(s, "Dev");
+
+        Assert.Equal((true, false), (items.Last().Completed, items.Last().Success));
+        Assert.StartsWith(string.Format(English.T(LocalStringKey.Project_AzureInsufficientPermissionsForSubscription), readOnly, ""), items.Last().ErrorMessage);
+        Assert.Empty(Project(s.ProjectId).Environments);
+    }
+
+    [Fact]
     public async Task DeleteEnvironment_RemovesResourcesTheRecordAndTheUnusedResourceGroup()
     {
         var s = await SetUpAsync(DeploymentProviderType.Azure);
