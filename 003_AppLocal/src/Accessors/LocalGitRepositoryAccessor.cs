@@ -272,7 +272,7 @@ public class LocalGitRepositoryAccessor
         }
     }
 
-    /// <summary>Puts the file back as it is in commit (deleted when the commit does not have it).</summary>
+    /// <summary>Puts the file back as it is in commit (deleted when the commit does not have it), in the index too.</summary>
     private static void Restore(Repository repo, Commit? commit, string relPath)
     {
         var fullPath = Path.Combine(repo.Info.WorkingDirectory, relPath);
@@ -287,6 +287,7 @@ public class LocalGitRepositoryAccessor
         {
             File.Delete(fullPath);
         }
+        Commands.Stage(repo, relPath);
     }
 
     private static Commit? ForkPoint(Repository repo)
