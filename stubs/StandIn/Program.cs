@@ -31,6 +31,7 @@ public static class StandInProgram
         // ==== azure ====
 
         // ==== projects ====
+        app.MapGitHost();
 
         // ==== tasks ====
 
