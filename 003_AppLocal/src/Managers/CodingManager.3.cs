@@ -3,7 +3,6 @@ using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using Contracts.Dto.RepoFs;
 using App.ServiceInvoker.Attributes;
-using App.Local.Models;
 using System.IO;
 using App.Local.Managers;
 using App.Local.Utilities;

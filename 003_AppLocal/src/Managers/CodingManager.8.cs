@@ -151,13 +151,6 @@ namespace App.Local.Managers
                     }
                 }
 
-                // Compilations come from the snapshot of the accessor's cache, compiling a project
-                // only when the snapshot has none for it.
-                async Task<Compilation?> GetCompilationAsync(Project project) =>
-                    compilationCache.TryGetValue(project.Id, out var cached) && cached != null
-                        ? cached
-                        : await project.GetCompilationAsync().ConfigureAwait(false);
-
                 foreach (var ts in targetSymbols)
                 {
                     await AddDeclarationsForSymbolAsync(ts).ConfigureAwait(false);
