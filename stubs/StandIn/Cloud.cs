@@ -229,7 +229,32 @@ public class Cloud
     // ==== coding ====
     private void Coding()
     {
+        On<Contracts.Dto.Tasks.AddConfigDiffToTaskRequestDto>("TaskManager", "AddConfigDiffToTask", (r, _) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null) return new OperationResultDto { Success = false, Message = "Task not found." };
+            // A secret's value stays in the cloud; the diff carries only the id it is kept under.
+            Guid? secretId = r.IsSecret && r.SecretValue != null ? Guid.NewGuid() : null;
+            if (secretId.HasValue) TaskSecrets[secretId.Value] = r.SecretValue!;
+            task.ConfigDiffs ??= new();
+            task.ConfigDiffs.Add(new ConfigDiffDto
+            {
+                Operation = r.Operation,
+                Value = new ConfigValueDto(r.ConfigName, r.Type, r.IsSecret ? null : r.ConfigValue, r.IsSecret, secretId, r.Description)
+            });
+            return new OperationResultDto { Success = true };
+        });
+        On<Contracts.Dto.Tasks.ClearTaskConfigDiffsRequestDto>("TaskManager", "ClearTaskConfigDiffs", (r, _) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null) return new OperationResultDto { Success = false, Message = "Task not found." };
+            task.ConfigDiffs?.Clear();
+            return new OperationResultDto { Success = true };
+        });
     }
+
+    /// <summary>Secret values recorded with task config diffs, by secret id.</summary>
+    public Dictionary<Guid, string> TaskSecrets { get; } = new();
 
     // ==== envs ====
     private void Envs()
