@@ -9,5 +9,8 @@ public enum ConfigType
     FrontEnd,
 
     /// <summary>Backend tool config - defines how backend changes are validated.</summary>
-    BackEnd
+    BackEnd,
+
+    /// <summary>A project config value chosen from fixed options, stored in a .env-safe form.</summary>
+    Enum
 }

@@ -436,15 +436,6 @@ public partial class CodingManager : IManagerService
     };
 
     /// <summary>
-    /// The compilation of <paramref name="project"/> from the snapshot of the Roslyn cache, which is
-    /// filled when the workspace loads; a project missing from it is compiled on demand.
-    /// </summary>
-    private async Task<Compilation?> GetCompilationAsync(Microsoft.CodeAnalysis.Project project) =>
-        _semanticNavigationEngine.GetCompilationCacheSnapshot().TryGetValue(project.Id, out var cached) && cached != null
-            ? cached
-            : await project.GetCompilationAsync().ConfigureAwait(false);
-
-    /// <summary>
     /// Returns the methods of <paramref name="ifaceSymbol"/> that match <paramref name="selectorText"/>;
     /// an empty list when the selector is blank.
     /// </summary>

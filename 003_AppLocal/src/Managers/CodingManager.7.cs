@@ -86,7 +86,7 @@ namespace App.Local.Managers
                     // The cache snapshot is shared by every pass below, so each project is
                     // compiled at most once per request. Projects that give no compilation are
                     // skipped.
-                    var compilation = await GetCompilationAsync(project).ConfigureAwait(false);
+                    var compilation = await compilationCache.GetOrAdd(project).ConfigureAwait(false);
                     if (compilation == null) continue;
 
                     var found = SemanticNavigationEngine.FindTypesByName(compilation, ifaceName)
@@ -105,7 +105,7 @@ namespace App.Local.Managers
 
                     foreach (var project in solution.Projects)
                     {
-                        var compilation = await GetCompilationAsync(project).ConfigureAwait(false);
+                        var compilation = await compilationCache.GetOrAdd(project).ConfigureAwait(false);
                         if (compilation == null) continue;
 
                         var found = SemanticNavigationEngine.FindTypesByName(compilation, ifaceName)
@@ -222,7 +222,7 @@ namespace App.Local.Managers
                             bool implLimitReachedLocal = false;
                             foreach (var project in solution.Projects)
                             {
-                                var compilation = await GetCompilationAsync(project).ConfigureAwait(false);
+                                var compilation = await compilationCache.GetOrAdd(project).ConfigureAwait(false);
                                 if (compilation == null) continue;
 
                                 // AllInterfaces includes inherited and indirectly implemented
@@ -369,7 +369,7 @@ namespace App.Local.Managers
                 int implCount = 0;
                 foreach (var project in solution.Projects)
                 {
-                    var compilation = await GetCompilationAsync(project).ConfigureAwait(false);
+                    var compilation = await compilationCache.GetOrAdd(project).ConfigureAwait(false);
                     if (compilation == null) continue;
 
                     // This path walks the assembly's global namespace directly, whereas the

@@ -125,6 +125,9 @@ namespace App.Local.Managers
                 var declarationBlocks = new List<SemanticCodeBlockDto>();
                 var declarationKeys = new HashSet<(string FilePath, int Start, int Length)>();
 
+                // Compilations come from the request's compilation cache snapshot.
+                Task<Compilation> GetCompilationAsync(Microsoft.CodeAnalysis.Project project) => compilationCache.GetOrAdd(project);
+
                 // Each source declaration of the symbol is recorded once (by file and span), as a
                 // line in decls and as a Declaration block.
                 async Task AddDeclarationsForSymbolAsync(ISymbol symbol)
