@@ -11,6 +11,9 @@ public enum ConfigType
     /// <summary>Backend tool config - defines how backend changes are validated.</summary>
     BackEnd,
 
-    /// <summary>A project config value chosen from fixed options, stored in a .env-safe form.</summary>
+    /// <summary>A project or environment value: backend app setting, frontend env variable, environment setting, or enum.</summary>
+    AppSetting,
+    EnvVar,
+    EnvironmentSetting,
     Enum
 }
