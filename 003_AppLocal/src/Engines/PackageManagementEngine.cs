@@ -689,8 +689,8 @@ public class PackageManagementEngine
 
                 var noChangesResult = new AddNpmPackageResultDto
                 {
-                    Success = true,
-                    Message = "All packages already installed; no changes.",
+                    Success = perPackageResults.All(p => p.Success),
+                    Message = perPackageResults.All(p => p.Success) ? "All packages already installed; no changes." : "No packages were installed.",
                     PackageJsonPath = packageJsonPath,
                     BeforePackageJson = string.Empty,
                     AfterPackageJson = string.Empty,

@@ -1,4 +1,4 @@
 import { defineConfig } from "vite";
 import react from "@vitejs/plugin-react";
 
-export default defineConfig({ plugins: [react()] });
+export default defineConfig({ plugins: [react()], resolve: { alias: { "@": new URL("./src", import.meta.url).pathname } } });
