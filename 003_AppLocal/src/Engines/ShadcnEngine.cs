@@ -15,8 +15,9 @@ namespace App.Local.Engines
         public ShadcnEngine(NodeProcessAccessor nodeProcessAccessor, LocalAppConfiguration config)
         {
             _nodeProcessAccessor = nodeProcessAccessor;
-            // REGISTRY_URL is the CLI's own setting for the base URL of the @shadcn registry.
-            _cliEnvironment = new Dictionary<string, string> { ["REGISTRY_URL"] = config.ShadcnRegistryUrl };
+            // REGISTRY_URL is the CLI's own setting for the base URL of the @shadcn registry; npx
+            // fetches the CLI without asking (without a terminal to ask on, it would cancel).
+            _cliEnvironment = new Dictionary<string, string> { ["REGISTRY_URL"] = config.ShadcnRegistryUrl, ["npm_config_yes"] = "true" };
         }
 
         /// <summary>
