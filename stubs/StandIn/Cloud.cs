@@ -265,6 +265,7 @@ public class Cloud
     // ==== coding ====
     private void Coding()
     {
+        On<UserIdDto>("UserManager", "GetUserByIdAsync", (r, _) => Guid.TryParse(r.UserId, out var id) && Users.TryGetValue(id, out var user) ? user : null);
         On<Contracts.Dto.Tasks.AddConfigDiffToTaskRequestDto>("TaskManager", "AddConfigDiffToTask", (r, _) =>
         {
             var task = FindTask(r.ProjectId, r.TaskId);

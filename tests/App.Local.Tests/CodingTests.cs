@@ -110,8 +110,8 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
         var grouped = await Call<FileTreeDirectoryDto>("GetChangedFilesGroupedTree", request);
         var fileDiffs = await Call<GetDiffsResponseDto>("GetFileDiffs", new { projectName = _name, projectId, taskId = task.Id, filePaths = new[] { MainTsx, "Services/App.Api/appsettings.json" } });
 
-        Assert.Equal([Manager, MainTsx], diffs.FileDiffs.Select(d => d.RelativePath).Order());
-        Assert.Equal([Manager, MainTsx], list.ChangedFiles.Select(d => d.RelativePath).Order());
+        Assert.Equal(new[] { Manager, MainTsx }.Order(), diffs.FileDiffs.Select(d => d.RelativePath).Order());
+        Assert.Equal(new[] { Manager, MainTsx }.Order(), list.ChangedFiles.Select(d => d.RelativePath).Order());
         Assert.Equal("Theme", Assert.Single(list.ConfigDiffs).Value.Name);
         Assert.Single(diffs.ConfigDiffs);
         Assert.Equal(["Back End/Managers", "Front End/Other"], grouped.Children.SelectMany(side => side.Children.Select(b => side.Name + "/" + b.Name)).Order());

@@ -431,6 +431,11 @@ namespace App.Local.Managers
                 if (File.Exists(filePath))
                     File.Delete(filePath);
 
+                // The workspace is reloaded after the delete, so the regenerated enums and DTOs no
+                // longer hold the deleted types.
+                if (isEnum || isDtoFile)
+                    await _roslyn.EnsureWorkspaceForRoot(_global.GetSolutionFullPath());
+
                 if (isEnum)
                 {
                     await RegenerateEnumsAndDtosIfChangedAsync();
