@@ -77,6 +77,22 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Configs_UpdateWritesTheFilesAndRecordsTheTaskDiff_GetOverlaysTheTaskDiffsWithSecretsBlanked()
+    {
+        var project = new ProjectFullDto { Id = Guid.NewGuid(), Name = _name, ConfigValues = [new("Theme", ConfigType.EnvVar, "Light"), new("ApiKey", ConfigType.EnvVar, "s3cret", isSecret: true), new("Old", ConfigType.EnvVar, "x")] };
+        lock (fixture.Cloud.Lock) fixture.Cloud.CloudProjects[project.Id] = project;
+        var task = AddTask(project.Id, "Config", null, [new ConfigDiffDto { Operation = ConfigDiffOperation.Delete, Value = new ConfigValueDto("Old", ConfigType.EnvVar) }]);
+
+        var updated = await Call<OperationResultDto>("UpdateConfigAsync", new { projectId = project.Id, taskId = task.Id, name = "Theme", type = ConfigType.EnvVar, value = "Dark", operation = ConfigDiffOperation.Update });
+        var configs = await Call<GetAllConfigsResponseDto>("GetAllConfigsAsync", new { projectId = project.Id, taskId = task.Id.ToString() });
+
+        Assert.True(updated.Success, updated.Message);
+        Assert.Contains("Theme=Dark", File.ReadAllLines(P(".env")));
+        Assert.Contains(task.ConfigDiffs!, d => d.Operation == ConfigDiffOperation.Update && d.Value.Name == "Theme" && d.Value.Value == "Dark");
+        Assert.Equal(["ApiKey:", "Theme:Dark"], configs.Configs.Select(c => $"{c.Name}:{c.Value}").Order());
+    }
+
+    [Fact]
     public async Task FileTrees_ShowTheProjectWithChangedFilesMarked()
     {
         Write(MainTsx, "// changed\n");

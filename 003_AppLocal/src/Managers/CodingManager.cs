@@ -230,7 +230,7 @@ namespace App.Local.Managers
         {
             var localizer = await _localizerFactory.CreateAsync();
             // 1. Retrieve the project AND all current config values.
-            var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<Project>("ProjectManager", "GetProjectFull",
+            var project = await _cloudServiceAccessor.InvokeCloudMethodAsync<ProjectFullDto>("ProjectManager", "GetProjectFull",
                 new ProjectIdDto { ProjectId = request.ProjectId });
 
             var projectRootPath = ProjectPathHelper.GetProjectRoot(project.Name);
