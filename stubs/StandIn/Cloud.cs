@@ -350,8 +350,6 @@ public class Cloud
     // ==== coding ====
     private void Coding()
     {
-        On<ProjectIdDto>("ProjectManager", "GetProjectFull", (r, _) => CloudProjects.TryGetValue(r.ProjectId, out var project) ? project : null);
-        On<UserIdDto>("UserManager", "GetUserByIdAsync", (r, _) => Guid.TryParse(r.UserId, out var id) && Users.TryGetValue(id, out var user) ? user : null);
         On<Contracts.Dto.Tasks.AddConfigDiffToTaskRequestDto>("TaskManager", "AddConfigDiffToTask", (r, _) =>
         {
             var task = FindTask(r.ProjectId, r.TaskId);
@@ -375,9 +373,6 @@ public class Cloud
             return new OperationResultDto { Success = true };
         });
     }
-
-    /// <summary>The cloud's projects by id, as GetProjectFull answers them.</summary>
-    public Dictionary<Guid, ProjectFullDto> CloudProjects { get; } = new();
 
     /// <summary>Secret values recorded with task config diffs, by secret id.</summary>
     public Dictionary<Guid, string> TaskSecrets { get; } = new();

@@ -80,7 +80,7 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     public async Task Configs_UpdateWritesTheFilesAndRecordsTheTaskDiff_GetOverlaysTheTaskDiffsWithSecretsBlanked()
     {
         var project = new ProjectFullDto { Id = Guid.NewGuid(), Name = _name, ConfigValues = [new("Theme", ConfigType.EnvVar, "Light"), new("ApiKey", ConfigType.EnvVar, "s3cret", isSecret: true), new("Old", ConfigType.EnvVar, "x")] };
-        lock (fixture.Cloud.Lock) fixture.Cloud.CloudProjects[project.Id] = project;
+        lock (fixture.Cloud.Lock) fixture.Cloud.ProjectStore[project.Id] = project;
         var task = AddTask(project.Id, "Config", null, [new ConfigDiffDto { Operation = ConfigDiffOperation.Delete, Value = new ConfigValueDto("Old", ConfigType.EnvVar) }]);
 
         var updated = await Call<OperationResultDto>("UpdateConfigAsync", new { projectId = project.Id, taskId = task.Id, name = "Theme", type = ConfigType.EnvVar, value = "Dark", operation = ConfigDiffOperation.Update });
