@@ -1,17 +1,11 @@
-using App.Local.Accessors;
-using App.Local.Engines;
 using App.Local.Utilities;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using Contracts.Domain;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Domain.Logic.CSharp;
 using Contracts.Dto;
 using Contracts.Dto.Tasks;
-using Microsoft.CodeAnalysis.CSharp.Syntax;
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using App.Local.Utilities.I18n;
 
 namespace App.Local.Managers
