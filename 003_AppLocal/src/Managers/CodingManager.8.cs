@@ -1,21 +1,14 @@
-using Microsoft.AspNetCore.Http;
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
-using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.FindSymbols;
 using Microsoft.CodeAnalysis.Text;
-using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using Contracts.Dto.SemanticNavigation;
-using Newtonsoft.Json;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace App.Local.Managers
 {
@@ -125,6 +118,9 @@ namespace App.Local.Managers
                 var declarationBlocks = new List<SemanticCodeBlockDto>();
                 var declarationKeys = new HashSet<(string FilePath, int Start, int Length)>();
 
+                // Compilations come from the request's compilation cache snapshot.
+                Task<Compilation> GetCompilationAsync(Microsoft.CodeAnalysis.Project project) => compilationCache.GetOrAdd(project);
+
                 // Each source declaration of the symbol is recorded once (by file and span), as a
                 // line in decls and as a Declaration block.
                 async Task AddDeclarationsForSymbolAsync(ISymbol symbol)
@@ -150,13 +146,6 @@ namespace App.Local.Managers
                         });
                     }
                 }
-
-                // Compilations come from the snapshot of the accessor's cache, compiling a project
-                // only when the snapshot has none for it.
-                async Task<Compilation?> GetCompilationAsync(Project project) =>
-                    compilationCache.TryGetValue(project.Id, out var cached) && cached != null
-                        ? cached
-                        : await project.GetCompilationAsync().ConfigureAwait(false);
 
                 foreach (var ts in targetSymbols)
                 {
@@ -434,6 +423,11 @@ namespace App.Local.Managers
 
                 if (File.Exists(filePath))
                     File.Delete(filePath);
+
+                // The workspace is reloaded after the delete, so the regenerated enums and DTOs no
+                // longer hold the deleted types.
+                if (isEnum || isDtoFile)
+                    await _roslyn.EnsureWorkspaceForRoot(_global.GetSolutionFullPath());
 
                 if (isEnum)
                 {
