@@ -50,7 +50,7 @@ namespace App.Local.Managers
                     // Step 1: List all matches
                     foreach (var (doc, node, symbol) in matches.OrderBy(m => m.Symbol.ToDisplayString(), StringComparer.Ordinal))
                     {
-                        var rel = NormalizeRelativePath(doc.FilePath);
+                        var rel = ProjectPathHelper.ToProjectRelativePath(projectRoot, doc.FilePath);
                         var text = await doc.GetTextAsync().ConfigureAwait(false);
                         var openBrace = node.OpenBraceToken;
                         int endPos = openBrace.Span.End;
@@ -140,7 +140,7 @@ namespace App.Local.Managers
 
                         var text = await d.GetTextAsync().ConfigureAwait(false);
                         var line = text.Lines.GetLineFromPosition(location.SourceSpan.Start);
-                        var rel = NormalizeRelativePath(d.FilePath);
+                        var rel = ProjectPathHelper.ToProjectRelativePath(projectRoot, d.FilePath);
                         decls.Add((rel, line.LineNumber + 1, line.ToString().Trim()));
                         declarationBlocks.Add(new SemanticCodeBlockDto
                         {
@@ -234,7 +234,7 @@ namespace App.Local.Managers
                                 {
                                     Kind = "Reference",
                                     Symbol = request.MemberName ?? classSymbol.ToDisplayString(),
-                                    FilePath = NormalizeRelativePath(d.FilePath),
+                                    FilePath = ProjectPathHelper.ToProjectRelativePath(projectRoot, d.FilePath),
                                     StartLine = lineStart,
                                     EndLine = lineEnd,
                                     Text = snippet
