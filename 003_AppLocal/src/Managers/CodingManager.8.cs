@@ -1,21 +1,14 @@
-using Microsoft.AspNetCore.Http;
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
-using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.FindSymbols;
 using Microsoft.CodeAnalysis.Text;
-using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
-using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using Contracts.Dto.SemanticNavigation;
-using Newtonsoft.Json;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace App.Local.Managers
 {
@@ -50,7 +43,7 @@ namespace App.Local.Managers
                     // Step 1: List all matches
                     foreach (var (doc, node, symbol) in matches.OrderBy(m => m.Symbol.ToDisplayString(), StringComparer.Ordinal))
                     {
-                        var rel = NormalizeRelativePath(doc.FilePath);
+                        var rel = ProjectPathHelper.ToProjectRelativePath(projectRoot, doc.FilePath);
                         var text = await doc.GetTextAsync().ConfigureAwait(false);
                         var openBrace = node.OpenBraceToken;
                         int endPos = openBrace.Span.End;
@@ -125,6 +118,9 @@ namespace App.Local.Managers
                 var declarationBlocks = new List<SemanticCodeBlockDto>();
                 var declarationKeys = new HashSet<(string FilePath, int Start, int Length)>();
 
+                // Compilations come from the request's compilation cache snapshot.
+                Task<Compilation> GetCompilationAsync(Microsoft.CodeAnalysis.Project project) => compilationCache.GetOrAdd(project);
+
                 // Each source declaration of the symbol is recorded once (by file and span), as a
                 // line in decls and as a Declaration block.
                 async Task AddDeclarationsForSymbolAsync(ISymbol symbol)
@@ -137,7 +133,7 @@ namespace App.Local.Managers
 
                         var text = await d.GetTextAsync().ConfigureAwait(false);
                         var line = text.Lines.GetLineFromPosition(location.SourceSpan.Start);
-                        var rel = NormalizeRelativePath(d.FilePath);
+                        var rel = ProjectPathHelper.ToProjectRelativePath(projectRoot, d.FilePath);
                         decls.Add((rel, line.LineNumber + 1, line.ToString().Trim()));
                         declarationBlocks.Add(new SemanticCodeBlockDto
                         {
@@ -150,13 +146,6 @@ namespace App.Local.Managers
                         });
                     }
                 }
-
-                // Compilations come from the snapshot of the accessor's cache, compiling a project
-                // only when the snapshot has none for it.
-                async Task<Compilation?> GetCompilationAsync(Project project) =>
-                    compilationCache.TryGetValue(project.Id, out var cached) && cached != null
-                        ? cached
-                        : await project.GetCompilationAsync().ConfigureAwait(false);
 
                 foreach (var ts in targetSymbols)
                 {
@@ -238,7 +227,7 @@ namespace App.Local.Managers
                                 {
                                     Kind = "Reference",
                                     Symbol = request.MemberName ?? classSymbol.ToDisplayString(),
-                                    FilePath = NormalizeRelativePath(d.FilePath),
+                                    FilePath = ProjectPathHelper.ToProjectRelativePath(projectRoot, d.FilePath),
                                     StartLine = lineStart,
                                     EndLine = lineEnd,
                                     Text = snippet
@@ -434,6 +423,11 @@ namespace App.Local.Managers
 
                 if (File.Exists(filePath))
                     File.Delete(filePath);
+
+                // The workspace is reloaded after the delete, so the regenerated enums and DTOs no
+                // longer hold the deleted types.
+                if (isEnum || isDtoFile)
+                    await _roslyn.EnsureWorkspaceForRoot(_global.GetSolutionFullPath());
 
                 if (isEnum)
                 {
