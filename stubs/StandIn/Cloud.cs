@@ -351,11 +351,39 @@ public class Cloud
     // ==== coding ====
     private void Coding()
     {
+        On<Contracts.Dto.Tasks.AddConfigDiffToTaskRequestDto>("TaskManager", "AddConfigDiffToTask", (r, _) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null) return new OperationResultDto { Success = false, Message = "Task not found." };
+            // A secret's value stays in the cloud; the diff carries only the id it is kept under.
+            Guid? secretId = r.IsSecret && r.SecretValue != null ? Guid.NewGuid() : null;
+            if (secretId.HasValue) TaskSecrets[secretId.Value] = r.SecretValue!;
+            task.ConfigDiffs ??= new();
+            task.ConfigDiffs.Add(new ConfigDiffDto
+            {
+                Operation = r.Operation,
+                Value = new ConfigValueDto(r.ConfigName, r.Type, r.IsSecret ? null : r.ConfigValue, r.IsSecret, secretId, r.Description)
+            });
+            return new OperationResultDto { Success = true };
+        });
+        On<Contracts.Dto.Tasks.ClearTaskConfigDiffsRequestDto>("TaskManager", "ClearTaskConfigDiffs", (r, _) =>
+        {
+            var task = FindTask(r.ProjectId, r.TaskId);
+            if (task == null) return new OperationResultDto { Success = false, Message = "Task not found." };
+            task.ConfigDiffs?.Clear();
+            return new OperationResultDto { Success = true };
+        });
     }
+
+    /// <summary>Secret values recorded with task config diffs, by secret id.</summary>
+    public Dictionary<Guid, string> TaskSecrets { get; } = new();
 
     // ==== envs ====
     /// <summary>Secrets the cloud keeps for projects and their environments, by id.</summary>
     public Dictionary<Guid, (Guid ProjectId, string Name, string Value)> Secrets { get; } = new();
+
+    /// <summary>The Supabase organization and Azure subscription connected to each workspace (set by a test, as the cloud's settings would).</summary>
+    public Dictionary<Guid, (string SupabaseOrganizationId, string AzureSubscriptionId, string AzureTenantId)> WorkspaceConnections { get; } = new();
 
     /// <summary>Workspaces with a valid payment method; only a test's own call adds one.</summary>
     public HashSet<Guid> PaidWorkspaces { get; } = new();
@@ -391,6 +419,18 @@ public class Cloud
 
     private void Envs()
     {
+        // Provisioning info carries the workspace's connections.
+        if (_handlers.TryGetValue("ProjectManager/GetProjectProvisioningInfoAsync", out var provisioningInfo))
+        {
+            _handlers["ProjectManager/GetProjectProvisioningInfoAsync"] = (json, userId) =>
+            {
+                var info = provisioningInfo(json, userId) as ProjectProvisioningInfoDto;
+                if (info != null && WorkspaceConnections.TryGetValue(info.WorkspaceId, out var c))
+                    (info.SupabaseOrganizationId, info.AzureSubscriptionId, info.AzureTenantId) = c;
+                return info;
+            };
+        }
+
         On<StoreProjectSecretRequestDto>("ProjectManager", "StoreProjectSecret", (r, userId) =>
             GetProject(r.ProjectId, userId) is null || string.IsNullOrEmpty(r.SecretValue)
                 ? new StoreProjectSecretResponseDto { Success = false }
