@@ -193,6 +193,16 @@ public partial class LocalProjectManager : IManagerService
                     packageJson["author"] = author;
 
                     await File.WriteAllTextAsync(packageJsonPath, packageJson.ToJsonString(new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true }));
+
+                    // The lock file names the package too; left as the kit's, npm rewrites it on the
+                    // first install and the working tree shows a change nobody made.
+                    var lockPath = Path.Combine(projectRoot, "react-app", "package-lock.json");
+                    if (File.Exists(lockPath) && JsonNode.Parse(await File.ReadAllTextAsync(lockPath)) is JsonObject lockJson)
+                    {
+                        lockJson["name"] = safeProjectName;
+                        if (lockJson["packages"]?[""] is JsonObject rootPackage) rootPackage["name"] = safeProjectName;
+                        await File.WriteAllTextAsync(lockPath, lockJson.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) + "\n");
+                    }
                 }
             }
         }
