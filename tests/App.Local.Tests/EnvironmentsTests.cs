@@ -207,7 +207,15 @@ public class EnvironmentsTests(AppFixture fixture)
             fixture.Cloud.WorkspaceConnections[s.WorkspaceId] = (org, readOnly, tenant);
         }
 
-        var items = await CreateAsync(s, "Dev");
+        List<EnvironmentOperationProgressDto> items;
+        try
+        {
+            items = await CreateAsync(s, "Dev");
+        }
+        finally
+        {
+            lock (directory.Lock) directory.Subscriptions.Remove(readOnly); // the directory's other users expect its two subscriptions
+        }
 
         Assert.Equal((true, false), (items.Last().Completed, items.Last().Success));
         Assert.StartsWith(string.Format(English.T(LocalStringKey.Project_AzureInsufficientPermissionsForSubscription), readOnly, ""), items.Last().ErrorMessage);
