@@ -157,7 +157,7 @@ public class EnvironmentsTests(AppFixture fixture)
     }
 
     [Fact]
-    public async Task CreateEnvironment_HostedCloud_PaymentCheckStaysInForceUntilAPaymentMethodIsSet()
+    public async Task HostedCloudEnvironment_PaymentCheckStaysInForceThenCreateResizeAndDelete()
     {
         var s = await SetUpAsync(DeploymentProviderType.ZensaVexCloud);
 
@@ -177,6 +177,12 @@ public class EnvironmentsTests(AppFixture fixture)
 
         Assert.True(resized.Success, resized.ErrorMessage);
         Assert.Equal("s-2vcpu-4gb", Project(s.ProjectId).Environments[0].ZensaVexCloudSizeSlug);
+
+        var deleted = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Live" }, s.Token);
+
+        Assert.All(deleted, i => Assert.Null(i.ErrorMessage));
+        Assert.Empty(Project(s.ProjectId).Environments);
+        lock (fixture.Cloud.Lock) Assert.DoesNotContain(env.ZensaVexCloudSshPrivateKeySecretId, fixture.Cloud.Secrets.Keys);
     }
 
     [Fact]
