@@ -1,5 +1,5 @@
 // Stands in for the cloud's sign-in: POST /auth/token {"email"} issues a JWT (sub = the user's id, plus
-// email and name claims) for a user the cloud holds (Cloud.Users); POST /auth/users {"email","name"}
+// email and name claims) for a user the cloud holds (Cloud.Users) and tells their workspace id; POST /auth/users {"email","name"}
 // adds a user directly.
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -18,13 +18,15 @@ public static class SignIn
         app.MapPost("/auth/token", (SignInRequest request, Cloud cloud) =>
         {
             UserDto? user;
+            Guid? workspaceId;
             lock (cloud.Lock)
             {
                 user = cloud.Users.Values.FirstOrDefault(u => string.Equals(u.Email, request.Email, StringComparison.OrdinalIgnoreCase));
+                workspaceId = cloud.WorkspaceOwners.Where(w => w.Value == user?.Id).Select(w => (Guid?)w.Key).FirstOrDefault();
             }
             return user == null
                 ? Results.Json(new { error = $"No user with email {request.Email}." }, StandInProgram.Json, statusCode: StatusCodes.Status401Unauthorized)
-                : Results.Json(new { token = IssueToken(user) }, StandInProgram.Json);
+                : Results.Json(new { token = IssueToken(user), workspaceId }, StandInProgram.Json);
         });
         app.MapPost("/auth/users", (SignInRequest request, Cloud cloud) =>
         {
