@@ -24,6 +24,11 @@ public static class GitHost
     {
         Root = app.Configuration["GitHostRoot"] ?? Path.Combine(Path.GetTempPath(), "standin-git", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
+        if (app.Configuration["GitHostRoot"] == null)
+        {
+            var root = Root;
+            app.Lifetime.ApplicationStopped.Register(() => Directory.Delete(root, true));
+        }
         var cloud = app.Services.GetRequiredService<StandIn.Cloud>();
         // Basic auth with a git user and the password the cloud issued at sign-up; the user reaches the
         // repositories of the organisations of the workspaces they own.
