@@ -229,15 +229,22 @@ public class EnvironmentsTests(AppFixture fixture)
     }
 
     [Fact]
-    public async Task DeleteEnvironment_RemovesResourcesTheRecordAndTheUnusedResourceGroup()
+    public async Task DeleteEnvironment_RemovesResourcesAndRecordThenTheResourceGroupOnceUnused()
     {
         var s = await SetUpAsync(DeploymentProviderType.Azure);
         Assert.True((await CreateAsync(s, "Stage")).Last().Success);
+        Assert.True((await CreateAsync(s, "Prod")).Last().Success);
         var supabaseRef = Project(s.ProjectId).Environments[0].SupabaseProjectRef;
+        Task<List<EnvironmentOperationProgressDto>> Delete(string name) =>
+            StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = s.ProjectId, EnvironmentName = name }, s.Token);
 
-        var items = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Stage" }, s.Token);
+        var first = await Delete("Stage");
+        var rgKept = Project(s.ProjectId).AzureResourceGroupName;
+        var items = await Delete("Prod");
 
-        Assert.All(items, i => Assert.Null(i.ErrorMessage));
+        Assert.All(first.Concat(items), i => Assert.Null(i.ErrorMessage));
+        Assert.Equal($"{s.ProjectName}-rg", rgKept);
+        Assert.DoesNotContain(supabaseRef, await SupabaseProjectRefsAsync(s.Pat));
         Assert.Equal(English.T(LocalStringKey.Project_StepEnvironmentDeletionComplete), items.Last().Steps.Last().StepName);
         var project = Project(s.ProjectId);
         Assert.Empty(project.Environments);
