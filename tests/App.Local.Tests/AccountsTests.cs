@@ -119,7 +119,7 @@ public class AccountsTests(AppFixture fixture)
                 entry.Subscriptions.Select(s => s.SubscriptionId));
             Assert.NotNull(SecureLocalStorage.GetStringValue(UserIdOf(email).ToString(), $"AzureRefreshToken:{entry.Tenant.TenantId}"));
         }
-        Assert.Equal(2, result.Subscriptions.Count);
+        Assert.Equal(directory.Subscriptions.Count, result.Subscriptions.Count);
         lock (fixture.Cloud.Lock) Assert.Equal(account.Oid, fixture.Cloud.Users[UserIdOf(email)].MicrosoftId);
     }
 
@@ -165,7 +165,7 @@ public class AccountsTests(AppFixture fixture)
 
         Assert.False(result.Success);
         Assert.Equal(English.T(LocalStringKey.User_RequiredAzureSubscriptionNotAvailable), result.Message);
-        Assert.Equal(2, result.Subscriptions.Count);
+        Assert.Equal(fixture.StandIn.Services.GetRequiredService<AzureDirectory>().Subscriptions.Count, result.Subscriptions.Count);
     }
 
     [Fact]
