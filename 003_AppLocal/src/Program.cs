@@ -62,11 +62,7 @@ public static class Program
         }
 
         // Lifetimes that differ: the app runner keeps process state; the insights manager is also the logger.
-        var appRunManager = typeof(Program).Assembly.GetType("App.Local.Managers.AppRunManager");
-        if (appRunManager != null)
-        {
-            services.AddSingleton(appRunManager);
-        }
+        services.AddSingleton<AppRunManager>();
         services.AddScoped<IInsightsLogger>(sp => sp.GetRequiredService<LocalInsightsManager>());
         services.AddSingleton<App.Local.Accessors.RoslynAccessor>(); // holds the loaded solution for the session
 
