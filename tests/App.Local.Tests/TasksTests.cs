@@ -30,23 +30,10 @@ public class TasksTests(AppFixture fixture)
         try
         {
             if (_project != null) return _project;
-            var email = $"tasks{Guid.NewGuid():N}@example.com";
-            var signUp = await fixture.CallAsync<OperationResultDto>("LocalUserManager", "NewUserSignUp", new NewUserSignUpRequestDto { Email = email, Name = "Tess" });
-            Assert.True(signUp.Success, signUp.Message);
-            var token = await fixture.SignInAsync(email);
-            Guid userId, workspaceId;
-            lock (fixture.Cloud.Lock)
-            {
-                userId = fixture.Cloud.Users.Values.Single(u => u.Email == email).Id;
-                workspaceId = fixture.Cloud.WorkspaceOwners.Single(w => w.Value == userId).Key;
-            }
-            var name = "tasks" + Guid.NewGuid().ToString("N")[..8];
-            var created = await fixture.CallAsync<CreateProjectResponseDto>("LocalProjectManager", "CreateLocalProject",
-                new CreateLocalProjectRequestDto { WorkspaceId = workspaceId, ProjectName = name }, token);
-            Assert.True(created.Success, created.Message ?? created.ErrorMessage);
+            var created = await TestProjects.CreateAsync(fixture, "tasks" + Guid.NewGuid().ToString("N")[..8]);
             ProjectFullDto project;
-            lock (fixture.Cloud.Lock) project = fixture.Cloud.ProjectStore[created.Project!.Id];
-            return _project = new Project(token, userId, project.Id, project.Name, Path.Combine(fixture.ProjectsRoot, project.Name),
+            lock (fixture.Cloud.Lock) project = fixture.Cloud.ProjectStore[created.ProjectId];
+            return _project = new Project(created.Token, created.UserId, project.Id, project.Name, created.Root,
                 GitHost.RepoPath(project.GiteaRepoOwner, project.GiteaRepoName));
         }
         finally
