@@ -202,7 +202,7 @@ public class CodeIntelTests(AppFixture fixture)
         Assert.Contains("export enum HealthStatus {\n  Healthy = \"Healthy\",", File.ReadAllText(Path.Combine(api, "Enums.ts")).ReplaceLineEndings("\n"));
         var appDtos = File.ReadAllText(Path.Combine(api, "AppDtos.ts"));
         Assert.Contains("import { HealthStatus } from \"./Enums\";", appDtos);
-        foreach (var line in new[] { "text: string;", "id: string;", "count: number | null;", "tags: string[];", "scores: Record<string, number>;", "status: HealthStatus;" })
+        foreach (var line in new[] { "Text: string;", "Id: string;", "Count: number | null;", "Tags: string[];", "Scores: Record<string, number>;", "Status: HealthStatus;" })
         {
             Assert.Contains("  " + line, appDtos);
         }

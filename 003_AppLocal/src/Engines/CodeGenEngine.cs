@@ -147,8 +147,7 @@ public class CodeGenEngine
                 tsType = prop.Type;  // import the enum from Enums.ts
             }
 
-            // Property names as the API's JSON writes them (web defaults: camelCase).
-            sb.AppendLine($"  {System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(prop.Name)}: {tsType};");
+            sb.AppendLine($"  {prop.Name}: {tsType};");
         }
         sb.AppendLine("}");
 

@@ -7,7 +7,8 @@ var managers = typeof(Program).Assembly.GetTypes()
     .Where(t => typeof(IManagerService).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
 managers.ForEach(m => builder.Services.AddScoped(m));
 builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
+// Property names as written in C#, as the generated react-app/src/api types name them.
+var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = null, Converters = { new JsonStringEnumConverter() } };
 
 var app = builder.Build();
 app.UseCors();
