@@ -226,24 +226,24 @@ public class CodeIntelTests(AppFixture fixture)
     }
 
     [Fact]
-    public async Task InstallPackages_Nuget_WithoutVersion_WritesTheLatestKnownVersion()
+    public async Task InstallPackages_Nuget_EntriesWithoutVersionAreDropped()
     {
         var (project, token) = await SetUpAsync();
+        Task<PackageManagerInstallResultDto> Install(params PackageInstallPackageDto[] packages) =>
+            fixture.CallAsync<PackageManagerInstallResultDto>("CodingManager", "InstallPackages", new PackageManagerInstallRequestDto
+            {
+                Ecosystem = PackageEcosystem.Nuget, ProjectName = project, TargetProject = "Services/App.Api/App.Api.csproj", Packages = [.. packages]
+            }, token);
 
-        var result = await fixture.CallAsync<PackageManagerInstallResultDto>("CodingManager", "InstallPackages", new PackageManagerInstallRequestDto
-        {
-            Ecosystem = PackageEcosystem.Nuget,
-            ProjectName = project,
-            TargetProject = "Services/App.Api/App.Api.csproj",
-            Packages = [new PackageInstallPackageDto { PackageIdentifier = "Newtonsoft.Json" }, new PackageInstallPackageDto { PackageIdentifier = "No.Such.Package.Anywhere" }]
-        }, token);
+        var versionless = await Install(new PackageInstallPackageDto { PackageIdentifier = "Newtonsoft.Json" });
+        var installed = await Install(new PackageInstallPackageDto { PackageIdentifier = "Newtonsoft.Json", Version = "13.0.4" }, new PackageInstallPackageDto { PackageIdentifier = "Serilog" });
 
+        Assert.False(versionless.Success);
+        Assert.Equal("No packages were provided.", versionless.NugetResult!.Message);
         var csproj = XDocument.Load(Path.Combine(Root(project), "Services", "App.Api", "App.Api.csproj"));
         var reference = Assert.Single(csproj.Descendants("PackageReference"));
-        Assert.Equal("Newtonsoft.Json", reference.Attribute("Include")?.Value);
-        Assert.Matches(@"^\d+\.\d+\.\d+$", reference.Attribute("Version")?.Value);
-        Assert.False(result.Success);
-        Assert.False(result.NugetResult!.PackageResults.Single(p => p.PackageId == "No.Such.Package.Anywhere").Success);
+        Assert.Equal(("Newtonsoft.Json", "13.0.4"), (reference.Attribute("Include")?.Value, reference.Attribute("Version")?.Value));
+        Assert.Equal("Newtonsoft.Json", Assert.Single(installed.NugetResult!.PackageResults).PackageId);
     }
 
     [Fact]

@@ -261,18 +261,18 @@ public class PackageManagementEngine
         var packagesToProcess = new List<(string PackageId, string Version)>();
 
         // A non-empty Packages list takes precedence, and the single PackageId/Version fields are
-        // read only when the list is null or empty. Entries without an id are dropped; an entry
-        // without a version gets the latest version the NuGet search knows, as npm installs do.
+        // read only when the list is null or empty. Entries that lack either an id or a version
+        // are dropped without being reported.
         if (request.Packages != null && request.Packages.Count > 0)
         {
             foreach (var pkg in request.Packages)
             {
-                if (pkg is null || string.IsNullOrWhiteSpace(pkg.PackageId))
+                if (pkg is null || string.IsNullOrWhiteSpace(pkg.PackageId) || string.IsNullOrWhiteSpace(pkg.Version))
                 {
                     continue;
                 }
 
-                packagesToProcess.Add((pkg.PackageId.Trim(), (pkg.Version ?? string.Empty).Trim()));
+                packagesToProcess.Add((pkg.PackageId.Trim(), pkg.Version.Trim()));
             }
         }
         else if (!string.IsNullOrWhiteSpace(request.PackageId) && !string.IsNullOrWhiteSpace(request.Version))
@@ -303,21 +303,8 @@ public class PackageManagementEngine
         var results = new List<AddNugetPackageResultItemDto>();
 
         // Process each package
-        foreach (var (packageId, requestedVersion) in packagesToProcess)
+        foreach (var (packageId, version) in packagesToProcess)
         {
-            var version = requestedVersion.Length > 0 ? requestedVersion : await TryResolveLatestNugetVersionAsync(packageId);
-            if (version is null)
-            {
-                results.Add(new AddNugetPackageResultItemDto
-                {
-                    PackageId = packageId,
-                    Version = string.Empty,
-                    Success = false,
-                    Message = $"No version of {packageId} was found."
-                });
-                continue;
-            }
-
             // Include is compared case-insensitively, so a request for "newtonsoft.json" updates
             // an existing "Newtonsoft.Json" entry instead of adding a duplicate.
             var existing = itemGroup
@@ -423,12 +410,6 @@ public class PackageManagementEngine
 
         _ = RedactLargeLeafStrings(out2);
         return out2;
-    }
-
-    private async Task<string?> TryResolveLatestNugetVersionAsync(string packageId)
-    {
-        var found = await _nugetRegistryAccessor.SearchAsync(new NugetPackageSearchRequestDto { Query = packageId, PageSize = 20 });
-        return found.Results.FirstOrDefault(p => string.Equals(p.Id, packageId, StringComparison.OrdinalIgnoreCase))?.Version;
     }
 
     public async Task<NpmPackageSearchResultDto> SearchNpmPackagesAsync(NpmPackageSearchRequestDto request)
