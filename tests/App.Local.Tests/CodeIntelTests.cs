@@ -222,6 +222,9 @@ public class CodeIntelTests(AppFixture fixture)
         Assert.Contains(json.Version, json.Versions);
         var leftPad = Assert.Single(npm.Results, p => p.Name == "left-pad");
         Assert.Equal(2, leftPad.Versions.Count);
+        using var document = System.Text.Json.JsonDocument.Parse(await fixture.Http.GetStringAsync(fixture.StandIn.Urls.First().TrimEnd('/') + "/npm/left-pad"));
+        var published = document.RootElement.GetProperty("versions").EnumerateObject().Select(v => v.Name).ToHashSet();
+        Assert.Equal(document.RootElement.GetProperty("time").EnumerateObject().Where(t => published.Contains(t.Name)).MaxBy(t => t.Value.GetDateTimeOffset()).Name, leftPad.Versions[0]);
         Assert.False(string.IsNullOrEmpty(leftPad.Description));
     }
 

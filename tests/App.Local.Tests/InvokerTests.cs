@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace App.Local.Tests;
 
-/// <summary>The invoker's rules every handler rests on: sign-in required, and errors as {"error"}.</summary>
+/// <summary>The invoker's rules every handler rests on: sign-in required, errors as {"error"}, each call as its own user.</summary>
 [Collection("App")]
 public class InvokerTests(AppFixture fixture)
 {
@@ -31,5 +31,17 @@ public class InvokerTests(AppFixture fixture)
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.False(string.IsNullOrEmpty(JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString()));
+    }
+
+    [Fact]
+    public async Task ConcurrentCalls_EachRunsAsItsOwnUser()
+    {
+        // Each CreateLocalProject waits seconds for the new repository while the other user's call comes in.
+        var created = await Task.WhenAll(TestProjects.CreateAsync(fixture, "First User App"), TestProjects.CreateAsync(fixture, "Second User App"));
+
+        lock (fixture.Cloud.Lock)
+        {
+            foreach (var p in created) Assert.Equal(p.UserId, fixture.Cloud.WorkspaceOwners[fixture.Cloud.ProjectStore[p.ProjectId].WorkspaceId]);
+        }
     }
 }

@@ -53,10 +53,12 @@ public class LocalGitRepositoryAccessor
         }
     }
 
-    public void StageAll(string root)
+    /// <summary>Stages every change; with leaveOutGeneratedConfig the generated config files stay unstaged.</summary>
+    public void StageAll(string root, bool leaveOutGeneratedConfig = false)
     {
         using var repo = new Repository(root);
-        Commands.Stage(repo, "*");
+        var paths = leaveOutGeneratedConfig ? UncommittedPaths(repo) : new List<string> { "*" };
+        if (paths.Count > 0) Commands.Stage(repo, paths);
     }
 
     /// <summary>Commits the index; returns the new commit's SHA, or null when nothing was staged.</summary>

@@ -35,7 +35,7 @@ public class NpmRegistryAccessor
                 Name = name,
                 Version = pkg.TryGetProperty("version", out var v) ? v.GetString() : null,
                 Description = pkg.TryGetProperty("description", out var d) ? d.GetString() : null,
-                Versions = versions?.AsEnumerable().Reverse().Take(Math.Max(0, request.MaxVersionsPerPackage)).ToList() ?? new List<string>()
+                Versions = versions?.Take(Math.Max(0, request.MaxVersionsPerPackage)).ToList() ?? new List<string>()
             });
         }
 
@@ -72,18 +72,21 @@ public class NpmRegistryAccessor
         return doc != null;
     }
 
+    /// <summary>The package's versions, newest first by the publish times of the (full) document's time entries.</summary>
     private async Task<List<string>?> GetVersionsAsync(string name, List<string> debugLogs)
     {
-        using var doc = await GetPackageDocumentAsync(name, debugLogs);
-        return doc?.RootElement.GetProperty("versions").EnumerateObject().Select(p => p.Name).ToList();
+        using var doc = await GetPackageDocumentAsync(name, debugLogs, abbreviated: false);
+        var time = doc?.RootElement.GetProperty("time");
+        return doc?.RootElement.GetProperty("versions").EnumerateObject().Select(p => p.Name)
+            .OrderByDescending(v => time!.Value.TryGetProperty(v, out var t) ? t.GetDateTimeOffset() : DateTimeOffset.MinValue).ToList();
     }
 
-    /// <summary>The abbreviated package document, or null when the registry does not know the package.</summary>
-    private async Task<JsonDocument?> GetPackageDocumentAsync(string name, List<string> debugLogs)
+    /// <summary>The abbreviated (or full) package document, or null when the registry does not know the package.</summary>
+    private async Task<JsonDocument?> GetPackageDocumentAsync(string name, List<string> debugLogs, bool abbreviated = true)
     {
         var url = $"{_config.NpmRegistryUrl.TrimEnd('/')}/{name.Replace("/", "%2F")}";
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.Accept.ParseAdd("application/vnd.npm.install-v1+json");
+        if (abbreviated) req.Headers.Accept.ParseAdd("application/vnd.npm.install-v1+json");
         using var res = await _httpClientFactory.CreateClient().SendAsync(req);
         debugLogs.Add($"[Debug] GET {url}: {(int)res.StatusCode}");
         if (res.StatusCode == HttpStatusCode.NotFound) return null;

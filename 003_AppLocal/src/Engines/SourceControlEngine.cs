@@ -150,7 +150,7 @@ public class SourceControlEngine
             {
                 return Failed($"{operationLabel}: '{current}' is checked out, not the task branch '{branchName}'.");
             }
-            _git.StageAll(repoRoot);
+            _git.StageAll(repoRoot, leaveOutGeneratedConfig: true);
             var sha = _git.Commit(repoRoot, commitMessage, string.IsNullOrWhiteSpace(authorName) ? giteaUsername : authorName,
                 string.IsNullOrWhiteSpace(authorEmail) ? $"{giteaUsername}@users.noreply" : authorEmail);
             var password = await CurrentPassword();

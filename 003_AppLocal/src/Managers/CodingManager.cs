@@ -342,8 +342,8 @@ namespace App.Local.Managers
 
                 var password = await _sourceControlEngine.GetUserGitPassword(_userContext.UserId.Value);
 
-                // Every working-tree change is staged and committed before any push is attempted.
-                _gitAccessor.StageAll(basePath);
+                // Every working-tree change but the generated config files is staged and committed before any push is attempted.
+                _gitAccessor.StageAll(basePath, leaveOutGeneratedConfig: true);
                 var commitResult = _gitAccessor.Commit(basePath, request.CommitMessage, request.AuthorName, request.AuthorEmail);
 
                 // Without a stored git password the commit stays local, and the method still
