@@ -3,15 +3,13 @@
 //   GET /npm/-/v1/search?text=&size=   npm search: package names this machine has seen (npm's cache index,
 //                                      the global node_modules) plus the exact name, each described by the
 //                                      registry's own document for its latest version
-//   GET /npm/{name}                    the npm registry's package document, relayed with its versions in reverse
-//                                      order (a registry's key order is not the publish order; the time entries tell it)
+//   GET /npm/{name}                    the npm registry's package document, relayed
 //   GET /nuget/query?q=&skip=&take=&prerelease=   NuGet v3 search over the local package folders
 //                                      (NUGET_PACKAGES or ~/.nuget/packages, /opt/nuget/packages), read from
 //                                      each package's .nuspec
 // The npm registry is the one npm itself is configured with (npm config get registry).
 using System.Diagnostics;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -48,15 +46,7 @@ public static class PackageSearch
             using var req = new HttpRequestMessage(HttpMethod.Get, $"{NpmRegistry.Value}/{name.Replace("/", "%2F")}");
             req.Headers.TryAddWithoutValidation("Accept", request.Headers.Accept.ToString());
             using var res = await Http.SendAsync(req);
-            var body = await res.Content.ReadAsStringAsync();
-            if (res.IsSuccessStatusCode && JsonNode.Parse(body) is JsonObject doc && doc["versions"] is JsonObject versions)
-            {
-                var entries = versions.ToList();
-                versions.Clear();
-                foreach (var (version, node) in Enumerable.Reverse(entries)) versions[version] = node;
-                body = doc.ToJsonString();
-            }
-            return Results.Content(body, "application/json", statusCode: (int)res.StatusCode);
+            return Results.Content(await res.Content.ReadAsStringAsync(), "application/json", statusCode: (int)res.StatusCode);
         });
 
         app.MapGet("/nuget/query", (string? q, int? skip, int? take, bool? prerelease, IConfiguration config) =>

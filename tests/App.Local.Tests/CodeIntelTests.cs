@@ -216,16 +216,16 @@ public class CodeIntelTests(AppFixture fixture)
         var nuget = await fixture.CallAsync<NugetPackageSearchResultDto>("CodingManager", "SearchNugetPackages",
             new NugetPackageSearchRequestDto { Query = "newtonsoft", PageSize = 5 }, token);
         var npm = await fixture.CallAsync<NpmPackageSearchResultDto>("CodingManager", "SearchNpmPackages",
-            new NpmPackageSearchRequestDto { Query = "left-pad", Size = 3, MaxVersionsPerPackage = 2 }, token);
+            new NpmPackageSearchRequestDto { Query = "dayjs", Size = 3, MaxVersionsPerPackage = 2 }, token);
 
         var json = Assert.Single(nuget.Results, p => p.Id == "Newtonsoft.Json");
         Assert.Contains(json.Version, json.Versions);
-        var leftPad = Assert.Single(npm.Results, p => p.Name == "left-pad");
-        Assert.Equal(2, leftPad.Versions.Count);
-        using var document = System.Text.Json.JsonDocument.Parse(await fixture.Http.GetStringAsync(fixture.StandIn.Urls.First().TrimEnd('/') + "/npm/left-pad"));
+        var dayjs = Assert.Single(npm.Results, p => p.Name == "dayjs");
+        Assert.Equal(2, dayjs.Versions.Count);
+        using var document = System.Text.Json.JsonDocument.Parse(await fixture.Http.GetStringAsync(fixture.StandIn.Urls.First().TrimEnd('/') + "/npm/dayjs"));
         var published = document.RootElement.GetProperty("versions").EnumerateObject().Select(v => v.Name).ToHashSet();
-        Assert.Equal(document.RootElement.GetProperty("time").EnumerateObject().Where(t => published.Contains(t.Name)).MaxBy(t => t.Value.GetDateTimeOffset()).Name, leftPad.Versions[0]);
-        Assert.False(string.IsNullOrEmpty(leftPad.Description));
+        Assert.Equal(document.RootElement.GetProperty("time").EnumerateObject().Where(t => published.Contains(t.Name)).MaxBy(t => t.Value.GetDateTimeOffset()).Name, dayjs.Versions[0]);
+        Assert.False(string.IsNullOrEmpty(dayjs.Description));
     }
 
     [Fact]
