@@ -137,11 +137,16 @@ public class TasksTests(AppFixture fixture)
     }
 
     [Fact]
-    public async Task CompleteTask_CommitsBuildsAndMergesIntoMain()
+    public async Task CompleteTask_CommitsBuildsAndMergesIntoMainWithoutTheGeneratedConfig()
     {
         var p = await ProjectAsync();
-        var (task, work) = await StartTaskAsync("Add about text");
+        var diffs = new List<ConfigDiffDto>
+        {
+            new() { Operation = ConfigDiffOperation.Update, Value = new ConfigValueDto("AppName", ConfigType.BackEnd, "From Task Six", false) }
+        };
+        var (task, work) = await StartTaskAsync("Add about text", configDiffs: diffs);
         Assert.True(work.Success, work.Message);
+        Assert.Contains("From Task Six", File.ReadAllText(Path.Combine(p.Root, "Services", "App.Api", "appsettings.json")));
         File.WriteAllText(Path.Combine(p.Root, "react-app", "src", "about.ts"), "export const about: string = 'About';\n");
 
         var result = await CompleteAsync(task.Id);
@@ -150,27 +155,8 @@ public class TasksTests(AppFixture fixture)
         Assert.True(result.BackendBuild!.Succeeded);
         Assert.True(result.FrontendBuild!.Succeeded);
         Assert.Contains("About", Git(p.BareRepo, "show main:react-app/src/about.ts"));
-        lock (fixture.Cloud.Lock) Assert.Equal(TaskStatus.Complete, task.Status);
-    }
-
-    [Fact]
-    public async Task CompleteTask_MergesTheCodeButNotTheGeneratedConfig()
-    {
-        var p = await ProjectAsync();
-        var diffs = new List<ConfigDiffDto>
-        {
-            new() { Operation = ConfigDiffOperation.Update, Value = new ConfigValueDto("AppName", ConfigType.BackEnd, "From Task Six", false) }
-        };
-        var (task, work) = await StartTaskAsync("Add a title", configDiffs: diffs);
-        Assert.True(work.Success, work.Message);
-        Assert.Contains("From Task Six", File.ReadAllText(Path.Combine(p.Root, "Services", "App.Api", "appsettings.json")));
-        File.WriteAllText(Path.Combine(p.Root, "react-app", "src", "title.ts"), "export const title: string = 'Title';\n");
-
-        var result = await CompleteAsync(task.Id);
-
-        Assert.True(result.Success, result.Message);
-        Assert.Contains("Title", Git(p.BareRepo, "show main:react-app/src/title.ts"));
         Assert.DoesNotContain("From Task Six", Git(p.BareRepo, "show main:Services/App.Api/appsettings.json"));
+        lock (fixture.Cloud.Lock) Assert.Equal(TaskStatus.Complete, task.Status);
     }
 
     [Fact]
