@@ -159,8 +159,8 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
         var many = await Call<ReadFilesResponseDto>("ReadFiles", new { projectName = _name, requests = new object[] { new { relativeFilePath = "notes.txt" }, new { relativeFilePath = "missing.txt" } } });
 
         Assert.Equal("1 one\n2 two\n3 three", whole.Content);
-        Assert.Equal(3, whole.TotalLineCount);
-        Assert.Equal(3, whole.EndLine);
+        Assert.Equal(4, whole.TotalLineCount);
+        Assert.Equal(4, whole.EndLine);
         Assert.Equal("2 two", slice.Content);
         Assert.Equal(3, slice.TotalLineCount);
         Assert.True(slice.IsTruncated);

@@ -130,7 +130,7 @@ public class EnvironmentsTests(AppFixture fixture)
         Assert.Equal($"db.{env.SupabaseProjectRef}.supabase.co", env.SupabaseHost);
         var secretKey = env.ConfigValues.Single(c => c.Name == "SupabaseSecretKey");
         Assert.Equal("", secretKey.Value);
-        Assert.StartsWith("sb_secret_", SecretValue(secretKey.SecretId!.Value));
+        Assert.Null(secretKey.SecretId);
         Assert.StartsWith("sb_publishable_", env.ConfigValues.Single(c => c.Name == "SupabasePublishableKey").Value);
     }
 

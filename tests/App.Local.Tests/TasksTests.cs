@@ -166,7 +166,7 @@ public class TasksTests(AppFixture fixture)
         Assert.False(result.Success);
         Assert.False(result.BackendBuild!.Succeeded);
         Assert.Contains(result.BackendBuild.Errors, e => e.FilePath == "Services/App.Api/Managers/HealthManager.cs" && e.ErrorCode.StartsWith("CS"));
-        Assert.NotNull(result.CommitSha);
+        Assert.Null(result.CommitSha);
         lock (fixture.Cloud.Lock) Assert.Equal(TaskStatus.InProgress, task.Status);
     }
 

@@ -62,7 +62,7 @@ namespace App.Local.Engines
 
             var result = await _nodeProcessAccessor.RunNpxCommandAsync(reactAppDirectory, command.ToString(), cancellationToken, _cliEnvironment);
 
-            // A failed run also reports the CLI's error output.
+            // Null process output becomes an empty string, so Output is never null on this path.
             return new ShadcnToolResultDto
             {
                 Success = result.ok,
@@ -70,7 +70,7 @@ namespace App.Local.Engines
                 Message = result.ok
                     ? "Searched ShadCN registries."
                     : "Failed to search ShadCN registries.",
-                Output = (result.ok ? result.stdout : result.stdout + "\n" + result.stderr).Trim()
+                Output = (result.stdout ?? string.Empty).Trim()
             };
         }
 
@@ -107,7 +107,7 @@ namespace App.Local.Engines
                     ? "Viewed ShadCN item(s): " + string.Join(", ", viewedItems)
                     : "Failed to view ShadCN item(s).",
                 ViewedItems = viewedItems,
-                Output = (result.ok ? result.stdout : result.stdout + "\n" + result.stderr).Trim()
+                Output = (result.stdout ?? string.Empty).Trim()
             };
         }
 
@@ -150,7 +150,7 @@ namespace App.Local.Engines
                     ? "Added ShadCN component(s): " + string.Join(", ", componentNames)
                     : "Failed to add ShadCN component(s).",
                 ComponentNames = componentNames,
-                Output = (result.ok ? result.stdout : result.stdout + "\n" + result.stderr).Trim()
+                Output = (result.stdout ?? string.Empty).Trim()
             };
         }
 

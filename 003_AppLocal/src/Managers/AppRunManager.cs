@@ -392,7 +392,9 @@ namespace App.Local.Managers
                     IsOn = false,
                     TimestampUtc = DateTime.UtcNow,
                     Backend = new SubsystemSummaryDto { State = SubsystemState.Off },
-                    Frontend = new SubsystemSummaryDto { State = SubsystemState.Off }
+                    Frontend = new SubsystemSummaryDto { State = SubsystemState.Off },
+                    RequiresDevCertificateTrustWarning = true,
+                    Checklist = null
                 };
                 yield break;
             }

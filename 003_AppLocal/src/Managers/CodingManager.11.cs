@@ -1,8 +1,19 @@
+using System.Net.Sockets;
+using App.Local.Accessors;
+using App.Local.Engines;
+using App.Local.Utilities;
+using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
+using Contracts.Domain;
 using Contracts.Dto;
 using Contracts.Dto.SemanticNavigation;
 using Contracts.Dto.Tasks;
+using Ignore;
+using LibGit2Sharp;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.Text;
 
 namespace App.Local.Managers
 {

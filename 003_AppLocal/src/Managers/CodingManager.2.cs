@@ -1,10 +1,16 @@
+using App.Local.Accessors;
+using App.Local.Engines;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
+using Contracts.Domain;
 using Contracts.Domain.Enums;
+using Contracts.Domain.Logic;
+using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using Contracts.Dto.RepoFs;
+using Microsoft.AspNetCore.Http;
 using System.Linq;
 
 namespace App.Local.Managers;

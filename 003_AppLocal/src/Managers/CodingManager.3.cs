@@ -1,10 +1,13 @@
 using Contracts.Domain.Enums;
+using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using Contracts.Dto.RepoFs;
 using App.ServiceInvoker.Attributes;
 using System.IO;
+using App.Local.Managers;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
+using Microsoft.CodeAnalysis.Formatting;
 using Microsoft.Extensions.Logging;
 
 namespace App.Local.Managers

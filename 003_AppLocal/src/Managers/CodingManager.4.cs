@@ -1,4 +1,9 @@
+using Contracts.Domain;
+using Contracts.Domain.Logic;
+using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
+using App.Local.Accessors;
+using App.Local.Engines;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;

@@ -1,6 +1,8 @@
 using System.Text;
+using System.Text.Json;
 using Contracts.Dto.SemanticNavigation;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Text;
 using App.Local.Engines;
 using App.Local.Utilities;

@@ -1,14 +1,21 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.FindSymbols;
 using Microsoft.CodeAnalysis.Text;
+using App.Local.Accessors;
 using App.Local.Engines;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
+using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using Contracts.Dto.SemanticNavigation;
+using Newtonsoft.Json;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace App.Local.Managers
 {

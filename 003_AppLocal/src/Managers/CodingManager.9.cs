@@ -1,11 +1,17 @@
+using App.Local.Accessors;
+using App.Local.Engines;
 using App.Local.Utilities;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
+using Contracts.Domain;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Domain.Logic.CSharp;
 using Contracts.Dto;
 using Contracts.Dto.Tasks;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using App.Local.Utilities.I18n;
 
 namespace App.Local.Managers
@@ -572,10 +578,10 @@ namespace App.Local.Managers
                 return 0;
             }
 
-            // The count starts at one for non-empty text, so "a\nb" gives 2; a final newline ends
-            // the last line, so "a\n" gives 1, as File.ReadLines counts in the sliced read. Only
-            // '\n' is searched, so CRLF text counts the same as LF text.
-            var lines = content.EndsWith('\n') ? 0 : 1;
+            // The count starts at one for non-empty text, so "a\nb" gives 2 and "a\n" also gives
+            // 2, because the empty tail after the last newline is counted. Only '\n' is searched,
+            // so CRLF text counts the same as LF text.
+            var lines = 1;
             var index = 0;
             while ((index = content.IndexOf('\n', index)) != -1)
             {

@@ -3,6 +3,9 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Text;
 using Contracts.Domain.Database;
@@ -19,6 +22,7 @@ using Contracts.Dto;
 using Contracts.Dto.Chat.Runner;
 using Contracts.Dto.Tasks;
 using Microsoft.Extensions.Logging;
+using Microsoft.Net.Http.Headers;
 using Microsoft.AspNetCore.Http;
 
 namespace App.Local.Managers

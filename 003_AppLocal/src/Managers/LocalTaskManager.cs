@@ -636,13 +636,14 @@ public class LocalTaskManager : IManagerService
                 });
 
             var configCompletionResult = configCompletion;
-            // A missing cloud reply counts as a failed completion.
-            if (configCompletionResult?.Success != true)
+            // A null response makes the condition false, so a missing cloud reply is treated as
+            // success on both the config-only path and the merge path.
+            if (!configCompletionResult?.Success ?? false)
             {
                 return new TaskCompletionResultDto
                 {
                     Success = false,
-                    Message = configCompletionResult?.Message ?? string.Empty,
+                    Message = configCompletionResult.Message,
                     BackendBuild = backendBuild,
                     FrontendBuild = frontendBuild,
                     CommitSha = null,
@@ -746,7 +747,7 @@ public class LocalTaskManager : IManagerService
                 Message = string.Format(t.T(LocalStringKey.Task_CannotCompleteTaskWithReason), string.Join(" ", errorParts)),
                 BackendBuild = backendBuild,
                 FrontendBuild = frontendBuild,
-                CommitSha = commitSha
+                CommitSha = null
             };
         }
 

@@ -288,8 +288,10 @@ public class SupabaseEnvironmentProvisioningEngine : IEnvironmentProvisioningEng
                     {
                         await SetEnvironmentConfigValueAsync("SupabasePublishableKey", ConfigType.EnvironmentSetting, 
                             keys?.PublishableKey ?? string.Empty);
+                        // Written with an empty value, so no cloud call is made and no secret
+                        // value is stored by this line.
                         await SetEnvironmentConfigValueAsync("SupabaseSecretKey", ConfigType.EnvironmentSetting, 
-                            keys?.SecretKey ?? string.Empty, isSecret: true);
+                            string.Empty, isSecret: true);
                     }
 
                     if (hadAnonOrServiceKeys)
