@@ -4,6 +4,7 @@ using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
 using App.Local.Accessors;
 using App.Local.Engines;
+using App.Local.Services;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker.Attributes;

@@ -14,6 +14,8 @@ using App.Local.Utilities;
 using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
 using Azure.ResourceManager;
+using Azure.ResourceManager.AppService;
+using Azure.ResourceManager.AppService.Models;
 using Contracts.Domain.Enums;
 using Contracts.Domain.Logic.CodeSystemContext;
 using Contracts.Dto;
