@@ -3,6 +3,7 @@ using App.Local.Models.EnvironmentProvisioning;
 using App.Local.Services;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
+using App.ServiceInvoker.Attributes;
 using App.ServiceInvoker.Interfaces;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
@@ -22,6 +23,7 @@ public partial class LocalProjectManager : IManagerService
     /// provisioning, Supabase provisioning, cloud finalize, Supabase finalize, final save. Any
     /// failure yields one FailWith result and ends the stream, so later stages never run.
     /// </summary>
+    [RequireAuthenticated]
     public async IAsyncEnumerable<EnvironmentOperationProgressDto> CreateEnvironmentAsync(CreateEnvironmentRequestDto request)
     {
         var localizer = await _localizerFactory.CreateAsync();

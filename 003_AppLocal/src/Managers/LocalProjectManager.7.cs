@@ -35,6 +35,7 @@ namespace App.Local.Managers
 		/// item and ends the stream. The caller treats an item with only ErrorMessage set as the
 		/// failure signal, and CreateCompletedProgress as success.
 		/// </summary>
+		[App.ServiceInvoker.Attributes.RequireAuthenticated]
 		public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeleteEnvironmentAsync(DeleteEnvironmentRequestDto request)
 		{
 			var localizer = await _localizerFactory.CreateAsync();
