@@ -6,17 +6,10 @@ function loadTypeScript(cwd) {
   return require(require.resolve('typescript', { paths: [cwd] }));
 }
 
-// The tsconfig files to check: the folder's tsconfig.json, or the projects it references when it
-// lists no files of its own (the "files": [] plus "references" layout).
+// The tsconfig file to check: the folder's tsconfig.json, if any.
 function configPaths(ts, cwd) {
   const root = ts.findConfigFile(cwd, ts.sys.fileExists, 'tsconfig.json');
-  if (!root) return [];
-  const parsed = ts.getParsedCommandLineOfConfigFile(root, {}, { ...ts.sys, onUnRecoverableConfigFileDiagnostic: () => {} });
-  const refs = (parsed && parsed.projectReferences) || [];
-  if (parsed && parsed.fileNames.length === 0 && refs.length > 0) {
-    return refs.map(r => ts.resolveProjectReferencePath(r));
-  }
-  return [root];
+  return root ? [root] : [];
 }
 
 function toPlain(ts, d) {

@@ -9,16 +9,16 @@ public class LocalAppConfiguration
 {
     public static LocalAppConfiguration Current { get; set; } = new();
 
-    // Outside servers (all point at the stand-in by default).
-    public string CloudBaseUrl { get; set; } = "http://127.0.0.1:5180";
-    public string GiteaHostUrl { get; set; } = "http://127.0.0.1:5180";
-    public string SupabaseApiBaseUrl { get; set; } = "http://127.0.0.1:5180";
-    public string AzureLoginBaseUrl { get; set; } = "http://127.0.0.1:5180";
-    public string AzureResourceManagerUrl { get; set; } = "http://127.0.0.1:5180";
-    public string NpmRegistryUrl { get; set; } = "http://127.0.0.1:5180";
-    public string NpmSearchUrl { get; set; } = "http://127.0.0.1:5180";
-    public string NugetSearchUrl { get; set; } = "http://127.0.0.1:5180";
-    public string ShadcnRegistryUrl { get; set; } = "http://127.0.0.1:5180/shadcn/r";
+    // Outside servers (appsettings.json points them at the stand-in).
+    public string CloudBaseUrl { get; set; } = "";
+    public string GiteaHostUrl { get; set; } = "";
+    public string SupabaseApiBaseUrl { get; set; } = "";
+    public string AzureLoginBaseUrl { get; set; } = "";
+    public string AzureResourceManagerUrl { get; set; } = "";
+    public string NpmRegistryUrl { get; set; } = "";
+    public string NpmSearchUrl { get; set; } = "";
+    public string NugetSearchUrl { get; set; } = "";
+    public string ShadcnRegistryUrl { get; set; } = "";
 
     // Local folders.
     public string ProjectsRootPath { get; set; } = "";

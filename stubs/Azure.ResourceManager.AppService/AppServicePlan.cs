@@ -64,8 +64,6 @@ public class AppServicePlanResource : ArmResource
 
     internal AppServicePlanResource(ArmClient client, AppServicePlanData data) : base(client, data.Id) => _data = data;
 
-    public virtual bool HasData => _data is not null;
-
     public virtual AppServicePlanData Data => _data ?? throw new InvalidOperationException("The current instance does not have data, you must call Get first.");
 
     public virtual async Task<Response<AppServicePlanResource>> GetAsync(CancellationToken cancellationToken = default)

@@ -58,8 +58,6 @@ public class StaticSiteResource : ArmResource
 
     internal StaticSiteResource(ArmClient client, StaticSiteData data) : base(client, data.Id) => _data = data;
 
-    public virtual bool HasData => _data is not null;
-
     public virtual StaticSiteData Data => _data ?? throw new InvalidOperationException("The current instance does not have data, you must call Get first.");
 
     public virtual async Task<Response<AppServiceConfigurationDictionary>> GetStaticSiteSecretsAsync(CancellationToken cancellationToken = default)

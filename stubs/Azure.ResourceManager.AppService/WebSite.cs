@@ -76,8 +76,6 @@ public class WebSiteResource : ArmResource
 
     internal WebSiteResource(ArmClient client, WebSiteData data) : base(client, data.Id) => _data = data;
 
-    public virtual bool HasData => _data is not null;
-
     public virtual WebSiteData Data => _data ?? throw new InvalidOperationException("The current instance does not have data, you must call Get first.");
 
     public virtual async Task<Response<Stream>> GetPublishingProfileXmlWithSecretsAsync(CsmPublishingProfile publishingProfileOptions, CancellationToken cancellationToken = default)
@@ -103,8 +101,6 @@ public class WebSiteSlotResource : ArmResource
     protected WebSiteSlotResource() { }
 
     internal WebSiteSlotResource(ArmClient client, WebSiteData data) : base(client, data.Id) => _data = data;
-
-    public virtual bool HasData => _data is not null;
 
     public virtual WebSiteData Data => _data ?? throw new InvalidOperationException("The current instance does not have data, you must call Get first.");
 

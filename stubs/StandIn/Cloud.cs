@@ -14,8 +14,7 @@ public static class CloudEndpoints
 }
 
 /// <summary>
-/// The cloud's store and handlers. Each branch keeps its store members and handlers inside its own
-/// marked section below, and registers its handlers (with <see cref="On{TRequest}"/>) in its section's method.
+/// The cloud's store and handlers (registered with <see cref="On{TRequest}"/>).
 /// Handlers run one at a time under <see cref="Lock"/>; a lookup that finds nothing answers null.
 /// </summary>
 public class Cloud
@@ -90,7 +89,6 @@ public class Cloud
         await context.Response.WriteAsJsonAsync(result, StandInProgram.Json);
     }
 
-    // ==== infra ====
     /// <summary>Every record InsightsManager.LogInvocation received.</summary>
     public List<LogInvocationRequestDto> Invocations { get; } = new();
 
@@ -103,7 +101,6 @@ public class Cloud
         });
     }
 
-    // ==== azure ====
     /// <summary>Workspaces by id; sign-up gives each new user one, with its own git organisation.</summary>
     public Dictionary<Guid, WorkspaceDto> Workspaces { get; } = new();
 
@@ -144,7 +141,6 @@ public class Cloud
         });
     }
 
-    // ==== projects ====
     /// <summary>Projects by id; their repositories live on the git host (GitHost.cs).</summary>
     public Dictionary<Guid, ProjectFullDto> ProjectStore { get; } = new();
     /// <summary>Versions each project had, the last one active.</summary>
@@ -234,7 +230,6 @@ public class Cloud
         });
     }
 
-    // ==== tasks ====
     /// <summary>Tasks the cloud planned, by id (a test adds them with <see cref="AddTask"/>), with their project.</summary>
     public Dictionary<Guid, (Guid ProjectId, Contracts.Dto.Tasks.PlannedTaskDto Task)> PlannedTasks { get; } = new();
     /// <summary>Agent threads by id with the messages appended to them.</summary>
@@ -348,16 +343,14 @@ public class Cloud
         return (p.ExitCode == 0, output.Trim());
     }
 
-    // ==== coding ====
     private void Coding()
     {
         On<Contracts.Dto.Tasks.AddConfigDiffToTaskRequestDto>("TaskManager", "AddConfigDiffToTask", (r, _) =>
         {
             var task = FindTask(r.ProjectId, r.TaskId);
             if (task == null) return new OperationResultDto { Success = false, Message = "Task not found." };
-            // A secret's value stays in the cloud; the diff carries only the id it is kept under.
+            // A secret's value stays in the cloud; the diff carries only its id.
             Guid? secretId = r.IsSecret && r.SecretValue != null ? Guid.NewGuid() : null;
-            if (secretId.HasValue) TaskSecrets[secretId.Value] = r.SecretValue!;
             task.ConfigDiffs ??= new();
             task.ConfigDiffs.Add(new ConfigDiffDto
             {
@@ -375,10 +368,6 @@ public class Cloud
         });
     }
 
-    /// <summary>Secret values recorded with task config diffs, by secret id.</summary>
-    public Dictionary<Guid, string> TaskSecrets { get; } = new();
-
-    // ==== envs ====
     /// <summary>Secrets the cloud keeps for projects and their environments, by id.</summary>
     public Dictionary<Guid, (Guid ProjectId, string Name, string Value)> Secrets { get; } = new();
 

@@ -5,6 +5,8 @@
 using System.Diagnostics;
 using System.Text;
 
+namespace StandIn;
+
 public static class GitHost
 {
     /// <summary>Folder holding the bare repositories as {owner}/{repo}.git.</summary>
@@ -22,14 +24,11 @@ public static class GitHost
 
     public static void MapGitHost(this WebApplication app)
     {
-        Root = app.Configuration["GitHostRoot"] ?? Path.Combine(Path.GetTempPath(), "standin-git", Guid.NewGuid().ToString("N"));
+        Root = Path.Combine(Path.GetTempPath(), "standin-git", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
-        if (app.Configuration["GitHostRoot"] == null)
-        {
-            var root = Root;
-            app.Lifetime.ApplicationStopped.Register(() => Directory.Delete(root, true));
-        }
-        var cloud = app.Services.GetRequiredService<StandIn.Cloud>();
+        var root = Root;
+        app.Lifetime.ApplicationStopped.Register(() => Directory.Delete(root, true));
+        var cloud = app.Services.GetRequiredService<Cloud>();
         // Basic auth with a git user and the password the cloud issued at sign-up; the user reaches the
         // repositories of the organisations of the workspaces they own.
         string? User(HttpRequest req, string owner)
@@ -85,7 +84,7 @@ public static class GitHost
         public bool Private { get; set; }
     }
 
-    static object RepoJson(HttpRequest req, string owner, string repo) => new
+    private static object RepoJson(HttpRequest req, string owner, string repo) => new
     {
         name = repo,
         full_name = $"{owner}/{repo}",
@@ -96,7 +95,7 @@ public static class GitHost
         @private = true
     };
 
-    static void Git(string dir, params string[] args)
+    private static void Git(string dir, params string[] args)
     {
         var psi = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
@@ -107,7 +106,7 @@ public static class GitHost
     }
 
     /// <summary>Runs `git http-backend` as a CGI program for one request.</summary>
-    static async Task HttpBackend(HttpContext ctx, string pathInfo, string user)
+    private static async Task HttpBackend(HttpContext ctx, string pathInfo, string user)
     {
         var req = ctx.Request;
         var psi = new ProcessStartInfo("git", "http-backend")

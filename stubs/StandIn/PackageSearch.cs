@@ -4,8 +4,8 @@
 //                                      the global node_modules) plus the exact name, each described by the
 //                                      registry's own document for its latest version
 //   GET /npm/{name}                    the npm registry's package document, relayed
-//   GET /nuget/query?q=&skip=&take=&prerelease=   NuGet v3 search over the local package folders
-//                                      (NUGET_PACKAGES or ~/.nuget/packages, /opt/nuget/packages), read from
+//   GET /nuget/query?q=&skip=&take=&prerelease=   NuGet v3 search over the local package folder
+//                                      (NUGET_PACKAGES or ~/.nuget/packages), read from
 //                                      each package's .nuspec
 // The npm registry is the one npm itself is configured with (npm config get registry).
 using System.Diagnostics;
@@ -49,10 +49,10 @@ public static class PackageSearch
             return Results.Content(await res.Content.ReadAsStringAsync(), "application/json", statusCode: (int)res.StatusCode);
         });
 
-        app.MapGet("/nuget/query", (string? q, int? skip, int? take, bool? prerelease, IConfiguration config) =>
+        app.MapGet("/nuget/query", (string? q, int? skip, int? take, bool? prerelease) =>
         {
             var query = (q ?? string.Empty).Trim();
-            var packages = NugetFolders(config)
+            var packages = NugetFolders()
                 .Where(Directory.Exists)
                 .SelectMany(Directory.EnumerateDirectories)
                 .SelectMany(Directory.EnumerateDirectories)
@@ -81,12 +81,8 @@ public static class PackageSearch
         });
     }
 
-    private static IEnumerable<string> NugetFolders(IConfiguration config) =>
-        config["NugetPackageFolders"]?.Split(Path.PathSeparator) ??
-        [
-            Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages"),
-            "/opt/nuget/packages"
-        ];
+    private static IEnumerable<string> NugetFolders() =>
+        [Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages")];
 
     private static (string Id, string Version, string Description, string Authors)? ReadNuspec(string versionDir)
     {

@@ -27,25 +27,14 @@ public static class StandInProgram
         builder.Services.AddSingleton<AzureDirectory>();
         var app = builder.Build();
 
-        // One Map line per stand-in file; each branch adds its lines under its own marker.
+        // One Map line per stand-in file.
         app.MapSignIn();
         app.MapCloud();
-        // ==== azure ====
         app.MapAzureLogin();
         app.MapResourceManager();
         app.MapSupabase();
-
-        // ==== projects ====
         app.MapGitHost();
-
-        // ==== tasks ====
-
-        // ==== coding ====
-
-        // ==== envs ====
         app.MapResourceManagerEnvs();
-
-        // ==== codeintel ====
         app.MapPackageSearch();
         app.MapShadcnRegistry();
 

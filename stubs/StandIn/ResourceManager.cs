@@ -58,7 +58,6 @@ public static class ResourceManager
         statusCode: StatusCodes.Status401Unauthorized);
 }
 
-// ==== envs ====
 // Resource Manager for environments: the Microsoft.Authorization permissions of the signed-in account
 // (owner, unless a test made a subscription read-only), resource provider registration, resource
 // groups, and the Microsoft.Web plans, web apps and Static Web Apps (with publishing profile, secrets,

@@ -1,6 +1,5 @@
 // Stands in for the cloud's sign-in: POST /auth/token {"email"} issues a JWT (sub = the user's id, plus
-// email and name claims) for a user the cloud holds (Cloud.Users) and tells their workspace id; POST /auth/users {"email","name"}
-// adds a user directly.
+// email and name claims) for a user the cloud holds (Cloud.Users) and tells their workspace id.
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Security.Cryptography;
@@ -28,13 +27,6 @@ public static class SignIn
                 ? Results.Json(new { error = $"No user with email {request.Email}." }, StandInProgram.Json, statusCode: StatusCodes.Status401Unauthorized)
                 : Results.Json(new { token = IssueToken(user), workspaceId }, StandInProgram.Json);
         });
-        app.MapPost("/auth/users", (SignInRequest request, Cloud cloud) =>
-        {
-            lock (cloud.Lock)
-            {
-                return Results.Json(cloud.AddUser(request.Email, request.Name ?? request.Email), StandInProgram.Json);
-            }
-        });
     }
 
     public static string IssueToken(UserDto user) => new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
@@ -55,6 +47,5 @@ public static class SignIn
     public class SignInRequest
     {
         public string Email { get; set; } = "";
-        public string? Name { get; set; }
     }
 }

@@ -6,6 +6,7 @@ using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.BuildAndRun;
 using Contracts.Dto.Tasks;
+using StandIn;
 using TaskStatus = Contracts.Domain.Enums.TaskStatus;
 
 namespace App.Local.Tests;

@@ -74,28 +74,14 @@ public class LocalGitRepositoryAccessor
         }
     }
 
-    /// <summary>
-    /// Pushes the local branch to origin and tracks it. With forceLease the push overwrites the remote
-    /// branch, but only while it still points where origin/{branch} last saw it. Throws when rejected.
-    /// </summary>
+    /// <summary>Pushes the local branch to origin and tracks it. Throws when rejected.</summary>
     public LocalGitOperationResultDto Push(string root, string branch, string username, string password, bool forceLease = false)
     {
         using var repo = new Repository(root);
         var remote = repo.Network.Remotes["origin"];
         var credentials = Credentials(username, password);
-        if (forceLease)
-        {
-            var seen = repo.Branches[$"origin/{branch}"]?.Tip?.Sha;
-            var actual = repo.Network.ListReferences(remote, credentials)
-                .FirstOrDefault(r => r.CanonicalName == $"refs/heads/{branch}")?.TargetIdentifier;
-            if (actual != null && actual != seen)
-            {
-                throw new InvalidOperationException($"The remote branch '{branch}' has moved since it was last fetched.");
-            }
-        }
-
         string? error = null;
-        repo.Network.Push(remote, $"{(forceLease ? "+" : "")}refs/heads/{branch}:refs/heads/{branch}",
+        repo.Network.Push(remote, $"refs/heads/{branch}:refs/heads/{branch}",
             new PushOptions { CredentialsProvider = credentials, OnPushStatusError = e => error = e.Message });
         if (error != null)
         {
