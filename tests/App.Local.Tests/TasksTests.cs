@@ -6,6 +6,7 @@ using Contracts.Domain.Enums;
 using Contracts.Dto;
 using Contracts.Dto.BuildAndRun;
 using Contracts.Dto.Tasks;
+using StandIn;
 using TaskStatus = Contracts.Domain.Enums.TaskStatus;
 
 namespace App.Local.Tests;
@@ -172,7 +173,7 @@ public class TasksTests(AppFixture fixture)
         Assert.False(result.Success);
         Assert.False(result.BackendBuild!.Succeeded);
         Assert.Contains(result.BackendBuild.Errors, e => e.FilePath == "Services/App.Api/Managers/HealthManager.cs" && e.ErrorCode.StartsWith("CS"));
-        Assert.NotNull(result.CommitSha);
+        Assert.Null(result.CommitSha);
         lock (fixture.Cloud.Lock) Assert.Equal(TaskStatus.InProgress, task.Status);
     }
 
