@@ -23,7 +23,7 @@ public class AccountsTests(AppFixture fixture)
     }
 
     /// <summary>Opens the sign-in URL at the stand-in as a browser would and returns the redirect it answers.</summary>
-    private async Task<string> FollowSignInAsync(string authUrl)
+    internal static async Task<string> FollowSignInAsync(string authUrl)
     {
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var response = await browser.GetAsync(authUrl);

@@ -7,13 +7,13 @@ namespace App.Local.Tests;
 
 /// <summary>
 /// Semantic navigation, front-end API generation, package search and install, and shadcn, through HTTP on a
-/// project copied from the web starter kit with a few C# files added.
+/// project made by CreateLocalProject with a few C# files added.
 /// </summary>
 [Collection("App")]
 public class CodeIntelTests(AppFixture fixture)
 {
     private static readonly SemaphoreSlim Gate = new(1, 1);
-    private static string? _project;
+    private static (string Name, string Token)? _project;
 
     private static readonly Dictionary<string, string> AddedFiles = new()
     {
@@ -86,7 +86,7 @@ public class CodeIntelTests(AppFixture fixture)
             """,
     };
 
-    /// <summary>The project (copied once for the class) and a bearer token.</summary>
+    /// <summary>The project (created once for the class, with the files above added) and its user's bearer token.</summary>
     private async Task<(string Project, string Token)> SetUpAsync()
     {
         await Gate.WaitAsync();
@@ -94,11 +94,9 @@ public class CodeIntelTests(AppFixture fixture)
         {
             if (_project == null)
             {
-                var name = "codeintel-" + Guid.NewGuid().ToString("N")[..8];
-                var root = Path.Combine(fixture.ProjectsRoot, name);
-                CopyDirectory(Path.Combine(AppContext.BaseDirectory, "StarterKits", "Web"), root);
-                foreach (var (path, text) in AddedFiles) File.WriteAllText(Path.Combine(root, path), text);
-                _project = name;
+                var created = await TestProjects.CreateAsync(fixture, "codeintel-" + Guid.NewGuid().ToString("N")[..8]);
+                foreach (var (path, text) in AddedFiles) File.WriteAllText(Path.Combine(created.Root, path), text);
+                _project = (created.Name, created.Token);
             }
         }
         finally
@@ -106,7 +104,7 @@ public class CodeIntelTests(AppFixture fixture)
             Gate.Release();
         }
 
-        return (_project, await fixture.SignInAsync());
+        return _project.Value;
     }
 
     private string Root(string project) => Path.Combine(fixture.ProjectsRoot, project);
@@ -286,12 +284,5 @@ public class CodeIntelTests(AppFixture fixture)
         Assert.True(add.Success, add.Output);
         Assert.Contains("data-slot=\\\"kbd\\\"", view.Output);
         Assert.True(File.Exists(Path.Combine(Root(project), "react-app", "src", "components", "ui", "kbd.tsx")));
-    }
-
-    private static void CopyDirectory(string source, string target)
-    {
-        Directory.CreateDirectory(target);
-        foreach (var file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-        foreach (var dir in Directory.GetDirectories(source)) CopyDirectory(dir, Path.Combine(target, Path.GetFileName(dir)));
     }
 }

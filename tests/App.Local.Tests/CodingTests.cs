@@ -8,29 +8,22 @@ using Contracts.Dto.RepoFs;
 namespace App.Local.Tests;
 
 /// <summary>
-/// CodingManager's jobs over HTTP, on a project made from the web starter kit: the kit committed on
-/// main, then a task branch checked out (as a project being worked on looks locally).
+/// CodingManager's jobs over HTTP, on one project created with CreateLocalProject for these tests; each
+/// test starts from its first commit on a task branch checked out from main (as a project being worked on looks locally).
 /// </summary>
 [Collection("App")]
 public class CodingTests(AppFixture fixture) : IAsyncLifetime
 {
+    private static (string Token, Guid UserId, Guid ProjectId, string Name, string Root)? _project;
     private string _name = "", _root = "", _token = "";
+    private Guid _projectId;
 
     public async Task InitializeAsync()
     {
-        _name = "coding-" + Guid.NewGuid().ToString("N")[..8];
-        _root = Path.Combine(fixture.ProjectsRoot, _name);
-        var kit = Path.Combine(AppContext.BaseDirectory, "StarterKits", "Web");
-        foreach (var file in Directory.EnumerateFiles(kit, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_root, Path.GetRelativePath(kit, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-        Git("init", "-q", "-b", "main");
-        Commit("Starter kit");
-        Git("checkout", "-q", "-b", "task");
-        _token = await fixture.SignInAsync();
+        _project ??= await TestProjects.CreateAsync(fixture, "coding-" + Guid.NewGuid().ToString("N")[..8]);
+        (_token, _, _projectId, _name, _root) = _project.Value;
+        Git("checkout", "-q", "-f", "-B", "task", "main");
+        Git("clean", "-q", "-fdx");
     }
 
     public Task DisposeAsync() => Task.CompletedTask;
@@ -67,7 +60,7 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     [Fact]
     public async Task InitiateChat_CreatesThreadAndLinksItToTheTask()
     {
-        var projectId = Guid.NewGuid();
+        var projectId = _projectId;
         var task = AddTask(projectId, "Chat", null);
 
         var result = await Call<InitiateChatResponseDto>("InitiateChat", new { projectName = _name, projectId, taskId = task.Id });
@@ -79,8 +72,12 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     [Fact]
     public async Task Configs_UpdateWritesTheFilesAndRecordsTheTaskDiff_GetOverlaysTheTaskDiffsWithSecretsBlanked()
     {
-        var project = new ProjectFullDto { Id = Guid.NewGuid(), Name = _name, ConfigValues = [new("Theme", ConfigType.EnvVar, "Light"), new("ApiKey", ConfigType.EnvVar, "s3cret", isSecret: true), new("Old", ConfigType.EnvVar, "x")] };
-        lock (fixture.Cloud.Lock) fixture.Cloud.ProjectStore[project.Id] = project;
+        ProjectFullDto project;
+        lock (fixture.Cloud.Lock)
+        {
+            project = fixture.Cloud.ProjectStore[_projectId];
+            project.ConfigValues = [new("Theme", ConfigType.EnvVar, "Light"), new("ApiKey", ConfigType.EnvVar, "s3cret", isSecret: true), new("Old", ConfigType.EnvVar, "x")];
+        }
         var task = AddTask(project.Id, "Config", null, [new ConfigDiffDto { Operation = ConfigDiffOperation.Delete, Value = new ConfigValueDto("Old", ConfigType.EnvVar) }]);
 
         var updated = await Call<OperationResultDto>("UpdateConfigAsync", new { projectId = project.Id, taskId = task.Id, name = "Theme", type = ConfigType.EnvVar, value = "Dark", operation = ConfigDiffOperation.Update });
@@ -114,7 +111,7 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     [Fact]
     public async Task Diffs_ListChangedFilesWithoutGeneratedConfigAndWithTheTaskConfigDiffs()
     {
-        var projectId = Guid.NewGuid();
+        var projectId = _projectId;
         var task = AddTask(projectId, "Diffs", null, [new ConfigDiffDto { Operation = ConfigDiffOperation.Add, Value = new ConfigValueDto("Theme", ConfigType.Enum, "Dark") }]);
         Write(MainTsx, Read(MainTsx) + "// more\n");
         Write(Manager, Read(Manager) + "// more\n");
@@ -328,7 +325,7 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     [Fact]
     public async Task Undo_RevertsFilesToTheForkPointFromMain_AndClearsTheTaskConfigDiffs()
     {
-        var projectId = Guid.NewGuid();
+        var projectId = _projectId;
         var task = AddTask(projectId, "Undo", null, [new ConfigDiffDto { Value = new ConfigValueDto("A", ConfigType.Enum, "B") }]);
         var kitMain = Read(MainTsx);
         var kitManager = Read(Manager);
@@ -371,6 +368,7 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
 
         Assert.True(result.Success, result.Message);
         Assert.Equal("Add docs", Git("log", "-1", "--format=%s"));
+        Assert.Equal("Add docs", TestProjects.Git(TestProjects.BareRepo(fixture, _projectId), "log", "-1", "--format=%s", "task"));
         Assert.Equal("", Git("status", "--porcelain"));
     }
 }

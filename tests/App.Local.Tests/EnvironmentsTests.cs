@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using App.Local.Accessors;
 using App.Local.Utilities;
 using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
@@ -24,40 +23,30 @@ public class EnvironmentsTests(AppFixture fixture)
 
     private record Setup(string Token, Guid ProjectId, Guid WorkspaceId, string Pat, string ProjectName);
 
-    /// <summary>A signed-in user with a workspace connected to a Supabase organization and an Azure subscription, and a project on it.</summary>
+    /// <summary>A new user's project made with CreateLocalProject, the user's Supabase organization and Azure sign-in made through
+    /// the program's jobs; what only the cloud holds (the workspace's connections, the project's provider and settings) set in the stand-in.</summary>
     private async Task<Setup> SetUpAsync(DeploymentProviderType provider, string? supabaseOrganizationId = null)
     {
-        var email = $"e{Guid.NewGuid():N}@example.com";
-        var token = await fixture.SignInAsync(email);
+        var p = await TestProjects.CreateAsync(fixture, "shop" + Guid.NewGuid().ToString("N")[..6]);
+        var token = p.Token;
         var pat = "sbp_" + Guid.NewGuid().ToString("N");
         await fixture.CallAsync<OperationResultDto>("LocalUserManager", "SaveSupabaseTokenConfig", new SaveSupabaseTokenConfigRequestDto { Token = pat }, token);
         var org = await fixture.CallAsync<CreateSupabaseOrganizationResponseDto>("LocalUserManager", "CreateSupabaseOrganizationAsync", new CreateSupabaseOrganizationRequestDto { Name = "Acme" }, token);
-        var directory = fixture.StandIn.Services.GetRequiredService<AzureDirectory>();
-        var refreshToken = AzureDirectory.NewToken();
-        string tenant, subscription;
-        lock (directory.Lock)
-        {
-            var account = directory.Accounts[0];
-            directory.RefreshTokens[refreshToken] = account;
-            tenant = account.HomeTenantId;
-            subscription = directory.Subscriptions.Values.First(s => s.TenantId == tenant).SubscriptionId;
-        }
-        var name = "shop" + Guid.NewGuid().ToString("N")[..6];
-        var project = new ProjectFullDto
-        {
-            Id = Guid.NewGuid(), WorkspaceId = Guid.NewGuid(), Name = name, GiteaRepoOwner = name + "-org", GiteaRepoName = name, DeploymentProvider = provider,
-            ConfigValues = [new ConfigValueDto("SupabasePublishableKey", ConfigType.EnvironmentSetting, ""), new ConfigValueDto("SupabaseSecretKey", ConfigType.EnvironmentSetting, "", true)]
-        };
+        var url = (await fixture.CallAsync<GetAzureAuthUrlResponseDto>("LocalUserManager", "GetAzureAuthUrlAsync", null, token)).Url;
+        var azure = await fixture.CallAsync<AuthenticateAzureResponseDto>("LocalUserManager", "ExchangeAzureOAuthCallbackAsync",
+            new AzureOAuthCallbackRequestDto { CallbackUrl = await AccountsTests.FollowSignInAsync(url) }, token);
+        Assert.True(azure.Success, azure.Message);
+        var tenant = azure.TenantSubscriptions[0];
+        Guid workspaceId;
         lock (fixture.Cloud.Lock)
         {
-            var userId = fixture.Cloud.Users.Values.Single(u => u.Email == email).Id;
-            SecureLocalStorage.SetStringValue(userId.ToString(), $"AzureRefreshToken:{tenant}", refreshToken);
-            fixture.Cloud.Workspaces[project.WorkspaceId] = new WorkspaceDto { WorkspaceId = project.WorkspaceId, WorkspaceName = "Acme", GiteaOrgName = project.GiteaRepoOwner };
-            fixture.Cloud.WorkspaceOwners[project.WorkspaceId] = userId;
-            fixture.Cloud.WorkspaceConnections[project.WorkspaceId] = (supabaseOrganizationId ?? org.Id!, subscription, tenant);
-            fixture.Cloud.ProjectStore[project.Id] = project;
+            var project = fixture.Cloud.ProjectStore[p.ProjectId];
+            project.DeploymentProvider = provider;
+            project.ConfigValues = [new ConfigValueDto("SupabasePublishableKey", ConfigType.EnvironmentSetting, ""), new ConfigValueDto("SupabaseSecretKey", ConfigType.EnvironmentSetting, "", true)];
+            workspaceId = project.WorkspaceId;
+            fixture.Cloud.WorkspaceConnections[workspaceId] = (supabaseOrganizationId ?? org.Id!, tenant.Subscriptions[0].SubscriptionId, tenant.Tenant.TenantId);
         }
-        return new Setup(token, project.Id, project.WorkspaceId, pat, name);
+        return new Setup(token, p.ProjectId, workspaceId, pat, p.Name);
     }
 
     private async Task<List<EnvironmentOperationProgressDto>> StreamAsync(string method, object body, string token)
@@ -257,12 +246,7 @@ public class EnvironmentsTests(AppFixture fixture)
     public async Task DeployEnvironment_PointsTheReleaseBranchAtMainAndFollowsTheRun()
     {
         var s = await SetUpAsync(DeploymentProviderType.Azure);
-        var bare = GitHost.RepoPath(s.ProjectName + "-org", s.ProjectName);
-        var work = Path.Combine(fixture.TempRoot, "deploy-" + s.ProjectName);
-        Git(fixture.TempRoot, "init", "--bare", "-b", "main", bare);
-        Git(fixture.TempRoot, "init", "-b", "main", work);
-        Git(work, "-c", "user.name=T", "-c", "user.email=t@example.com", "commit", "--allow-empty", "-m", "first");
-        Git(work, "push", bare, "main");
+        var bare = TestProjects.BareRepo(fixture, s.ProjectId);
         lock (fixture.Cloud.Lock) Project(s.ProjectId).Environments.Add(new ProjectEnvironmentDto { Name = "Dev" });
 
         var items = await StreamAsync("DeployEnvironmentLocalAsync", new DeployEnvironmentLocalRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Dev" }, s.Token);

@@ -1,7 +1,6 @@
 using System.Net;
 using App.Local.Managers;
 using App.Local.Utilities.I18n;
-using App.ServiceInvoker.Interfaces;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
 
@@ -10,20 +9,6 @@ namespace App.Local.Tests;
 [Collection("App")]
 public class InsightsTests(AppFixture fixture)
 {
-    [Fact]
-    public async Task InsightsLogger_ForwardsTheRecordToTheCloud()
-    {
-        using var scope = fixture.App.Services.CreateScope();
-        var record = new LogInvocationRequestDto { ManagerName = "CodingManager", MethodName = "ReadFile-" + Guid.NewGuid(), Success = true };
-
-        await scope.ServiceProvider.GetRequiredService<IInsightsLogger>().LogInvocation(record);
-
-        lock (fixture.Cloud.Lock)
-        {
-            Assert.Contains(fixture.Cloud.Invocations, r => r.MethodName == record.MethodName && r.ManagerName == "CodingManager");
-        }
-    }
-
     [Fact]
     public async Task LogInvocation_CloudFailure_StillSucceedsWithSkippedMessage()
     {

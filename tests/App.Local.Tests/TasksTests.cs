@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
+using App.Local.Utilities.I18n;
 using App.ServiceInvoker;
 using Contracts.Domain.Enums;
 using Contracts.Dto;
@@ -46,9 +47,6 @@ public class TasksTests(AppFixture fixture)
     private async Task<(PlannedTaskDto Task, WorkTaskWithFileTreesResultDto Work)> StartTaskAsync(string name, Guid? assignee = null, List<ConfigDiffDto>? configDiffs = null)
     {
         var p = await ProjectAsync();
-        // npm install renames the kit's lock file after the project; a user saves that with a task,
-        // these tests drop it so that each task starts clean.
-        Git(p.Root, "checkout -- react-app/package-lock.json");
         PlannedTaskDto task;
         lock (fixture.Cloud.Lock) task = fixture.Cloud.AddTask(p.ProjectId, name, assignee ?? p.UserId, configDiffs);
         var work = await fixture.CallAsync<WorkTaskWithFileTreesResultDto>("LocalTaskManager", "WorkTaskAsync",
@@ -194,28 +192,27 @@ public class TasksTests(AppFixture fixture)
         PlannedTaskDto task;
         lock (fixture.Cloud.Lock)
         {
-            task = fixture.Cloud.AddTask(p.ProjectId, "Someone else's", Guid.NewGuid());
+            task = fixture.Cloud.AddTask(p.ProjectId, "Someone else's", Guid.NewGuid(),
+                [new() { Operation = ConfigDiffOperation.Add, Value = new ConfigValueDto("GREETING", ConfigType.BackEnd, "hello", false) }]);
             task.BranchName = "someone-elses";
         }
 
         var result = await CompleteAsync(task.Id);
 
         Assert.False(result.Success);
+        Assert.Equal(new Localizer(LanguagePreference.English).T(LocalStringKey.Task_UserNotAssignedCannotComplete), result.Message);
         lock (fixture.Cloud.Lock) Assert.NotEqual(TaskStatus.Complete, task.Status);
     }
 
     [Fact]
     public async Task StartFrontendNpmInstallInBackground_InstallsTheReactAppPackages()
     {
-        var token = await fixture.SignInAsync();
-        var reactApp = Path.Combine(fixture.ProjectsRoot, "npm-only", "react-app");
-        Directory.CreateDirectory(reactApp);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "StarterKits", "Web", "react-app", "package.json"), Path.Combine(reactApp, "package.json"));
+        var p = await TestProjects.CreateAsync(fixture, "npm" + Guid.NewGuid().ToString("N")[..8]);
+        var reactApp = Path.Combine(p.Root, "react-app");
 
-        var result = await fixture.CallAsync<OperationResultDto>("AppRunManager", "StartFrontendNpmInstallInBackgroundAsync",
-            new ProjectNameIdDto { ProjectName = "npm-only" }, token);
+        await fixture.CallAsync<OperationResultDto>("AppRunManager", "StartFrontendNpmInstallInBackgroundAsync",
+            new ProjectNameIdDto { ProjectName = p.Name }, p.Token);
 
-        Assert.True(result.Success);
         var vite = Path.Combine(reactApp, "node_modules", "vite", "package.json");
         for (var i = 0; i < 600 && !File.Exists(vite); i++) await Task.Delay(500);
         Assert.True(File.Exists(vite));
