@@ -245,6 +245,35 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
         Assert.False(Directory.Exists(P("react-app/notes")));
     }
 
+    [Fact]
+    public async Task FileDirectoryAndPackageJobs_RefusePathsOutsideTheProject()
+    {
+        var outside = Path.Combine(fixture.ProjectsRoot, "outside.txt");
+        var outsideDir = Path.Combine(fixture.ProjectsRoot, "outside");
+        var sibling = Path.Combine(fixture.ProjectsRoot, _name + "-other", "Other.csproj");
+        File.WriteAllText(outside, "outside");
+        Directory.CreateDirectory(outsideDir);
+        Directory.CreateDirectory(Path.GetDirectoryName(sibling)!);
+        File.WriteAllText(sibling, "<Project Sdk=\"Microsoft.NET.Sdk\"><ItemGroup /></Project>");
+        Write("notes.txt", "notes");
+
+        Assert.False((await Call<UpdateFileResponseDto>("UpdateFile", new { projectName = _name, relativeFilePath = "../outside.txt", newContent = "x" })).Success);
+        Assert.False((await Call<CSharpApiGenerationResultDto>("AddNewFile", new { projectName = _name, relativeFilePath = "../added.txt", content = "x" })).Success);
+        Assert.False((await Call<CSharpApiGenerationResultDto>("MoveFile", new { projectName = _name, sourceRelativeFilePath = "notes.txt", targetRelativeFilePath = "../moved.txt" })).Success);
+        Assert.False((await Call<OperationResultDto>("DeleteFile", new { projectName = _name, relativeFilePath = "../outside.txt" })).Success);
+        Assert.False((await Call<OperationResultDto>("DeleteDirectory", new { projectName = _name, relativeDirectoryPath = "../outside", confirmDelete = true })).Success);
+        await fixture.PostAsync("CodingManager", "InstallPackages", new PackageManagerInstallRequestDto
+        {
+            Ecosystem = PackageEcosystem.Nuget, ProjectName = _name, TargetProject = $"../{_name}-other/Other.csproj", Packages = [new PackageInstallPackageDto { PackageIdentifier = "Serilog", Version = "4.0.0" }]
+        }, _token);
+
+        Assert.Equal("outside", File.ReadAllText(outside));
+        Assert.False(File.Exists(Path.Combine(fixture.ProjectsRoot, "added.txt")));
+        Assert.Equal("notes", Read("notes.txt"));
+        Assert.True(Directory.Exists(outsideDir));
+        Assert.DoesNotContain("Serilog", File.ReadAllText(sibling));
+    }
+
     private static object Op(BatchedRepoFsOperation operation, object args) => new { operation, args };
 
     [Fact]
@@ -306,6 +335,22 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
             Assert.Empty(result.Results);
             Assert.False(File.Exists(P("docs.md")));
         }
+    }
+
+    [Fact]
+    public async Task BatchedRepoFs_DeletesADirectoryWhenTheTempFolderIsOnAnotherVolume()
+    {
+        Directory.CreateDirectory(P("empty"));
+        var tmp = Environment.GetEnvironmentVariable("TMPDIR");
+        // /dev/shm is a memory volume apart from the disk that holds the project.
+        if (Directory.Exists("/dev/shm")) Environment.SetEnvironmentVariable("TMPDIR", "/dev/shm");
+        try
+        {
+            var result = await Call<BatchedRepoFsResponseDto>("BatchedRepoFs", new { projectName = _name, operations = new[] { Op(BatchedRepoFsOperation.DeleteDirectory, new { directoryPath = "empty", confirmDelete = true }) } });
+            Assert.True(result.Success, result.Error);
+        }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", tmp); }
+        Assert.False(Directory.Exists(P("empty")));
     }
 
     [Fact]

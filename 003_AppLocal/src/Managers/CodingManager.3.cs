@@ -320,23 +320,25 @@ namespace App.Local.Managers
                             {
                                 var rel = NormalizeBackendAliasPath(args.DirectoryPath);
                                 var full = ResolveProjectPath(projectRoot, rel);
-                                // Undo for delete-directory uses a rename-to-temp backup
-                                // and restores by moving back.
+                                // Undo for delete-directory uses a copy-to-temp backup
+                                // and restores by copying back.
                                 var backup = Path.Combine(tempRoot, $"dir-{i}-{Guid.NewGuid():N}");
-                                // The regeneration request is queued before the move. If the move
-                                // throws, the request stays queued, but regeneration only runs
+                                // The regeneration request is queued before the copy. If the copy
+                                // or delete throws, the request stays queued, but regeneration only runs
                                 // after every operation has succeeded.
                                 QueueRegenForApiPath(regenRequests, i, op.Operation, rel);
                                     
-                                // Deleting by moving into the temp folder keeps the contents
-                                // recoverable until the finally block removes tempRoot.
-                                Directory.Move(full, backup);
+                                // Copying into the temp folder before deleting keeps the contents
+                                // recoverable until the finally block removes tempRoot; unlike a
+                                // move, a copy also works when the temp folder is on another volume.
+                                _fileSystemAccessor.CopyDirectory(full, backup);
+                                Directory.Delete(full, recursive: true);
                                 undoStack.Push(async () =>
                                 {
                                     // If target already exists, do not overwrite.
                                     if (!Directory.Exists(full))
                                     {
-                                        Directory.Move(backup, full);
+                                        _fileSystemAccessor.CopyDirectory(backup, full);
                                     }
                                 });
                                 

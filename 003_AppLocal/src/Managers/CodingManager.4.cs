@@ -27,9 +27,9 @@ public partial class CodingManager : IManagerService
         try
         {
             var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-            var sourcePath = Path.Combine(projectRoot, request.SourceRelativeFilePath);
+            var sourcePath = ResolveProjectPath(projectRoot, request.SourceRelativeFilePath);
 
-            var targetPath = Path.Combine(projectRoot, request.TargetRelativeFilePath);
+            var targetPath = ResolveProjectPath(projectRoot, request.TargetRelativeFilePath);
 
             if (IsGeneratedTsFile(request.SourceRelativeFilePath) || IsGeneratedTsFile(request.TargetRelativeFilePath))
             {
@@ -79,10 +79,10 @@ public partial class CodingManager : IManagerService
     {
         var t = await _localizerFactory.CreateAsync();
         var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-        var targetPath = Path.Combine(projectRoot, request.RelativeDirectoryPath);
 
         try
         {
+            var targetPath = ResolveProjectPath(projectRoot, request.RelativeDirectoryPath);
             if (Directory.Exists(targetPath))
             {
                 return new OperationResultDto
@@ -115,10 +115,10 @@ public partial class CodingManager : IManagerService
     {
         var t = await _localizerFactory.CreateAsync();
         var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-        var targetPath = Path.Combine(projectRoot, request.RelativeDirectoryPath);
 
         try
         {
+            var targetPath = ResolveProjectPath(projectRoot, request.RelativeDirectoryPath);
             if (!Directory.Exists(targetPath))
             {
                 return new OperationResultDto
@@ -160,11 +160,11 @@ public partial class CodingManager : IManagerService
     {
         var t = await _localizerFactory.CreateAsync();
         var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-        var sourcePath = Path.Combine(projectRoot, request.SourceRelativeDirectoryPath);
-        var targetPath = Path.Combine(projectRoot, request.TargetRelativeDirectoryPath);
 
         try
         {
+            var sourcePath = ResolveProjectPath(projectRoot, request.SourceRelativeDirectoryPath);
+            var targetPath = ResolveProjectPath(projectRoot, request.TargetRelativeDirectoryPath);
             if (!Directory.Exists(sourcePath))
             {
                 return new OperationResultDto
@@ -206,11 +206,11 @@ public partial class CodingManager : IManagerService
     {
         var t = await _localizerFactory.CreateAsync();
         var projectRoot = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-        var sourcePath = Path.Combine(projectRoot, request.SourceRelativeDirectoryPath);
-        var targetPath = Path.Combine(projectRoot, request.TargetRelativeDirectoryPath);
 
         try
         {
+            var sourcePath = ResolveProjectPath(projectRoot, request.SourceRelativeDirectoryPath);
+            var targetPath = ResolveProjectPath(projectRoot, request.TargetRelativeDirectoryPath);
             if (!Directory.Exists(sourcePath))
             {
                 return new OperationResultDto

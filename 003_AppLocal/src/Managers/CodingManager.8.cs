@@ -233,7 +233,7 @@ namespace App.Local.Managers
                                 blocks.Add(new SemanticCodeBlockDto
                                 {
                                     Kind = "Reference",
-                                    Symbol = request.MemberName ?? classSymbol.ToDisplayString(),
+                                    Symbol = string.IsNullOrWhiteSpace(request.MemberName) ? classSymbol.ToDisplayString() : request.MemberName,
                                     FilePath = ProjectPathHelper.ToProjectRelativePath(projectRoot, d.FilePath),
                                     StartLine = lineStart,
                                     EndLine = lineEnd,
@@ -290,7 +290,7 @@ namespace App.Local.Managers
             try
             {
                 string root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                string filePath = Path.Combine(root, request.RelativeFilePath);
+                string filePath = ResolveProjectPath(root, request.RelativeFilePath);
 
                 if (!File.Exists(filePath))
                     throw new FileNotFoundException(t.T(LocalStringKey.Coding_SpecifiedFileDoesNotExist));
@@ -364,7 +364,7 @@ namespace App.Local.Managers
             try
             {
                 string root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                string filePath = Path.Combine(root, request.RelativeFilePath);
+                string filePath = ResolveProjectPath(root, request.RelativeFilePath);
 
                 if (File.Exists(filePath))
                     throw new InvalidOperationException(t.T(LocalStringKey.Coding_FileAlreadyExists));
@@ -406,7 +406,7 @@ namespace App.Local.Managers
             try
             {
                 var root = ProjectPathHelper.GetProjectRoot(request.ProjectName);
-                var filePath = Path.Combine(root, request.RelativeFilePath);
+                var filePath = ResolveProjectPath(root, request.RelativeFilePath);
 
                 if (IsGeneratedTsFile(request.RelativeFilePath))
                 {

@@ -304,10 +304,10 @@ namespace App.Local.Managers
 
             var rootFull = Path.GetFullPath(projectRoot);
             var candidate = Path.GetFullPath(Path.Combine(rootFull, targetProject));
-            // The resolved path must begin with the full project root. Combining with an absolute
+            // The resolved path must lie under the full project root. Combining with an absolute
             // TargetProject yields that absolute path, which is then rejected here unless it
             // points under the root.
-            if (!candidate.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!IsWithinDirectory(rootFull, candidate))
             {
                 throw new InvalidOperationException(
                     $"TargetProject must be within the project directory: '{targetProject}'.");
