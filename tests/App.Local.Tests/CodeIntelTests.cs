@@ -124,6 +124,20 @@ public class CodeIntelTests(AppFixture fixture)
     }
 
     [Fact]
+    public async Task SemanticClassReadOperation_GetMethods_EndsOnTheMethodsLastLine()
+    {
+        var (project, token) = await SetUpAsync();
+
+        var result = await fixture.CallAsync<SemanticClassReadOperationResponseDto>("CodingManager", "SemanticClassReadOperation",
+            new SemanticClassReadOperationRequestDto { ProjectName = project, ClassNames = ["GreetingEngine"], Operation = SemanticClassReadOperationType.GetMethods, TargetMethods = ["Greet"] }, token);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var block = Assert.Single(result.Blocks);
+        Assert.Equal((5, 5), (block.StartLine, block.EndLine));
+        Assert.Equal("5     public string Greet(string name) => Format(\"Hello\", name);", block.Text);
+    }
+
+    [Fact]
     public async Task SemanticNavigation_MissingClassOrMethod_AnswersNotFound()
     {
         var (project, token) = await SetUpAsync();

@@ -147,6 +147,16 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Search_FindsLinesInAProjectWhoseFolderNameIsAnExcludedFolderName()
+    {
+        var release = await TestProjects.CreateAsync(fixture, "Release");
+
+        var all = await fixture.CallAsync<FullTextSearchResponseDto>("CodingManager", "FullTextSearch", new { projectName = release.Name, query = "healthstatus.healthy" }, release.Token);
+
+        Assert.Contains(all.Results, r => r.FilePath.Replace('\\', '/').EndsWith("HealthManager.cs"));
+    }
+
+    [Fact]
     public async Task ReadFile_WholeOrSliceWithLineNumbers_AndReadFilesReportsMissingFiles()
     {
         Write("notes.txt", "one\ntwo\nthree\n");

@@ -355,10 +355,10 @@ namespace App.Local.Accessors
 				?? model.GetTypeInfo(prop.Type).Type?.ToDisplayString(TypeNameDisplayFormat)
 				?? prop.Type.ToString();
 
-			// An expression-bodied property has no accessor list; default gives an empty list, so
-			// it reports neither getter nor setter.
+			// An expression-bodied property has no accessor list; default gives an empty list, and
+			// its expression body counts as the getter.
 			var accessors = prop.AccessorList?.Accessors ?? default;
-			var hasGetter = accessors.Any(a => a.IsKind(SyntaxKind.GetAccessorDeclaration));
+			var hasGetter = prop.ExpressionBody != null || accessors.Any(a => a.IsKind(SyntaxKind.GetAccessorDeclaration));
 			// Init accessors count as setters.
 			var hasSetter = accessors.Any(a => a.IsKind(SyntaxKind.SetAccessorDeclaration) || a.IsKind(SyntaxKind.InitAccessorDeclaration));
 

@@ -38,7 +38,7 @@ public class FileTextEngine
         // rather than throwing.
         return searchRoots
             .SelectMany(root => Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories))
-            .Where(path => !IsPathInExcludedFolder(path) &&
+            .Where(path => !IsPathInExcludedFolder(projectRoot, path) &&
                            !string.IsNullOrWhiteSpace(Path.GetExtension(path)) &&
                            AllowedExtensions.Contains(Path.GetExtension(path)))
             .ToList();
@@ -143,7 +143,7 @@ public class FileTextEngine
             return new FileSearchResolution
             {
                 Files = Directory.EnumerateFiles(candidatePath, "*.*", SearchOption.AllDirectories)
-                    .Where(path => !IsPathInExcludedFolder(path) &&
+                    .Where(path => !IsPathInExcludedFolder(projectRoot, path) &&
                                    !string.IsNullOrWhiteSpace(Path.GetExtension(path)) &&
                                    AllowedExtensions.Contains(Path.GetExtension(path)))
                     .ToList()
@@ -155,16 +155,17 @@ public class FileTextEngine
         return new FileSearchResolution();
     }
 
-    private static bool IsPathInExcludedFolder(string filePath)
+    private static bool IsPathInExcludedFolder(string projectRoot, string filePath)
     {
-        var directory = Path.GetDirectoryName(filePath);
+        var directory = Path.GetDirectoryName(Path.GetRelativePath(projectRoot, filePath));
         if (string.IsNullOrEmpty(directory))
         {
             return false;
         }
 
         // Both separators are split on so the check holds whichever one the enumerated path uses;
-        // any segment matching an excluded name, at any depth, excludes the file.
+        // any segment below the project root matching an excluded name, at any depth, excludes
+        // the file.
         var parts = directory.Split(new[]
         {
             Path.DirectorySeparatorChar,

@@ -141,7 +141,7 @@ namespace App.Local.Engines
         public static string FormatSpanWithLineNumbers(Microsoft.CodeAnalysis.Text.SourceText sourceText, Microsoft.CodeAnalysis.Text.TextSpan span)
         {
             var startLine = sourceText.Lines.GetLineFromPosition(span.Start).LineNumber;
-            var endLine = sourceText.Lines.GetLineFromPosition(span.End).LineNumber;
+            var endLine = sourceText.Lines.GetLineFromPosition(Math.Max(span.Start, span.End - 1)).LineNumber;
             var sb = new StringBuilder();
             for (var lineIndex = startLine; lineIndex <= endLine; lineIndex++)
             {
@@ -883,8 +883,9 @@ namespace App.Local.Engines
                             yield return (postfix.Operand, target);
                         }
                         break;
-                    // Member accesses that are the left side of an assignment are skipped here,
-                    // because the assignment case already reports them as writes.
+                    // Member accesses that are the left side of an assignment or the operand of an
+                    // increment or decrement are skipped here, because those cases already report
+                    // them as writes.
                     case MemberAccessExpressionSyntax memberAccess when !IsAssignmentTarget(memberAccess):
                         foreach (var target in ResolveAccessorTargets(memberAccess, semanticModel, isWrite: false, includeReadAccessor: true))
                         {
@@ -1230,11 +1231,14 @@ namespace App.Local.Engines
         }
 
         /// <summary>
-        /// True only when the expression is the left side of its parent assignment. The right side,
-        /// and any deeper nesting, does not count.
+        /// True only when the expression is the left side of its parent assignment or the operand
+        /// of its parent increment or decrement. The right side, and any deeper nesting, does not
+        /// count.
         /// </summary>
         private static bool IsAssignmentTarget(Microsoft.CodeAnalysis.CSharp.Syntax.ExpressionSyntax expression)
-            => expression.Parent is AssignmentExpressionSyntax assignment && ReferenceEquals(assignment.Left, expression);
+            => expression.Parent is AssignmentExpressionSyntax assignment && ReferenceEquals(assignment.Left, expression)
+                || expression.Parent?.Kind() is Microsoft.CodeAnalysis.CSharp.SyntaxKind.PreIncrementExpression or Microsoft.CodeAnalysis.CSharp.SyntaxKind.PreDecrementExpression
+                    or Microsoft.CodeAnalysis.CSharp.SyntaxKind.PostIncrementExpression or Microsoft.CodeAnalysis.CSharp.SyntaxKind.PostDecrementExpression;
 
         /// <summary>
         /// Maps a property or event access to the accessor methods it invokes. The getter is

@@ -229,7 +229,7 @@ public partial class CodingManager : IManagerService
                         // Line numbers are 1-based: a span starting on Roslyn line 0 reports
                         // StartLine 1.
                         var s = m.FullSpan.Start;
-                        var e = m.FullSpan.End;
+                        var e = m.Span.End;
                         var start = pText.Lines.GetLineFromPosition(s).LineNumber + 1;
                         var end = pText.Lines.GetLineFromPosition(e).LineNumber + 1;
                         blocks.Add(new SemanticCodeBlockDto

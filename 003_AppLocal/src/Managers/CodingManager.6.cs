@@ -149,7 +149,7 @@ public partial class CodingManager : IManagerService
                         Symbol = selectedMethodSymbol.ToDisplayString(),
                         FilePath = ToProjectRelativePath(methodDoc.FilePath),
                         StartLine = resolvedMethodText.Lines.GetLineFromPosition(selectedMethodDecl.FullSpan.Start).LineNumber + 1,
-                        EndLine = resolvedMethodText.Lines.GetLineFromPosition(selectedMethodDecl.FullSpan.End).LineNumber + 1,
+                        EndLine = resolvedMethodText.Lines.GetLineFromPosition(selectedMethodDecl.Span.End).LineNumber + 1,
                         Text = resolvedMethodFormatted
                     });
                 }
@@ -235,7 +235,7 @@ public partial class CodingManager : IManagerService
                 Symbol = methodSymbol.ToDisplayString(),
                 FilePath = ToProjectRelativePath(doc.FilePath),
                 StartLine = sourceText2.Lines.GetLineFromPosition(methodDecl.FullSpan.Start).LineNumber + 1,
-                EndLine = sourceText2.Lines.GetLineFromPosition(methodDecl.FullSpan.End).LineNumber + 1,
+                EndLine = sourceText2.Lines.GetLineFromPosition(methodDecl.Span.End).LineNumber + 1,
                 Text = methodFormatted
             });
 
@@ -334,7 +334,7 @@ public partial class CodingManager : IManagerService
                         Symbol = target.ToDisplayString(),
                         FilePath = ToProjectRelativePath(targetDoc.FilePath),
                         StartLine = targetText.Lines.GetLineFromPosition(targetDecl.FullSpan.Start).LineNumber + 1,
-                        EndLine = targetText.Lines.GetLineFromPosition(targetDecl.FullSpan.End).LineNumber + 1,
+                        EndLine = targetText.Lines.GetLineFromPosition(targetDecl.Span.End).LineNumber + 1,
                         Text = targetFormatted
                     });
 
@@ -351,8 +351,13 @@ public partial class CodingManager : IManagerService
                     nodeCount++;
                 }
 
-                // Check if we've reached max nodes and break out
-                if (nodeCount >= Semantic_MaxCallStackNodes) break;
+                // Check if we've reached max nodes and break out; callees still queued for
+                // expansion are left out, so the result is truncated.
+                if (nodeCount >= Semantic_MaxCallStackNodes)
+                {
+                    reachedNodeLimit |= queue.Any(q => q.depth < 3);
+                    break;
+                }
             }
 
             // Include referenced type definitions (de-dup by symbol, keep stable order)
@@ -377,7 +382,7 @@ public partial class CodingManager : IManagerService
                         Symbol = t.ToDisplayString(),
                         FilePath = ToProjectRelativePath(tdoc.FilePath),
                         StartLine = sourceText.Lines.GetLineFromPosition(span.Start).LineNumber + 1,
-                        EndLine = sourceText.Lines.GetLineFromPosition(span.End).LineNumber + 1,
+                        EndLine = sourceText.Lines.GetLineFromPosition(tdecl.Span.End).LineNumber + 1,
                         Text = formatted
                     });
                 }
@@ -473,15 +478,15 @@ public partial class CodingManager : IManagerService
                         // Stable ordering for frontend usage blocks (helps deterministic output across runs).
                         if (foundUsages > 0)
                         {
-                            // This sorting replaces the BFS order of all blocks, not just the
-                            // frontend ones, and only runs when a usage was found. It also drops
-                            // blocks that share kind, path and line range even if their symbols
-                            // differ.
+                            // This sorting orders only the frontend blocks, after the others,
+                            // which keep their BFS order, and only runs when a usage was found. It
+                            // also drops blocks that share kind, path and line range even if their
+                            // symbols differ.
                             blocks = blocks
                                 .DistinctBy(b => (b.Kind, b.FilePath, b.StartLine, b.EndLine))
-                                .OrderBy(b => b.Kind, StringComparer.Ordinal)
-                                .ThenBy(b => b.FilePath, StringComparer.OrdinalIgnoreCase)
-                                .ThenBy(b => b.StartLine)
+                                .OrderBy(b => b.Kind == "FrontendUsage")
+                                .ThenBy(b => b.Kind == "FrontendUsage" ? b.FilePath : null, StringComparer.OrdinalIgnoreCase)
+                                .ThenBy(b => b.Kind == "FrontendUsage" ? b.StartLine : 0)
                                 .ToList();
                         }
                     }

@@ -287,7 +287,7 @@ namespace App.Local.Managers
                                         Symbol = implMember.ToDisplayString(),
                                         FilePath = Relativize(vDoc.FilePath),
                                         StartLine = doc.Lines.GetLineFromPosition(implMethodDecl.FullSpan.Start).LineNumber + 1,
-                                        EndLine = doc.Lines.GetLineFromPosition(implMethodDecl.FullSpan.End).LineNumber + 1,
+                                        EndLine = doc.Lines.GetLineFromPosition(implMethodDecl.Span.End).LineNumber + 1,
                                         Text = SemanticNavigationEngine.FormatSpanWithLineNumbers(doc, implMethodDecl.FullSpan)
                                     });
                                     implCountLocal++;
@@ -367,6 +367,7 @@ namespace App.Local.Managers
                 var blocks = new List<SemanticCodeBlockDto>();
 
                 int implCount = 0;
+                bool implLimitReached = false;
                 foreach (var project in solution.Projects)
                 {
                     var compilation = await compilationCache.GetOrAdd(project).ConfigureAwait(false);
@@ -382,10 +383,9 @@ namespace App.Local.Managers
 
                     foreach (var type in impls)
                     {
-                        // Unlike the multi-match path, the break happens once implCount reaches
-                        // the cap. The flag below therefore reports truncation whenever exactly
-                        // the cap was hit, even if no more implementations exist.
-                        if (implCount >= Semantic_MaxInterfaceImpls) break;
+                        // As in the multi-match path, the limit flag is set only when one more
+                        // implementation exists past the cap.
+                        if (implCount >= Semantic_MaxInterfaceImpls) { implLimitReached = true; break; }
 
                         sb.AppendLine();
                         sb.AppendLine($"Implementation: {type.ToDisplayString()}");
@@ -448,7 +448,7 @@ namespace App.Local.Managers
                                         Symbol = implSymbol.ToDisplayString(),
                                         FilePath = Relativize(declDoc.FilePath),
                                         StartLine = doc.Lines.GetLineFromPosition(implMethodDecl.FullSpan.Start).LineNumber + 1,
-                                        EndLine = doc.Lines.GetLineFromPosition(implMethodDecl.FullSpan.End).LineNumber + 1,
+                                        EndLine = doc.Lines.GetLineFromPosition(implMethodDecl.Span.End).LineNumber + 1,
                                         Text = block
                                     });
                                 }
@@ -464,9 +464,9 @@ namespace App.Local.Managers
                         implCount++;
                     }
 
-                    // Stops scanning the remaining projects once the cap is reached, because the
-                    // inner break only leaves the current project.
-                    if (implCount >= Semantic_MaxInterfaceImpls) break;
+                    // Stops scanning the remaining projects once one more implementation past the
+                    // cap is seen, because the inner break only leaves the current project.
+                    if (implLimitReached) break;
                 }
 
                 var output = sb.ToString().TrimEnd();
@@ -480,8 +480,8 @@ namespace App.Local.Managers
                     Success = true,
                     OutputText = truncated,
                     Blocks = blocks,
-                    IsTruncated = truncationReason != null || !(implCount < Semantic_MaxInterfaceImpls),
-                    TruncationReason = truncationReason ?? ((implCount >= Semantic_MaxInterfaceImpls) ? $"Implementation list exceeded {Semantic_MaxInterfaceImpls} items." : null)
+                    IsTruncated = truncationReason != null || implLimitReached,
+                    TruncationReason = truncationReason ?? (implLimitReached ? $"Implementation list exceeded {Semantic_MaxInterfaceImpls} items." : null)
                 };
             }).ConfigureAwait(false);
 

@@ -302,10 +302,15 @@ namespace App.Local.Managers
                         "AddConfigDiffToTask",
                         addConfigDiffRequest
                     );
+                    if (diffResult?.Success != true)
+                    {
+                        return new OperationResultDto { Success = false, Message = diffResult?.Message };
+                    }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Failures while persisting the config diff are ignored.
+                    // A config diff that could not be recorded on the task fails the update.
+                    return new OperationResultDto { Success = false, Message = ex.Message };
                 }
             }
 
