@@ -269,6 +269,30 @@ public class CodeIntelTests(AppFixture fixture)
     }
 
     [Fact]
+    public async Task InstallPackages_Npm_InstallWritingManyWarningsFinishes()
+    {
+        var (project, token) = await SetUpAsync();
+        var packageJson = Path.Combine(Root(project), "react-app", "package.json");
+        var original = File.ReadAllText(packageJson);
+        var withWarnings = System.Text.Json.Nodes.JsonNode.Parse(original)!;
+        withWarnings["scripts"]!["postinstall"] = "node -e \"for (let i = 0; i < 6000; i++) console.warn('warning: deprecated ' + i)\"";
+        File.WriteAllText(packageJson, withWarnings.ToJsonString());
+        try
+        {
+            var installed = await fixture.CallAsync<PackageManagerInstallResultDto>("CodingManager", "InstallPackages", new PackageManagerInstallRequestDto
+            {
+                Ecosystem = PackageEcosystem.Npm, ProjectName = project, Packages = [new PackageInstallPackageDto { PackageIdentifier = "left-pad", Version = "1.2.0" }]
+            }, token);
+
+            Assert.True(installed.Success, installed.Message + installed.NpmResult?.InstallLog);
+        }
+        finally
+        {
+            File.WriteAllText(packageJson, original);
+        }
+    }
+
+    [Fact]
     public async Task Shadcn_SearchViewAndAdd_UseTheRegistry()
     {
         var (project, token) = await SetUpAsync();

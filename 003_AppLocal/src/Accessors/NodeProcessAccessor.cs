@@ -78,11 +78,11 @@ public class NodeProcessAccessor
 
         try
         {
-            if (!p.Start()) return new ProcResult { Started = false, Completed = false };
+            if (!p.Start()) return new ProcResult { Started = false, Completed = false, ExitCode = -1 };
         }
         catch
         {
-            return new ProcResult { Started = false, Completed = false };
+            return new ProcResult { Started = false, Completed = false, ExitCode = -1 };
         }
 
         p.OutputDataReceived += (_, e) => { if (e.Data != null) stdout.AppendLine(e.Data); };
@@ -533,15 +533,15 @@ public class NodeProcessAccessor
 
         proc.Start();
         job = ProcessUtilities.AttachJobIfSupported(proc);
-        // After this yield, the iterator is suspended until the caller asks for the next event.
-        // Reading of the redirected pipes begins only after that.
-        yield return new FrontendProcessStartedEvent(proc.Id);
-        proc.BeginOutputReadLine();
-        proc.BeginErrorReadLine();
-
-        // Poll output every 40 ms until the process ends or ct is cancelled.
         try
         {
+            // After this yield, the iterator is suspended until the caller asks for the next event.
+            // Reading of the redirected pipes begins only after that.
+            yield return new FrontendProcessStartedEvent(proc.Id);
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
+
+            // Poll output every 40 ms until the process ends or ct is cancelled.
             while (!proc.HasExited && !cancellationToken.IsCancellationRequested)
             {
                 string[] linesToProcess;
@@ -634,6 +634,7 @@ public class NodeProcessAccessor
                     {
                         errorsActive = true;
                         AddError(line.Trim());
+                        yield return new FrontendBuildErrorEvent(line.Trim());
                         continue;
                     }
 
@@ -642,6 +643,7 @@ public class NodeProcessAccessor
                     {
                         errorsActive = true;
                         AddError(line.Trim());
+                        yield return new FrontendBuildErrorEvent(line.Trim());
                         continue;
                     }
 
@@ -676,7 +678,7 @@ public class NodeProcessAccessor
         {
             if (proc.HasExited == false && cancellationToken.IsCancellationRequested)
             {
-                try { await System.Threading.Tasks.Task.Delay(500, cancellationToken); } catch { }
+                try { await System.Threading.Tasks.Task.Delay(500); } catch { }
             }
 
             // Always attempt to stop output pumps and kill the process tree on exit.
@@ -982,8 +984,9 @@ public class NodeProcessAccessor
             StartInfo = psi
         };
         proc.Start();
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         string stdout = proc.StandardOutput.ReadToEnd();
-        string stderr = proc.StandardError.ReadToEnd();
+        string stderr = stderrTask.GetAwaiter().GetResult();
         proc.WaitForExit();
         return (proc.ExitCode == 0, stdout, stderr);
     }
@@ -1490,6 +1493,7 @@ public class NodeProcessAccessor
             proc.BeginErrorReadLine();
 
             // mermaid-cli downloads/installs Chromium the first time. Give it room.
+            using var cancelRegistration = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
             var exited = await System.Threading.Tasks.Task.Run(() => proc.WaitForExit(120000), ct);
             if (!exited)
             {

@@ -755,6 +755,8 @@ public class PackageManagementEngine
                 }
 
                 success = success && perPackageResults.All(p => p.Success);
+                if (!success)
+                    messageBase = $"Installed {perPackageResults.Count(p => p.Success)}/{perPackageResults.Count} package(s).";
             }
 
             string installLog = string.Join("\n", new[] { stdout, stderr }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));

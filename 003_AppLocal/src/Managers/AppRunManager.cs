@@ -71,44 +71,45 @@ namespace App.Local.Managers
                 return;
 
             // GetOrAdd makes one install per directory, so repeated calls while an install is
-            // running share one task. The factory can still run more than once under a race. Only
-            // the stored task is awaited, but a losing factory's Task.Run has already started its
-            // own install.
-            _ = _frontendInstallTasksByDir.GetOrAdd(key, _ =>
+            // running share one task. The lock keeps two calls from both running the factory.
+            lock (_frontendInstallTasksByDir)
             {
-                var installTask = Task.Run(async () =>
+                _ = _frontendInstallTasksByDir.GetOrAdd(key, _ =>
                 {
-                    try
+                    var installTask = Task.Run(async () =>
                     {
-                        var loc = await _localizerFactory.CreateAsync();
-                        FrontendToolsNotInstalledEvent? toolsErr =
-                            NodeProcessAccessor.EnsureNodeToolsInstalled(loc);
-                        if (toolsErr is not null)
-                            return;
+                        try
+                        {
+                            var loc = await _localizerFactory.CreateAsync();
+                            FrontendToolsNotInstalledEvent? toolsErr =
+                                NodeProcessAccessor.EnsureNodeToolsInstalled(loc);
+                            if (toolsErr is not null)
+                                return;
 
-                        Directory.CreateDirectory(key);
-                        await NodeProcessAccessor.RunNpmInstallAsync(key, CancellationToken.None);
-                    }
-                    catch
-                    {
-                        // Keep navigation unblocked; app run flow reports failures.
-                    }
+                            Directory.CreateDirectory(key);
+                            await NodeProcessAccessor.RunNpmInstallAsync(key, CancellationToken.None);
+                        }
+                        catch
+                        {
+                            // Keep navigation unblocked; app run flow reports failures.
+                        }
+                    });
+
+                    // The entry is removed when the install ends, however it ends. A later call
+                    // therefore starts a fresh install, and WaitForAnyInstallAsync sees no entry and
+                    // returns at once.
+                    installTask.ContinueWith(
+                        _ =>
+                        {
+                            _frontendInstallTasksByDir.TryRemove(key, out _);
+                        },
+                        CancellationToken.None,
+                        TaskContinuationOptions.ExecuteSynchronously,
+                        TaskScheduler.Default);
+
+                    return installTask;
                 });
-
-                // The entry is removed when the install ends, however it ends. A later call
-                // therefore starts a fresh install, and WaitForAnyInstallAsync sees no entry and
-                // returns at once.
-                installTask.ContinueWith(
-                    _ =>
-                    {
-                        _frontendInstallTasksByDir.TryRemove(key, out _);
-                    },
-                    CancellationToken.None,
-                    TaskContinuationOptions.ExecuteSynchronously,
-                    TaskScheduler.Default);
-
-                return installTask;
-            });
+            }
         }
 
         private Task WaitForAnyInstallAsync(string projectRootPath, CancellationToken cancellationToken)
@@ -393,7 +394,7 @@ namespace App.Local.Managers
                     TimestampUtc = DateTime.UtcNow,
                     Backend = new SubsystemSummaryDto { State = SubsystemState.Off },
                     Frontend = new SubsystemSummaryDto { State = SubsystemState.Off },
-                    RequiresDevCertificateTrustWarning = true,
+                    RequiresDevCertificateTrustWarning = false,
                     Checklist = null
                 };
                 yield break;
@@ -861,7 +862,10 @@ namespace App.Local.Managers
                             break;
 
                         case FrontendBuildErrorBatchEvent batch:
-                            ReplaceFrontendBuildProblems(batch.Errors);
+                            lock (_lock)
+                            {
+                                ReplaceFrontendBuildProblems(batch.Errors);
+                            }
                             break;
 
                         case FrontendTypeScriptDiagnosticsEvent typeScriptDiagnostics:
@@ -869,7 +873,10 @@ namespace App.Local.Managers
                             // arrived, later FrontendStartedEvents go straight to Running unless
                             // build errors exist.
                             _hasReceivedTypeScriptDiagnosticsSnapshot = true;
-                            ReplaceFrontendTypeScriptProblems(typeScriptDiagnostics.Diagnostics);
+                            lock (_lock)
+                            {
+                                ReplaceFrontendTypeScriptProblems(typeScriptDiagnostics.Diagnostics);
+                            }
                             break;
 
                         case FrontendStartedEvent started:
@@ -906,9 +913,8 @@ namespace App.Local.Managers
                             // Desktop projects show no frontend URL, so the checklist never lists
                             // a browser link for them.
                             _frontendUrl = _isDesktopElectronProject ? null : started.Url;
+                            lock (_lock)
                             {
-                                // _problems is read here without _lock, even though other threads
-                                // change it under the lock.
                                 bool hasBuildErrors = _problems.Any(p =>
                                     p.Target == ProblemTarget.Frontend &&
                                     p.Kind == ProblemKind.BuildError);
@@ -966,7 +972,10 @@ namespace App.Local.Managers
                             return;
                         }
                         case FrontendBuildClearedEvent fbc:
-                            HandleFrontendBuildCleared(fbc.Message, restartCount);
+                            lock (_lock)
+                            {
+                                HandleFrontendBuildCleared(fbc.Message, restartCount);
+                            }
                             break;
                     }
 
@@ -1110,8 +1119,11 @@ namespace App.Local.Managers
         {
             // Every problem kind for this target is removed, including setup problems. A
             // successful start or a cleared build therefore also clears earlier setup errors.
-            _problems.RemoveAll(p => p.Target == target && (p.Kind == ProblemKind.BuildError || p.Kind == ProblemKind.RuntimeError || p.Kind == ProblemKind.AppCrash || p.Kind == ProblemKind.SetupEnvironment));
-            RecomputeNextStep();
+            lock (_lock)
+            {
+                _problems.RemoveAll(p => p.Target == target && (p.Kind == ProblemKind.BuildError || p.Kind == ProblemKind.RuntimeError || p.Kind == ProblemKind.AppCrash || p.Kind == ProblemKind.SetupEnvironment));
+                RecomputeNextStep();
+            }
         }
 
         /// <summary>
@@ -1120,15 +1132,18 @@ namespace App.Local.Managers
         /// </summary>
         private void AddProblem(ProblemDto p)
         {
-            bool exists = _problems.Any(x =>
-                x.Kind == p.Kind &&
-                x.Target == p.Target &&
-                x.Message == p.Message &&
-                x.File == p.File &&
-                x.Line == p.Line &&
-                x.Code == p.Code);
-            if (!exists) _problems.Add(p);
-            RecomputeNextStep();
+            lock (_lock)
+            {
+                bool exists = _problems.Any(x =>
+                    x.Kind == p.Kind &&
+                    x.Target == p.Target &&
+                    x.Message == p.Message &&
+                    x.File == p.File &&
+                    x.Line == p.Line &&
+                    x.Code == p.Code);
+                if (!exists) _problems.Add(p);
+                RecomputeNextStep();
+            }
         }
 
         // ---------- Problem helpers ---------- //
