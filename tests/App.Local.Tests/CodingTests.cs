@@ -189,6 +189,15 @@ public class CodingTests(AppFixture fixture) : IAsyncLifetime
         Assert.True(insert.Success, insert.Message);
         Assert.Equal("one\none and a half\nTWO\nthree\n", Read("notes.txt"));
 
+        // Zero lengths in a header are read as zero: a pure deletion, and lines added to an empty file.
+        var delete = await Call<UpdateFileResponseDto>("UpdateFile", new { projectName = _name, relativeFilePath = "notes.txt", unifiedDiff = "@@ -2 +1,0 @@\n-one and a half\n" });
+        Assert.True(delete.Success, delete.Message);
+        Assert.Equal("one\nTWO\nthree\n", Read("notes.txt"));
+        Write("empty.txt", "");
+        var fill = await Call<UpdateFileResponseDto>("UpdateFile", new { projectName = _name, relativeFilePath = "empty.txt", unifiedDiff = "--- /dev/null\n+++ b/empty.txt\n@@ -0,0 +1,2 @@\n+a\n+b\n" });
+        Assert.True(fill.Success, fill.Message);
+        Assert.Equal("a\nb\n", Read("empty.txt"));
+
         var content = await Call<UpdateFileResponseDto>("UpdateFile", new { projectName = _name, relativeFilePath = "notes.txt", newContent = "new\n" });
         Assert.True(content.Success);
         Assert.Equal("new\n", Read("notes.txt"));

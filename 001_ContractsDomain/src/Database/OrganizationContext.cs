@@ -171,6 +171,9 @@ public class OrganizationProcessNode
     /// <summary>Discriminator describing the node's role on the process path.</summary>
     public OrganizationProcessNodeType Type { get; set; }
 
+    /// <summary>Stable key unique within the process; next-node keys refer to it.</summary>
+    public string Key { get; set; } = string.Empty;
+
     /// <summary>Short title displayed for the node within the process map.</summary>
     public string Title { get; set; } = string.Empty;
 }

@@ -60,9 +60,9 @@ public class UnifiedDiffEngine
         var resultLines = ApplyHunks(originalLines, hunks, filePath, t);
         var patched = string.Join(newline, resultLines);
 
-        // The diff's own end-of-file marker wins. It is null when the diff has no + lines, and
-        // then the original file's trailing newline is kept.
-        var resolvedNewLine = diffPayload.NewFileEndsWithNewline ?? hadTrailingNewLine;
+        // The diff's own end-of-file marker wins. It is null when the diff has no marker or no +
+        // lines, and then the original file's trailing newline is kept, or added to an empty file.
+        var resolvedNewLine = diffPayload.NewFileEndsWithNewline ?? (hadTrailingNewLine || originalLines.Count == 0);
         if (resolvedNewLine && !patched.EndsWith(newline, StringComparison.Ordinal))
         {
             patched += newline;
@@ -450,7 +450,7 @@ public class UnifiedDiffEngine
         var lines = new List<string>();
         DiffOperation lastOperation = DiffOperation.Context;
         bool sawAdditionOrDeletion = false;
-        bool newFileEndsWithNewline = true;
+        bool? newFileEndsWithNewline = null;
 
         foreach (var raw in rawLines)
         {
@@ -466,12 +466,9 @@ public class UnifiedDiffEngine
 
             if (raw == "\\ No newline at end of file")
             {
-                // The marker refers to the line just before it. It affects the new file only after
-                // a + line, and after a - line it describes the old file and is ignored.
-                if (lastOperation == DiffOperation.Added)
-                {
-                    newFileEndsWithNewline = false;
-                }
+                // The marker refers to the line just before it. After a + or context line the new
+                // file has no final newline; after a - line only the old file lacks it.
+                newFileEndsWithNewline = lastOperation == DiffOperation.Removed;
                 continue;
             }
 

@@ -19,15 +19,16 @@ namespace App.Local.Managers
             // The localizer is created before anything else so that every error step below,
             // including a failed project lookup, can carry a localized message.
             var localizer = await App.Local.Utilities.I18n.ResourceManager.CreateLocalizerAsync();
+            EnvironmentOperationProgressDto? failure = null;
 
-            ProjectProvisioningInfoDto info;
+            ProjectProvisioningInfoDto info = null!;
             try
             {
                 info = await _projectService.GetProvisioningInfo(request.ProjectId);
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -41,6 +42,10 @@ namespace App.Local.Managers
                         ErrorMessage = ex.Message
                     }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
@@ -73,14 +78,14 @@ namespace App.Local.Managers
 
             var env = info.ProjectType;
 
-            ProjectFullDto project;
+            ProjectFullDto project = null!;
             try
             {
                 project = await _projectService.GetProject(request.ProjectId);
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -94,10 +99,14 @@ namespace App.Local.Managers
                         ErrorMessage = ex.Message
                     }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
-            ProjectEnvironmentDto newEnv;
+            ProjectEnvironmentDto newEnv = null!;
             try
             {
                 // With no current user, `CreatedBy` becomes an empty string and `AssignedUsers` is
@@ -116,7 +125,7 @@ namespace App.Local.Managers
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -130,6 +139,10 @@ namespace App.Local.Managers
                         ErrorMessage = ex.Message
                     }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
@@ -143,7 +156,7 @@ namespace App.Local.Managers
                     yield break;
             }
 
-            List<string> pathsToClean;
+            List<string> pathsToClean = null!;
             try
             {
                 // A blank branch name falls back to the environment name as the distribution
@@ -163,7 +176,7 @@ namespace App.Local.Managers
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -177,6 +190,10 @@ namespace App.Local.Managers
                         ErrorMessage = ex.Message
                     }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
@@ -191,7 +208,7 @@ namespace App.Local.Managers
                 }
                 catch (Exception ex)
                 {
-                    yield return new EnvironmentOperationProgressDto
+                    failure = new EnvironmentOperationProgressDto
                     {
                         Step = new EnvironmentOperationStepDto
                         {
@@ -205,6 +222,10 @@ namespace App.Local.Managers
                             ErrorMessage = ex.Message
                         }
                     };
+                }
+                if (failure != null)
+                {
+                    yield return failure;
                     yield break;
                 }
             }
@@ -230,7 +251,7 @@ namespace App.Local.Managers
                     }
                     else if (env.UpVersionPart.HasValue)
                     {
-                        yield return new EnvironmentOperationProgressDto
+                        failure = new EnvironmentOperationProgressDto
                         {
                             Step = new EnvironmentOperationStepDto
                             {
@@ -244,12 +265,11 @@ namespace App.Local.Managers
                                 ErrorMessage = $"{localizer.T("local.error.versionParse")}: {newEnv.EnvironmentName}"
                             }
                         };
-                        yield break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    yield return new EnvironmentOperationProgressDto
+                    failure = new EnvironmentOperationProgressDto
                     {
                         Step = new EnvironmentOperationStepDto
                         {
@@ -263,6 +283,10 @@ namespace App.Local.Managers
                             ErrorMessage = ex.Message
                         }
                     };
+                }
+                if (failure != null)
+                {
+                    yield return failure;
                     yield break;
                 }
             }
@@ -279,7 +303,7 @@ namespace App.Local.Managers
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -293,6 +317,10 @@ namespace App.Local.Managers
                         ErrorMessage = ex.Message
                     }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
@@ -328,7 +356,7 @@ namespace App.Local.Managers
                     }
                     catch (Exception ex)
                     {
-                        yield return new EnvironmentOperationProgressDto
+                        failure = new EnvironmentOperationProgressDto
                         {
                             Step = new EnvironmentOperationStepDto
                             {
@@ -342,6 +370,10 @@ namespace App.Local.Managers
                                 ErrorMessage = ex.Message
                             }
                         };
+                    }
+                    if (failure != null)
+                    {
+                        yield return failure;
                         yield break;
                     }
                 }
@@ -374,15 +406,16 @@ namespace App.Local.Managers
             // As in creation, the localizer comes first so that every failure below is reported
             // with a localized message.
             var localizer = await App.Local.Utilities.I18n.ResourceManager.CreateLocalizerAsync();
+            EnvironmentOperationProgressDto? failure = null;
 
-            ProjectFullDto project;
+            ProjectFullDto project = null!;
             try
             {
                 project = await _projectService.GetProject(request.ProjectId);
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -392,10 +425,14 @@ namespace App.Local.Managers
                     },
                     Result = new OperationResultDto { IsSuccess = false, ErrorMessage = ex.Message }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
-            ProjectEnvironmentDto? env;
+            ProjectEnvironmentDto? env = null;
             try
             {
                 // The first environment whose name matches exactly is taken, so the comparison is
@@ -404,7 +441,7 @@ namespace App.Local.Managers
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -414,6 +451,10 @@ namespace App.Local.Managers
                     },
                     Result = new OperationResultDto { IsSuccess = false, ErrorMessage = ex.Message }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
@@ -434,7 +475,7 @@ namespace App.Local.Managers
                 yield break;
             }
 
-            List<string> folders;
+            List<string> folders = null!;
             try
             {
                 var branchDistName = string.IsNullOrWhiteSpace(env.RepositoryReference.BranchName)
@@ -447,7 +488,7 @@ namespace App.Local.Managers
             }
             catch (Exception ex)
             {
-                yield return new EnvironmentOperationProgressDto
+                failure = new EnvironmentOperationProgressDto
                 {
                     Step = new EnvironmentOperationStepDto
                     {
@@ -457,6 +498,10 @@ namespace App.Local.Managers
                     },
                     Result = new OperationResultDto { IsSuccess = false, ErrorMessage = ex.Message }
                 };
+            }
+            if (failure != null)
+            {
+                yield return failure;
                 yield break;
             }
 
