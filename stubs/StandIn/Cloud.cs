@@ -30,6 +30,9 @@ public class Cloud
     /// <summary>Managers whose calls answer 500, set only by a test's own call (a cloud failure).</summary>
     public HashSet<string> FailingManagers { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Calls ("Manager/Method") that answer null without running their handler, set only by a test's own call (a cloud reply with no result).</summary>
+    public HashSet<string> NullAnswers { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     public Cloud(ILogger<Cloud> log)
     {
         _log = log;
@@ -71,7 +74,7 @@ public class Cloud
                 {
                     throw new InvalidOperationException($"{manager} is failing.");
                 }
-                result = handler(string.IsNullOrWhiteSpace(body) ? "null" : body, userId);
+                result = NullAnswers.Contains($"{manager}/{method}") ? null : handler(string.IsNullOrWhiteSpace(body) ? "null" : body, userId);
                 status = StatusCodes.Status200OK;
             }
         }

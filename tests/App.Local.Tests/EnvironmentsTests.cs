@@ -243,6 +243,26 @@ public class EnvironmentsTests(AppFixture fixture)
     }
 
     [Fact]
+    public async Task DeleteEnvironment_FailedStep_KeepsTheDeletedResourcesCleared()
+    {
+        var s = await SetUpAsync(DeploymentProviderType.Azure, supabaseOrganizationId: "no-such-organization");
+        await CreateAsync(s, "Qa");
+        var env = Project(s.ProjectId).Environments[0];
+        lock (ResourceManagerEnvs.Arm.Lock)
+        {
+            // Another app on the environment's plan, so the plan cannot be deleted.
+            var site = ResourceManagerEnvs.Arm.Resources.Single(r => r.Key.EndsWith($"/sites/{env.AzureAppServiceName}".ToLowerInvariant()));
+            ResourceManagerEnvs.Arm.Resources[site.Key + "-other"] = site.Value.DeepClone().AsObject();
+        }
+
+        var items = await StreamAsync("DeleteEnvironmentAsync", new DeleteEnvironmentRequestDto { ProjectId = s.ProjectId, EnvironmentName = "Qa" }, s.Token);
+
+        Assert.NotNull(items.Last().ErrorMessage);
+        var kept = Assert.Single(Project(s.ProjectId).Environments);
+        Assert.Equal(("", "", env.AzureAppServicePlanName), (kept.AzureStaticWebAppName, kept.AzureAppServiceName, kept.AzureAppServicePlanName));
+    }
+
+    [Fact]
     public async Task DeployEnvironment_PointsTheReleaseBranchAtMainAndFollowsTheRun()
     {
         var s = await SetUpAsync(DeploymentProviderType.Azure);

@@ -98,6 +98,25 @@ public class TasksTests(AppFixture fixture)
     }
 
     [Fact]
+    public async Task WorkTask_ImplementableTaskOfAnotherUserIsRefused()
+    {
+        var p = await ProjectAsync();
+        PlannedTaskDto task;
+        lock (fixture.Cloud.Lock)
+        {
+            task = fixture.Cloud.AddTask(p.ProjectId, "Their task", Guid.NewGuid());
+            task.CanResumeOrImplement = true;
+        }
+
+        var work = await fixture.CallAsync<WorkTaskWithFileTreesResultDto>("LocalTaskManager", "WorkTaskAsync",
+            new TaskRequestDto { ProjectId = p.ProjectId, TaskId = task.Id }, p.Token);
+
+        Assert.False(work.Success);
+        Assert.Equal(new Localizer(LanguagePreference.English).T(LocalStringKey.Task_AssignedToAnotherUser), work.Message);
+        lock (fixture.Cloud.Lock) Assert.Null(task.BranchName);
+    }
+
+    [Fact]
     public async Task WorkTask_UncommittedChangesBlockTheSwitch()
     {
         var p = await ProjectAsync();
@@ -190,6 +209,28 @@ public class TasksTests(AppFixture fixture)
         Assert.True(result.Success, result.Message);
         Assert.Null(result.CommitSha);
         lock (fixture.Cloud.Lock) Assert.Equal(TaskStatus.Complete, task.Status);
+    }
+
+    [Fact]
+    public async Task CompleteTask_NoCloudReplyIsAFailure()
+    {
+        var p = await ProjectAsync();
+        var (task, work) = await StartTaskAsync("Unanswered");
+        Assert.True(work.Success, work.Message);
+        File.WriteAllText(Path.Combine(p.Root, "react-app", "src", "unanswered.ts"), "export const unanswered: number = 1;\n");
+        lock (fixture.Cloud.Lock) fixture.Cloud.NullAnswers.Add("TaskManager/CompleteTask");
+        TaskCompletionResultDto result;
+        try
+        {
+            result = await CompleteAsync(task.Id);
+        }
+        finally
+        {
+            lock (fixture.Cloud.Lock) fixture.Cloud.NullAnswers.Remove("TaskManager/CompleteTask");
+        }
+
+        Assert.False(result.Success);
+        lock (fixture.Cloud.Lock) Assert.Equal(TaskStatus.InProgress, task.Status);
     }
 
     [Fact]

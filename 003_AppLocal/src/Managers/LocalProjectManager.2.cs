@@ -480,12 +480,16 @@ public partial class LocalProjectManager : IManagerService
         }
 
         // Persist shared resource changes
-        await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
+        var persistResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
             serviceName: "ProjectManager",
             methodName: "UpdateProjectInfo",
             payload: project,
             handleResponse: false
         );
+        if (persistResult?.Success != true)
+        {
+            return SkuUpdateResult(false, string.Format(t.T(LocalStringKey.Project_FailedToPersistEnvironmentConfig), persistResult?.Message), false);
+        }
 
         return SkuUpdateResult(true, t.T(LocalStringKey.Project_TierUpdatedInAzure), false);
     }

@@ -123,7 +123,7 @@ namespace App.Local.Managers
 			bool shouldValidateAzureAuth = !usesZensaVexCloud && !string.IsNullOrWhiteSpace(provisioningInfo.AzureSubscriptionId);
 			if (shouldValidateAzureAuth)
 			{
-				Task<(string token, string userEmailAddress)> azureValidationTask = _azureSdkAccessor.GenerateAccessTokenForTenant(_userContextService.UserId!.Value, provisioningInfo.AzureTenantId);
+				Task<(string token, string errorMessage)> azureValidationTask = _azureSdkAccessor.GenerateAccessTokenForTenant(_userContextService.UserId!.Value, provisioningInfo.AzureTenantId);
 				Task azureValidationTimeoutTask = Task.Delay(TimeSpan.FromSeconds(20));
 				Task azureCompletedTask = await Task.WhenAny(azureValidationTask, azureValidationTimeoutTask);
 				string azureAccessToken = string.Empty;

@@ -240,7 +240,7 @@ public class LocalTaskManager : IManagerService
 
         // Authorization: implementation/resume requires assigned user.
         // Planning-only tasks may be resumed without assignee check.
-        if (!plannedTask.CanResumeOrImplement && plannedTask.AssignedToUserId.HasValue && _localUserContextService.UserId.HasValue)
+        if (plannedTask.CanResumeOrImplement && plannedTask.AssignedToUserId.HasValue && _localUserContextService.UserId.HasValue)
         {
             if (plannedTask.AssignedToUserId.Value != _localUserContextService.UserId.Value)
             {
@@ -636,14 +636,13 @@ public class LocalTaskManager : IManagerService
                 });
 
             var configCompletionResult = configCompletion;
-            // A null response makes the condition false, so a missing cloud reply is treated as
-            // success on both the config-only path and the merge path.
-            if (!configCompletionResult?.Success ?? false)
+            // A missing cloud reply counts as a failure, here and on the merge path.
+            if (configCompletionResult?.Success != true)
             {
                 return new TaskCompletionResultDto
                 {
                     Success = false,
-                    Message = configCompletionResult.Message,
+                    Message = configCompletionResult?.Message,
                     BackendBuild = backendBuild,
                     FrontendBuild = frontendBuild,
                     CommitSha = null,
@@ -796,7 +795,7 @@ public class LocalTaskManager : IManagerService
             });
 
         var completionResult = completion;
-        if (!completionResult?.Success ?? false)
+        if (completionResult?.Success != true)
         {
             // Picks the most recently updated implementation thread, the same choice used for
             // completionThreadId, so the client refreshes the thread the task was worked in.
@@ -819,7 +818,7 @@ public class LocalTaskManager : IManagerService
                     // swallowed so that the failure result still reaches the caller.
                     await _sourceControlEngine.TryAppendSystemMessageAsync(
                         mergeThreadId,
-                        $"Mark-as-Done: merge failed\nMessage: {completionResult.Message}");
+                        $"Mark-as-Done: merge failed\nMessage: {completionResult?.Message}");
                 }
             }
             catch
@@ -830,7 +829,7 @@ public class LocalTaskManager : IManagerService
             return new TaskCompletionResultDto
             {
                 Success = false,
-                Message = string.IsNullOrWhiteSpace(completionResult.Message)
+                Message = string.IsNullOrWhiteSpace(completionResult?.Message)
                     ? t.T(LocalStringKey.Task_CompletedButMergeFailedResolveManually)
                     : completionResult.Message,
                 BackendBuild = backendBuild,

@@ -296,10 +296,8 @@ public class LocalUserManager : IManagerService
                     }
                     if (!string.IsNullOrWhiteSpace(tenantError) || string.IsNullOrWhiteSpace(tenantAccessToken))
                     {
-                        // tenantError is initialised to an empty string and only null if the
-                        // accessor returns null, so the localized fallback appears only in that
-                        // case; an empty error with an empty token yields an empty message.
-                        entry.ErrorMessage = tenantError ?? localizer.T(LocalStringKey.User_FailedToGenerateAccessTokenForTenant);
+                        // A blank error (as with an empty token) gets the localized fallback.
+                        entry.ErrorMessage = string.IsNullOrWhiteSpace(tenantError) ? localizer.T(LocalStringKey.User_FailedToGenerateAccessTokenForTenant) : tenantError;
                     }
                     else
                     {
@@ -396,7 +394,7 @@ public class LocalUserManager : IManagerService
             // re-authentication is needed.
             if (!string.IsNullOrWhiteSpace(tenantError) || string.IsNullOrWhiteSpace(tenantAccessToken))
             {
-                response.Message = tenantError ?? localizer.T(LocalStringKey.User_NoAzureRefreshTokenForTenantReauthRequired);
+                response.Message = string.IsNullOrWhiteSpace(tenantError) ? localizer.T(LocalStringKey.User_NoAzureRefreshTokenForTenantReauthRequired) : tenantError;
                 return response;
             }
 

@@ -681,11 +681,9 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
             yield break;
         }
 
-        // The run ends after this final step is added without calling CompleteProgressSuccess, so
-        // the last snapshot has Completed = false.
         var persistStep = new EnvironmentOperationStepDto { StepName = t.T(LocalStringKey.Project_StepPersistEnvironmentConfig), IsCompleted = true };
         progress.Steps.Add(persistStep);
-        yield return SnapshotProgress(progress);
+        yield return CompleteProgressSuccess(ref progress);
     }
 
     /// <summary>
@@ -700,7 +698,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
     /// <summary>
     /// Deletes the Static Web App, then the web app, then the plan. The plan is deleted last
     /// because the web app runs on it. A failed step does not stop the later ones, and each success
-    /// clears its stored fields so a rerun skips the deleted resource.
+    /// clears its stored fields and saves the project so a rerun skips the deleted resource.
     /// </summary>
     public async IAsyncEnumerable<EnvironmentOperationProgressDto> DeprovisionAsync(EnvironmentProvisioningContext context, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
@@ -727,6 +725,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
                 // Guid.Empty marks the stored deployment token reference as cleared; the stored
                 // secret itself is not deleted here.
                 environment.AzureStaticWebAppDeploymentTokenId = Guid.Empty;
+                await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project, false, false, false);
                 deleteSwaStep.IsCompleted = true;
             }
             catch (Exception ex)
@@ -750,6 +749,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
                 environment.AzureAppServiceName = string.Empty;
                 environment.AzureAppServiceUrl = string.Empty;
                 environment.AzureAppServicePublishProfileId = Guid.Empty;
+                await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project, false, false, false);
                 deleteAppStep.IsCompleted = true;
             }
             catch (Exception ex)
@@ -774,6 +774,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
                 environment.AzureAppServicePlanName = string.Empty;
                 environment.AzureAppServicePlanSku = string.Empty;
                 environment.AzureAppServicePlanId = string.Empty;
+                await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>("ProjectManager", "UpdateProjectInfo", project, false, false, false);
                 deleteAspStep.IsCompleted = true;
             }
             catch (Exception ex)
