@@ -247,7 +247,7 @@ public class Cloud
         var task = new Contracts.Dto.Tasks.PlannedTaskDto
         {
             Id = Guid.NewGuid(), Name = name, AssignedToUserId = assignedToUserId, Status = Contracts.Domain.Enums.TaskStatus.ToStart,
-            ConfigDiffs = configDiffs ?? new()
+            CanResumeOrImplement = true, ConfigDiffs = configDiffs ?? new()
         };
         PlannedTasks[task.Id] = (projectId, task);
         return task;

@@ -102,11 +102,7 @@ public class TasksTests(AppFixture fixture)
     {
         var p = await ProjectAsync();
         PlannedTaskDto task;
-        lock (fixture.Cloud.Lock)
-        {
-            task = fixture.Cloud.AddTask(p.ProjectId, "Their task", Guid.NewGuid());
-            task.CanResumeOrImplement = true;
-        }
+        lock (fixture.Cloud.Lock) task = fixture.Cloud.AddTask(p.ProjectId, "Their task", Guid.NewGuid());
 
         var work = await fixture.CallAsync<WorkTaskWithFileTreesResultDto>("LocalTaskManager", "WorkTaskAsync",
             new TaskRequestDto { ProjectId = p.ProjectId, TaskId = task.Id }, p.Token);

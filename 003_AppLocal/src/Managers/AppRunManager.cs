@@ -73,43 +73,41 @@ namespace App.Local.Managers
             // GetOrAdd makes one install per directory, so repeated calls while an install is
             // running share one task. The lock keeps two calls from both running the factory.
             lock (_frontendInstallTasksByDir)
+            _ = _frontendInstallTasksByDir.GetOrAdd(key, _ =>
             {
-                _ = _frontendInstallTasksByDir.GetOrAdd(key, _ =>
+                var installTask = Task.Run(async () =>
                 {
-                    var installTask = Task.Run(async () =>
+                    try
                     {
-                        try
-                        {
-                            var loc = await _localizerFactory.CreateAsync();
-                            FrontendToolsNotInstalledEvent? toolsErr =
-                                NodeProcessAccessor.EnsureNodeToolsInstalled(loc);
-                            if (toolsErr is not null)
-                                return;
+                        var loc = await _localizerFactory.CreateAsync();
+                        FrontendToolsNotInstalledEvent? toolsErr =
+                            NodeProcessAccessor.EnsureNodeToolsInstalled(loc);
+                        if (toolsErr is not null)
+                            return;
 
-                            Directory.CreateDirectory(key);
-                            await NodeProcessAccessor.RunNpmInstallAsync(key, CancellationToken.None);
-                        }
-                        catch
-                        {
-                            // Keep navigation unblocked; app run flow reports failures.
-                        }
-                    });
-
-                    // The entry is removed when the install ends, however it ends. A later call
-                    // therefore starts a fresh install, and WaitForAnyInstallAsync sees no entry and
-                    // returns at once.
-                    installTask.ContinueWith(
-                        _ =>
-                        {
-                            _frontendInstallTasksByDir.TryRemove(key, out _);
-                        },
-                        CancellationToken.None,
-                        TaskContinuationOptions.ExecuteSynchronously,
-                        TaskScheduler.Default);
-
-                    return installTask;
+                        Directory.CreateDirectory(key);
+                        await NodeProcessAccessor.RunNpmInstallAsync(key, CancellationToken.None);
+                    }
+                    catch
+                    {
+                        // Keep navigation unblocked; app run flow reports failures.
+                    }
                 });
-            }
+
+                // The entry is removed when the install ends, however it ends. A later call
+                // therefore starts a fresh install, and WaitForAnyInstallAsync sees no entry and
+                // returns at once.
+                installTask.ContinueWith(
+                    _ =>
+                    {
+                        _frontendInstallTasksByDir.TryRemove(key, out _);
+                    },
+                    CancellationToken.None,
+                    TaskContinuationOptions.ExecuteSynchronously,
+                    TaskScheduler.Default);
+
+                return installTask;
+            });
         }
 
         private Task WaitForAnyInstallAsync(string projectRootPath, CancellationToken cancellationToken)
