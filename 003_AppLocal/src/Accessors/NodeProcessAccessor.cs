@@ -111,8 +111,9 @@ public class NodeProcessAccessor
         }
         catch { /* ignore polling errors */ }
 
-        // Bounded to 2000 ms so a process that survives the kill cannot hang the caller.
-        try { p.WaitForExit(2000); } catch { }
+        // Bounded to 2000 ms so a process that survives the kill cannot hang the caller; once it
+        // has exited, the untimed wait lets the last output lines reach the buffers.
+        try { if (p.WaitForExit(2000)) p.WaitForExit(); } catch { }
 
         return new ProcResult
         {
