@@ -230,9 +230,8 @@ public class PackageManagementEngine
     public async Task<NugetPackageSearchResultDto> SearchNugetPackagesAsync(NugetPackageSearchRequestDto request)
     {
         var result = await _nugetRegistryAccessor.SearchAsync(request);
-        var redacted = result;
-        _ = RedactLargeLeafStrings(redacted);
-        return redacted;
+        _ = RedactLargeLeafStrings(result);
+        return result;
     }
 
     public async Task<AddNugetPackageResultDto> AddNugetPackageAsync(AddNugetPackageRequestDto request, string csprojPath)
@@ -397,7 +396,7 @@ public class PackageManagementEngine
             ? $"Added/updated {successCount} package(s)."
             : $"Added/updated {successCount}/{results.Count} package(s).";
 
-        var out2 = new AddNugetPackageResultDto
+        var finalResult = new AddNugetPackageResultDto
         {
             Success = overallSuccess,
             Message = packageMessage,
@@ -408,16 +407,15 @@ public class PackageManagementEngine
             PackageResults = results
         };
 
-        _ = RedactLargeLeafStrings(out2);
-        return out2;
+        _ = RedactLargeLeafStrings(finalResult);
+        return finalResult;
     }
 
     public async Task<NpmPackageSearchResultDto> SearchNpmPackagesAsync(NpmPackageSearchRequestDto request)
     {
         var result = await _npmRegistryAccessor.SearchAsync(request);
-        var redacted = result;
-        _ = RedactLargeLeafStrings(redacted);
-        return redacted;
+        _ = RedactLargeLeafStrings(result);
+        return result;
     }
 
 
@@ -607,12 +605,12 @@ public class PackageManagementEngine
                         isAlreadyInstalled = !string.IsNullOrWhiteSpace(existingVer)
                             && string.Equals(existingVer, versionToWrite, StringComparison.OrdinalIgnoreCase);
                     }
-                    else if (devDependencies.TryGetPropertyValue(pkgName, out var existing2)
-                        && existing2 is System.Text.Json.Nodes.JsonValue jv2)
+                    else if (devDependencies.TryGetPropertyValue(pkgName, out var existingDev)
+                        && existingDev is System.Text.Json.Nodes.JsonValue devJv)
                     {
-                        var existing2Ver = jv2.ToString()?.Trim() ?? string.Empty;
-                        isAlreadyInstalled = !string.IsNullOrWhiteSpace(existing2Ver)
-                            && string.Equals(existing2Ver, versionToWrite, StringComparison.OrdinalIgnoreCase);
+                        var existingDevVer = devJv.ToString()?.Trim() ?? string.Empty;
+                        isAlreadyInstalled = !string.IsNullOrWhiteSpace(existingDevVer)
+                            && string.Equals(existingDevVer, versionToWrite, StringComparison.OrdinalIgnoreCase);
                     }
                 }
                 catch (Exception ex)
@@ -688,10 +686,7 @@ public class PackageManagementEngine
         await System.IO.File.WriteAllTextAsync(packageJsonPath, updated);
         debugLogs.Add("[Debug] package.json updated; invoking dependency install via accessor");
 
-        var (installSuccess, installStdoutRaw, installStderrRaw) = _nodeProcessAccessor.InstallDependencies(cwd);
-        bool success = installSuccess;
-        string stdout = installStdoutRaw;
-        string stderr = installStderrRaw;
+        var (success, stdout, stderr) = _nodeProcessAccessor.InstallDependencies(cwd);
 
             // Read after state
             string finalPkg = System.IO.File.Exists(packageJsonPath) ? System.IO.File.ReadAllText(packageJsonPath) : string.Empty;
