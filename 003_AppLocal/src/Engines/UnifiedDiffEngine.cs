@@ -126,13 +126,13 @@ public class UnifiedDiffEngine
                         }
                         if (!LinesEqual(originalLines[cursor], line.Content))
                         {
-                            var haveLine = originalLines[cursor];
+                            var actualLine = originalLines[cursor];
                             throw new InvalidOperationException(
                                 string.Format(t.T(LocalStringKey.UnifiedDiff_ContextLineMismatch), filePath, line.Content, cursor + 1)
                                 + (locateNote == null ? "" : "\n" + locateNote)
                                 + $"\nDetails: Hunk @@ -{hunk.OriginalStart},{hunk.OriginalLength} +{hunk.NewStart},{hunk.NewLength} @@"
                                 + "\nExpected: " + line.Content
-                                + "\nActual:   " + haveLine
+                                + "\nActual:   " + actualLine
                                 + "\nNearby (file):\n" + FormatNearbyLines(originalLines, cursor, radius: 2)
                                 + "\nTip: Regenerate the diff against the latest file contents and include a few unchanged context lines around the edit so the patch can be located reliably.");
                         }
@@ -151,13 +151,13 @@ public class UnifiedDiffEngine
                         }
                         if (!LinesEqual(originalLines[cursor], line.Content))
                         {
-                            var haveLine = originalLines[cursor];
+                            var actualLine = originalLines[cursor];
                             throw new InvalidOperationException(
                                 string.Format(t.T(LocalStringKey.UnifiedDiff_DeletionLineMismatch), filePath, line.Content, cursor + 1)
                                 + (locateNote == null ? "" : "\n" + locateNote)
                                 + $"\nDetails: Hunk @@ -{hunk.OriginalStart},{hunk.OriginalLength} +{hunk.NewStart},{hunk.NewLength} @@"
                                 + "\nExpected deletion line: " + line.Content
-                                + "\nActual file line:       " + haveLine
+                                + "\nActual file line:       " + actualLine
                                 + "\nNearby (file):\n" + FormatNearbyLines(originalLines, cursor, radius: 2)
                                 + "\nTip: The file likely changed since the diff was generated. Regenerate the diff against the current file, and include more context around the deleted lines.");
                         }
@@ -337,9 +337,9 @@ public class UnifiedDiffEngine
         if (string.Equals(left, right, StringComparison.Ordinal))
             return true;
 
-        var leftStarted = left?.TrimStart();
-        var rightStarted = right?.TrimStart();
-        return string.Equals(leftStarted, rightStarted, StringComparison.Ordinal);
+        var leftTrimmed = left?.TrimStart();
+        var rightTrimmed = right?.TrimStart();
+        return string.Equals(leftTrimmed, rightTrimmed, StringComparison.Ordinal);
     }
 
     private static List<DiffHunk> ParseHunks(List<string> diffLines, string filePath, ILocalizer t)
@@ -532,12 +532,12 @@ public class UnifiedDiffEngine
         if (lines.Count == 0) return string.Empty;
         var start = Math.Max(0, index - radius);
         var end = Math.Min(lines.Count - 1, index + radius);
-        var sb = new List<string>();
+        var nearby = new List<string>();
         for (int i = start; i <= end; i++)
         {
-            sb.Add($"{i + 1,5}: {lines[i]}");
+            nearby.Add($"{i + 1,5}: {lines[i]}");
         }
-        return string.Join("\n", sb);
+        return string.Join("\n", nearby);
     }
 
     private static string FormatNearbyDiffLines(List<string> lines, int index, int radius = 3)
@@ -545,13 +545,13 @@ public class UnifiedDiffEngine
         if (lines.Count == 0) return string.Empty;
         var start = Math.Max(0, index - radius);
         var end = Math.Min(lines.Count - 1, index + radius);
-        var sb = new List<string>();
+        var nearby = new List<string>();
         for (int i = start; i <= end; i++)
         {
             var marker = i == index ? ">" : " ";
-            sb.Add($"{marker}{i + 1,5}: {lines[i]}");
+            nearby.Add($"{marker}{i + 1,5}: {lines[i]}");
         }
-        return string.Join("\n", sb);
+        return string.Join("\n", nearby);
     }
 
     private static string NormalizeNewLines(string content, out bool hadTrailingNewLine, out string newline)
