@@ -81,10 +81,9 @@ public class SupabaseEngine(
 
         var raw = await _supabaseAccessor.DeleteProjectAsync(args.ProjectRef, tokens.Pat);
 
-        var json = raw;
         // Deserializing the JSON literal "null" yields null, which the next check turns into a
         // localized error. Malformed JSON throws JsonException from the serializer instead.
-        var result = JsonSerializer.Deserialize<DeleteProjectResponseDto>(json);
+        var result = JsonSerializer.Deserialize<DeleteProjectResponseDto>(raw);
 
         if (result == null)
             throw new InvalidOperationException(t.T(LocalStringKey.Supabase_ParseDeleteResponseFailed));
