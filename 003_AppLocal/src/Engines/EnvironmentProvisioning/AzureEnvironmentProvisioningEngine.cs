@@ -89,7 +89,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
         var azureTokenTask = _azureSdkAccessor.GenerateAccessTokenForTenant(userId, provInfo.AzureTenantId);
         var azureTokenTimeout = Task.Delay(TimeSpan.FromSeconds(20), cancellationToken);
         var azureTokenRace = await Task.WhenAny(azureTokenTask, azureTokenTimeout);
-        var degraded = string.Empty;
+        var accessToken = string.Empty;
         var errMsg = string.Empty;
         // On timeout the token task is left running and its result is ignored; errMsg alone
         // decides the outcome.
@@ -101,7 +101,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
         {
             var (token, error) = await azureTokenTask;
             // The token returned here is the one passed to the permission check below.
-            degraded = token;
+            accessToken = token;
             errMsg = error;
         }
         // Any token error, including the timeout, asks the caller to sign in to Azure again
@@ -114,7 +114,7 @@ public class AzureEnvironmentProvisioningEngine : IEnvironmentProvisioningEngine
         }
 
         // Check ownership/write permissions before creating child Azure resources.
-        (var _, errMsg) = await _azureSdkAccessor.CheckSubscriptionCrudPermissions(provInfo.AzureSubscriptionId, degraded);
+        (var _, errMsg) = await _azureSdkAccessor.CheckSubscriptionCrudPermissions(provInfo.AzureSubscriptionId, accessToken);
         if (!string.IsNullOrWhiteSpace(errMsg))
         {
             // The message template takes the subscription id as {0} and the permission error as
