@@ -9,7 +9,7 @@ public enum PendingChangeStatus
 {
     /// <summary>
     /// None is zero and means the file has no uncommitted change to finalize or discard. The other
-    /// members match DiffType names, but the numbers differ because DiffType has no gap.
+    /// members match DiffType names and numbers; DiffType adds Renamed after them.
     /// </summary>
     None,
     Added,
