@@ -3,7 +3,7 @@ namespace Contracts.Domain.Enums;
 public enum OrganizationContextSectionType
 {
     /// <summary>
-    /// Shares its first five names with the checklist item type, but the two enums are separate
+    /// Shares its first four names with the checklist item type, but the two enums are separate
     /// types.
     /// </summary>
     About,
