@@ -38,7 +38,7 @@ public class SystemContext : BaseEntity
     public DesignBrief DesignBrief { get; set; } = new();
 
     /// <summary>
-    /// The task lists here get field initializers, which the constructors below do not repeat.
+    /// The task lists here get field initializers; of them, the constructors below set only RefactorTasks again.
     /// </summary>
     public List<DevelopmentTask> DevelopmentTasks { get; set; } = new List<DevelopmentTask>();
     public List<RefactorTask> RefactorTasks { get; set; } = new List<RefactorTask>();
