@@ -159,16 +159,15 @@ public class AzureSdkAccessor
                 return (false, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthTokenExchangeTimedOut), null, null, null);
             }
 
-            // Despite its name, this variable holds the full response body: the error text on
-            // failure, and the token JSON on success.
-            var error = await httpResponse.Content.ReadAsStringAsync();
+            // The full response body: the error text on failure, and the token JSON on success.
+            var responseBody = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
             {
-                return (false, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthError), error), null, null, null);
+                return (false, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthError), responseBody), null, null, null);
             }
 
-            using var jsonDoc = JsonDocument.Parse(error);
+            using var jsonDoc = JsonDocument.Parse(responseBody);
             var root = jsonDoc.RootElement;
 
             // Each token field is optional in the response; a missing field comes back as null
@@ -347,14 +346,14 @@ public class AzureSdkAccessor
                 return (string.Empty, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshTimedOut));
             }
 
-            var error = await httpResponse.Content.ReadAsStringAsync();
+            var responseBody = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
             {
-                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), error));
+                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), responseBody));
             }
 
-            using var jsonDoc = JsonDocument.Parse(error);
+            using var jsonDoc = JsonDocument.Parse(responseBody);
             var root = jsonDoc.RootElement;
 
             var accessToken = root.TryGetProperty("access_token", out var accessTokenEl) ? accessTokenEl.GetString() : null;
@@ -449,16 +448,16 @@ public class AzureSdkAccessor
                 return (string.Empty, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshTimedOut));
             }
 
-            var error = await httpResponse.Content.ReadAsStringAsync();
+            var responseBody = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
             {
-                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), error));
+                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), responseBody));
             }
 
             // Any refresh_token in this response is ignored and not saved; only the access token
             // is returned.
-            using var jsonDoc = JsonDocument.Parse(error);
+            using var jsonDoc = JsonDocument.Parse(responseBody);
             var root = jsonDoc.RootElement;
 
             var accessToken = root.TryGetProperty("access_token", out var accessTokenEl) ? accessTokenEl.GetString() : null;
