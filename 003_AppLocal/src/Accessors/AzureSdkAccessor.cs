@@ -502,7 +502,7 @@ public class AzureSdkAccessor
             // ARM Microsoft.Authorization permissions API.
             var url = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Authorization/permissions?api-version=2015-07-01";
 
-            using var armClient = CreateArmHttpClient();
+            using var armHttpClient = CreateArmHttpClient();
             // One 60 s budget covers up to 5 attempts, including backoff of about 2, 4, 8 and 16
             // seconds; the timeout can cut the later retries short.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -516,7 +516,7 @@ public class AzureSdkAccessor
                     // HttpRequestMessage cannot be sent twice.
                     using var request = new HttpRequestMessage(HttpMethod.Get, url);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, cts.Token);
+                    return await armHttpClient.SendAsync(request, cts.Token);
                 }, 5, nameof(CheckSubscriptionCrudPermissions));
             }
             catch (TaskCanceledException)
@@ -660,7 +660,7 @@ public class AzureSdkAccessor
                 return (new Dictionary<string, bool>(), "Azure access token is required.");
             }
 
-            using var armClient = CreateArmHttpClient();
+            using var armHttpClient = CreateArmHttpClient();
 
             // App Service (web apps, app service plans)
             var webUrl = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Web/locations/{Uri.EscapeDataString("Central US")}/usages?api-version=2022-03-01";
@@ -672,7 +672,7 @@ public class AzureSdkAccessor
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, webUrl);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, webCts.Token);
+                    return await armHttpClient.SendAsync(request, webCts.Token);
                 }, 3, nameof(CheckSubscriptionQuotaAvailability));
             }
             catch (TaskCanceledException)
@@ -691,7 +691,7 @@ public class AzureSdkAccessor
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, computeUrl);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, computeCts.Token);
+                    return await armHttpClient.SendAsync(request, computeCts.Token);
                 }, 3, nameof(CheckSubscriptionQuotaAvailability));
             }
             catch (TaskCanceledException)
@@ -801,7 +801,7 @@ public class AzureSdkAccessor
 
         try
         {
-            using var armClient = CreateArmHttpClient();
+            using var armHttpClient = CreateArmHttpClient();
             var url = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/tenants?api-version=2022-12-01";
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -814,7 +814,7 @@ public class AzureSdkAccessor
                     // built on each attempt.
                     var request = new HttpRequestMessage(HttpMethod.Get, url);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return armClient.SendAsync(request, cts.Token);
+                    return armHttpClient.SendAsync(request, cts.Token);
                 }, 3, nameof(GetTenantsAsync));
             }
             catch (TaskCanceledException)
@@ -1441,8 +1441,8 @@ public class AzureSdkAccessor
         listRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
         // There is no retry or timeout wrapper here; a failure surfaces to the caller's own retry.
-        var armClient = CreateArmHttpClient();
-        using var listResponse = await armClient.SendAsync(listRequest);
+        var armHttpClient = CreateArmHttpClient();
+        using var listResponse = await armHttpClient.SendAsync(listRequest);
         var listJson = await listResponse.Content.ReadAsStringAsync();
 
         if (!listResponse.IsSuccessStatusCode)
@@ -1486,7 +1486,7 @@ public class AzureSdkAccessor
             properties = appSettings
         });
 
-        using var updateResponse = await armClient.SendAsync(updateRequest);
+        using var updateResponse = await armHttpClient.SendAsync(updateRequest);
         var updateJson = await updateResponse.Content.ReadAsStringAsync();
 
         if (!updateResponse.IsSuccessStatusCode)
