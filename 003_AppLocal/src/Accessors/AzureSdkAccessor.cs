@@ -1508,10 +1508,7 @@ public class AzureSdkAccessor
         var resourceGroup = (await subscription.GetResourceGroupAsync(resourceGroupName)).Value ?? throw new ArgumentException(string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_ResourceGroupNotFoundInSubscription), resourceGroupName, subscriptionId));
 
         // Get the App Service
-        var appServices = resourceGroup.GetWebSiteAsync(appServiceName);
-        // The task is started on the line above and awaited here; the two lines act as a single
-        // call.
-        var appService = (await appServices).Value ?? throw new ArgumentException(string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_AppServiceNotFoundInResourceGroup), appServiceName, resourceGroupName));
+        var appService = (await resourceGroup.GetWebSiteAsync(appServiceName)).Value ?? throw new ArgumentException(string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_AppServiceNotFoundInResourceGroup), appServiceName, resourceGroupName));
 
         // If no slot name provided, return the main app service
         if (string.IsNullOrEmpty(slotName))
