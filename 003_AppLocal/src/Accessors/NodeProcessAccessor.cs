@@ -67,7 +67,7 @@ public class NodeProcessAccessor
     /// </summary>
     private static async Task<ProcResult> RunProcessAndCaptureAsync(ProcessStartInfo psi, CancellationToken cancellationToken)
     {
-        // 2) Grab fat pipes
+        // Redirect both streams
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
 
@@ -560,7 +560,7 @@ public class NodeProcessAccessor
                     var line = StripAnsi(raw);
                     if (string.IsNullOrWhiteSpace(line)) continue;
 
-                    // 1) Prefer structured events from frontend-runner.cjs (NDJSON).
+                    // Prefer structured events from frontend-runner.cjs (NDJSON).
                     if (line.StartsWith("{", StringComparison.OrdinalIgnoreCase))
                     {
                         if (TryParseFrontendRunnerStarted(line, out var startedUrl))
@@ -784,7 +784,7 @@ public class NodeProcessAccessor
             };
         }
 
-        // 0) Install deps if missing/out-of-date
+        // Install deps if missing/out-of-date
         if (NodeProcessAccessor.NeedsInstall(reactAppDir, out var installReason, localizer))
         {
             var (ok, stdout, stderr) = await NodeProcessAccessor.RunNpmInstallAsync(reactAppDir, cancellationToken);
