@@ -1136,7 +1136,7 @@ public class NodeProcessAccessor
         // POSIX layouts
         var direct = Path.Combine(dir, "node");
         var bin = Path.Combine(dir, "bin", "node");
-        return File.Exists(direct) ? direct : (File.Exists(bin) ? bin : bin);
+        return File.Exists(direct) ? direct : bin;
     }
 
     protected static string GetToolsNpmCmd(ILocalizer? localizer = null)
@@ -1148,7 +1148,7 @@ public class NodeProcessAccessor
 
         var direct = Path.Combine(dir, "npm");
         var bin = Path.Combine(dir, "bin", "npm");
-        return File.Exists(direct) ? direct : (File.Exists(bin) ? bin : bin);
+        return File.Exists(direct) ? direct : bin;
     }
 
     protected static string GetToolsNpxCmd(ILocalizer? localizer = null)
@@ -1160,7 +1160,7 @@ public class NodeProcessAccessor
 
         var direct = Path.Combine(dir, "npx");
         var bin = Path.Combine(dir, "bin", "npx");
-        return File.Exists(direct) ? direct : (File.Exists(bin) ? bin : bin);
+        return File.Exists(direct) ? direct : bin;
     }
 
     /// <summary>
