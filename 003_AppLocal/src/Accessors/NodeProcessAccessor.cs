@@ -216,8 +216,7 @@ public class NodeProcessAccessor
         if (string.Equals(uri.Host, "0.0.0.0", StringComparison.OrdinalIgnoreCase))
             builder.Host = "localhost";
 
-        var normalized = builder.Uri.ToString();
-        return normalized.TrimEnd('/');
+        return builder.Uri.ToString().TrimEnd('/');
     }
 
     private static bool TryParseFrontendRunnerStarted(string jsonLine, out string url)
@@ -478,8 +477,7 @@ public class NodeProcessAccessor
         }
 
         // Install deps if missing or out-of-date.
-        var needsInstall = NodeProcessAccessor.NeedsInstall(reactAppDir, out var installReason, localizer);
-        if (needsInstall)
+        if (NodeProcessAccessor.NeedsInstall(reactAppDir, out var installReason, localizer))
         {
             var (ok, stdout, stderr) = await NodeProcessAccessor.RunNpmInstallAsync(reactAppDir, cancellationToken);
             if (!ok)
@@ -695,10 +693,10 @@ public class NodeProcessAccessor
             }
 
             // Final drain in case buffer had leftovers
-            string[] linesToProcess2;
+            string[] remainingLines;
             lock (outputLines)
             {
-                linesToProcess2 = outputLines.ToArray();
+                remainingLines = outputLines.ToArray();
                 outputLines.Clear();
             }
 
@@ -707,7 +705,7 @@ public class NodeProcessAccessor
             if (cycleErrors.Count > 0)
                 outputBuffer.Add(FlushBatch());
 
-            foreach (var l in linesToProcess2)
+            foreach (var l in remainingLines)
             {
                 if (string.IsNullOrWhiteSpace(l)) continue;
                 outputBuffer.Add(new FrontendRunningLogEvent(StripAnsi(l)));
@@ -723,7 +721,7 @@ public class NodeProcessAccessor
 
         // C# does not allow yield inside a finally block, so the finally block collects its events
         // in outputBuffer and they are yielded here.
-        foreach (var l in outputBuffer) yield return l;
+        foreach (var ev in outputBuffer) yield return ev;
 
         yield return new FrontendTerminatedEvent(exitCode, outcome);
     }
