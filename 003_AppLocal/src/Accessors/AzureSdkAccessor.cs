@@ -1297,7 +1297,7 @@ public class AzureSdkAccessor
             // Get publish profile for deployment
             var profileResponse = await web.GetPublishingProfileXmlWithSecretsAsync(new CsmPublishingProfile
             {
-                Format = (PublishingProfileFormat?)"WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
+                Format = "WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
             });
 
             using var reader = new StreamReader(profileResponse.Value);
@@ -1531,7 +1531,7 @@ public class AzureSdkAccessor
         // Get the publish profile XML
         var profileResponse = await webSiteResource.GetPublishingProfileXmlWithSecretsAsync(new CsmPublishingProfile
         {
-            Format = (PublishingProfileFormat?)"WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
+            Format = "WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
         });
 
         using var reader = new StreamReader(profileResponse.Value);
@@ -1571,7 +1571,7 @@ public class AzureSdkAccessor
         // Get the publish profile XML
         var profileResponse = await slotResource.GetPublishingProfileXmlWithSecretsSlotAsync(new CsmPublishingProfile
         {
-            Format = (PublishingProfileFormat?)"WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
+            Format = "WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
         });
 
         using var reader = new StreamReader(profileResponse.Value);
