@@ -863,7 +863,7 @@ public class NodeProcessAccessor
     /// Runs synchronously and returns the already started process together with its job. The caller
     /// owns both. Output is read here only so the pipes keep draining.
     /// </summary>
-    public static (Process process, IDisposable? job) StartElectronAsync(string reactAppDir, string electronStartUrl, ILocalizer localizer, CancellationToken cancellationToken)
+    public static (Process process, IDisposable? job) StartElectron(string reactAppDir, string electronStartUrl, ILocalizer localizer, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(reactAppDir))
             throw new ArgumentException("reactAppDir is required", nameof(reactAppDir));

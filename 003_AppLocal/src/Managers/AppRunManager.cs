@@ -891,7 +891,7 @@ namespace App.Local.Managers
                                         if (_electronProcessId is null)
                                         {
                                             var reactAppDir = Path.Combine(projectRoot, "react-app");
-                                            var (proc, job) = NodeProcessAccessor.StartElectronAsync(
+                                            var (proc, job) = NodeProcessAccessor.StartElectron(
                                                 reactAppDir: reactAppDir,
                                                 electronStartUrl: started.Url,
                                                 localizer: loc,
