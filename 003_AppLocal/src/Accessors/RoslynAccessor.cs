@@ -106,8 +106,7 @@ namespace App.Local.Accessors
 
 					try
 					{
-						var workspaceSolution = await _workspace.OpenSolutionAsync(normalizedSolutionPath).ConfigureAwait(false);
-						_solution = workspaceSolution;
+						_solution = await _workspace.OpenSolutionAsync(normalizedSolutionPath).ConfigureAwait(false);
 					}
 					catch (Exception openEx)
 					{
@@ -120,8 +119,7 @@ namespace App.Local.Accessors
 						_workspace = MSBuildWorkspace.Create();
 						ConfigureWorkspace(_workspace);
 
-						var reopenedSolution = await _workspace.OpenSolutionAsync(normalizedSolutionPath).ConfigureAwait(false);
-						_solution = reopenedSolution;
+						_solution = await _workspace.OpenSolutionAsync(normalizedSolutionPath).ConfigureAwait(false);
 					}
 
 					_currentSolutionPath = normalizedSolutionPath;
@@ -480,19 +478,19 @@ namespace App.Local.Accessors
 
 		private async Task RefreshCompilationCacheAsync(Solution solutionSnapshot, int solutionRevision)
 		{
-			var dict = new Dictionary<ProjectId, Compilation?>();
+			var compilations = new Dictionary<ProjectId, Compilation?>();
 			foreach (var project in solutionSnapshot.Projects)
 			{
 				try
 				{
 					// A project that fails to compile is stored with a null compilation, so every
 					// project of the snapshot still has an entry.
-					dict[project.Id] = await project.GetCompilationAsync().ConfigureAwait(false);
+					compilations[project.Id] = await project.GetCompilationAsync().ConfigureAwait(false);
 				}
 				catch (Exception ex)
 				{
 					_logger.LogWarning(ex, "Failed to build Roslyn compilation for project {ProjectName}", project.Name);
-					dict[project.Id] = null;
+					compilations[project.Id] = null;
 				}
 			}
 
@@ -515,7 +513,7 @@ namespace App.Local.Accessors
 				}
 
 				_compilationCache.Clear();
-				foreach (var (projectId, compilation) in dict)
+				foreach (var (projectId, compilation) in compilations)
 				{
 					_compilationCache[projectId] = compilation;
 				}
@@ -541,8 +539,7 @@ namespace App.Local.Accessors
 			try
 			{
 				_logger.LogInformation("Reloading Roslyn solution: {SolutionPath}. Reason: {Reason}", _currentSolutionPath, reason);
-				var reloaded = await _workspace.OpenSolutionAsync(_currentSolutionPath).ConfigureAwait(false);
-				_solution = reloaded;
+				_solution = await _workspace.OpenSolutionAsync(_currentSolutionPath).ConfigureAwait(false);
 				// Bumped right after the solution is replaced, before caches are cleared, so any
 				// refresh running for the earlier solution is already outdated when it compares
 				// revisions.
