@@ -159,16 +159,15 @@ public class AzureSdkAccessor
                 return (false, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthTokenExchangeTimedOut), null, null, null);
             }
 
-            // Despite its name, this variable holds the full response body: the error text on
-            // failure, and the token JSON on success.
-            var error = await httpResponse.Content.ReadAsStringAsync();
+            // The full response body: the error text on failure, and the token JSON on success.
+            var responseBody = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
             {
-                return (false, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthError), error), null, null, null);
+                return (false, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthError), responseBody), null, null, null);
             }
 
-            using var jsonDoc = JsonDocument.Parse(error);
+            using var jsonDoc = JsonDocument.Parse(responseBody);
             var root = jsonDoc.RootElement;
 
             // Each token field is optional in the response; a missing field comes back as null
@@ -347,14 +346,14 @@ public class AzureSdkAccessor
                 return (string.Empty, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshTimedOut));
             }
 
-            var error = await httpResponse.Content.ReadAsStringAsync();
+            var responseBody = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
             {
-                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), error));
+                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), responseBody));
             }
 
-            using var jsonDoc = JsonDocument.Parse(error);
+            using var jsonDoc = JsonDocument.Parse(responseBody);
             var root = jsonDoc.RootElement;
 
             var accessToken = root.TryGetProperty("access_token", out var accessTokenEl) ? accessTokenEl.GetString() : null;
@@ -449,16 +448,16 @@ public class AzureSdkAccessor
                 return (string.Empty, localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshTimedOut));
             }
 
-            var error = await httpResponse.Content.ReadAsStringAsync();
+            var responseBody = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
             {
-                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), error));
+                return (string.Empty, string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_OAuthRefreshError), responseBody));
             }
 
             // Any refresh_token in this response is ignored and not saved; only the access token
             // is returned.
-            using var jsonDoc = JsonDocument.Parse(error);
+            using var jsonDoc = JsonDocument.Parse(responseBody);
             var root = jsonDoc.RootElement;
 
             var accessToken = root.TryGetProperty("access_token", out var accessTokenEl) ? accessTokenEl.GetString() : null;
@@ -503,7 +502,7 @@ public class AzureSdkAccessor
             // ARM Microsoft.Authorization permissions API.
             var url = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Authorization/permissions?api-version=2015-07-01";
 
-            using var armClient = CreateArmHttpClient();
+            using var armHttpClient = CreateArmHttpClient();
             // One 60 s budget covers up to 5 attempts, including backoff of about 2, 4, 8 and 16
             // seconds; the timeout can cut the later retries short.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -517,7 +516,7 @@ public class AzureSdkAccessor
                     // HttpRequestMessage cannot be sent twice.
                     using var request = new HttpRequestMessage(HttpMethod.Get, url);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, cts.Token);
+                    return await armHttpClient.SendAsync(request, cts.Token);
                 }, 5, nameof(CheckSubscriptionCrudPermissions));
             }
             catch (TaskCanceledException)
@@ -661,7 +660,7 @@ public class AzureSdkAccessor
                 return (new Dictionary<string, bool>(), "Azure access token is required.");
             }
 
-            using var armClient = CreateArmHttpClient();
+            using var armHttpClient = CreateArmHttpClient();
 
             // App Service (web apps, app service plans)
             var webUrl = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/subscriptions/{subscriptionId}/providers/Microsoft.Web/locations/{Uri.EscapeDataString("Central US")}/usages?api-version=2022-03-01";
@@ -673,7 +672,7 @@ public class AzureSdkAccessor
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, webUrl);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, webCts.Token);
+                    return await armHttpClient.SendAsync(request, webCts.Token);
                 }, 3, nameof(CheckSubscriptionQuotaAvailability));
             }
             catch (TaskCanceledException)
@@ -692,7 +691,7 @@ public class AzureSdkAccessor
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, computeUrl);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return await armClient.SendAsync(request, computeCts.Token);
+                    return await armHttpClient.SendAsync(request, computeCts.Token);
                 }, 3, nameof(CheckSubscriptionQuotaAvailability));
             }
             catch (TaskCanceledException)
@@ -802,7 +801,7 @@ public class AzureSdkAccessor
 
         try
         {
-            using var armClient = CreateArmHttpClient();
+            using var armHttpClient = CreateArmHttpClient();
             var url = $"{_config.AzureResourceManagerUrl.TrimEnd('/')}/tenants?api-version=2022-12-01";
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -815,7 +814,7 @@ public class AzureSdkAccessor
                     // built on each attempt.
                     var request = new HttpRequestMessage(HttpMethod.Get, url);
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    return armClient.SendAsync(request, cts.Token);
+                    return armHttpClient.SendAsync(request, cts.Token);
                 }, 3, nameof(GetTenantsAsync));
             }
             catch (TaskCanceledException)
@@ -1298,7 +1297,7 @@ public class AzureSdkAccessor
             // Get publish profile for deployment
             var profileResponse = await web.GetPublishingProfileXmlWithSecretsAsync(new CsmPublishingProfile
             {
-                Format = (PublishingProfileFormat?)"WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
+                Format = "WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
             });
 
             using var reader = new StreamReader(profileResponse.Value);
@@ -1442,8 +1441,8 @@ public class AzureSdkAccessor
         listRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
         // There is no retry or timeout wrapper here; a failure surfaces to the caller's own retry.
-        var armClient = CreateArmHttpClient();
-        using var listResponse = await armClient.SendAsync(listRequest);
+        var armHttpClient = CreateArmHttpClient();
+        using var listResponse = await armHttpClient.SendAsync(listRequest);
         var listJson = await listResponse.Content.ReadAsStringAsync();
 
         if (!listResponse.IsSuccessStatusCode)
@@ -1487,7 +1486,7 @@ public class AzureSdkAccessor
             properties = appSettings
         });
 
-        using var updateResponse = await armClient.SendAsync(updateRequest);
+        using var updateResponse = await armHttpClient.SendAsync(updateRequest);
         var updateJson = await updateResponse.Content.ReadAsStringAsync();
 
         if (!updateResponse.IsSuccessStatusCode)
@@ -1509,10 +1508,7 @@ public class AzureSdkAccessor
         var resourceGroup = (await subscription.GetResourceGroupAsync(resourceGroupName)).Value ?? throw new ArgumentException(string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_ResourceGroupNotFoundInSubscription), resourceGroupName, subscriptionId));
 
         // Get the App Service
-        var appServices = resourceGroup.GetWebSiteAsync(appServiceName);
-        // The task is started on the line above and awaited here; the two lines act as a single
-        // call.
-        var appService = (await appServices).Value ?? throw new ArgumentException(string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_AppServiceNotFoundInResourceGroup), appServiceName, resourceGroupName));
+        var appService = (await resourceGroup.GetWebSiteAsync(appServiceName)).Value ?? throw new ArgumentException(string.Format(localizer.T(Utilities.I18n.LocalStringKey.Azure_AppServiceNotFoundInResourceGroup), appServiceName, resourceGroupName));
 
         // If no slot name provided, return the main app service
         if (string.IsNullOrEmpty(slotName))
@@ -1535,7 +1531,7 @@ public class AzureSdkAccessor
         // Get the publish profile XML
         var profileResponse = await webSiteResource.GetPublishingProfileXmlWithSecretsAsync(new CsmPublishingProfile
         {
-            Format = (PublishingProfileFormat?)"WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
+            Format = "WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
         });
 
         using var reader = new StreamReader(profileResponse.Value);
@@ -1575,7 +1571,7 @@ public class AzureSdkAccessor
         // Get the publish profile XML
         var profileResponse = await slotResource.GetPublishingProfileXmlWithSecretsSlotAsync(new CsmPublishingProfile
         {
-            Format = (PublishingProfileFormat?)"WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
+            Format = "WebDeploy"  // Must use "WebDeploy", not "WebDeployPackage"
         });
 
         using var reader = new StreamReader(profileResponse.Value);

@@ -67,7 +67,7 @@ public class NodeProcessAccessor
     /// </summary>
     private static async Task<ProcResult> RunProcessAndCaptureAsync(ProcessStartInfo psi, CancellationToken cancellationToken)
     {
-        // 2) Grab fat pipes
+        // Redirect both streams
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
 
@@ -216,8 +216,7 @@ public class NodeProcessAccessor
         if (string.Equals(uri.Host, "0.0.0.0", StringComparison.OrdinalIgnoreCase))
             builder.Host = "localhost";
 
-        var normalized = builder.Uri.ToString();
-        return normalized.TrimEnd('/');
+        return builder.Uri.ToString().TrimEnd('/');
     }
 
     private static bool TryParseFrontendRunnerStarted(string jsonLine, out string url)
@@ -478,8 +477,7 @@ public class NodeProcessAccessor
         }
 
         // Install deps if missing or out-of-date.
-        var needsInstall = NodeProcessAccessor.NeedsInstall(reactAppDir, out var installReason, localizer);
-        if (needsInstall)
+        if (NodeProcessAccessor.NeedsInstall(reactAppDir, out var installReason, localizer))
         {
             var (ok, stdout, stderr) = await NodeProcessAccessor.RunNpmInstallAsync(reactAppDir, cancellationToken);
             if (!ok)
@@ -560,7 +558,7 @@ public class NodeProcessAccessor
                     var line = StripAnsi(raw);
                     if (string.IsNullOrWhiteSpace(line)) continue;
 
-                    // 1) Prefer structured events from frontend-runner.cjs (NDJSON).
+                    // Prefer structured events from frontend-runner.cjs (NDJSON).
                     if (line.StartsWith("{", StringComparison.OrdinalIgnoreCase))
                     {
                         if (TryParseFrontendRunnerStarted(line, out var startedUrl))
@@ -695,10 +693,10 @@ public class NodeProcessAccessor
             }
 
             // Final drain in case buffer had leftovers
-            string[] linesToProcess2;
+            string[] remainingLines;
             lock (outputLines)
             {
-                linesToProcess2 = outputLines.ToArray();
+                remainingLines = outputLines.ToArray();
                 outputLines.Clear();
             }
 
@@ -707,7 +705,7 @@ public class NodeProcessAccessor
             if (cycleErrors.Count > 0)
                 outputBuffer.Add(FlushBatch());
 
-            foreach (var l in linesToProcess2)
+            foreach (var l in remainingLines)
             {
                 if (string.IsNullOrWhiteSpace(l)) continue;
                 outputBuffer.Add(new FrontendRunningLogEvent(StripAnsi(l)));
@@ -723,7 +721,7 @@ public class NodeProcessAccessor
 
         // C# does not allow yield inside a finally block, so the finally block collects its events
         // in outputBuffer and they are yielded here.
-        foreach (var l in outputBuffer) yield return l;
+        foreach (var ev in outputBuffer) yield return ev;
 
         yield return new FrontendTerminatedEvent(exitCode, outcome);
     }
@@ -784,7 +782,7 @@ public class NodeProcessAccessor
             };
         }
 
-        // 0) Install deps if missing/out-of-date
+        // Install deps if missing/out-of-date
         if (NodeProcessAccessor.NeedsInstall(reactAppDir, out var installReason, localizer))
         {
             var (ok, stdout, stderr) = await NodeProcessAccessor.RunNpmInstallAsync(reactAppDir, cancellationToken);
@@ -865,7 +863,7 @@ public class NodeProcessAccessor
     /// Runs synchronously and returns the already started process together with its job. The caller
     /// owns both. Output is read here only so the pipes keep draining.
     /// </summary>
-    public static (Process process, IDisposable? job) StartElectronAsync(string reactAppDir, string electronStartUrl, ILocalizer localizer, CancellationToken cancellationToken)
+    public static (Process process, IDisposable? job) StartElectron(string reactAppDir, string electronStartUrl, ILocalizer localizer, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(reactAppDir))
             throw new ArgumentException("reactAppDir is required", nameof(reactAppDir));
@@ -1136,7 +1134,7 @@ public class NodeProcessAccessor
         // POSIX layouts
         var direct = Path.Combine(dir, "node");
         var bin = Path.Combine(dir, "bin", "node");
-        return File.Exists(direct) ? direct : (File.Exists(bin) ? bin : bin);
+        return File.Exists(direct) ? direct : bin;
     }
 
     protected static string GetToolsNpmCmd(ILocalizer? localizer = null)
@@ -1148,7 +1146,7 @@ public class NodeProcessAccessor
 
         var direct = Path.Combine(dir, "npm");
         var bin = Path.Combine(dir, "bin", "npm");
-        return File.Exists(direct) ? direct : (File.Exists(bin) ? bin : bin);
+        return File.Exists(direct) ? direct : bin;
     }
 
     protected static string GetToolsNpxCmd(ILocalizer? localizer = null)
@@ -1160,7 +1158,7 @@ public class NodeProcessAccessor
 
         var direct = Path.Combine(dir, "npx");
         var bin = Path.Combine(dir, "bin", "npx");
-        return File.Exists(direct) ? direct : (File.Exists(bin) ? bin : bin);
+        return File.Exists(direct) ? direct : bin;
     }
 
     /// <summary>
