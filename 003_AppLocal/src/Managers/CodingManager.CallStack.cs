@@ -210,9 +210,7 @@ public partial class CodingManager : IManagerService
                     Message = "Method name is ambiguous. Provide methodSignature. Candidates:\n" + string.Join("\n", optionLines)
                 };
             }
-            var selected = allMethods[0];
-
-            var (doc, methodDecl, methodSymbol) = selected;
+            var (doc, methodDecl, methodSymbol) = allMethods[0];
 
             // Get semantic model for the document
             var semanticModel = await doc.GetSemanticModelAsync().ConfigureAwait(false);
@@ -227,15 +225,15 @@ public partial class CodingManager : IManagerService
             var reachedNodeLimit = false;
 
             // Add start method first
-            var sourceText2 = await doc.GetTextAsync().ConfigureAwait(false);
-            var methodFormatted = SemanticNavigationEngine.FormatSpanWithLineNumbers(sourceText2, methodDecl.FullSpan);
+            var startMethodText = await doc.GetTextAsync().ConfigureAwait(false);
+            var methodFormatted = SemanticNavigationEngine.FormatSpanWithLineNumbers(startMethodText, methodDecl.FullSpan);
             blocks.Add(new SemanticCodeBlockDto
             {
                 Kind = "StartMethod",
                 Symbol = methodSymbol.ToDisplayString(),
                 FilePath = ToProjectRelativePath(doc.FilePath),
-                StartLine = sourceText2.Lines.GetLineFromPosition(methodDecl.FullSpan.Start).LineNumber + 1,
-                EndLine = sourceText2.Lines.GetLineFromPosition(methodDecl.Span.End).LineNumber + 1,
+                StartLine = startMethodText.Lines.GetLineFromPosition(methodDecl.FullSpan.Start).LineNumber + 1,
+                EndLine = startMethodText.Lines.GetLineFromPosition(methodDecl.Span.End).LineNumber + 1,
                 Text = methodFormatted
             });
 
@@ -252,15 +250,15 @@ public partial class CodingManager : IManagerService
             // callees reached from the start method are depth 1, their callees depth 2, and so on.
             while (queue.Count > 0)
             {
-                var (methodDoc, curDecl, selectedMethodSymbol, depth) = queue.Dequeue();
+                var (methodDoc, curDecl, curSymbol, depth) = queue.Dequeue();
                 // Entries at depth 3 or more are dropped before expansion, so call blocks are
                 // emitted for callees up to depth 3 but bodies are only walked through depth 2.
-                if (depth >= 3) continue;
+                if (depth >= Semantic_MaxCallStackDepth) continue;
 
                 var methodSemanticModel = await methodDoc.GetSemanticModelAsync().ConfigureAwait(false);
                 if (methodSemanticModel == null) continue;
 
-                var methodSig = selectedMethodSymbol.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+                var methodSig = curSymbol.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
                 // Dedup by fully qualified signature happens at dequeue time, not enqueue time, so
                 // the same callee can be queued, and its Call block emitted, more than once before
                 // it is first expanded. Later dedup passes remove the identical blocks.
@@ -355,7 +353,7 @@ public partial class CodingManager : IManagerService
                 // expansion are left out, so the result is truncated.
                 if (nodeCount >= Semantic_MaxCallStackNodes)
                 {
-                    reachedNodeLimit |= queue.Any(q => q.depth < 3);
+                    reachedNodeLimit |= queue.Any(q => q.depth < Semantic_MaxCallStackDepth);
                     break;
                 }
             }
@@ -542,8 +540,8 @@ public partial class CodingManager : IManagerService
             }
 
             // Render the blocks grouped by file order, with a header line for each group.
-            var sb2 = new StringBuilder();
-            sb2.AppendLine("ReadCallStack result");
+            var callStackText = new StringBuilder();
+            callStackText.AppendLine("ReadCallStack result");
 
             // Blocks were already sorted by the file-order key, so grouping keeps each group's
             // internal order. The index is carried along but is not used for rendering.
@@ -555,8 +553,8 @@ public partial class CodingManager : IManagerService
 
             foreach (var fileGroup in grouped)
             {
-                sb2.AppendLine();
-                sb2.AppendLine($"=== {GetDisplayName(fileGroup.Key)} ===");
+                callStackText.AppendLine();
+                callStackText.AppendLine($"=== {GetDisplayName(fileGroup.Key)} ===");
 
                 foreach (var entry in fileGroup)
                 {
@@ -570,10 +568,10 @@ public partial class CodingManager : IManagerService
                         header += " — " + b.Symbol;
                     }
 
-                    sb2.AppendLine(header);
+                    callStackText.AppendLine(header);
                     if (!string.IsNullOrWhiteSpace(b.Text))
                     {
-                        sb2.AppendLine(b.Text.TrimEnd());
+                        callStackText.AppendLine(b.Text.TrimEnd());
                     }
                 }
             }
@@ -587,7 +585,7 @@ public partial class CodingManager : IManagerService
                 FilePath = ToProjectRelativePath(doc.FilePath),
                 StartLine = 0,
                 EndLine = 0,
-                Text = sb2.ToString().TrimEnd()
+                Text = callStackText.ToString().TrimEnd()
             };
 
             return new ReadCallStackResponseDto
