@@ -140,26 +140,26 @@ public partial class CodingManager : IManagerService
                     var fileRel = MakeRel(doc.FilePath);
                     var sourceText = await doc.GetTextAsync().ConfigureAwait(false);
 
-                    string out2;
+                    string matchText;
                     switch (request.Operation)
                     {
                         case SemanticClassReadOperationType.GetOverview:
-                            out2 = SemanticNavigationEngine.BuildClassOverviewText(sourceText, fileRel, classDecl, classSymbol);
+                            matchText = SemanticNavigationEngine.BuildClassOverviewText(sourceText, fileRel, classDecl, classSymbol);
                             break;
                         case SemanticClassReadOperationType.GetMethods:
                             // In the multi-match path the raw TargetMethods are passed straight
                             // through, without the trimming and blank filtering applied on the
                             // single-match path.
-                            out2 = SemanticNavigationEngine.BuildClassMethodsText(sourceText, fileRel, classDecl, request.TargetMethods);
+                            matchText = SemanticNavigationEngine.BuildClassMethodsText(sourceText, fileRel, classDecl, request.TargetMethods);
                             break;
                         default:
-                            out2 = "Unsupported operation.";
+                            matchText = "Unsupported operation.";
                             break;
                     }
 
                     multiSb.AppendLine();
                     multiSb.AppendLine($"=== {classSymbol.ToDisplayString()} ({fileRel}) ===");
-                    multiSb.AppendLine(out2);
+                    multiSb.AppendLine(matchText);
                 }
 
                 return new SemanticClassReadOperationResponseDto
@@ -197,14 +197,14 @@ public partial class CodingManager : IManagerService
                 // Semantic_MaxOutputLines; IsTruncated is true exactly when a truncation reason is
                 // returned.
                 var output = string.Join("\n\n", overviewSections);
-                var outBounded = SemanticNavigationEngine.TruncateToMaxLines(output, Semantic_MaxOutputLines, out var oTrunc);
+                var outBounded = SemanticNavigationEngine.TruncateToMaxLines(output, Semantic_MaxOutputLines, out var truncationReason);
                 return new SemanticClassReadOperationResponseDto
                 {
                     Success = true,
                     OutputText = outBounded,
                     Blocks = new List<SemanticCodeBlockDto>(),
-                    IsTruncated = oTrunc != null,
-                    TruncationReason = oTrunc
+                    IsTruncated = truncationReason != null,
+                    TruncationReason = truncationReason
                 };
             }
             else if (request.Operation == SemanticClassReadOperationType.GetMethods)
@@ -228,10 +228,8 @@ public partial class CodingManager : IManagerService
                         // preceding whitespace, so StartLine can sit above the method signature.
                         // Line numbers are 1-based: a span starting on Roslyn line 0 reports
                         // StartLine 1.
-                        var s = m.FullSpan.Start;
-                        var e = m.Span.End;
-                        var start = pText.Lines.GetLineFromPosition(s).LineNumber + 1;
-                        var end = pText.Lines.GetLineFromPosition(e).LineNumber + 1;
+                        var start = pText.Lines.GetLineFromPosition(m.FullSpan.Start).LineNumber + 1;
+                        var end = pText.Lines.GetLineFromPosition(m.Span.End).LineNumber + 1;
                         blocks.Add(new SemanticCodeBlockDto
                         {
                             Kind = "Method",
@@ -262,27 +260,27 @@ public partial class CodingManager : IManagerService
                     outputMethods += "\nTargets: " + string.Join(", ", targetsOut);
                 // Only the summary header is bounded by Semantic_MaxOutputLines; the method blocks
                 // themselves are returned in full.
-                var outBoundedM = SemanticNavigationEngine.TruncateToMaxLines(outputMethods, Semantic_MaxOutputLines, out var outTruncM);
+                var outBounded = SemanticNavigationEngine.TruncateToMaxLines(outputMethods, Semantic_MaxOutputLines, out var truncationReason);
                 return new SemanticClassReadOperationResponseDto
                 {
                     Success = true,
-                    OutputText = outBoundedM,
+                    OutputText = outBounded,
                     Blocks = blocks,
-                    IsTruncated = outTruncM != null,
-                    TruncationReason = outTruncM
+                    IsTruncated = truncationReason != null,
+                    TruncationReason = truncationReason
                 };
             }
             else
             {
                 var outputFallback = "Unsupported operation.";
-                var outBounded3 = SemanticNavigationEngine.TruncateToMaxLines(outputFallback, Semantic_MaxOutputLines, out var outTrunc3);
+                var outBounded = SemanticNavigationEngine.TruncateToMaxLines(outputFallback, Semantic_MaxOutputLines, out var truncationReason);
                 return new SemanticClassReadOperationResponseDto
                 {
                     Success = true,
-                    OutputText = outBounded3,
+                    OutputText = outBounded,
                     Blocks = blocks,
-                    IsTruncated = outTrunc3 != null,
-                    TruncationReason = outTrunc3
+                    IsTruncated = truncationReason != null,
+                    TruncationReason = truncationReason
                 };
             }
         }).ConfigureAwait(false);
