@@ -119,11 +119,11 @@ namespace App.Local.Managers
                 // SymbolEqualityComparer collapses these repeats and keeps first-seen order.
                 var uniqueIfaces = new List<INamedTypeSymbol>();
                 var seen = new HashSet<ISymbol>(SymbolEqualityComparer.Default);
-                foreach (var i in ifaceSymbols)
+                foreach (var iface in ifaceSymbols)
                 {
-                    if (seen.Add(i))
+                    if (seen.Add(iface))
                     {
-                        uniqueIfaces.Add(i);
+                        uniqueIfaces.Add(iface);
                     }
                 }
 
@@ -144,11 +144,11 @@ namespace App.Local.Managers
                     var blocksMulti = new List<SemanticCodeBlockDto>();
                     bool anyMultiTruncation = false;
 
-                    foreach (var i in uniqueIfaces.OrderBy(s => s.ToDisplayString(), StringComparer.Ordinal))
+                    foreach (var iface in uniqueIfaces.OrderBy(s => s.ToDisplayString(), StringComparer.Ordinal))
                     {
                         // A match with no source declaration, such as one from metadata, gets no
                         // blocks at all, not even a MatchHeader.
-                        var (declDoc, declNode) = await SemanticNavigationEngine.FindDeclarationSyntaxAsync(solution, i).ConfigureAwait(false);
+                        var (declDoc, declNode) = await SemanticNavigationEngine.FindDeclarationSyntaxAsync(solution, iface).ConfigureAwait(false);
                         if (declDoc?.FilePath != null && declNode != null)
                         {
                             var sourceText = await declDoc.GetTextAsync().ConfigureAwait(false);
@@ -158,9 +158,7 @@ namespace App.Local.Managers
                             // declaration without a real brace token falls back to its whole span.
                             if (declNode is TypeDeclarationSyntax tds && tds.OpenBraceToken.Span.End > tds.SpanStart)
                             {
-                                var bodyStart = tds.SpanStart;
-                                var bodyEndPos = tds.OpenBraceToken.Span.End;
-                                ifaceSpan = TextSpan.FromBounds(bodyStart, bodyEndPos);
+                                ifaceSpan = TextSpan.FromBounds(tds.SpanStart, tds.OpenBraceToken.Span.End);
                             }
                             else
                             {
@@ -170,7 +168,7 @@ namespace App.Local.Managers
                             blocksMulti.Add(new SemanticCodeBlockDto
                             {
                                 Kind = "MatchHeader",
-                                Symbol = i.ToDisplayString(),
+                                Symbol = iface.ToDisplayString(),
                                 FilePath = Relativize(declDoc.FilePath),
                                 StartLine = sourceText.Lines.GetLineFromPosition(ifaceSpan.Start).LineNumber + 1,
                                 EndLine = sourceText.Lines.GetLineFromPosition(ifaceSpan.End).LineNumber + 1,
@@ -184,13 +182,13 @@ namespace App.Local.Managers
                                 // A missing or ambiguous method on one candidate adds a
                                 // MatchNoResults block and moves to the next candidate. It does
                                 // not fail the whole response.
-                                var methods = FindInterfaceMethodCandidates(i, methodName);
+                                var methods = FindInterfaceMethodCandidates(iface, methodName);
                                 if (methods.Count == 0)
                                 {
                                     blocksMulti.Add(new SemanticCodeBlockDto
                                     {
                                         Kind = "MatchNoResults",
-                                        Symbol = i.ToDisplayString(),
+                                        Symbol = iface.ToDisplayString(),
                                         FilePath = string.Empty,
                                         StartLine = 0,
                                         EndLine = 0,
@@ -203,7 +201,7 @@ namespace App.Local.Managers
                                     blocksMulti.Add(new SemanticCodeBlockDto
                                     {
                                         Kind = "MatchNoResults",
-                                        Symbol = i.ToDisplayString(),
+                                        Symbol = iface.ToDisplayString(),
                                         FilePath = string.Empty,
                                         StartLine = 0,
                                         EndLine = 0,
@@ -230,7 +228,7 @@ namespace App.Local.Managers
                                 // listed too.
                                 var implEnumerableLocal = SemanticNavigationEngine.FindAllTypes(compilation)
                                     .Where(t => (t.TypeKind == TypeKind.Class || t.TypeKind == TypeKind.Struct) &&
-                                                t.AllInterfaces.Any(intf => SymbolEqualityComparer.Default.Equals(intf, i)));
+                                                t.AllInterfaces.Any(intf => SymbolEqualityComparer.Default.Equals(intf, iface)));
 
                                 foreach (var type in implEnumerableLocal)
                                 {
@@ -249,8 +247,7 @@ namespace App.Local.Managers
                                         TextSpan typeSpan;
                                         if (tNode is TypeDeclarationSyntax tds2 && tds2.OpenBraceToken.Span.End > tds2.SpanStart)
                                         {
-                                            var bodyStart = tds2.SpanStart;
-                                            typeSpan = TextSpan.FromBounds(bodyStart, tds2.OpenBraceToken.Span.End);
+                                            typeSpan = TextSpan.FromBounds(tds2.SpanStart, tds2.OpenBraceToken.Span.End);
                                         }
                                         else
                                         {
@@ -275,20 +272,20 @@ namespace App.Local.Managers
                                     // declaration in source, are skipped.
                                     var implMember = type.FindImplementationForInterfaceMember(ifaceMethodForMatch) as IMethodSymbol;
                                     if (implMember == null) continue;
-                                    var (vDoc, vNode) = await SemanticNavigationEngine.FindDeclarationSyntaxAsync(solution, implMember).ConfigureAwait(false);
-                                    if (vDoc?.FilePath == null) continue;
-                                    if (!(vNode is MethodDeclarationSyntax implMethodDecl)) continue;
-                                    var doc = await vDoc.GetTextAsync().ConfigureAwait(false);
+                                    var (implDoc, implNode) = await SemanticNavigationEngine.FindDeclarationSyntaxAsync(solution, implMember).ConfigureAwait(false);
+                                    if (implDoc?.FilePath == null) continue;
+                                    if (!(implNode is MethodDeclarationSyntax implMethodDecl)) continue;
+                                    var implText = await implDoc.GetTextAsync().ConfigureAwait(false);
                                     // FullSpan includes leading trivia, so doc comments and
                                     // attributes above the method are part of the excerpt.
                                     blocksMulti.Add(new SemanticCodeBlockDto
                                     {
                                         Kind = "InterfaceImplementation",
                                         Symbol = implMember.ToDisplayString(),
-                                        FilePath = Relativize(vDoc.FilePath),
-                                        StartLine = doc.Lines.GetLineFromPosition(implMethodDecl.FullSpan.Start).LineNumber + 1,
-                                        EndLine = doc.Lines.GetLineFromPosition(implMethodDecl.Span.End).LineNumber + 1,
-                                        Text = SemanticNavigationEngine.FormatSpanWithLineNumbers(doc, implMethodDecl.FullSpan)
+                                        FilePath = Relativize(implDoc.FilePath),
+                                        StartLine = implText.Lines.GetLineFromPosition(implMethodDecl.FullSpan.Start).LineNumber + 1,
+                                        EndLine = implText.Lines.GetLineFromPosition(implMethodDecl.Span.End).LineNumber + 1,
+                                        Text = SemanticNavigationEngine.FormatSpanWithLineNumbers(implText, implMethodDecl.FullSpan)
                                     });
                                     implCountLocal++;
                                 }
@@ -303,7 +300,7 @@ namespace App.Local.Managers
                                 blocksMulti.Add(new SemanticCodeBlockDto
                                 {
                                     Kind = "MatchNoResults",
-                                    Symbol = i.ToDisplayString(),
+                                    Symbol = iface.ToDisplayString(),
                                     FilePath = string.Empty,
                                     StartLine = 0,
                                     EndLine = 0,
@@ -316,7 +313,7 @@ namespace App.Local.Managers
                                 blocksMulti.Add(new SemanticCodeBlockDto
                                 {
                                     Kind = "MatchNoResults",
-                                    Symbol = i.ToDisplayString(),
+                                    Symbol = iface.ToDisplayString(),
                                     FilePath = string.Empty,
                                     StartLine = 0,
                                     EndLine = 0,
@@ -400,8 +397,7 @@ namespace App.Local.Managers
                                 TextSpan typeSpan;
                                 if (declNode is TypeDeclarationSyntax tds3 && tds3.OpenBraceToken.Span.End > tds3.SpanStart)
                                 {
-                                    var bodyStart = tds3.SpanStart;
-                                    typeSpan = TextSpan.FromBounds(bodyStart, tds3.OpenBraceToken.Span.End);
+                                    typeSpan = TextSpan.FromBounds(tds3.SpanStart, tds3.OpenBraceToken.Span.End);
                                 }
                                 else
                                 {
@@ -422,39 +418,38 @@ namespace App.Local.Managers
                         else
                         {
                             // Get implemented method on this type
-                            var ifaceMethodForMatch = type.FindImplementationForInterfaceMember(ifaceMethod) as IMethodSymbol;
+                            var implSymbol = type.FindImplementationForInterfaceMember(ifaceMethod) as IMethodSymbol;
 
                             // A type can implement the interface yet have no member for the
                             // method. It is still listed in the text and counts toward the cap.
-                            if (ifaceMethodForMatch == null)
+                            if (implSymbol == null)
                             {
                                 sb.AppendLine("No implementing member found for the requested interface method.");
                             }
                             else
                             {
-                                var (declDoc, declNode) = await SemanticNavigationEngine.FindDeclarationSyntaxAsync(solution, ifaceMethodForMatch).ConfigureAwait(false);
+                                var (declDoc, declNode) = await SemanticNavigationEngine.FindDeclarationSyntaxAsync(solution, implSymbol).ConfigureAwait(false);
                                 // When there is no method declaration in source, only a "(no
                                 // source)" text line is written and no block is added.
                                 if (declDoc != null && declNode is MethodDeclarationSyntax implMethodDecl)
                                 {
-                                    var implSymbol = ifaceMethodForMatch;
                                     sb.AppendLine($"Implements: {ifaceMethod.ToDisplayString()} -> {implSymbol.ToDisplayString()}");
                                     sb.AppendLine($"File: {Relativize(declDoc.FilePath)}");
-                                    var doc = await declDoc.GetTextAsync().ConfigureAwait(false);
-                                    var block = SemanticNavigationEngine.FormatSpanWithLineNumbers(doc, implMethodDecl.FullSpan);
+                                    var implText = await declDoc.GetTextAsync().ConfigureAwait(false);
+                                    var block = SemanticNavigationEngine.FormatSpanWithLineNumbers(implText, implMethodDecl.FullSpan);
                                     blocks.Add(new SemanticCodeBlockDto
                                     {
                                         Kind = "InterfaceImplementation",
                                         Symbol = implSymbol.ToDisplayString(),
                                         FilePath = Relativize(declDoc.FilePath),
-                                        StartLine = doc.Lines.GetLineFromPosition(implMethodDecl.FullSpan.Start).LineNumber + 1,
-                                        EndLine = doc.Lines.GetLineFromPosition(implMethodDecl.Span.End).LineNumber + 1,
+                                        StartLine = implText.Lines.GetLineFromPosition(implMethodDecl.FullSpan.Start).LineNumber + 1,
+                                        EndLine = implText.Lines.GetLineFromPosition(implMethodDecl.Span.End).LineNumber + 1,
                                         Text = block
                                     });
                                 }
                                 else
                                 {
-                                    sb.AppendLine($"Implements: {ifaceMethod.ToDisplayString()} -> {ifaceMethodForMatch.ToDisplayString()} (no source)");
+                                    sb.AppendLine($"Implements: {ifaceMethod.ToDisplayString()} -> {implSymbol.ToDisplayString()} (no source)");
                                 }
                             }
                         }
