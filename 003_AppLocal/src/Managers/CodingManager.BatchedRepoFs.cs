@@ -282,7 +282,6 @@ namespace App.Local.Managers
             // Execution phase: each successful mutation pushes an undo closure used by FatalRollback.
             var undoStack = new Stack<Func<Task>>();
             var regenRequests = new List<(int OperationIndex, BatchedRepoFsOperation Operation, string RelativePath, HashSet<string> ParentFolders)>();
-            bool codegenWorkspaceReady = false;
             // Backups for each batch go in a fresh GUID folder, so concurrent batches never share
             // snapshot paths, and the finally block can delete the whole folder.
             var tempRoot = Path.Combine(Path.GetTempPath(), "rIDE", "repo-fs-batch", Guid.NewGuid().ToString("N"));
