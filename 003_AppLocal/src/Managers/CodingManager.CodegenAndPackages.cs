@@ -96,7 +96,7 @@ namespace App.Local.Managers
                 _gitAccessor.DiscardAllChangesBackToForkPointFromMain(projectRoot);
 
                 // Also clear task config diffs if task is provided
-                bool clearedPermanentChangeStack = true;
+                bool configDiffsCleared = true;
                 // Task config diffs are cleared only when both ids are set. A Guid.Empty on either
                 // side skips the cloud call, and the result then reports success from the git
                 // revert alone.
@@ -117,17 +117,17 @@ namespace App.Local.Managers
                         // A failed or throwing cloud call makes the whole result unsuccessful,
                         // even though the git revert above has already happened and is not undone.
                         // The message still says the changes were reverted.
-                        clearedPermanentChangeStack = clearResult.Success;
+                        configDiffsCleared = clearResult.Success;
                     }
                     catch
                     {
-                        clearedPermanentChangeStack = false;
+                        configDiffsCleared = false;
                     }
                 }
 
                 return new OperationResultDto
                 {
-                    Success = clearedPermanentChangeStack,
+                    Success = configDiffsCleared,
                     Message = string.Format(t.T(LocalStringKey.Coding_AllUncommittedChangesReverted), request.ProjectName)
                 };
             }
