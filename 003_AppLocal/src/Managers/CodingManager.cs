@@ -135,7 +135,7 @@ namespace App.Local.Managers
             // Its result is not inspected, so the response reflects only thread creation.
             if (request.TaskId.HasValue && Guid.TryParse(response.ThreadId, out var threadId))
             {
-                OperationResultDto addThreadResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
+                await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                     "TaskManager",
                     "AddThreadToTask",
                     new AddThreadToTaskRequestDto
@@ -353,13 +353,13 @@ namespace App.Local.Managers
 
                 // Every working-tree change but the generated config files is staged and committed before any push is attempted.
                 _gitAccessor.StageAll(basePath, leaveOutGeneratedConfig: true);
-                var commitResult = _gitAccessor.Commit(basePath, request.CommitMessage, request.AuthorName, request.AuthorEmail);
+                _gitAccessor.Commit(basePath, request.CommitMessage, request.AuthorName, request.AuthorEmail);
 
                 // Without a stored git password the commit stays local, and the method still
                 // reports success. The push result is not inspected.
                 if (!string.IsNullOrWhiteSpace(password))
                 {
-                    var pushResult = _gitAccessor.Push(basePath,
+                    _gitAccessor.Push(basePath,
                         _gitAccessor.GetCurrentBranch(basePath),
                         userDto.GiteaUsername,
                         password);
