@@ -35,12 +35,12 @@ public partial class LocalProjectManager
         progress.EnvironmentName = request.EnvironmentName;
 
         var isDesktopElectron = project.Flavor?.IsDesktopElectron ?? false;
-        var startDeployEnvironmentStep = new EnvironmentOperationStepDto
+        var currentStep = new EnvironmentOperationStepDto
         {
             StepName = localizer.T(LocalStringKey.Project_StepStartingDeployment),
             IsCompleted = false
         };
-        progress.Steps.Add(startDeployEnvironmentStep);
+        progress.Steps.Add(currentStep);
         yield return progress;
 
         try
@@ -56,40 +56,40 @@ public partial class LocalProjectManager
                 });
             if (start is null || !start.Success)
             {
-                startDeployEnvironmentStep.ErrorMessage = start?.Message ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment);
+                currentStep.ErrorMessage = start?.Message ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment);
             }
             else
             {
-                startDeployEnvironmentStep.IsCompleted = true;
+                currentStep.IsCompleted = true;
                 branchName = start.BranchName;
                 runId = start.RunId;
             }
         }
         catch (Exception ex)
         {
-            startDeployEnvironmentStep.ErrorMessage = ex.Message;
+            currentStep.ErrorMessage = ex.Message;
         }
 
         yield return progress;
 
-        if (HasStepError(startDeployEnvironmentStep))
+        if (HasStepError(currentStep))
         {
-            yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment));
+            yield return FailEnvironmentDeployment(progress, currentStep.ErrorMessage ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment));
             yield break;
         }
 
         // Cleared so the next phase reuses the variable for its own step; the earlier step stays
         // in progress.Steps.
-        startDeployEnvironmentStep = null;
+        currentStep = null;
 
         if (isDesktopElectron)
         {
-            startDeployEnvironmentStep = new EnvironmentOperationStepDto
+            currentStep = new EnvironmentOperationStepDto
             {
                 StepName = localizer.T(LocalStringKey.Project_StepBuildingDesktopArtifact),
                 IsCompleted = false
             };
-            progress.Steps.Add(startDeployEnvironmentStep);
+            progress.Steps.Add(currentStep);
             yield return progress;
 
             try
@@ -113,7 +113,6 @@ public partial class LocalProjectManager
                     "UserManager",
                     "GetUserInfoAsync",
                     new GetUserInfoRequestDto());
-                var currentUsername = userInfo;
                 var repositoryRoot = ProjectPathHelper.GetProjectRoot(project.Name);
 
                 // Requires an authenticated user; UserId is dereferenced with ! and throws if it
@@ -122,7 +121,7 @@ public partial class LocalProjectManager
                 var openResult = _localGitAccessor.OpenBranchResult(
                     repositoryRoot,
                     branchName,
-                    currentUsername.GiteaUserName,
+                    userInfo.GiteaUserName,
                     currentToken!,
                     $"deploy-env-{request.EnvironmentName}");
                 if (!openResult.Success)
@@ -133,8 +132,7 @@ public partial class LocalProjectManager
                 var reactAppPath = Path.Combine(repositoryRoot, "react-app");
                 // npm install runs only when NeedsInstall reports it, so repeat builds skip
                 // reinstalling dependencies.
-                var needsInstallResult = NodeProcessAccessor.NeedsInstall(reactAppPath, out _, localizer);
-                if (needsInstallResult)
+                if (NodeProcessAccessor.NeedsInstall(reactAppPath, out _, localizer))
                 {
                     var installResult = await NodeProcessAccessor.RunNpmInstallAsync(reactAppPath, CancellationToken.None);
                     if (!installResult.ok)
@@ -165,43 +163,43 @@ public partial class LocalProjectManager
                     throw new Exception(string.Join("\n", new[] { buildResult.stdout, buildResult.stderr }.Where(s => !string.IsNullOrWhiteSpace(s))));
                 }
 
-                startDeployEnvironmentStep.IsCompleted = true;
+                currentStep.IsCompleted = true;
             }
             catch (Exception ex)
             {
-                startDeployEnvironmentStep.ErrorMessage = ex.Message;
+                currentStep.ErrorMessage = ex.Message;
             }
 
             yield return progress;
 
-            if (HasStepError(startDeployEnvironmentStep))
+            if (HasStepError(currentStep))
             {
-                yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage ?? localizer.T(LocalStringKey.Project_FailedToBuildDesktopArtifact));
+                yield return FailEnvironmentDeployment(progress, currentStep.ErrorMessage ?? localizer.T(LocalStringKey.Project_FailedToBuildDesktopArtifact));
                 yield break;
             }
 
-            startDeployEnvironmentStep = null;
+            currentStep = null;
         }
 
         // The desktop branch ends after its local build and never polls the cloud status or
         // configures sign-in redirects.
         if (!isDesktopElectron)
         {
-            startDeployEnvironmentStep = new EnvironmentOperationStepDto
+            currentStep = new EnvironmentOperationStepDto
             {
                 StepName = localizer.T(LocalStringKey.Project_StepDeployingEnvironment),
                 IsCompleted = false
             };
-            progress.Steps.Add(startDeployEnvironmentStep);
+            progress.Steps.Add(currentStep);
             yield return progress;
 
             // Polling needs both values to identify the run; either missing means the start step
             // returned an incomplete response.
             if (string.IsNullOrWhiteSpace(branchName) || string.IsNullOrWhiteSpace(runId))
             {
-                startDeployEnvironmentStep.ErrorMessage = localizer.T(LocalStringKey.Project_FailedToStartDeployment);
+                currentStep.ErrorMessage = localizer.T(LocalStringKey.Project_FailedToStartDeployment);
                 yield return progress;
-                yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage);
+                yield return FailEnvironmentDeployment(progress, currentStep.ErrorMessage);
                 yield break;
             }
 
@@ -240,14 +238,14 @@ public partial class LocalProjectManager
                 // polling continues until the timeout.
                 if (!string.IsNullOrWhiteSpace(statusErrorMessage))
                 {
-                    startDeployEnvironmentStep.ErrorMessage = statusErrorMessage;
+                    currentStep.ErrorMessage = statusErrorMessage;
                     yield return progress;
                     continue;
                 }
 
                 if (status is null)
                 {
-                    startDeployEnvironmentStep.ErrorMessage = localizer.T(LocalStringKey.Project_DeploymentStatusUnknown);
+                    currentStep.ErrorMessage = localizer.T(LocalStringKey.Project_DeploymentStatusUnknown);
                     yield return progress;
                     await Task.Delay(pollInterval);
                     continue;
@@ -257,7 +255,7 @@ public partial class LocalProjectManager
                 {
                     // Clears any error left by an earlier failed poll once the service answers
                     // again with the run still in progress.
-                    startDeployEnvironmentStep.ErrorMessage = null;
+                    currentStep.ErrorMessage = null;
                     yield return progress;
                     await Task.Delay(pollInterval);
                     continue;
@@ -266,8 +264,8 @@ public partial class LocalProjectManager
                 // Completed with Success false falls through to the failure path below.
                 if (status.Success)
                 {
-                    startDeployEnvironmentStep.IsCompleted = true;
-                    startDeployEnvironmentStep.ErrorMessage = null;
+                    currentStep.IsCompleted = true;
+                    currentStep.ErrorMessage = null;
                     // Yielded before the redirect setup so the client sees the deployment as done
                     // even if the domain step is slow.
                     yield return progress;
@@ -302,17 +300,17 @@ public partial class LocalProjectManager
                     yield break;
                 }
 
-                startDeployEnvironmentStep.ErrorMessage = status.Message ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment);
+                currentStep.ErrorMessage = status.Message ?? localizer.T(LocalStringKey.Project_FailedToStartDeployment);
                 yield return progress;
-                yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage);
+                yield return FailEnvironmentDeployment(progress, currentStep.ErrorMessage);
                 yield break;
             }
 
             // Reached only when the loop exits by time; every other outcome inside the loop leaves
             // via yield break.
-            startDeployEnvironmentStep.ErrorMessage = localizer.T(LocalStringKey.Project_DeploymentTimedOut);
+            currentStep.ErrorMessage = localizer.T(LocalStringKey.Project_DeploymentTimedOut);
             yield return progress;
-            yield return FailEnvironmentDeployment(progress, startDeployEnvironmentStep.ErrorMessage);
+            yield return FailEnvironmentDeployment(progress, currentStep.ErrorMessage);
             yield break;
         }
         else
