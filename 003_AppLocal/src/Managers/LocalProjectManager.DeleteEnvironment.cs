@@ -238,8 +238,7 @@ namespace App.Local.Managers
 				string? stopPreflightError = null;
 				try
 				{
-					var refreshedProject = await GetProjectByIdAsync(request.ProjectId);
-					activeProject = refreshedProject;
+					activeProject = await GetProjectByIdAsync(request.ProjectId);
 					activeEnvironment = activeProject.Environments.FirstOrDefault(e => e.Name == request.EnvironmentName);
 					if (activeEnvironment == null)
 					{

@@ -165,15 +165,15 @@ public partial class LocalProjectManager : IManagerService
         _sourceControlEngine.CopyStarterKitToRepo(projectRoot, starterKitPath);
 
         // 4b. Update react-app/package.json (and manifest) with project-specific metadata
-        string packageJsonPath;
+        string metadataFilePath;
         // Metadata edits are best-effort. An unreadable file, invalid JSON or a non-object root
         // leaves the kit file as copied, and creation carries on.
         try
         {
-            packageJsonPath = Path.Combine(projectRoot, "react-app", "package.json");
-            if (File.Exists(packageJsonPath))
+            metadataFilePath = Path.Combine(projectRoot, "react-app", "package.json");
+            if (File.Exists(metadataFilePath))
             {
-                var packageJsonText = await File.ReadAllTextAsync(packageJsonPath);
+                var packageJsonText = await File.ReadAllTextAsync(metadataFilePath);
                 if (JsonNode.Parse(packageJsonText) is JsonObject packageJson)
                 {
                     packageJson["name"] = safeProjectName;
@@ -192,7 +192,7 @@ public partial class LocalProjectManager : IManagerService
                     author["url"] = "https://www.studio.example";
                     packageJson["author"] = author;
 
-                    await File.WriteAllTextAsync(packageJsonPath, packageJson.ToJsonString(new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true }));
+                    await File.WriteAllTextAsync(metadataFilePath, packageJson.ToJsonString(new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true }));
 
                     // The lock file names the package too; left as the kit's, npm rewrites it on the
                     // first install and the working tree shows a change nobody made.
@@ -214,17 +214,17 @@ public partial class LocalProjectManager : IManagerService
         // Update public/site.webmanifest if present
         try
         {
-            packageJsonPath = Path.Combine(projectRoot, "react-app", "public", "site.webmanifest");
-            if (File.Exists(packageJsonPath))
+            metadataFilePath = Path.Combine(projectRoot, "react-app", "public", "site.webmanifest");
+            if (File.Exists(metadataFilePath))
             {
-                var manifestText = await File.ReadAllTextAsync(packageJsonPath);
+                var manifestText = await File.ReadAllTextAsync(metadataFilePath);
                 if (JsonNode.Parse(manifestText) is JsonObject manifest)
                 {
                     manifest["name"] = safeProjectName;
                     manifest["short_name"] = safeProjectName;
                     manifest["description"] = dto.ProjectDescription;
 
-                    await File.WriteAllTextAsync(packageJsonPath, manifest.ToJsonString(new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true }));
+                    await File.WriteAllTextAsync(metadataFilePath, manifest.ToJsonString(new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true }));
                 }
             }
         }
