@@ -218,8 +218,7 @@ public class LocalUserManager : IManagerService
             }
 
             // Exchange code for home tenant access and refresh tokens
-            var exchangeResult = await _azureSdkAccessor.ExchangeOAuthCodeForTokenAsync(request.CallbackUrl, codeVerifier, tenantFromAuth);
-            var (succeeded, message, homeTenantId, accessToken, refreshToken) = exchangeResult;
+            var (succeeded, message, idToken, accessToken, refreshToken) = await _azureSdkAccessor.ExchangeOAuthCodeForTokenAsync(request.CallbackUrl, codeVerifier, tenantFromAuth);
             if (!succeeded)
             {
                 responseDto.Message = message;
@@ -229,18 +228,18 @@ public class LocalUserManager : IManagerService
             // Update Microsoft account info for the current user with the Microsoft id
             var currentUserId = _userContextService.UserId.ToString();
             var microsoftId = string.Empty;
-            if (!string.IsNullOrWhiteSpace(homeTenantId))
+            if (!string.IsNullOrWhiteSpace(idToken))
             {
-                // The value passed in as homeTenantId is parsed as a JWT; anything that is not a
+                // The id token is parsed as a JWT; anything that is not a
                 // readable token leaves microsoftId empty, and that empty id is still sent to the
                 // cloud update below.
                 var tokenHandler = new JwtSecurityTokenHandler();
-                if (tokenHandler.CanReadToken(homeTenantId))
+                if (tokenHandler.CanReadToken(idToken))
                 {
-                    var jwtHomeTenant = tokenHandler.ReadJwtToken(homeTenantId);
+                    var jwtIdToken = tokenHandler.ReadJwtToken(idToken);
                     // oid is the object id in AAD, sub is a pairwise subject id
-                    microsoftId = jwtHomeTenant.Claims.FirstOrDefault(c => c.Type == "oid")?.Value
-                                   ?? jwtHomeTenant.Claims.FirstOrDefault(c => c.Type == "sub")?.Value
+                    microsoftId = jwtIdToken.Claims.FirstOrDefault(c => c.Type == "oid")?.Value
+                                   ?? jwtIdToken.Claims.FirstOrDefault(c => c.Type == "sub")?.Value
                                    ?? string.Empty;
                 }
             }
@@ -268,7 +267,7 @@ public class LocalUserManager : IManagerService
             // flow still reports success unless a subscription is required.
             if (!string.IsNullOrWhiteSpace(tenantFromAuth))
             {
-                tenants = tenants.Where(cd => string.Equals(cd.TenantId, tenantFromAuth, StringComparison.OrdinalIgnoreCase)).ToList();
+                tenants = tenants.Where(t => string.Equals(t.TenantId, tenantFromAuth, StringComparison.OrdinalIgnoreCase)).ToList();
             }
 
             var tenantSubscriptions = new List<TenantSubscriptionsDto>();
@@ -303,8 +302,7 @@ public class LocalUserManager : IManagerService
                     {
                         try
                         {
-                            var subs = await _azureSdkAccessor.GetSubscriptionsAsync(tenant.TenantId, tenantAccessToken);
-                            entry.Subscriptions = subs;
+                            entry.Subscriptions = await _azureSdkAccessor.GetSubscriptionsAsync(tenant.TenantId, tenantAccessToken);
                         }
                         catch (Exception subEx)
                         {
