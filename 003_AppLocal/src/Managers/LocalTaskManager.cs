@@ -161,7 +161,7 @@ public class LocalTaskManager : IManagerService
         // stays attached.
         if (newThread)
         {
-            var createThreadResponse = await _cloudServiceAccessor.InvokeCloudMethodAsync<CreateThreadResponseDto>(
+            var createdThread = await _cloudServiceAccessor.InvokeCloudMethodAsync<CreateThreadResponseDto>(
                 "ThreadRunnerManager",
                 "CreateThread",
                 new CreateThreadRequestDto
@@ -171,7 +171,6 @@ public class LocalTaskManager : IManagerService
                     TaskId = request.TaskId
                 });
 
-            var createdThread = createThreadResponse;
             if (createdThread?.Success != true)
             {
                 return new WorkTaskWithFileTreesResultDto
@@ -198,7 +197,7 @@ public class LocalTaskManager : IManagerService
                 };
             }
 
-            var createdAssignment = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
+            var createdAssignmentResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                 "TaskManager",
                 "AddThreadToTask",
                 new AddThreadToTaskRequestDto
@@ -208,7 +207,6 @@ public class LocalTaskManager : IManagerService
                     TaskId = request.TaskId
                 });
 
-            var createdAssignmentResult = createdAssignment;
             if (createdAssignmentResult?.Success != true)
             {
                 return new WorkTaskWithFileTreesResultDto
@@ -358,12 +356,11 @@ public class LocalTaskManager : IManagerService
                 TaskId = request.TaskId
             };
 
-            var markInProgress = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
+            var inProgressResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<OperationResultDto>(
                 "TaskManager",
                 "MarkTaskInProgress",
                 inProgressRequest);
 
-            var inProgressResult = markInProgress;
             if (inProgressResult?.Success != true)
             {
                 return new WorkTaskWithFileTreesResultDto
@@ -625,7 +622,7 @@ public class LocalTaskManager : IManagerService
 
             // RepositoryChangesReadyForMerge is false here because no branch was saved or synced;
             // the cloud only changes the task state.
-            var configCompletion = await _cloudServiceAccessor.InvokeCloudMethodAsync<CompleteTaskResponseDto>(
+            var configCompletionResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<CompleteTaskResponseDto>(
                 "TaskManager",
                 "CompleteTask",
                 new CompleteTaskRequestDto
@@ -635,7 +632,6 @@ public class LocalTaskManager : IManagerService
                     RepositoryChangesReadyForMerge = false
                 });
 
-            var configCompletionResult = configCompletion;
             // A missing cloud reply counts as a failure, here and on the merge path.
             if (configCompletionResult?.Success != true)
             {
@@ -784,7 +780,7 @@ public class LocalTaskManager : IManagerService
         commitSha = saveAfterBuild.CommitSha ?? commitSha;
 
         // 2) Only after save+sync/build success, tell cloud we are ready for merge
-        var completion = await _cloudServiceAccessor.InvokeCloudMethodAsync<CompleteTaskResponseDto>(
+        var completionResult = await _cloudServiceAccessor.InvokeCloudMethodAsync<CompleteTaskResponseDto>(
             "TaskManager",
             "CompleteTask",
             new CompleteTaskRequestDto
@@ -794,7 +790,6 @@ public class LocalTaskManager : IManagerService
                 RepositoryChangesReadyForMerge = true
             });
 
-        var completionResult = completion;
         if (completionResult?.Success != true)
         {
             // Picks the most recently updated implementation thread, the same choice used for
