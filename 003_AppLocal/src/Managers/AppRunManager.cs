@@ -596,12 +596,12 @@ namespace App.Local.Managers
                     switch (ev)
                     {
                         case ToolsNotInstalledEvent err:
-                            AddSetupProblem(ProblemTarget.Backend, string.Format(loc.T(LocalStringKey.AppRun_ToolsNotInstalled), Safe(err)));
+                            AddSetupProblem(ProblemTarget.Backend, string.Format(loc.T(LocalStringKey.AppRun_ToolsNotInstalled), DescribeEvent(err)));
                             if (!portAnnounced) TrySetPort(0);
                             return;
 
                         case UserDeniedCertificateEvent cert:
-                            AddSetupProblem(ProblemTarget.Backend, string.Format(loc.T(LocalStringKey.AppRun_DevCertNotTrusted), Safe(cert)), SetupCodeDevCert);
+                            AddSetupProblem(ProblemTarget.Backend, string.Format(loc.T(LocalStringKey.AppRun_DevCertNotTrusted), DescribeEvent(cert)), SetupCodeDevCert);
                             // Only a denied certificate marks the run for automatic shutdown after
                             // startup. The other setup failures leave the workbench on until the
                             // user switches it off.
@@ -610,7 +610,7 @@ namespace App.Local.Managers
                             return;
 
                         case DotnetRestoreFailedEvent restore:
-                            AddSetupProblem(ProblemTarget.Backend, string.Format(loc.T(LocalStringKey.AppRun_RestoreFailed), Safe(restore)));
+                            AddSetupProblem(ProblemTarget.Backend, string.Format(loc.T(LocalStringKey.AppRun_RestoreFailed), DescribeEvent(restore)));
                             if (!portAnnounced) TrySetPort(0);
                             return;
 
@@ -653,7 +653,7 @@ namespace App.Local.Managers
 
                         case ProcessRestartedEvent r:
                             restartCount++;
-                            SetBackendStarting(string.Format(loc.T(LocalStringKey.AppRun_HotReloadRestart), Safe(r)), restartCount);
+                            SetBackendStarting(string.Format(loc.T(LocalStringKey.AppRun_HotReloadRestart), DescribeEvent(r)), restartCount);
                             break;
 
                         case ApplicationStartedEvent s:
@@ -1187,12 +1187,12 @@ namespace App.Local.Managers
 
             if (diagnostics.Count == 0)
             {
-                // Despite its name, this is true only when no frontend build errors of any source
+                // This is true only when no frontend build errors of any source
                 // remain. Only then is a clean snapshot allowed to set Running.
-                bool hasOnlyTypeScriptProblems = !_problems.Any(p =>
+                bool noFrontendBuildErrors = !_problems.Any(p =>
                     p.Target == ProblemTarget.Frontend &&
                     p.Kind == ProblemKind.BuildError);
-                if (hasOnlyTypeScriptProblems)
+                if (noFrontendBuildErrors)
                     SetFrontendRunning(_frontendUrl, _fe.RestartCount);
                 RecomputeNextStep();
                 EnqueueSnapshot();
@@ -1263,7 +1263,7 @@ namespace App.Local.Managers
 
             // This is true when no frontend build errors remain after removing Vite's, meaning no
             // tsc diagnostics are left either.
-            bool hasOnlyTypeScriptProblems = !_problems.Any(p =>
+            bool noFrontendBuildErrors = !_problems.Any(p =>
                 p.Target == ProblemTarget.Frontend &&
                 p.Kind == ProblemKind.BuildError);
             RecomputeNextStep();
@@ -1272,7 +1272,7 @@ namespace App.Local.Managers
             // apparently clean batch even though the authoritative TypeScript
             // checker still has unresolved diagnostics.  Preserve those checker
             // problems instead of turning the workbench green prematurely.
-            if (hasOnlyTypeScriptProblems)
+            if (noFrontendBuildErrors)
             {
                 SetFrontendRunning(_frontendUrl, restartCount);
                 SetFrontendNote(message);
@@ -1537,8 +1537,8 @@ namespace App.Local.Managers
             // A result that was already set is returned without starting the 45 s timer.
             if (baseTask.IsCompleted)
             {
-                var base0 = await baseTask.ConfigureAwait(false);
-                return base0 ?? ResolveBackendBaseUrl(port);
+                var baseUrl = await baseTask.ConfigureAwait(false);
+                return baseUrl ?? ResolveBackendBaseUrl(port);
             }
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -1550,8 +1550,8 @@ namespace App.Local.Managers
             {
                 // The delay is cancelled so its timer does not linger after the URL arrives.
                 timeoutCts.Cancel();
-                var base1 = await baseTask.ConfigureAwait(false);
-                return base1 ?? ResolveBackendBaseUrl(port);
+                var baseUrl = await baseTask.ConfigureAwait(false);
+                return baseUrl ?? ResolveBackendBaseUrl(port);
             }
 
             // On a real 45 s timeout the frontend starts with a URL built from the port, so a slow
@@ -1611,7 +1611,7 @@ namespace App.Local.Managers
 
         // ---------------------- Reflection & formatting utilities ---------------------- //
 
-        private static string Safe(object ev)
+        private static string DescribeEvent(object ev)
         {
             string[] candidates = { "Details", "Message", "ErrorText", "Reason", "Text", "Description" };
             Type t = ev.GetType();
@@ -1663,8 +1663,8 @@ namespace App.Local.Managers
                                   p.First.Line == p.Second.Line && p.First.Code == p.Second.Code);
 
             bool chkEq = a.Checklist.SequenceEqual(b.Checklist);
-            bool beTail = a.BackendLogTail.SequenceEqual(b.BackendLogTail);
-            bool feTail = a.FrontendLogTail.SequenceEqual(b.FrontendLogTail);
+            bool beTailEq = a.BackendLogTail.SequenceEqual(b.BackendLogTail);
+            bool feTailEq = a.FrontendLogTail.SequenceEqual(b.FrontendLogTail);
             bool nextEq = (a.NextStep is null && b.NextStep is null) ||
                           (a.NextStep is not null && b.NextStep is not null &&
                            a.NextStep.Label == b.NextStep.Label && a.NextStep.Action == b.NextStep.Action);
@@ -1678,7 +1678,7 @@ namespace App.Local.Managers
                     a.Frontend.State == b.Frontend.State &&
                     a.Backend.RestartCount == b.Backend.RestartCount &&
                     a.Frontend.RestartCount == b.Frontend.RestartCount) &&
-                   beTail && feTail && problemsEq && chkEq && nextEq;
+                   beTailEq && feTailEq && problemsEq && chkEq && nextEq;
         }
 
         /// <summary>
